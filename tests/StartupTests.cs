@@ -1,0 +1,123 @@
+using System.Text.Json;
+using RalriTor.Data;
+using Xunit;
+
+namespace RalriTor.Tests;
+
+public class StartupTests
+{
+    [Fact]
+    public void DataRootIsTheUsedFolderAndFolderCombinesBeneathIt()
+    {
+        _ = TestData.Root;
+        Assert.True(AppDataRoot.IsOverridden);
+        Assert.Equal(Path.GetFullPath(TestData.Root), AppDataRoot.Path);
+        Assert.Equal(Path.Combine(AppDataRoot.Path, "recovery"), AppDataRoot.Folder("recovery"));
+        Assert.True(Directory.Exists(AppDataRoot.Path));
+    }
+
+    [Fact]
+    public void FailureSummaryUnwrapsASingleInnerAndKeepsTheFirstLine()
+    {
+        Exception caught;
+        try { throw new InvalidOperationException("first line\nsecond line"); }
+        catch (Exception ex) { caught = ex; }
+        var text = FailureSummary.Describe(new AggregateException(caught));
+        Assert.StartsWith("InvalidOperationException: first line (at StartupTests.", text);
+        Assert.DoesNotContain("second", text);
+        // Two failures stay reported as the aggregate.
+        Assert.StartsWith("AggregateException", FailureSummary.Describe(new AggregateException(caught, caught)));
+    }
+
+    [Fact]
+    public void SupporterNamesDropAnAddressABlankAndANull()
+    {
+        var kept = SupporterNames.Displayable(new[] { "Ada", "ada@example.org", " ", null, "Grace" }, n => n);
+        Assert.Equal(new[] { "Ada", "Grace" }, kept);
+    }
+
+    [Fact]
+    public void FilePickerHandsAQueuedFileOutOnceAndAMissingOneNotAtAll()
+    {
+        var file = Path.Combine(TestData.NewFolder("pick"), "kick.wav");
+        File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+
+        FilePicker.Queue(file);
+        FilePicker.Open(".wav");
+        var picked = FilePicker.TakePicked();
+        Assert.Equal("kick.wav", picked!.Value.Name);
+        Assert.Equal(new byte[] { 1, 2, 3 }, picked.Value.Bytes);
+        Assert.Equal(file, FilePicker.LastPickedFullPath);
+        Assert.Null(FilePicker.TakePicked());
+        Assert.Null(FilePicker.LastPickedFullPath);
+
+        FilePicker.Queue(file + ".missing");
+        FilePicker.Open(".wav");
+        Assert.False(FilePicker.HasQueued);
+        Assert.Null(FilePicker.TakePicked());
+    }
+
+    [Fact]
+    public void SaveFilePickerWritesTheBytesAndReportsAMissingFolder()
+    {
+        var folder = TestData.NewFolder("save");
+        var path = Path.Combine(folder, "song.ezproj");
+        SaveFilePicker.Queue(path);
+        var saved = SaveFilePicker.Save("song.ezproj", new byte[] { 7, 8 });
+        Assert.False(saved.Failed);
+        Assert.Equal(path, saved.Path);
+        Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(path));
+
+        // A second project save keeps the replaced file beside it.
+        SaveFilePicker.Queue(path);
+        SaveFilePicker.Save("song.ezproj", new byte[] { 9 });
+        Assert.Equal(new byte[] { 9 }, File.ReadAllBytes(path));
+        Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(path + ".bak"));
+
+        SaveFilePicker.Queue(Path.Combine(folder, "no-such-folder", "x.wav"));
+        var failed = SaveFilePicker.Save("x.wav", new byte[] { 1 });
+        Assert.True(failed.Failed);
+        Assert.False(string.IsNullOrWhiteSpace(failed.Error));
+        Assert.Null(failed.Path);
+    }
+
+    [Fact]
+    public void ActionCatalogFindsNamesAndItsToolSchemaParses()
+    {
+        Assert.Equal("save", ControlActionCatalog.Find("save")!.Name);
+        Assert.Null(ControlActionCatalog.Find("Save"));
+        Assert.StartsWith("unknown action \"nope\"; send \"name\" as one of: new, save, save_as,",
+            ControlActionCatalog.UnknownActionError("nope"));
+
+        using var doc = JsonDocument.Parse(ControlActionCatalog.RunActionToolJson());
+        var schema = doc.RootElement.GetProperty("inputSchema");
+        Assert.Equal(ControlActionCatalog.All.Count, schema.GetProperty("properties").GetProperty("name").GetProperty("enum").GetArrayLength());
+        // "from" is a string in one action and a number in another, so it carries no type.
+        Assert.False(schema.GetProperty("properties").GetProperty("from").TryGetProperty("type", out _));
+        Assert.Equal("integer", schema.GetProperty("properties").GetProperty("startBar").GetProperty("type").GetString());
+    }
+
+    [Fact]
+    public void DesktopStoreValueIsReadBackFromDiskAndNullRemovesIt()
+    {
+        _ = TestData.Root;
+        DesktopStore.Set("tests.value/1", "kept");
+        var file = AppDataRoot.Folder("store", Uri.EscapeDataString("tests.value/1"));
+        Assert.Equal("kept", File.ReadAllText(file));
+        Assert.Equal("kept", DesktopStore.Get("tests.value/1"));
+        DesktopStore.Set("tests.value/1", null);
+        Assert.Null(DesktopStore.Get("tests.value/1"));
+    }
+
+    [Fact]
+    public async Task FrameGateReleasesAWaitOnTheSecondTick()
+    {
+        var gate = new FrameGate();
+        var wait = gate.NextPresented();
+        gate.Tick();
+        Assert.False(wait.IsCompleted);
+        gate.Tick();
+        await wait.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(0, gate.Pending);
+    }
+}
