@@ -516,7 +516,7 @@ internal sealed class SequencerBlockBinder
         var channelModel = isPatternClip && host.model.Song != null && channel < host.model.Song.Channels.Count
             ? host.model.Song.Channels[channel] : null;
         var miniRollActive = host.GlobalMiniRoll && channelModel != null
-            && ChainMath.ChannelPatternEditor(channelModel) != PatternEditorKind.Sample;
+            && ChainMath.ChannelPatternEditor(channelModel) != PatternEditorKind.Sampler;
         // A non-pattern clip that has no loop key is shown with the FX-only fill.
         var fxOnly = !isPatternClip && block.Clip != null && !block.LoopKey.HasValue;
 
