@@ -17,20 +17,17 @@ public class DeviceGraphLevel
     public List<Wire> Wires { get; set; } = new();
 
     /// <summary>Copies <paramref name="device"/>'s graph.</summary>
-    public static DeviceGraphLevel Snapshot(ChainDevice device) => new()
-    {
-        DeviceId = device.Id,
-        Components = device.Components.ConvertAll(CopyOf),
-        Wires = device.Wires.ConvertAll(w => new Wire { FromModuleId = w.FromModuleId, ToModuleId = w.ToModuleId, ToPortId = w.ToPortId }),
-    };
+    public static DeviceGraphLevel Snapshot(ChainDevice device) =>
+        new() { DeviceId = device.Id, Components = device.Components.ConvertAll(CopyOf), Wires = device.Wires.ConvertAll(CopyOf) };
 
     /// <summary>Puts this graph into <paramref name="device"/> (as fresh copies, so the level stays reusable).</summary>
     internal void ApplyTo(ChainDevice device)
     {
-        var copy = Snapshot(new ChainDevice { Components = Components, Wires = Wires });
-        device.Components = copy.Components;
-        device.Wires = copy.Wires;
+        device.Components = Components.ConvertAll(CopyOf);
+        device.Wires = Wires.ConvertAll(CopyOf);
     }
+
+    private static Wire CopyOf(Wire w) => new() { FromModuleId = w.FromModuleId, ToModuleId = w.ToModuleId, ToPortId = w.ToPortId };
 
     private static ModuleInstance CopyOf(ModuleInstance c) => new()
     {

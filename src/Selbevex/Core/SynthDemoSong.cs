@@ -26,11 +26,11 @@ public static class SynthDemoSong
         var song = new Song { Name = "Synth demo", Author = "RalriTor", Bpm = 120 };
 
         var synth = SynthDevice();
+        var graph = SongSerializer.Copy(synth);
         var definition = new ModuleDefinition
         {
             Id = synth.SourceDefinitionId!.Value, Name = synth.Name, Category = "Synth", MaxVoices = synth.MaxVoices,
-            Description = "A one-oscillator subtractive synth.",
-            Components = SongSerializer.Copy(synth).Components, Wires = SongSerializer.Copy(synth).Wires,
+            Description = "A one-oscillator subtractive synth.", Components = graph.Components, Wires = graph.Wires,
         };
         song.ModuleDefinitions.Add(definition);
 
