@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using RalriTor.Audio;
 using RalriTor.Data;
 
 namespace RalriTor;
@@ -45,6 +46,8 @@ public class RalriTorGame : Game
     protected override void OnExiting(object sender, ExitingEventArgs args)
     {
         Console.WriteLine("[game] exiting");
+        LoopPreviewDesktop.Shutdown();
+        LivePreviewStreamDesktop.Shutdown();
         base.OnExiting(sender, args);
     }
 }
