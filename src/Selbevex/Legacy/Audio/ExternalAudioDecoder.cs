@@ -32,7 +32,7 @@ public sealed class DecodedAudio
     public double DurationSeconds => SampleRate > 0 ? FrameCount / (double)SampleRate : 0;
 }
 
-/// <summary>Decodes whole audio files by their content: WAV, AIFF/AIFC, Ogg Vorbis (NVorbis) and MP3
+/// <summary>Decodes whole audio files by their content: WAV, AIFF/AIFC, FLAC, Ogg Vorbis (NVorbis) and MP3
 ///  (NLayer).</summary>
 public static class ExternalAudioDecoder
 {
@@ -56,6 +56,8 @@ public static class ExternalAudioDecoder
         }
         if (Is(file, 0, "FORM") && (Is(file, 8, "AIFF") || Is(file, 8, "AIFC")))
             return DecodeAiff(file);
+        if (Is(file, 0, "fLaC"))
+            return FlacDecoder.Decode(file);
         if (Is(file, 0, "OggS"))
         {
             using var vorbis = new NVorbis.VorbisReader(new MemoryStream(file), true);
