@@ -44,7 +44,7 @@ public static class WavDecoder
                 dataLength = (int)Math.Min(length, (uint)Math.Max(0, available));
                 break;
             }
-            at = (int)Math.Min(int.MaxValue, body + (long)length + (length & 1));
+            at = (int)Math.Min(f.Length, body + (long)length + (length & 1));
         }
 
         if (channels == 0) throw new InvalidDataException("no fmt chunk before the data");
