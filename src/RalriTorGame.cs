@@ -1,6 +1,12 @@
 using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using GustUI.Elements;
+using GustUI.Managers;
+using GustUI.Resources;
+using GustUI.Traits;
+using GustUI.TraitValues;
 using RalriTor.Data;
 
 namespace RalriTor;
@@ -14,6 +20,8 @@ public class RalriTorGame : Game
     public static RalriTorGame Current { get; private set; }
 
     private readonly GraphicsDeviceManager graphics;
+    private readonly InputManager input = new InputManager();
+    private WindowElement root;
 
     public RalriTorGame()
     {
@@ -32,12 +40,35 @@ public class RalriTorGame : Game
     protected override void Initialize()
     {
         Console.WriteLine("[game] window open");
+        root = new WindowElement();
+        // Until the sequencer lands, the root shows only its backdrop and the program's name.
+        var title = new TextElement();
+        title.ElementTrait<PositionTrait>().Set(new TVVector(16, 12));
+        title.ElementTrait<TextTrait>().Set(new TVText("RalriTor"));
+        title.ElementTrait<FontTrait>().Set(new TVFont { Family = "sans bold", Size = 20 });
+        root.AddChild(title, "title");
+        StaticResources.Initialize(GraphicsDevice, root, input, new GustUI.Theme.ThemeColors());
+        Window.FileDrop += (_, e) => { foreach (var file in e.Files) input.QueueFileDrop(file); };
+        Window.TextInput += (_, e) => input.TextInput(e.Character);
         base.Initialize();
+    }
+
+    protected override void Update(GameTime gameTime)
+    {
+        var bounds = GraphicsDevice.Viewport.Bounds;
+        root.ElementTrait<SizeTrait>().Set(new TVVector(bounds.Width, bounds.Height));
+        // Input counts only while the window has focus, so a click elsewhere is not taken as ours.
+        input.Update(root, IsActive ? Mouse.GetState() : input.CurrentMouseState, IsActive ? Keyboard.GetState() : default);
+        root.Update();
+        base.Update(gameTime);
     }
 
     protected override void Draw(GameTime gameTime)
     {
         GraphicsDevice.Clear(new Color(24, 24, 28));
+        StaticResources.DrawManager.Begin();
+        root.Draw();
+        StaticResources.DrawManager.End();
         base.Draw(gameTime);
         FrameGate.Game.Tick();
     }

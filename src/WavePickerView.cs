@@ -9,7 +9,7 @@ using RalriTor.Data;
 using GustUI;
 using GustUI.Elements;
 using GustUI.Extensions;
-using GustUI.Managers.InputManager;
+using static GustUI.Managers.InputManager;
 using GustUI.Models;
 using GustUI.Resources;
 using GustUI.TraitValues;
@@ -230,7 +230,7 @@ public class WavePickerView : IViewMenuContext
         loopsButton.ElementTrait<OnMouseRelease>().Set(new((_) => { ToggleLoopBrowser(); }));
         toolbar.AddChild(loopsButton, "loops-toggle");
         var loopsText = MakeText("Loops »", new(() => RowText), 90);
-        loopsText.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.CENTER });
+        loopsText.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.Center });
         loopsText.ElementTrait<PositionTrait>().Set(new(0, 3));
         loopsButton.AddChild(loopsText, "label");
         TooltipElement.Attach(loopsButton, "Browse installed sample packs to import a legacy loop into the wave bank");
@@ -240,7 +240,7 @@ public class WavePickerView : IViewMenuContext
         importSelectedButton.ElementTrait<OnMouseRelease>().Set(new((_) => { ImportSelectedLoop(); }));
         toolbar.AddChild(importSelectedButton, "import-selected");
         var importSelectedText = MakeText("Import selected", new(() => RowText), 130);
-        importSelectedText.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.CENTER });
+        importSelectedText.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.Center });
         importSelectedText.ElementTrait<PositionTrait>().Set(new(0, 3));
         importSelectedButton.AddChild(importSelectedText, "label");
         TooltipElement.Attach(importSelectedButton, "Add the loop browser's selected loop as a new wave (or replace an [R]-armed slot)");
@@ -250,7 +250,7 @@ public class WavePickerView : IViewMenuContext
         loadFileButton.ElementTrait<OnMouseRelease>().Set(new((_) => { FilePicker.Open(AudioAccept); }));
         toolbar.AddChild(loadFileButton, "load-file");
         var loadFileText = MakeText("Load file…", new(() => RowText), 100);
-        loadFileText.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.CENTER });
+        loadFileText.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.Center });
         loadFileText.ElementTrait<PositionTrait>().Set(new(0, 3));
         loadFileButton.AddChild(loadFileText, "label");
         TooltipElement.Attach(loadFileButton, "Add an audio file (WAV, MP3, Ogg, FLAC or AIFF) as a new wave (or replace an [R]-armed slot)");
@@ -928,7 +928,7 @@ public class WavePickerView : IViewMenuContext
             row.AddChild(previewBtn, "preview");
             var previewIcon = MakeText(UIFont.Icon(Symbol.Play), new(Microsoft.Xna.Framework.Color.White), 24);
             previewIcon.ElementTrait<FontTrait>().Set(new() { Family = StaticResources.Theme.SymbolFont.Family, Size = StaticResources.Theme.UiFontSmall.Size, Border = 0 });
-            previewIcon.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.CENTER });
+            previewIcon.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.Center });
             previewIcon.ElementTrait<PositionTrait>().Set(new(0, 3));
             previewBtn.AddChild(previewIcon, "label");
             feedback.TrackPlayGlyph(previewKey, previewIcon, null);
@@ -974,7 +974,7 @@ public class WavePickerView : IViewMenuContext
             replace.ElementTrait<OnMouseRelease>().Set(new((_) => { ToggleReplaceArm(capturedSlot); }));
             row.AddChild(replace, "replace-arm");
             var replaceLabel = MakeText("R", new(Microsoft.Xna.Framework.Color.White), 22);
-            replaceLabel.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.CENTER });
+            replaceLabel.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.Center });
             replaceLabel.ElementTrait<PositionTrait>().Set(new(0, 1));
             replace.AddChild(replaceLabel, "label");
             TooltipElement.Attach(replace, armed

@@ -8,7 +8,7 @@ using GustUI.Managers;
 using GustUI.Resources;
 using GustUI.Extensions;
 using GustUI.TraitValues;
-using GustUI.UIFont;
+using static GustUI.UIFont;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -53,7 +53,7 @@ public static class FileDrops
     /// Null until the root window exists; every entry point below returns early or falls back when
     /// it is.
     /// </summary>
-    private static Element? Root => StaticResources?.RootWindow;
+    private static Element? Root => StaticResources.RootWindow;
 
     /// <summary>
     /// A point in client pixels → GustUI screen coordinates, scaled by the root's logical width against the client
