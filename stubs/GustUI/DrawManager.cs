@@ -57,7 +57,6 @@ public class DrawManager : IDisposable
         Start();
     }
 
-    /// <summary>The current clip.</summary>
     internal Rectangle Clip => scissors.Peek();
 
     /// <summary>A filled rectangle.</summary>
@@ -72,7 +71,6 @@ public class DrawManager : IDisposable
         DrawFilledRectangle(new Rectangle(rect.Right - thickness, rect.Y + thickness, thickness, rect.Height - 2 * thickness), color);
     }
 
-    /// <summary>A filled rectangle with corners rounded to <paramref name="radius"/>, drawn as rows.</summary>
     internal void DrawRoundedRectangle(Rectangle rect, int radius, Color color)
     {
         radius = Math.Min(radius, Math.Min(rect.Width, rect.Height) / 2);
@@ -86,7 +84,6 @@ public class DrawManager : IDisposable
         DrawFilledRectangle(new Rectangle(rect.X, rect.Y + radius, rect.Width, rect.Height - 2 * radius), color);
     }
 
-    /// <summary>A straight line.</summary>
     internal void DrawLine(Vector2 from, Vector2 to, Color color, float thickness)
     {
         Vector2 d = to - from;
@@ -112,7 +109,6 @@ public class DrawManager : IDisposable
     public void DrawSdfString(SdfFont font, string text, Vector2 at, float size, Color color)
         => DrawText(font, text, at, size, color, 0f, 0f);
 
-    /// <summary>Text, rotated about <paramref name="at"/>, with an optional dark outline.</summary>
     internal void DrawText(SdfFont font, string text, Vector2 at, float size, Color color, float rotation, float border)
     {
         if (string.IsNullOrEmpty(text)) return;
@@ -123,7 +119,6 @@ public class DrawManager : IDisposable
         face.DrawText(batch, text, at, color, rotation);
     }
 
-    /// <summary>The font of a trait value.</summary>
     internal SdfFont Font(GustUI.TraitValues.TVFont font) => fonts.LoadSdfFont(font?.Family);
 
     /// <summary>Frees the batch and its texture.</summary>

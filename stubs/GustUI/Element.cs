@@ -46,7 +46,6 @@ public class Element
         return trait;
     }
 
-    /// <summary>The trait of type <typeparamref name="T"/> if it was made, else null.</summary>
     internal T Find<T>() where T : class => traits.TryGetValue(typeof(T), out var t) ? (T)t : null;
 
     /// <summary>Adds a child under a name (names need not be unique).</summary>
@@ -68,10 +67,8 @@ public class Element
 
     internal Vector2 LocalPosition => Find<PositionTrait>()?.Value()?.AsXna ?? Vector2.Zero;
 
-    /// <summary>The size: the SizeTrait value, or what the element measures when it has none.</summary>
     internal virtual Vector2 ActualSize => Find<SizeTrait>()?.Value()?.AsXna ?? Vector2.Zero;
 
-    /// <summary>Where the children's origin sits relative to this element (a scroll offset).</summary>
     internal virtual Vector2 ChildOffset => Vector2.Zero;
 
     /// <summary>The top-left in screen pixels, or relative to <paramref name="relativeTo"/>; rounded to whole pixels when <paramref name="round"/>.</summary>
@@ -104,7 +101,6 @@ public class Element
 
     internal virtual bool Clips => ClipChildren;
 
-    /// <summary>The deepest visible element under <paramref name="point"/>, top-drawn first; null when none.</summary>
     internal Element HitTest(Vector2 point)
     {
         if (!Visible) return null;
@@ -144,7 +140,6 @@ public class Element
         finally { if (Clips) draw.PopScissor(); }
     }
 
-    /// <summary>What the element paints between its background and its children.</summary>
     internal virtual void DrawContent(DrawManager draw, Rectangle rect, float opacity) { }
 }
 
@@ -162,7 +157,6 @@ public class ElementChildren : IEnumerable<Element>
         child.Parent = owner;
     }
 
-    /// <summary>The first child of that name, or null.</summary>
     internal Element this[string name] => list.FirstOrDefault(c => c.Name == name).Element;
 
     /// <summary>Removes the first child of that name; false when there is none.</summary>
@@ -182,7 +176,6 @@ public class ElementChildren : IEnumerable<Element>
         return true;
     }
 
-    /// <summary>The children sorted by depth, ties in the order added.</summary>
     internal List<Element> InDrawOrder() => list.Select(c => c.Element).OrderBy(e => e.Depth).ToList();
 
     /// <summary>The children in the order added.</summary>

@@ -31,18 +31,14 @@ public class DroppedFileEventArgs
 /// <summary>What became of a drop.</summary>
 public enum FileDropOutcome
 {
-    /// <summary>A drop target took it.</summary>
     Delivered,
-    /// <summary>It reached a window, but nothing there takes that kind of file.</summary>
     Claimed,
-    /// <summary>It landed outside every window and target.</summary>
     Missed,
 }
 
 /// <summary>Hands a drop (or a drag passing over) to the nearest element with a <see cref="FileDropTrait"/> under the point.</summary>
 public static class FileDropRouter
 {
-    /// <summary>The target lit by a drag passing over, drawn with an outline.</summary>
     internal static Element Lit { get; private set; }
 
     /// <summary>Lights the target that would take the dragged file, or none.</summary>

@@ -27,10 +27,8 @@ public class InputManager
     /// <summary>The mouse as of the last update.</summary>
     public MouseState CurrentMouseState { get; private set; }
 
-    /// <summary>The element under the pointer as of the last update, or null.</summary>
     internal Element Hit { get; private set; }
 
-    /// <summary>Whether the left button went down in the last update.</summary>
     internal bool LeftPressed { get; private set; }
 
     /// <summary>Takes the field's focus away, so keys go to the hooks again.</summary>
@@ -142,7 +140,6 @@ public class InputManager
         drops.Clear();
     }
 
-    /// <summary>The element under the point, top-drawn first; an open modal window hides what lies beneath it.</summary>
     internal static Element HitTest(Element root, Vector2 point)
     {
         var order = root.Children.InDrawOrder();
@@ -154,7 +151,6 @@ public class InputManager
         return root.HitTest(point) == root ? root : null;
     }
 
-    /// <summary>The element and its ancestors, up to and including the first that swallows the pointer.</summary>
     private static List<Element> Route(Element hit)
     {
         var route = new List<Element>();
@@ -169,22 +165,16 @@ public class InputManager
     /// <summary>Pointer state of an element.</summary>
     public enum ElementState
     {
-        /// <summary>Not under the pointer.</summary>
         Default,
-        /// <summary>Under the pointer (itself or a child).</summary>
         Hovered,
-        /// <summary>Pressed and still held.</summary>
         Pressed,
     }
 
     /// <summary>Modifier keys.</summary>
     public enum KeyboardModifiers
     {
-        /// <summary>Either Ctrl.</summary>
         Control,
-        /// <summary>Either Shift.</summary>
         Shift,
-        /// <summary>Either Alt.</summary>
         Alt,
     }
 

@@ -11,7 +11,6 @@ namespace GustUI.Elements;
 /// <summary>Where a window is docked.</summary>
 public enum DockSide
 {
-    /// <summary>Floating.</summary>
     None,
 }
 

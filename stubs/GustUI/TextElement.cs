@@ -32,7 +32,6 @@ public class TextElement : Element
     private string Text => Find<TextTrait>()?.Value()?.Text ?? "";
     private TVFont Font => Find<FontTrait>()?.Value() ?? StaticResources.Theme.UiFont;
 
-    /// <summary>The lines to draw: wrapped to the width when <see cref="WordWrap"/>.</summary>
     private List<string> Lines()
     {
         float width = Find<SizeTrait>()?.Value()?.X ?? 0f;

@@ -45,7 +45,6 @@ public class ThemeColors
     public Color SurfacePanel { get; } = DarkPalette.SurfacePanel;
     /// <summary>Title and header bars.</summary>
     public Color SurfaceHeader { get; } = new Color(48, 50, 61);
-    /// <summary>The normal UI font.</summary>
     internal TVFont UiFont { get; } = new TVFont { Family = "sans", Size = 15 };
     /// <summary>The secondary UI font.</summary>
     public TVFont UiFontSecondary { get; } = new TVFont { Family = "sans", Size = 13 };

@@ -24,7 +24,6 @@ public static class TooltipElement
     /// <summary>Hides the tooltip showing until the pointer moves to another element.</summary>
     public static void Hide() => hidden = true;
 
-    /// <summary>Follows the element under the pointer: the nearest one with a tooltip restarts the wait when it changes.</summary>
     internal static void Track(Element hit)
     {
         Element found = null;

@@ -151,11 +151,8 @@ public class TVInt
 /// <summary>Text alignment.</summary>
 public enum HorizontalAlignment
 {
-    /// <summary>Flush left.</summary>
     Left,
-    /// <summary>Centred.</summary>
     Center,
-    /// <summary>Flush right.</summary>
     Right,
 }
 

@@ -4,7 +4,6 @@ using GustUI.TraitValues;
 
 namespace GustUI.Traits;
 
-/// <summary>A trait whose value can be set without knowing its type (the <c>Set&lt;TTrait&gt;(value, "Caller")</c> form).</summary>
 internal interface IUntypedTrait
 {
     void SetObject(object value, string source);
@@ -15,10 +14,8 @@ public abstract class Trait<TValue> : IUntypedTrait
 {
     private TValue value;
 
-    /// <summary>Who set the value last (for the log when a set fails).</summary>
     internal string Source { get; private set; }
 
-    /// <summary>Whether a value was set.</summary>
     internal bool HasValue { get; private set; }
 
     /// <summary>Sets the value.</summary>

@@ -27,33 +27,19 @@ public static class UIFont
     /// <summary>Glyph ids.</summary>
     public enum Symbol
     {
-        /// <summary>A star.</summary>
         Bookmark,
-        /// <summary>A pad grid.</summary>
         DrumMachine,
-        /// <summary>An info sign.</summary>
         Info,
-        /// <summary>A wave.</summary>
         Modulation,
-        /// <summary>Save.</summary>
         SaveDisk,
-        /// <summary>A menu.</summary>
         Hamburger,
-        /// <summary>A cross.</summary>
         Close,
-        /// <summary>Delete.</summary>
         Delete,
-        /// <summary>Notes.</summary>
         MusicInfo,
-        /// <summary>Play.</summary>
         Play,
-        /// <summary>A keyboard.</summary>
         Keyboard,
-        /// <summary>Sound.</summary>
         Volume,
-        /// <summary>Refresh.</summary>
         Refresh,
-        /// <summary>Back.</summary>
         Back,
     }
 }

@@ -7,7 +7,6 @@ namespace GustUI.Elements;
 /// <summary>How a waveform is drawn.</summary>
 public enum WaveformRenderMode
 {
-    /// <summary>A bar from each column's minimum to its maximum.</summary>
     Peaks,
 }
 
@@ -26,7 +25,6 @@ public class WaveformData
 
     internal int Pairs => minMax.Length / 2;
 
-    /// <summary>Draws the span from..to (fractions of the data) into the columns x0..x1 of rect.</summary>
     internal void Draw(DrawManager draw, Rectangle rect, int x0, int x1, float from, float to, Color color)
     {
         if (Pairs == 0 || x1 <= x0) return;
