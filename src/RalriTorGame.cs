@@ -2,6 +2,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using RalriTor.Data;
+using Selbevex.Core.Midi;
 
 namespace RalriTor;
 
@@ -32,7 +33,26 @@ public class RalriTorGame : Game
     protected override void Initialize()
     {
         Console.WriteLine("[game] window open");
+        // The start-up auto-open: every MIDI input the backend lists plays at once.
+        MidiInput.OpenAll();
         base.Initialize();
+    }
+
+    protected override void Update(GameTime gameTime)
+    {
+        // MIDI arrives on the backend's reader thread and is taken here on the game's. Nothing plays
+        // it through the live audition yet, so each message is logged.
+        while (MidiInput.TryTake(out var m))
+        {
+            Console.WriteLine(m.Kind switch
+            {
+                MidiMessageKind.NoteOn => $"[midi] note on {m.Number} vel {m.Value} ch {m.Channel + 1}",
+                MidiMessageKind.NoteOff => $"[midi] note off {m.Number} ch {m.Channel + 1}",
+                MidiMessageKind.Controller => $"[midi] cc {m.Number} = {m.Value} ch {m.Channel + 1}",
+                _ => $"[midi] pitch bend {m.Value} ch {m.Channel + 1}",
+            });
+        }
+        base.Update(gameTime);
     }
 
     protected override void Draw(GameTime gameTime)
