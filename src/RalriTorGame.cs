@@ -33,7 +33,7 @@ public class RalriTorGame : Game
     protected override void Initialize()
     {
         Console.WriteLine("[game] window open");
-        // The start-up auto-open: every MIDI input the backend lists plays at once.
+        // The start-up auto-open: every MIDI input the backend lists is opened.
         MidiInput.OpenAll();
         base.Initialize();
     }
