@@ -9,6 +9,7 @@ using GustUI.Resources;
 using GustUI.Traits;
 using GustUI.TraitValues;
 using RalriTor.Data;
+using Selbevex.Core.Midi;
 
 namespace RalriTor;
 
@@ -51,6 +52,8 @@ public class RalriTorGame : Game
         StaticResources.Initialize(GraphicsDevice, root, input, new GustUI.Theme.ThemeColors());
         Window.FileDrop += (_, e) => { foreach (var file in e.Files) input.QueueFileDrop(file); };
         Window.TextInput += (_, e) => input.TextInput(e.Character);
+        // The start-up auto-open: every MIDI input the backend lists is opened.
+        MidiInput.OpenAll();
         base.Initialize();
     }
 
@@ -61,6 +64,18 @@ public class RalriTorGame : Game
         // Input counts only while the window has focus, so a click elsewhere is not taken as ours.
         input.Update(root, IsActive ? Mouse.GetState() : input.CurrentMouseState, IsActive ? Keyboard.GetState() : default);
         root.Update();
+        // MIDI arrives on the backend's reader thread and is taken here on the game's. Nothing plays
+        // it through the live audition yet, so each message is logged.
+        while (MidiInput.TryTake(out var m))
+        {
+            Console.WriteLine(m.Kind switch
+            {
+                MidiMessageKind.NoteOn => $"[midi] note on {m.Number} vel {m.Value} ch {m.Channel + 1}",
+                MidiMessageKind.NoteOff => $"[midi] note off {m.Number} ch {m.Channel + 1}",
+                MidiMessageKind.Controller => $"[midi] cc {m.Number} = {m.Value} ch {m.Channel + 1}",
+                _ => $"[midi] pitch bend {m.Value} ch {m.Channel + 1}",
+            });
+        }
         base.Update(gameTime);
     }
 
