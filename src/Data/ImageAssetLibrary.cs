@@ -169,7 +169,7 @@ public static class ImageAssetLibrary
         try
         {
             if (Find(guid) is { } asset && !string.IsNullOrEmpty(asset.Data)
-                && StaticResources?.GraphicsDevice != null)
+                && StaticResources.GraphicsDevice != null)
             {
                 using var ms = new MemoryStream(Convert.FromBase64String(asset.Data));
                 tex = Texture2D.FromStream(StaticResources.GraphicsDevice, ms);

@@ -440,12 +440,13 @@ namespace RalriTor.Data
             if (extra.Count == 0) return entry;
             var soundFonts = new List<SoundFontEntry>(entry.SoundFonts);
             soundFonts.AddRange(extra);
-            // The copy keeps only the listed properties, so any other member of the definition is
-            // not carried over.
+            // The copy carries every property of the definition; only the SoundFont list is new.
             return new ModuleDefinition
             {
                 Id = entry.Id,
                 Name = entry.Name,
+                Category = entry.Category, MaxVoices = entry.MaxVoices, Origin = entry.Origin,
+                Description = entry.Description, ChannelArtAssetId = entry.ChannelArtAssetId,
                 PatternEditor = entry.PatternEditor,
                 Components = entry.Components,
                 Wires = entry.Wires,

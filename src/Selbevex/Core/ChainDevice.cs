@@ -153,11 +153,20 @@ public enum ModulePinPolicy
     AnyVersion,
 }
 
-/// <summary>What a module's licence permits.</summary>
+/// <summary>What a module's licence permits; a new value permits everything.</summary>
 public record ModulePermissions
 {
     /// <summary>No restrictions.</summary>
     public static ModulePermissions Open { get; } = new();
+
+    /// <summary>Whether a licensee may open the device graph.</summary>
+    public bool OpenGraph { get; init; } = true;
+
+    /// <summary>Whether a licensee may edit the panel.</summary>
+    public bool EditPanel { get; init; } = true;
+
+    /// <summary>Whether a licensee may embed the module in a module of their own.</summary>
+    public bool Embed { get; init; } = true;
 }
 
 /// <summary>A saved device preset.</summary>
@@ -171,6 +180,12 @@ public class Preset
 
     /// <summary>The module type the preset is for.</summary>
     public string TargetTypeId { get; set; } = "";
+
+    /// <summary>Folder in the preset menu; "" = top level, <see cref="PresetFolders.Unsorted"/> = not yet filed.</summary>
+    public string Folder { get; set; } = "";
+
+    /// <summary>Param values by component slot, then param id.</summary>
+    public Dictionary<string, Dictionary<string, float>> Values { get; set; } = new();
 }
 
 /// <summary>A song's reference to a content-pack item.</summary>

@@ -75,6 +75,16 @@ public static class SongSerializer
     public static ModuleDefinition DeserializeDefinition(string json) =>
         JsonSerializer.Deserialize<ModuleDefinition>(json, Options) ?? throw new JsonException("no definition in the text");
 
+    /// <summary>A panel layout as JSON.</summary>
+    public static string SerializeUiLayout(ModuleUiLayout layout) => JsonSerializer.Serialize(layout, Options);
+
+    /// <summary>A panel layout from <see cref="SerializeUiLayout"/>'s JSON. Throws <see cref="JsonException"/> on bad text.</summary>
+    public static ModuleUiLayout DeserializeUiLayout(string json) =>
+        JsonSerializer.Deserialize<ModuleUiLayout>(json, Options) ?? throw new JsonException("no layout in the text");
+
+    /// <summary>The options every module JSON form (bundles, sealed bundles) is written with.</summary>
+    internal static JsonSerializerOptions JsonOptions => Options;
+
     /// <summary>A deep copy of a device (same ids).</summary>
     internal static ChainDevice Copy(ChainDevice device) =>
         JsonSerializer.Deserialize<ChainDevice>(JsonSerializer.SerializeToUtf8Bytes(device, Options), Options)!;

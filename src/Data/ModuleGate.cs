@@ -1,0 +1,39 @@
+using Selbevex.Core;
+
+namespace RalriTor.Data;
+
+/// <summary>What the licence lets the user do with a module; <see cref="Reason"/> is the key of the refusal.</summary>
+public sealed record ModuleAccessDecision(bool CanUse, bool CanOpenGraph, bool CanEditPanel, bool CanEmbed, string Reason)
+{
+    /// <summary>Everything allowed: the user's own modules and the factory ones.</summary>
+    public static ModuleAccessDecision Own { get; } = new(true, true, true, true, "");
+}
+
+/// <summary>
+/// The licence gate of a module. A device with no store reference is the user's own and may do
+/// anything. A store module needs its package installed and a version not withdrawn; its author may
+/// then do anything, anyone else what that version's permissions allow.
+/// </summary>
+public static class ModuleGate
+{
+    /// <summary>The decision for a device of the song.</summary>
+    public static ModuleAccessDecision For(ChainDevice device)
+    {
+        if (device.Ref is not { } reference) return ModuleAccessDecision.Own;
+        var entry = InstalledModules.Current.Find(reference.ProductCode);
+        if (entry is null) return new(false, false, false, false, "not-installed");
+        return Decide(entry, entry.FindVersion(reference.Version)?.Permissions ?? reference.Permissions);
+    }
+
+    /// <summary>The decision for an installed product at its newest usable version.</summary>
+    public static ModuleAccessDecision For(InstalledModuleEntry entry) =>
+        Decide(entry, entry.FindVersion(entry.LatestCompatible)?.Permissions ?? ModulePermissions.Open);
+
+    private static ModuleAccessDecision Decide(InstalledModuleEntry entry, ModulePermissions permissions)
+    {
+        if (entry.IsPresetPack || entry.IsContentPack) return new(false, false, false, false, "not-a-module");
+        if (entry.LatestCompatible < 1) return new(false, false, false, false, "withdrawn");
+        if (entry.Grant == ModuleGrant.MachinisticAuthor) return ModuleAccessDecision.Own;
+        return new(true, permissions.OpenGraph, permissions.EditPanel, permissions.Embed, "");
+    }
+}

@@ -1,0 +1,82 @@
+// Stand-in for the selbevex central store service (the "selbevex-central" registry entry) and its
+// module catalogue client: the store server cannot be reached from this build, so nobody signs in
+// (no account, no account key), nothing is bought, and the store lists no modules and no preset packs.
+using Selbevex.Services;
+
+namespace Selbevex.Services.Providers.SelbevexCentral;
+
+/// <summary>The "selbevex-central" store: unreachable here, with no account.</summary>
+public class SelbevexCentralService : ServiceBase
+{
+    /// <inheritdoc/>
+    public override string Id => "selbevex-central";
+
+    /// <inheritdoc/>
+    public override string Name => "selbevex central";
+
+    /// <inheritdoc/>
+    public override string Description => "The module store (not reachable from this build).";
+
+    /// <inheritdoc/>
+    public override ServiceCapabilities Capabilities => ServiceCapabilities.Store;
+
+    /// <summary>Why the last call failed.</summary>
+    public string LastError { get; private set; } = "";
+
+    /// <inheritdoc/>
+    public override Task ConnectAsync(CancellationToken cancellationToken = default)
+    {
+        LastError = "The selbevex central store cannot be reached from this build.";
+        Console.WriteLine("[selbevex-central] " + LastError);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The store's preset packs for a target: none here.</summary>
+    public Task<IReadOnlyList<PresetPackProduct>> GetPresetPacksAsync(string target, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult<IReadOnlyList<PresetPackProduct>>(Array.Empty<PresetPackProduct>());
+    }
+}
+
+/// <summary>A preset pack the store sells.</summary>
+public class PresetPackProduct
+{
+    /// <summary>Product code.</summary>
+    public string Flc { get; init; } = "";
+
+    /// <summary>Pack name.</summary>
+    public string Name { get; init; } = "";
+}
+
+/// <summary>A store listing.</summary>
+public class ModuleProductInfo
+{
+    /// <summary>Product code.</summary>
+    public string Flc { get; init; } = "";
+
+    /// <summary>Product name.</summary>
+    public string Name { get; init; } = "";
+
+    /// <summary>The module's id.</summary>
+    public Guid ModuleId { get; init; }
+
+    /// <summary>Price; 0 or less = free.</summary>
+    public decimal Price { get; init; }
+
+    /// <summary>The listing of a module in a catalogue, or null.</summary>
+    public static ModuleProductInfo? ForModule(IReadOnlyList<ModuleProductInfo> catalogue, Guid moduleId) =>
+        catalogue.FirstOrDefault(p => p.ModuleId == moduleId);
+}
+
+/// <summary>The store catalogue client: the store is unreachable, so the catalogue is empty.</summary>
+public static class ModuleStoreClient
+{
+    /// <summary>The store's module listings: none here.</summary>
+    public static Task<IReadOnlyList<ModuleProductInfo>> CatalogueAsync(bool refresh, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        Console.WriteLine("[selbevex-central] the store catalogue cannot be reached from this build");
+        return Task.FromResult<IReadOnlyList<ModuleProductInfo>>(Array.Empty<ModuleProductInfo>());
+    }
+}
