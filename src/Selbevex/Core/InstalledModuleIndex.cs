@@ -51,6 +51,7 @@ public class InstalledModuleEntry
     public List<SealedVersion> Versions { get; set; } = new();
 
     /// <summary>The newest version not withdrawn; below 1 when none is left.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public int LatestCompatible => Versions.Where(v => !v.Yanked).Select(v => v.N).DefaultIfEmpty(0).Max();
 
     /// <summary>The row for a package header.</summary>

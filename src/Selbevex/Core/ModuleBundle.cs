@@ -55,7 +55,7 @@ public static class ModuleBundle
                 Images = body.Images, Manifest = manifest ?? new ModuleBundleManifest(),
             }, null);
         }
-        catch (Exception ex) when (ex is InvalidDataException or JsonException or NotSupportedException)
+        catch (Exception ex) when (ex is InvalidDataException or IOException or JsonException)
         {
             Console.WriteLine("[module-bundle] read failed: " + ex.Message);
             return (null, new Failure("The bundle is damaged: " + ex.Message));

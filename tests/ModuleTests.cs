@@ -1,0 +1,209 @@
+using System.IO.Compression;
+using System.Reflection;
+using System.Text.Json;
+using RalriTor.Data;
+using Selbevex.Core;
+using Xunit;
+
+namespace RalriTor.Tests;
+
+public class ModuleTests
+{
+    public ModuleTests() => _ = TestData.Root;
+
+    /// <summary>What a new run would hold: every static cache of these stores dropped, so the next read comes from the desktop store.</summary>
+    private static void Restart(params Type[] stores)
+    {
+        foreach (var type in stores)
+            foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+            {
+                if (field.IsLiteral) continue;
+                if (field.IsInitOnly) (field.GetValue(null) as System.Collections.IDictionary)?.Clear();
+                else field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            }
+    }
+
+    private static (Song Song, ModuleDefinition Pad, ModuleDefinition Voice) UserModule(string name)
+    {
+        var voice = new ModuleDefinition { Name = name + " Voice", Components = { new ModuleInstance { Name = "Osc", ModuleTypeId = "synth.osc" } } };
+        var lane = new ModuleInstance { Name = "Lane", ModuleTypeId = "stack.lane", Chain = { new ChainDevice { Name = "Voice", SourceDefinitionId = voice.Id } } };
+        var pad = new ModuleDefinition { Name = name, MaxVoices = 6, Components = { lane, new ModuleInstance { Name = "Amp", ModuleTypeId = "synth.gain", Params = { ["gain"] = 0.5f } } } };
+        var song = new Song();
+        song.ModuleDefinitions.AddRange(new[] { pad, voice });
+        return (song, pad, voice);
+    }
+
+    [Fact]
+    public void ExportedBundleImportsIntoMyModulesWithItsNestedModulePanelPresetAndImage()
+    {
+        var (song, pad, voice) = UserModule("Pad");
+        var target = ModuleBundleExport.TargetTypeIdFor(pad);
+        var image = ImageAssetLibrary.Import("back.png", new byte[] { 1, 2, 3 })!.Value;
+        ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Pad panel", TargetTypeId = target, BackgroundImageAssetId = image,
+            Elements = { new UiElementSpec { Kind = UiElementKind.Knob, ComponentSlot = "Amp", ParamId = "gain" } } });
+        PresetLibrary.Save(new Preset { Name = "Quiet", TargetTypeId = target, Values = { ["Amp"] = new() { ["gain"] = 0.2f } } });
+        PresetLibrary.Save(new Preset { Name = "Unfiled", TargetTypeId = target, Folder = PresetFolders.Unsorted });
+
+        var export = ModuleBundleExport.Write(pad, song, ModuleBundleExport.MaxVoicesFor(pad, song));
+        Assert.Null(export.Error);
+        Assert.Equal("Pad.ezmodsrc", export.FileName);
+        Assert.Equal(1, ModuleBundleExport.ImportFolderPresetCount(pad));
+
+        ModuleUiLibrary.Delete(target);
+        ImageAssetLibrary.Delete(image);
+        var import = ModuleBundleImport.Read(export.Bytes!);
+
+        Assert.Null(import.Error);
+        Assert.Equal("Imported \"Pad\" (1 nested module, a panel, 1 preset, 1 image) — Add > My modules", import.Summary);
+        Assert.True(ModuleLibrary.InLibrary(pad.Id) && ModuleLibrary.InLibrary(voice.Id));
+        Assert.Equal(6, import.Content!.Manifest.MaxVoices);
+        var panel = ModuleUiLibrary.StoredLayoutFor(target)!;
+        Assert.False(panel.UserEdited);
+        Assert.Equal("gain", panel.Elements.Single().ParamId);
+        Assert.Equal(new byte[] { 1, 2, 3 }, Convert.FromBase64String(ImageAssetLibrary.Find(image)!.Data));
+        Assert.Equal(0.2f, PresetLibrary.PresetsFor(target).Single(p => p.Name == "Quiet").Values["Amp"]["gain"]);
+
+        var notABundle = ModuleBundleImport.Read(new byte[] { 1, 2, 3 });
+        Assert.Null(notABundle.Definition);
+        Assert.StartsWith("The bundle is damaged", notABundle.Error!.Message);
+    }
+
+    [Fact]
+    public void AModuleNestingAStoreModuleIsNotExportedUnlessItsAuthorOpenedIt()
+    {
+        var (song, pad, voice) = UserModule("Borrowed");
+        voice.Origin = new ModuleOrigin { PublishedAs = new ModuleRef { ProductCode = "ABCD", Name = "Voice", AuthorName = "Someone" } };
+
+        var refused = ModuleBundleExport.Write(pad, song, 1);
+        Assert.Null(refused.Bytes);
+        Assert.Contains("licence does not allow exporting", refused.Error!.Message);
+
+        voice.Origin.OpenedByAuthor = true;
+        Assert.Null(ModuleBundleExport.Write(pad, song, 1).Error);
+    }
+
+    [Fact]
+    public void LibrarySavesRemovesSeedsAndPrunesFactoryEntriesAcrossARestart()
+    {
+        Type[] stores = { typeof(ModuleLibrary) };
+        var (song, mine, _) = UserModule("Mine");
+        var retired = new ModuleDefinition { Id = new Guid("f0c70000-0009-4000-8000-000000000001"), Name = "Old Organ" };
+        var superseded = new ModuleDefinition { Id = new Guid("f0c70000-0001-4000-8000-000000000000"), Name = "Saw Lead (old)" };
+
+        // The run before: the organ was still shipped and the lead had an older revision.
+        ModuleLibrary.SeedFactoryDefinition(retired);
+        ModuleLibrary.SeedFactoryDefinition(superseded);
+        ModuleLibrary.RemoveRetiredFactoryEntries(new[] { retired.Id, superseded.Id });
+        ModuleLibrary.SaveToLibrary(mine, song.ModuleDefinitions, song);
+        Restart(stores);
+
+        // This run seeds the catalogue as start-up does.
+        var factoryIds = new Dictionary<string, List<Guid>>();
+        foreach (var entry in InstrumentCatalog.All)
+        {
+            var definition = entry.BuildDefinition();
+            InstrumentCatalog.AddFactoryId(factoryIds, definition);
+            ModuleLibrary.NoteFactoryKind(definition.Id, entry.IsEffect);
+            ModuleLibrary.SeedFactoryDefinition(definition);
+        }
+        ModuleLibrary.RemoveSupersededFactoryEntries(factoryIds);
+        ModuleLibrary.RemoveRetiredFactoryEntries(factoryIds.Values.SelectMany(ids => ids).ToList());
+        Assert.False(ModuleLibrary.InLibrary(retired.Id) || ModuleLibrary.InLibrary(superseded.Id));
+
+        var sources = ModuleLibrary.SplitDefinitions(new Song());
+        Assert.Contains(sources.Instruments, d => d.Name == "Saw Lead");
+        Assert.Contains(sources.Processors, d => d.Name == "4-Tap Echo");
+        Assert.Contains(sources.Mine, d => d.Id == mine.Id);
+        Assert.Contains(sources.Mine, d => d.Name == "Mine Voice");
+
+        Assert.True(ModuleLibrary.RemoveFromLibrary(mine.Id));
+        Assert.False(ModuleLibrary.RemoveFromLibrary(mine.Id));
+        Restart(stores);
+        Assert.False(ModuleLibrary.InLibrary(mine.Id));
+        Assert.True(ModuleLibrary.InLibrary(factoryIds["f0c70000-0006"][0]));
+        Assert.False(ModuleLibrary.InLibrary(retired.Id));
+    }
+
+    [Fact]
+    public void PanelShownIsTheSavedLayoutElseTheFactoryPanelAndSurvivesARestart()
+    {
+        var echo = new ChainDevice { SourceDefinitionId = new Guid(InstrumentCatalog.FourTapEchoIdN), Kind = ChainDeviceKind.Effect };
+        ModuleUiLibrary.Delete(FourTapEchoIdentity.TargetTypeId);
+        var factory = ModuleUiLibrary.ShownLayoutFor(echo)!;
+        Assert.Equal("4-Tap Echo", factory.Name);
+        Assert.Equal(13, factory.Elements.Count);
+
+        factory.UserEdited = true;
+        factory.Elements.RemoveAt(1);
+        ModuleUiLibrary.Save(factory);
+        Restart(typeof(ModuleUiLibrary));
+        var shown = ModuleUiLibrary.ShownLayoutFor(echo)!;
+        Assert.True(shown.UserEdited);
+        Assert.Equal(12, shown.Elements.Count);
+        Assert.Null(ModuleUiLibrary.ShownLayoutFor(new ChainDevice { Components = { new ModuleInstance { ModuleTypeId = "fx.gain" } } }));
+    }
+
+    [Fact]
+    public void PublishedRegistryFindsSavedModulesAndNumbersTheNextVersion()
+    {
+        var id = Guid.NewGuid();
+        Assert.Equal(1, PublishedModuleRegistry.NextVersionFor(id));
+        PublishedModuleRegistry.Save(new PublishedModule { ModuleId = id, ProductCode = "PADS", CurrentVersion = 3, MaxVoices = 12,
+            Permissions = new ModulePermissions { Embed = false } });
+        Restart(typeof(PublishedModuleRegistry));
+        Assert.Equal(4, PublishedModuleRegistry.NextVersionFor(id));
+        var found = PublishedModuleRegistry.Find(id)!;
+        Assert.Equal(12, found.MaxVoices);
+        Assert.Equal(new ModulePermissions { Embed = false }, found.Permissions);
+    }
+
+    [Fact]
+    public void PresetPackOfAnUnpublishedDeviceTargetsItsDefinitionAndRefusesForeignPresets()
+    {
+        var (song, pad, voice) = UserModule("Keys");
+        var device = new ChainDevice { Name = "Keys", SourceDefinitionId = pad.Id, MaxVoices = 4 };
+        var target = PresetPackExport.TargetFor(device, song);
+        Assert.Equal(("user." + pad.Id.ToString("N"), "Keys", 0, false), (target.TypeId, target.Name, target.Version, target.Published));
+        Assert.Equal(InterfaceHash.Compute(pad, new List<ModuleDefinition> { voice }, 4), target.InterfaceHash);
+        var bare = PresetPackExport.TargetFor(new ChainDevice { Components = { new ModuleInstance { ModuleTypeId = "fx.gain" } } }, song);
+        Assert.Equal(PresetPackExport.ShapeHash("fx.gain", 1), bare.InterfaceHash);
+
+        var preset = new Preset { Name = "Soft", TargetTypeId = target.TypeId, Values = { ["Amp"] = new() { ["gain"] = 0.3f } } };
+        var written = PresetPackExport.Write(new[] { preset }, target, "Keys pack", "Two soft keys");
+        Assert.Null(written.Error);
+        Assert.Equal("Keys pack.ezmodsrc", written.FileName);
+        using (var zip = new ZipArchive(new MemoryStream(written.Bytes)))
+        using (var manifest = JsonDocument.Parse(zip.GetEntry("manifest.json")!.Open()))
+            Assert.Equal(target.InterfaceHash, manifest.RootElement.GetProperty("TargetInterfaceHash").GetString());
+        Assert.NotEqual(preset.Id, written.Content.Presets[0].Id);
+
+        var foreign = new Preset { Name = "Other", TargetTypeId = "fx.gain" };
+        Assert.Contains("another module", PresetPackExport.Write(new[] { foreign }, target, "x", "").Error.Message);
+        Assert.NotNull(PresetPackExport.Write(new[] { preset }, null, "x", "").Error);
+    }
+
+    [Fact]
+    public void StoreModulesStayBehindSignIn()
+    {
+        var installed = InstalledModules.Current;
+        var refused = Assert.Throws<InvalidOperationException>(() => installed.Install(new byte[64]));
+        Assert.StartsWith("Sign in to selbevex central first", refused.Message);
+        Assert.Empty(installed.Entries);
+
+        var stored = new ChainDevice { Ref = new ModuleRef { ProductCode = "ABCD", Version = 1 } };
+        Assert.False(ModuleGate.For(stored).CanUse);
+        Assert.True(ModuleGate.For(new ChainDevice()).CanEmbed);
+    }
+
+    [Fact]
+    public void ImageLibraryRefusesEmptyAndOversizedImports()
+    {
+        Assert.Null(ImageAssetLibrary.Import("empty.png", Array.Empty<byte>()));
+        Assert.Null(ImageAssetLibrary.Import("huge.png", new byte[ImageAssetLibrary.MaxBytes + 1]));
+        var id = ImageAssetLibrary.Import("dot.png", new byte[] { 9 })!.Value;
+        Restart(typeof(ImageAssetLibrary));
+        Assert.Equal("dot.png", ImageAssetLibrary.Find(id)!.Name);
+        ImageAssetLibrary.Delete(id);
+        Assert.Null(ImageAssetLibrary.Find(id));
+    }
+}
