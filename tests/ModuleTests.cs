@@ -193,6 +193,18 @@ public class ModuleTests
         var stored = new ChainDevice { Ref = new ModuleRef { ProductCode = "ABCD", Version = 1 } };
         Assert.False(ModuleGate.For(stored).CanUse);
         Assert.True(ModuleGate.For(new ChainDevice()).CanEmbed);
+
+        // A package installed before a sign-out stays closed until the account signs in again.
+        var index = InstalledModuleIndex.Parse(null);
+        index.Upsert(new InstalledModuleEntry { Flc = "ABCD", Name = "Pads", Versions = { new SealedVersion { N = 1 } } });
+        DesktopStore.Set(InstalledModules.IndexSettingKey, index.Serialize());
+        ServiceHost.CacheFor("selbevex-central").PutBlob(InstalledModules.BlobKey("ABCD"), new byte[64], sensitive: true);
+        installed.Reload();
+        Assert.True(ModuleGate.For(stored).CanUse);
+        Assert.False(installed.TryMaterialize(stored, out var reason));
+        Assert.StartsWith("Sign in to selbevex central first", reason);
+        Assert.True(installed.Uninstall("ABCD") && installed.WasRemovedOnPurpose("ABCD"));
+        Assert.Empty(ServiceHost.CacheFor("selbevex-central").GetBlob(InstalledModules.BlobKey("ABCD"))!);
     }
 
     [Fact]
