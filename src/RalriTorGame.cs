@@ -48,6 +48,7 @@ public class RalriTorGame : Game
         Console.WriteLine("[game] exiting");
         LoopPreviewDesktop.Shutdown();
         LivePreviewStreamDesktop.Shutdown();
+        SongAudioBridge.RequestStop();
         base.OnExiting(sender, args);
     }
 }
