@@ -1,0 +1,156 @@
+using RalriTor.Audio;
+using Selbevex.Audio;
+using Selbevex.Core;
+using Selbevex.Core.Editing;
+using Xunit;
+
+namespace RalriTor.Tests;
+
+public class RenderTests
+{
+    static PatternRenderWorker RenderBody(NaiveSongRenderer renderer, Song song, Pattern pattern, Channel channel)
+    {
+        var worker = new PatternRenderWorker(pattern, channel, 44100, renderer.BarFrames, song.ModuleDefinitions, renderer.GraphServices,
+            null, true, 0, 64, renderer.BeatsPerBar);
+        while (!worker.Done) worker.Advance(2048);
+        return worker;
+    }
+
+    static int Loudest(short[] pcm) => pcm.Select(s => Math.Abs((int)s)).DefaultIfEmpty(0).Max();
+
+    static long Checksum(Song song, Pattern pattern, Channel channel) => PatternCacheChecksum.ComputeBodyChecksum(
+        pattern, PatternCacheChecksum.GeneratorDevice(channel), song.WaveBank, song.TimeStretch, StretchAlgorithms.Resolve(song.PitchEngine, null).Version);
+
+    [Fact]
+    public void PatternBodiesRenderTheirNotesWithPeaksAndTailAndAnEditOrKnobChangesChecksumAndSound()
+    {
+        var song = SynthDemoSong.Build();
+        var renderer = new NaiveSongRenderer(song, 44100, true);
+        var (synth, drums) = (song.Channels[0], song.Channels[1]);
+        var bass = song.Patterns.Find(p => p.Name == "Bassline")!;
+
+        var body = RenderBody(renderer, song, bass, synth);
+        Assert.Equal(renderer.BarFrames, body.Left.Length);
+        Assert.True(Loudest(body.Left) > 3000);
+        var mono = body.Left.Select((l, i) => (l + body.Right[i]) / 65536f).ToArray();
+        Assert.Equal(WaveformPeaksCache.ComputePeaks(mono, 64), body.Peaks);
+        // The lead's last note is released at the body's end and rings on in the tail.
+        var tail = RenderBody(renderer, song, song.Patterns.Find(p => p.Name == "Lead")!, synth).ContinueAsTail()!;
+        while (!tail.Done) tail.Advance(2048);
+        Assert.InRange(tail.TailLeft.Length, 1, 44100);
+
+        var empty = RenderBody(renderer, song, new Pattern { LengthBars = 1 }, synth);
+        Assert.Equal(0, Loudest(empty.Left) + Loudest(empty.Right));
+        // The sampler plays the bank slot a note's pitch names; a slot past the bank plays nothing.
+        Assert.True(Loudest(RenderBody(renderer, song, song.Patterns.Find(p => p.Name == "Kick")!, drums).Left) > 10000);
+        var pastBank = new Pattern { LengthBars = 1, Notes = { new Note { Pitch = 5, LengthBeats = 1 } } };
+        Assert.Equal(0, Loudest(RenderBody(renderer, song, pastBank, drums).Left));
+
+        var history = new EditHistory(song, 200);
+        var before = Checksum(song, bass, synth);
+        var note = bass.Notes[0];
+        history.Do(new ChangeNoteEdit(bass.Id, note.Id, note.Pitch, note.StartBeats, note.LengthBeats, 48, note.StartBeats, note.LengthBeats));
+        var afterNote = Checksum(song, bass, synth);
+        Assert.NotEqual(before, afterNote);
+
+        var device = synth.Chain[0];
+        var filter = device.Components.Find(c => c.ModuleTypeId == "synth.filter")!;
+        var edited = RenderBody(renderer, song, bass, synth);
+        history.Do(new SetModuleParamEdit(synth.Id, filter.Id, "cutoff", filter.Params["cutoff"], 200, device.Id));
+        Assert.NotEqual(afterNote, Checksum(song, bass, synth));
+        var darker = RenderBody(renderer, song, bass, synth);
+        Assert.True(Loudest(darker.Left) < Loudest(edited.Left));
+    }
+
+    [Fact]
+    public void BankEntryWaveformPeaksMatchItsPcm()
+    {
+        var song = SynthDemoSong.Build();
+        var renderer = new NaiveSongRenderer(song, 44100, true);
+        var entry = song.WaveBank.Entries[0];
+        var cache = new WaveformPeaksCache(8);
+        var source = new WaveBankEntryWaveformSource(renderer, entry.Id);
+        cache.Register(source);
+        Assert.Equal(1, cache.ComputePending(1 << 20));
+        Assert.True(cache.TryGet(source.Id, out var peaks));
+
+        Assert.True(renderer.TryGetBankEntryPcm(entry.Id, out var left, out var right, out var rate));
+        Assert.Equal(44100, rate);
+        var mono = left.Select((l, i) => (l + right[i]) / 65536f).ToArray();
+        Assert.Equal(WaveformPeaksCache.ComputePeaks(mono, cache.ColumnsFor(mono.Length)), peaks.MinMax);
+    }
+
+    [Fact]
+    public void SongRendererMixesChannelsThroughTheirEffectsAndPrefersACurrentCachedBody()
+    {
+        var song = SynthDemoSong.Build();
+        var renderer = new NaiveSongRenderer(song, 44100, true);
+        short[] Play(int frames)
+        {
+            var pcm = new short[frames * 2];
+            renderer.Start(0);
+            renderer.Render(pcm, frames);
+            return pcm;
+        }
+        Assert.True(Loudest(Play(22050)) > 5000);
+
+        // A muting effect device on each channel silences the song; turning its knob back up restores it.
+        var mutes = song.Channels.Select(c =>
+        {
+            var gain = new ModuleInstance { ModuleTypeId = "fx.gain", Params = { ["gain"] = 0f } };
+            c.Chain.Add(new ChainDevice { Kind = ChainDeviceKind.Effect, Components = { gain, new ModuleInstance { ModuleTypeId = "fx.unknown" } } });
+            return gain;
+        }).ToList();
+        Assert.Equal(0, Loudest(Play(22050)));
+        renderer.RunExclusive(() => mutes.ForEach(m => m.Params["gain"] = 1f));
+        var live = Play(renderer.BarFrames);
+        Assert.True(Loudest(live) > 5000);
+
+        // With a current body and tail the clip plays its cached PCM; a stale checksum falls back to live.
+        var synth = song.Channels[0];
+        var bass = song.Patterns.Find(p => p.Name == "Bassline")!;
+        song.Channels.Remove(song.Channels[1]);
+        var flat = Enumerable.Repeat((short)1000, renderer.BarFrames).ToArray();
+        renderer.SetPatternTailPcm(bass.Id, [], []);
+        renderer.SetPatternBody(bass.Id, Checksum(song, bass, synth) + 1, PcmBuffer.Create(flat, flat, PcmStore.Compact));
+        Assert.NotEqual(1000, Play(4)[0]);
+        renderer.SetPatternBody(bass.Id, Checksum(song, bass, synth), PcmBuffer.Create(flat, flat, PcmStore.Compact));
+        Assert.Equal(new short[] { 1000, 1000 }, Play(1));
+    }
+
+    [Fact]
+    public void SoundFontInstrumentPlaysTheBuiltInGeneralMidiFont()
+    {
+        var song = SynthDemoSong.Build();
+        var piano = new ChainDevice { Kind = ChainDeviceKind.Instrument, Components = { new ModuleInstance { ModuleTypeId = "synth.soundfont", Params = { ["preset"] = 0 } } } };
+        var channel = new Channel { Chain = { piano } };
+        song.Channels.Add(channel);
+        Assert.True(BuiltInSoundFonts.NamedBy(song));
+        var renderer = new NaiveSongRenderer(song, 44100, true);
+        AudioProbe.OfflineThread = true;
+        var pattern = new Pattern { LengthBars = 1, Notes = { new Note { Pitch = 60, LengthBeats = 1, Velocity = 1 } } };
+        Assert.True(Loudest(RenderBody(renderer, song, pattern, channel).Left) > 1000);
+    }
+
+    [Fact]
+    public void DemoSongPlaysThroughTheBridgeAndFallsSilentAfterStop()
+    {
+        var song = SynthDemoSong.Build();
+        SongAudioBridge.AttachRenderer(new NaiveSongRenderer(song, 44100, true), song);
+        SongAudioBridge.RequestPlay(0, false);
+        Assert.True(SongAudioBridge.IsPlaying);
+        var before = WaveOut.Written().Length;
+        WaveOut.Pump(900);
+        Assert.True(WaveOut.Loudest(WaveOut.Written(), before) > 5000);
+        Assert.InRange(SongAudioBridge.PositionBars, 0.05, 2);
+
+        SongAudioBridge.RequestStop();
+        Assert.False(SongAudioBridge.IsPlaying);
+        WaveOut.Pump(250);
+        var stopped = WaveOut.Written().Length;
+        WaveOut.Pump(400);
+        var after = WaveOut.Written();
+        Assert.True(after.Length > stopped + 4000, "the wave driver kept writing");
+        Assert.Equal(0, WaveOut.Loudest(after, stopped));
+    }
+}
