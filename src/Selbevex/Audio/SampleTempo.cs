@@ -1,3 +1,5 @@
+using Selbevex.Core;
+
 namespace Selbevex.Audio;
 
 /// <summary>What tempo detection reads: the start of a sample as mono, its rate and full length, and the song's
@@ -96,5 +98,27 @@ public sealed class SampleTempoJob
         }
         Result = new SampleTempoResult(bpm, bars, Math.Clamp(bestScore / zeroScore, 0, 1));
         return true;
+    }
+}
+
+/// <summary>Restores what a loaded song's imported waves (embedded audio from files and recordings) derive from
+///  their audio but a file may leave out: the sample rate, and the bar count their tempo implies.</summary>
+public static class ExternalWaveImport
+{
+    /// <summary>Fills a missing rate (44100 Hz, the rate embedded audio is stored at) and, where a source tempo is
+    ///  known, the declared bars (whole bars when within 4 % of them).</summary>
+    public static void Rehydrate(Song song)
+    {
+        int filled = 0;
+        foreach (var entry in song.WaveBank.Entries)
+        {
+            if (entry.Pcm is not { Length: >= 4 } pcm) continue;
+            if (entry.SampleRate <= 0) (entry.SampleRate, filled) = (44100, filled + 1);
+            if (entry.DeclaredBars is not null || entry.SourceBpm is not > 0) continue;
+            double bars = pcm.Length / 4.0 / entry.SampleRate * entry.SourceBpm.Value / 240;
+            entry.DeclaredBars = bars >= 1 && Math.Abs(bars - Math.Round(bars)) / bars < 0.04 ? Math.Round(bars) : Math.Round(bars, 3);
+            filled++;
+        }
+        if (filled > 0) Console.WriteLine($"[song] rehydrated {filled} imported wave field(s) of \"{song.Name}\"");
     }
 }
