@@ -133,6 +133,38 @@ public class RenderTests
     }
 
     [Fact]
+    public void ANoteBendMovesItsPitch()
+    {
+        var song = new Song();
+        var osc = new ModuleInstance { ModuleTypeId = "synth.osc", Params = { ["wave"] = 0 } };
+        var channel = new Channel { Chain = { new ChainDevice { Kind = ChainDeviceKind.Instrument, Components = { osc } } } };
+        song.Channels.Add(channel);
+        var renderer = new NaiveSongRenderer(song, 44100, true);
+        double Hz(List<BendVertex>? bend)
+        {
+            var pattern = new Pattern { LengthBars = 1, Notes = { new Note { Pitch = 57, LengthBeats = 4, Bend = bend } } };
+            return PreviewStretch.ZeroCrossingHz(RenderBody(renderer, song, pattern, channel).Left, 44100, 4410, 44100);
+        }
+        Assert.InRange(Hz(null), 215, 225);
+        Assert.InRange(Hz([new BendVertex { Beat = 0, Semitones = 12 }]), 430, 450);
+    }
+
+    [Fact]
+    public void PreviewFitKeepsPitchAtTheTargetLengthAndStartsOnTheBarGrid()
+    {
+        var tone = Enumerable.Range(0, 22050).Select(i => (short)(10000 * Math.Sin(i * 2 * Math.PI * 441 / 22050))).ToArray();
+        var (l, r) = PreviewStretch.Fit(tone, tone, 0, tone.Length, 22050, 44100, 88200, true, StretchAlgorithms.Default);
+        Assert.Equal((88200, 88200), (l.Length, r.Length));
+        Assert.InRange(PreviewStretch.ZeroCrossingHz(l, 44100, 0, -1), 430, 452);
+        Assert.Throws<ArgumentException>(() => PreviewStretch.Fit(tone, tone, 0, 100, 22050, 44100, 100, true, "other"));
+
+        Assert.Equal((2d, 4d, 1d), (PreviewTiming.NormaliseMultiplier(2.5), PreviewTiming.NormaliseMultiplier(100), PreviewTiming.NormaliseMultiplier(double.NaN)));
+        Assert.Equal(0, PreviewTiming.PhaseOffsetFrames(5.25, 1000, 4000, false));
+        Assert.Equal(250, PreviewTiming.PhaseOffsetFrames(5.25, 1000, 4000, true));
+        Assert.Equal(-0.5, PreviewTiming.PhaseErrorBars(8.5, 5, 2), 6);
+    }
+
+    [Fact]
     public void DemoSongPlaysThroughTheBridgeAndFallsSilentAfterStop()
     {
         var song = SynthDemoSong.Build();

@@ -53,8 +53,8 @@ public static class SongTiming
     public static double QuarterNotesPerBar(Song song) => PatternBeats.PerBar;
 }
 
-/// <summary>Fits preview loops to a length: resampled to the output rate, then time-stretched by windowed
-///  overlap-add (keeping pitch), or simply resampled to the length (pitch follows).</summary>
+/// <summary>Fits preview loops to a length: resampled to the output rate, then time-stretched by waveform-similarity
+///  overlap-add (keeping pitch; the loop wraps at its ends), or simply resampled to the length (pitch follows).</summary>
 public static class PreviewStretch
 {
     const int Window = 2048, Hop = Window / 4;
@@ -71,7 +71,7 @@ public static class PreviewStretch
         int resampled = keepPitch ? (int)Math.Max(1, Math.Round(count * (double)dstRate / srcRate)) : targetFrames;
         var l = Resample(left, from, count, resampled);
         var r = Resample(right, from, count, resampled);
-        return keepPitch ? (Stretch(l, targetFrames), Stretch(r, targetFrames)) : (ToShorts(l), ToShorts(r));
+        return keepPitch ? Stretch(l, r, targetFrames) : (ToShorts(l), ToShorts(r));
     }
 
     /// <summary>Average pitch by zero crossings (half the crossings per second); <paramref name="count"/> -1 reads to the end.</summary>
@@ -99,25 +99,45 @@ public static class PreviewStretch
         return o;
     }
 
-    static short[] Stretch(float[] x, int frames)
+    /// <summary>WSOLA: grains taken where the ratio puts them, each moved (within a search span) to where it best
+    ///  continues the grain before, found on the left channel and used for both so the sides stay aligned.</summary>
+    static (short[] L, short[] R) Stretch(float[] left, float[] right, int frames)
     {
-        var y = new float[frames];
-        var norm = new float[frames];
-        double ratio = x.Length / (double)frames;
+        const int Search = 512;
+        int n = left.Length;
+        int Wrap(int i) => ((i % n) + n) % n;
+        var (yl, yr, norm) = (new float[frames], new float[frames], new float[frames]);
+        double ratio = n / (double)frames;
+        int previous = int.MinValue;
         for (int outAt = -Window / 2; outAt < frames; outAt += Hop)
         {
             int inAt = (int)Math.Round(outAt * ratio);
+            if (previous != int.MinValue)
+            {
+                double best = double.MinValue;
+                int natural = previous + Hop, chosen = inAt;
+                for (int d = -Search; d <= Search; d += 8)
+                {
+                    double score = 0;
+                    for (int i = 0; i < Window / 2; i += 4) score += left[Wrap(natural + i)] * left[Wrap(inAt + d + i)];
+                    if (score > best) (best, chosen) = (score, inAt + d);
+                }
+                inAt = chosen;
+            }
+            previous = inAt;
             for (int i = 0; i < Window; i++)
             {
-                int o = outAt + i, n = inAt + i;
+                int o = outAt + i;
                 if (o < 0 || o >= frames) continue;
                 float w = 0.5f - 0.5f * MathF.Cos(2 * MathF.PI * i / Window);
-                y[o] += w * x[((n % x.Length) + x.Length) % x.Length];
+                yl[o] += w * left[Wrap(inAt + i)];
+                yr[o] += w * right[Wrap(inAt + i)];
                 norm[o] += w;
             }
         }
-        for (int i = 0; i < frames; i++) y[i] = norm[i] > 1e-3f ? y[i] / norm[i] : 0;
-        return ToShorts(y);
+        for (int i = 0; i < frames; i++)
+            if (norm[i] > 1e-3f) (yl[i], yr[i]) = (yl[i] / norm[i], yr[i] / norm[i]);
+        return (ToShorts(yl), ToShorts(yr));
     }
 
     static short[] ToShorts(float[] x) => Array.ConvertAll(x, v => (short)Math.Clamp(MathF.Round(v), -32768, 32767));

@@ -12,6 +12,9 @@ internal interface IInstrument
     /// <summary>Releases note <paramref name="id"/>.</summary>
     void NoteOff(int id);
 
+    /// <summary>Moves sounding note <paramref name="id"/> to a new (bent) pitch.</summary>
+    void Bend(int id, float pitch);
+
     /// <summary>Adds the next frames of every sounding voice.</summary>
     void Render(Span<float> left, Span<float> right);
 
@@ -52,8 +55,9 @@ internal interface IEffect
 /// in list order, blended with the dry signal by <see cref="ChainDevice.Mix"/>: <c>fx.gain</c> (<c>gain</c> linear),
 /// <c>fx.filter</c> (low-pass, <c>cutoff</c> Hz, <c>resonance</c> 0..1), <c>fx.delay</c> (<c>time</c> seconds default
 /// 0.25, <c>feedback</c> 0..1, <c>mix</c> 0..1 default 0.5). A component id not listed here is silent inside an
-/// instrument and passed through in an effect; each is logged once. Polyphony is the device's MaxVoices (16 when 0);
-/// a note past it steals the oldest voice.</para>
+/// instrument and passed through in an effect; each is logged once. Synth and sampler polyphony is the device's
+/// MaxVoices (16 when 0): a note past it steals the oldest voice. A note's bend curve moves its pitch every 256 frames
+/// (a SoundFont channel bends as a whole, ±2 semitones; a slot played at its own pitch does not bend).</para>
 /// </summary>
 internal static class ChainSound
 {
@@ -81,7 +85,7 @@ internal static class ChainSound
         if (components.Find(c => c.ModuleTypeId == "sampler.bank") is { } sampler)
             return services.WaveBank == null ? null : new SamplerInstrument(services.WaveBank, sampler, rate, voices);
         foreach (var c in components)
-            if (!c.ModuleTypeId.StartsWith("synth.", StringComparison.Ordinal) || SynthPlan.KindOf(c.ModuleTypeId) < 0) LogUnknown(c.ModuleTypeId, "instrument");
+            if (SynthPlan.KindOf(c.ModuleTypeId) < 0) LogUnknown(c.ModuleTypeId, "instrument");
         var plan = SynthPlan.Compile(components, wires);
         return plan == null ? null : new SynthInstrument(plan, rate, voices);
     }
@@ -236,6 +240,14 @@ internal sealed class SynthInstrument(SynthPlan plan, int rate, int maxVoices) :
             if (v.Id == id) v.Released = true;
     }
 
+    public void Bend(int id, float pitch)
+    {
+        foreach (var v in voices)
+            if (v.Id == id)
+                for (int i = 0; i < v.Step.Length; i++)
+                    if (plan.Kinds[i] == SynthPlan.Osc) v.Step[i] = ChainSound.Hz(pitch + ChainSound.Param(plan.Nodes[i], "detune", 0)) / rate;
+    }
+
     public void Render(Span<float> left, Span<float> right)
     {
         for (int vi = voices.Count - 1; vi >= 0; vi--)
@@ -326,6 +338,7 @@ internal sealed class SamplerInstrument(IWaveBankSampleSource bank, ModuleInstan
 {
     sealed record Voice(int Id, short[] Left, short[] Right, double Step, float Gain)
     {
+        public double Step { get; set; } = Step;
         public double Position;
         public bool Released;
         public float Fade = 1;
@@ -351,6 +364,13 @@ internal sealed class SamplerInstrument(IWaveBankSampleSource bank, ModuleInstan
         if (fixedSlot < 0) return;
         foreach (var v in voices)
             if (v.Id == id) v.Released = true;
+    }
+
+    public void Bend(int id, float pitch)
+    {
+        if (fixedSlot < 0 || !bank.TryGetSample(fixedSlot, out _, out _, out var sampleRate)) return;
+        foreach (var v in voices)
+            if (v.Id == id) v.Step = (double)sampleRate / rate * Math.Pow(2, (pitch - 60) / 12);
     }
 
     public void Render(Span<float> left, Span<float> right)
@@ -406,6 +426,13 @@ internal sealed class SoundFontInstrument : IInstrument
     public void NoteOff(int id)
     {
         if (keys.Remove(id, out var key)) synth.NoteOff(channel, key);
+    }
+
+    public void Bend(int id, float pitch)
+    {
+        if (!keys.TryGetValue(id, out var key)) return;
+        int value = Math.Clamp((int)Math.Round(8192 + (pitch - key) / 2 * 8192), 0, 16383);
+        synth.ProcessMidiMessage(channel, 0xE0, value & 0x7F, value >> 7);
     }
 
     public void Render(Span<float> left, Span<float> right)

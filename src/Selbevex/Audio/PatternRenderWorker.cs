@@ -7,25 +7,46 @@ namespace Selbevex.Audio;
 internal sealed class PatternEngine
 {
     readonly IInstrument? instrument;
-    readonly (long Frame, bool On, int Id, float Pitch, float Velocity)[] events;
+    const int Off = 0, On = 1, Bend = 2, BendFrames = 256;
+    readonly (long Frame, int Kind, int Id, float Pitch, float Velocity)[] events;
     int next;
 
     public PatternEngine(Pattern pattern, IInstrument? instrument, double beatFrames, long lengthFrames)
     {
         this.instrument = instrument;
         Length = lengthFrames;
-        var list = new List<(long, bool, int, float, float)>();
+        var list = new List<(long, int, int, float, float)>();
         for (int i = 0; i < pattern.Notes.Count; i++)
         {
             var note = pattern.Notes[i];
             long start = (long)Math.Round(note.StartBeats * beatFrames);
             if (start < 0 || start >= lengthFrames) continue;
             long end = Math.Clamp((long)Math.Round((note.StartBeats + Math.Max(0, note.LengthBeats)) * beatFrames), start + 1, lengthFrames);
-            list.Add((start, true, i, note.Pitch, note.Velocity));
-            list.Add((end, false, i, note.Pitch, 0));
+            list.Add((start, On, i, note.Pitch + BendAt(note, 0), note.Velocity));
+            list.Add((end, Off, i, note.Pitch, 0));
+            if (note.Bend is { Count: > 0 })
+                for (long f = start + BendFrames; f < end; f += BendFrames)
+                    list.Add((f, Bend, i, note.Pitch + BendAt(note, (f - start) / beatFrames), 0));
         }
         // Offs before ons on the same frame, so a repeated note retriggers.
         events = list.OrderBy(e => e.Item1).ThenBy(e => e.Item2).ToArray();
+    }
+
+    /// <summary>The bend in semitones <paramref name="beat"/> beats into a note: straight lines between its vertices,
+    ///  level before the first and after the last.</summary>
+    static float BendAt(Note note, double beat)
+    {
+        if (note.Bend is not { Count: > 0 } bend) return 0;
+        var points = bend.OrderBy(v => v.Beat).ToList();
+        if (beat <= points[0].Beat) return points[0].Semitones;
+        for (int i = 1; i < points.Count; i++)
+            if (beat <= points[i].Beat)
+            {
+                var (a, b) = (points[i - 1], points[i]);
+                double t = b.Beat > a.Beat ? (beat - a.Beat) / (b.Beat - a.Beat) : 1;
+                return (float)(a.Semitones + (b.Semitones - a.Semitones) * t);
+            }
+        return points[^1].Semitones;
     }
 
     /// <summary>Frames of the pattern body.</summary>
@@ -46,8 +67,9 @@ internal sealed class PatternEngine
             while (next < events.Length && events[next].Frame <= Position)
             {
                 var e = events[next++];
-                if (e.On) instrument?.NoteOn(e.Id, e.Pitch, e.Velocity);
-                else instrument?.NoteOff(e.Id);
+                if (e.Kind == On) instrument?.NoteOn(e.Id, e.Pitch, e.Velocity);
+                else if (e.Kind == Off) instrument?.NoteOff(e.Id);
+                else instrument?.Bend(e.Id, e.Pitch);
             }
             int run = left.Length - done;
             if (next < events.Length) run = (int)Math.Min(run, events[next].Frame - Position);
@@ -215,7 +237,7 @@ public static class PatternCacheChecksum
     /// <summary>The device whose sound a body render holds: the channel's instrument.</summary>
     public static ChainDevice? GeneratorDevice(Channel channel) => channel.Chain.Find(d => d.Kind == ChainDeviceKind.Instrument);
 
-    /// <summary>A checksum of everything a body render depends on: the notes and length, the generator's graph and
+    /// <summary>A checksum of everything a body render depends on: the notes (with bends) and length, the generator's graph and
     ///  params, the wave-bank entries it can play, and the stretch settings.</summary>
     public static long ComputeBodyChecksum(Pattern pattern, ChainDevice? generator, WaveBank? waveBank, bool timeStretch, int stretchVersion)
     {
@@ -227,6 +249,11 @@ public static class PatternCacheChecksum
             hash.Add(BitConverter.DoubleToInt64Bits(note.StartBeats));
             hash.Add(BitConverter.DoubleToInt64Bits(note.LengthBeats));
             hash.Add(BitConverter.SingleToInt32Bits(note.Velocity));
+            foreach (var v in note.Bend ?? [])
+            {
+                hash.Add(BitConverter.DoubleToInt64Bits(v.Beat));
+                hash.Add(BitConverter.SingleToInt32Bits(v.Semitones));
+            }
         }
         if (generator != null)
         {
