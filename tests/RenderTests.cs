@@ -165,6 +165,23 @@ public class RenderTests
     }
 
     [Fact]
+    public void TempoJobFindsAClickTrackTempoNearTheSongTempoInWholeBars()
+    {
+        // Clicks every half second (120 BPM) over 8 s: 4 bars. Against a 60 BPM song the octave below is chosen.
+        var clicks = Enumerable.Range(0, 22050 * 8).Select(i => i % 11025 < 200 ? (float)Math.Sin(i * 0.3) : 0f).ToArray();
+        SampleTempoResult Detect(double songBpm)
+        {
+            var job = new SampleTempoInput(clicks, 22050, clicks.Length, songBpm).CreateJob();
+            while (!job.Step(8)) { }
+            return job.Result;
+        }
+        var found = Detect(125);
+        Assert.Equal((120d, 4d), (Math.Round(found.Bpm, 3), found.Bars));
+        Assert.Equal(60, Detect(60).Bpm, 3);
+        Assert.Equal(SampleTempoResult.None, new SampleTempoInput(new float[100], 22050, 100, 120).CreateJob() is var j && j.Step(8) ? j.Result : null);
+    }
+
+    [Fact]
     public void DemoSongPlaysThroughTheBridgeAndFallsSilentAfterStop()
     {
         var song = SynthDemoSong.Build();
