@@ -468,6 +468,7 @@ internal sealed class DeviceEffect(List<IEffect> stages, float mix) : IEffect
     }
 }
 
+/// <summary>fx.gain: a linear gain.</summary>
 internal sealed class GainEffect(float gain) : IEffect
 {
     public void Process(Span<float> left, Span<float> right)
@@ -476,6 +477,7 @@ internal sealed class GainEffect(float gain) : IEffect
     }
 }
 
+/// <summary>fx.filter: a low-pass per side.</summary>
 internal sealed class FilterEffect(float cutoff, float resonance, int rate) : IEffect
 {
     LowPass l = new(cutoff, resonance, rate), r = new(cutoff, resonance, rate);
@@ -486,6 +488,7 @@ internal sealed class FilterEffect(float cutoff, float resonance, int rate) : IE
     }
 }
 
+/// <summary>fx.delay: a feedback delay per side, mixed with the dry signal.</summary>
 internal sealed class DelayEffect(float time, float feedback, float mix, int rate) : IEffect
 {
     readonly float[] bufL = new float[Math.Max(1, (int)(Math.Clamp(time, 0.001f, 4f) * rate))], bufR = new float[Math.Max(1, (int)(Math.Clamp(time, 0.001f, 4f) * rate))];
