@@ -1,6 +1,9 @@
 // Stand-in for the selbevex central store service (the "selbevex-central" registry entry) and its
 // module catalogue client: the store server cannot be reached from this build, so nobody signs in
-// (no account, no account key), nothing is bought, and the store lists no modules and no preset packs.
+// (no account, no account key), nothing is bought, and the store lists no modules, preset packs or
+// sound packs, so no pack loop is readable.
+using RalriTor;
+using Selbevex.Legacy;
 using Selbevex.Services;
 
 namespace Selbevex.Services.Providers.SelbevexCentral;
@@ -23,9 +26,13 @@ public class SelbevexCentralService : ServiceBase
     /// <summary>Why the last call failed.</summary>
     public string LastError { get; private set; } = "";
 
+    /// <summary>How the last connection went: never reachable here.</summary>
+    public ServiceConnectionState State { get; private set; } = ServiceConnectionState.Unknown;
+
     /// <inheritdoc/>
     public override Task ConnectAsync(CancellationToken cancellationToken = default)
     {
+        State = ServiceConnectionState.Unreachable;
         LastError = "The selbevex central store cannot be reached from this build.";
         Console.WriteLine("[selbevex-central] " + LastError);
         return Task.CompletedTask;
@@ -37,6 +44,35 @@ public class SelbevexCentralService : ServiceBase
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult<IReadOnlyList<PresetPackProduct>>(Array.Empty<PresetPackProduct>());
     }
+
+    /// <summary>The packs the account holds licences for: none, as nobody signs in.</summary>
+    public Task<IReadOnlyList<PackProduct>> GetLicensedPacksAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult<IReadOnlyList<PackProduct>>(Array.Empty<PackProduct>());
+    }
+
+    /// <summary>A pack's channel types and loops: null (unavailable), as the store serves no packs.</summary>
+    public Task<IReadOnlyList<LegacyChannelType>?> LoadPackAsync(Guid productId, IProgress<int>? progress, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        LastError = $"pack {productId} is not licensed: the store cannot be reached from this build";
+        return Task.FromResult<IReadOnlyList<LegacyChannelType>?>(null);
+    }
+
+    /// <summary>A loop file of a pack: null, as no pack is held.</summary>
+    public byte[]? GetLoopBytes(Guid productId, string path)
+    {
+        LastError = $"\"{path}\" is in no held pack ({productId})";
+        return null;
+    }
+}
+
+/// <summary>The store service that pack loops are read through.</summary>
+public static class PackLicensing
+{
+    /// <summary>The registered "selbevex-central" service, or null.</summary>
+    public static SelbevexCentralService? Central => ServiceHost.Registry.Find("selbevex-central") as SelbevexCentralService;
 }
 
 /// <summary>A preset pack the store sells.</summary>

@@ -76,6 +76,16 @@ public static class PresetLibrary
         return old.Count > 0;
     }
 
+    /// <summary>Files presets whose folder names the import bucket in another spelling (" imported ")
+    /// under <see cref="PresetFolders.Unsorted"/> itself.</summary>
+    public static void MigrateImportFolders()
+    {
+        var moved = Library().FindAll(p => p.Folder != PresetFolders.Unsorted
+            && string.Equals(p.Folder?.Trim(), PresetFolders.Unsorted, StringComparison.OrdinalIgnoreCase));
+        foreach (var preset in moved) preset.Folder = PresetFolders.Unsorted;
+        if (moved.Count > 0) Persist();
+    }
+
     private static void Persist()
     {
         DesktopStore.Set(StoreKey, JsonSerializer.Serialize(cache));

@@ -42,7 +42,7 @@ public static class SongRepository
     {
         foreach (var type in ChannelTypes)
             if (type.Name.Equals(typeName, StringComparison.OrdinalIgnoreCase))
-                return type.PrettyNameName;
+                return type.PrettyName;
         return null;
     }
 

@@ -90,3 +90,21 @@ public class ServiceRegistry
     /// <summary>The service with this id, or null.</summary>
     public ServiceBase? Find(string serviceId) => services.GetValueOrDefault(serviceId ?? "");
 }
+
+/// <summary>How a service's last connection went.</summary>
+public enum ServiceConnectionState
+{
+    /// <summary>Not tried yet.</summary>
+    Unknown,
+    /// <summary>The service answered.</summary>
+    Reachable,
+    /// <summary>The service could not be reached.</summary>
+    Unreachable,
+}
+
+/// <summary>A sound-pack product the user holds a licence for.</summary>
+public class PackProduct(Guid id)
+{
+    /// <summary>Product id.</summary>
+    public Guid Id { get; } = id;
+}
