@@ -24,6 +24,11 @@ public class RalriTorGame : Game
     private readonly GraphicsDeviceManager graphics;
     private readonly InputManager input = new InputManager();
     private WindowElement root;
+    private readonly System.Net.Http.HttpClient http = new();
+    private double autosaveSeconds;
+
+    /// <summary>Seconds between two recovery-copy checks.</summary>
+    private const double AutosaveIntervalSeconds = 5;
 
     public RalriTorGame()
     {
@@ -54,6 +59,10 @@ public class RalriTorGame : Game
         Window.TextInput += (_, e) => input.TextInput(e.Character);
         // The start-up auto-open: every MIDI input the backend lists is opened.
         MidiInput.OpenAll();
+        // Builds the demo song and seeds the factory content on this thread; no request is made.
+        SongRepository.EnsureLoading(http);
+        Console.WriteLine($"[song] state {SongRepository.State}: {SongRepository.StatusText}");
+        RestoreRecoveryCopy();
         base.Initialize();
     }
 
@@ -76,7 +85,33 @@ public class RalriTorGame : Game
                 _ => $"[midi] pitch bend {m.Value} ch {m.Channel + 1}",
             });
         }
+        SongRepository.PumpDeferredPatternFaces(SongAudioBridge.IsPlaying);
+        SongRepository.PumpNeededPatternPcm();
+        autosaveSeconds += gameTime.ElapsedGameTime.TotalSeconds;
+        if (autosaveSeconds >= AutosaveIntervalSeconds)
+        {
+            autosaveSeconds = 0;
+            AutosaveRecovery.WriteIfChanged();
+        }
         base.Update(gameTime);
+    }
+
+    /// <summary>A recovery copy left by a crash is restored as the current song, unsaved, so the
+    /// next autosave keeps it until it is saved.</summary>
+    private static void RestoreRecoveryCopy()
+    {
+        if (AutosaveRecovery.Pending() is not { } info || AutosaveRecovery.ReadBytes() is not { } bytes) return;
+        try
+        {
+            using var stream = new System.IO.MemoryStream(bytes);
+            SongRepository.SwitchToSong(Selbevex.Core.SongSerializer.Read(stream));
+            SongRepository.MarkSongDirty();
+            Console.WriteLine($"[recovery] restored \"{info.Name}\" (saved {info.SavedAtUtc}, from \"{info.ProjectPath}\")");
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[recovery] the recovery copy could not be read: {ex.Message}");
+        }
     }
 
     protected override void Draw(GameTime gameTime)

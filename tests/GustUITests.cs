@@ -22,7 +22,8 @@ public sealed class GraphicsFixture : IDisposable
         Game.RunOneFrame();
     }
 
-    public void Dispose() => Game.Dispose();
+    // Only the device goes: disposing a Game shuts MonoGame's sound system for the rest of the run.
+    public void Dispose() => Game.GraphicsDevice.Dispose();
 }
 
 public class GustUITests : IClassFixture<GraphicsFixture>
