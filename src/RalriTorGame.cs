@@ -16,7 +16,7 @@ namespace RalriTor;
 /// <summary>
 /// The MonoGame app: owns the window, the views and the per-frame pumps.
 /// </summary>
-public class RalriTorGame : Game
+public partial class RalriTorGame : Game
 {
     /// <summary>The running game; null before the first one is made.</summary>
     public static RalriTorGame Current { get; private set; }
@@ -63,6 +63,7 @@ public class RalriTorGame : Game
         SongRepository.EnsureLoading(http);
         Console.WriteLine($"[song] state {SongRepository.State}: {SongRepository.StatusText}");
         RestoreRecoveryCopy();
+        StartModuleUpdates();
         base.Initialize();
     }
 
@@ -87,6 +88,7 @@ public class RalriTorGame : Game
         }
         SongRepository.PumpDeferredPatternFaces(SongAudioBridge.IsPlaying);
         SongRepository.PumpNeededPatternPcm();
+        PumpModuleUpdates();
         autosaveSeconds += gameTime.ElapsedGameTime.TotalSeconds;
         if (autosaveSeconds >= AutosaveIntervalSeconds)
         {
@@ -130,6 +132,7 @@ public class RalriTorGame : Game
         LoopPreviewDesktop.Shutdown();
         LivePreviewStreamDesktop.Shutdown();
         SongAudioBridge.RequestStop();
+        ModuleLinkToPublished.Close();
         base.OnExiting(sender, args);
     }
 }

@@ -32,10 +32,66 @@ public static class Toasts
         }
     }
 
+    private static readonly List<Toast> kept = new();
+
+    /// <summary>The toasts kept until dismissed, oldest first.</summary>
+    public static IReadOnlyList<Toast> Kept
+    {
+        get { lock (kept) return kept.ToList(); }
+    }
+
+    /// <summary>Shows <paramref name="message"/> until it is dismissed.</summary>
+    public static Toast Keep(string message, ToastKind kind) => Raise(new Toast(message, kind, null, null));
+
+    /// <summary>Shows <paramref name="message"/> with a button running <paramref name="onAction"/>, until dismissed; null for a blank message.</summary>
+    public static Toast? Action(string message, string actionLabel, Action onAction, ToastKind kind) =>
+        string.IsNullOrWhiteSpace(message) ? null : Raise(new Toast(message, kind, actionLabel, onAction));
+
+    private static Toast Raise(Toast toast)
+    {
+        Console.WriteLine($"[toast] {toast.Kind.ToString().ToLowerInvariant()} (kept): {toast.Message}");
+        lock (kept) kept.Add(toast);
+        return toast;
+    }
+
+    internal static bool Remove(Toast toast)
+    {
+        lock (kept) return kept.Remove(toast);
+    }
+
     /// <summary>Shows <paramref name="message"/> for <see cref="ShowSeconds"/>.</summary>
     public static void Show(string message, ToastKind kind)
     {
         Console.WriteLine($"[toast] {kind.ToString().ToLowerInvariant()}: {message}");
         lock (shown) shown.Add((message, kind, DateTime.UtcNow.AddSeconds(ShowSeconds)));
+    }
+}
+
+/// <summary>A toast kept until dismissed, with an optional action button.</summary>
+public sealed class Toast(string message, ToastKind kind, string? actionLabel, Action? onAction)
+{
+    /// <summary>The text.</summary>
+    public string Message => message;
+
+    /// <summary>How serious it is.</summary>
+    public ToastKind Kind => kind;
+
+    /// <summary>The action button's label; null for none.</summary>
+    public string? ActionLabel => actionLabel;
+
+    /// <summary>Run once when the toast is dismissed.</summary>
+    public Action? OnDismissed { get; set; }
+
+    /// <summary>Runs the action, then dismisses the toast.</summary>
+    public void Act()
+    {
+        onAction?.Invoke();
+        Dismiss();
+    }
+
+    /// <summary>Takes the toast off screen; the first call runs <see cref="OnDismissed"/>.</summary>
+    public void Dismiss()
+    {
+        if (Toasts.Remove(this)) OnDismissed?.Invoke();
     }
 }

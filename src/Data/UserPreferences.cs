@@ -18,4 +18,11 @@ public static class UserPreferences
         get => double.TryParse(DesktopStore.Get("prefs.play_in_time_length"), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 1;
         set => DesktopStore.Set("prefs.play_in_time_length", value.ToString("R", CultureInfo.InvariantCulture));
     }
+
+    /// <summary>The module-update ledger (see <see cref="Selbevex.Core.ModuleUpdateLedger"/>); empty when none.</summary>
+    public static string ModuleUpdateLedger
+    {
+        get => DesktopStore.Get("prefs.module_update_ledger") ?? "";
+        set => DesktopStore.Set("prefs.module_update_ledger", value);
+    }
 }

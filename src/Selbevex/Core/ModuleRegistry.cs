@@ -59,7 +59,7 @@ public static class ModuleMaterializer
 {
     /// <summary>
     /// Gives <paramref name="device"/> a fresh copy of the definition's components (new ids), wires,
-    /// ports and pattern editor. Throws <see cref="InvalidOperationException"/> when a wire names a
+    /// ports and pattern editor, set to its kept knob values (<see cref="ChainDevice.RefState"/>). Throws <see cref="InvalidOperationException"/> when a wire names a
     /// component the definition lacks; the device is then left as it was.
     /// </summary>
     public static void Materialize(ChainDevice device, ModuleDefinition definition)
@@ -74,6 +74,11 @@ public static class ModuleMaterializer
             wire.FromModuleId = from;
             wire.ToModuleId = to;
         }
+        // A linked device's kept knob values go onto the fresh components, matched by slot.
+        var slotsOf = PresetMath.ComponentSlots(copy.Components);
+        foreach (var component in copy.Components)
+            if (device.RefState?.GetValueOrDefault(slotsOf[component.Id]) is { } values)
+                foreach (var (param, value) in values) component.Params[param] = value;
         device.Components = copy.Components;
         device.Wires = copy.Wires;
         device.CustomPorts = copy.CustomPorts;
@@ -121,6 +126,11 @@ public static class PresetMath
         }
         return slots;
     }
+
+    /// <summary>The device's knob values by component slot, then param id.</summary>
+    public static Dictionary<string, Dictionary<string, float>> CaptureValues(ChainDevice device) =>
+        ComponentSlots(device.Components).ToDictionary(p => p.Value,
+            p => new Dictionary<string, float>(device.Components.First(c => c.Id == p.Key).Params));
 
     /// <summary>
     /// The type presets and panels of a device are kept under: <c>user.&lt;definition id&gt;</c> for a

@@ -1,0 +1,45 @@
+using RalriTor.Data;
+using Selbevex.Core;
+
+namespace RalriTor;
+
+/// <summary>The module-update checks the game drives: the start-up baseline and store sync, and the per-frame pump.</summary>
+public partial class RalriTorGame
+{
+    private Task<IReadOnlyList<ModuleSync.ModuleJob>>? moduleSync;
+    private Song? linkAsked;
+
+    /// <summary>Settles the installed products as the baseline, then starts a store sync.</summary>
+    private void StartModuleUpdates()
+    {
+        ModuleUpdateCheck.BaselineInstalled();
+        moduleSync = new ModuleSync().RunAsync();
+    }
+
+    /// <summary>Hands a finished sync to the update check, runs its deferred live apply, and asks about a newly current song.</summary>
+    private void PumpModuleUpdates()
+    {
+        if (moduleSync is { IsCompleted: true } done)
+        {
+            moduleSync = null;
+            ModuleUpdateCheck.AfterSync(root, done.IsCompletedSuccessfully ? done.Result : Array.Empty<ModuleSync.ModuleJob>());
+        }
+        ModuleUpdateCheck.Pump();
+        if (SongRepository.State != SongRepository.LoadState.Ready || SongRepository.Song is not { } song) return;
+        ModuleUpdateCheck.OfferFor(root, song);
+        if (!ReferenceEquals(linkAsked, song)) AskLinkToPublished(linkAsked = song);
+    }
+
+    /// <summary>Asks about the first device of a newly current song that holds its own copy of a module since published.</summary>
+    private void AskLinkToPublished(Song song)
+    {
+        foreach (Channel channel in song.Channels)
+            foreach (ChainDevice device in channel.Chain)
+            {
+                ModuleDefinition? definition = song.ModuleDefinitions.Find(d => d.Id == device.SourceDefinitionId);
+                if (definition is null || ModuleLinkToPublished.Offer(device, definition) is not { } offer) continue;
+                ModuleLinkToPublished.Ask(root, channel, device.Id, offer, SongRepository.GetOrCreateHistory(song));
+                return;
+            }
+    }
+}
