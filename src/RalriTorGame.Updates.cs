@@ -9,9 +9,10 @@ public partial class RalriTorGame
     private Task<IReadOnlyList<ModuleSync.ModuleJob>>? moduleSync;
     private Song? linkAsked;
 
-    /// <summary>Settles the installed products as the baseline, then starts a store sync.</summary>
+    /// <summary>Shows the toasts, settles the installed products as the baseline, then starts a store sync.</summary>
     private void StartModuleUpdates()
     {
+        root.AddChild(new ToastView { Depth = 10 }, "toasts");
         ModuleUpdateCheck.BaselineInstalled();
         moduleSync = new ModuleSync().RunAsync();
     }
