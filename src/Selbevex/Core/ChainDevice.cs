@@ -110,6 +110,12 @@ public class LuaComponentFile
 {
     /// <summary>File name.</summary>
     public string Name { get; set; } = "";
+
+    /// <summary>The file's bytes (a copied sample: 16-bit stereo PCM).</summary>
+    public byte[]? Data { get; set; }
+
+    /// <summary>Sample rate of copied PCM.</summary>
+    public int SampleRate { get; set; }
 }
 
 /// <summary>A device's link to a version of a store product.</summary>

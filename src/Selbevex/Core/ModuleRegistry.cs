@@ -4,7 +4,7 @@ using System.Text;
 namespace Selbevex.Core;
 
 /// <summary>Definition closures, content formats and device labels.</summary>
-public static class ModuleRegistry
+public static partial class ModuleRegistry
 {
     /// <summary>
     /// <paramref name="root"/> first, then every definition it nests (a device in a component's chain
