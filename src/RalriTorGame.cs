@@ -16,7 +16,7 @@ namespace RalriTor;
 /// <summary>
 /// The MonoGame app: owns the window, the views and the per-frame pumps.
 /// </summary>
-public class RalriTorGame : Game
+public partial class RalriTorGame : Game
 {
     /// <summary>The running game; null before the first one is made.</summary>
     public static RalriTorGame Current { get; private set; }
@@ -48,13 +48,8 @@ public class RalriTorGame : Game
     {
         Console.WriteLine("[game] window open");
         root = new WindowElement();
-        // Until the sequencer lands, the root shows only its backdrop and the program's name.
-        var title = new TextElement();
-        title.ElementTrait<PositionTrait>().Set(new TVVector(16, 12));
-        title.ElementTrait<TextTrait>().Set(new TVText("RalriTor"));
-        title.ElementTrait<FontTrait>().Set(new TVFont { Family = "sans bold", Size = 20 });
-        root.AddChild(title, "title");
         StaticResources.Initialize(GraphicsDevice, root, input, new GustUI.Theme.ThemeColors());
+        LiveSequencer = new SequencerView(root, input, SequencerModel.Current());
         Window.FileDrop += (_, e) => { foreach (var file in e.Files) input.QueueFileDrop(file); };
         Window.TextInput += (_, e) => input.TextInput(e.Character);
         // The start-up auto-open: every MIDI input the backend lists is opened.
@@ -72,6 +67,7 @@ public class RalriTorGame : Game
         root.ElementTrait<SizeTrait>().Set(new TVVector(bounds.Width, bounds.Height));
         // Input counts only while the window has focus, so a click elsewhere is not taken as ours.
         input.Update(root, IsActive ? Mouse.GetState() : input.CurrentMouseState, IsActive ? Keyboard.GetState() : default);
+        LiveSequencer?.Update(gameTime.ElapsedGameTime.TotalSeconds);
         root.Update();
         // MIDI arrives on the backend's reader thread and is taken here on the game's. Nothing plays
         // it through the live audition yet, so each message is logged.

@@ -27,7 +27,7 @@ public class MiniPianoRollElement : Element
     /// <summary>The notes, in the ForegroundColorTrait colour.</summary>
     public List<MiniRollNote> Notes { get; set; } = new();
     /// <summary>Notes drawn over them in <see cref="OverlayNoteColor"/>.</summary>
-    public List<MiniRollNote> OverlayNotes { get; set; }
+    public List<MiniRollNote> OverlayNotes { get; set; } = new();
     /// <summary>Lowest pitch shown.</summary>
     public float MinPitch { get; set; }
     /// <summary>Highest pitch shown.</summary>

@@ -28,7 +28,7 @@ public class LoopClip
     public Guid? PackId { get; set; }
 
     /// <summary>Trigger effects per bar quarter; entries may be null.</summary>
-    public List<TriggerFx>?[]? QuarterTriggerFx { get; set; }
+    public List<TriggerFx>?[] QuarterTriggerFx { get; set; } = new List<TriggerFx>?[4];
 }
 
 /// <summary>One trigger effect on a clip quarter.</summary>
