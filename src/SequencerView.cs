@@ -209,22 +209,20 @@ public sealed partial class SequencerView : ISequencerBlockHost
             binder.DetachBlockView(pool[i]);
         }
         attached = used;
-        for (var i = 0; i < headers.Children.Count(); i++)
-            headers.Children.ElementAt(i).ElementTrait<PositionTrait>().Set(new TVVector(0, RowScreenTop(i)));
-        var first = (int)(scrollX / BarWidth);
-        for (var i = 0; i < barLabels.Count; i++)
-        {
-            barLabels[i].ElementTrait<PositionTrait>().Set(new TVVector((first + i) * BarWidth - scrollX + 4, 3));
-            barLabels[i].ElementTrait<TextTrait>().Set(new TVText((first + i + 1).ToString()));
-        }
+        var row = 0;
+        foreach (var header in headers.Children) header.ElementTrait<PositionTrait>().Set(new TVVector(0, RowScreenTop(row++)));
         while (barLabels.Count < bodyWidth / BarWidth + 2)
         {
             var label = new TextElement();
             label.ElementTrait<FontTrait>().Set(StaticResources.Theme.UiFontSmall);
             barLabels.Add(label);
             ruler.AddChild(label, "bar");
-            Relayout(true);
-            return;
+        }
+        var first = (int)(scrollX / BarWidth);
+        for (var i = 0; i < barLabels.Count; i++)
+        {
+            barLabels[i].ElementTrait<PositionTrait>().Set(new TVVector((first + i) * BarWidth - scrollX + 4, 3));
+            barLabels[i].ElementTrait<TextTrait>().Set(new TVText((first + i + 1).ToString()));
         }
     }
 
@@ -317,7 +315,7 @@ public sealed partial class SequencerView : ISequencerBlockHost
     Color[] ISequencerBlockHost.blockColorNormal => normalColors;
     Color[] ISequencerBlockHost.waveTint => tints;
     TVBorderColorFill ISequencerBlockHost.normalBorderFill { get; } = new(Color.White);
-    TVBorderColorFill ISequencerBlockHost.pendingBorderFill => new(StaticResources.Theme.AccentModPositive);
+    TVBorderColorFill ISequencerBlockHost.pendingBorderFill { get; } = new(StaticResources.Theme.AccentModPositive);
     TVFill[] ISequencerBlockHost.ghostBlockFill => ghostFills;
     float ISequencerBlockHost.GhostWaveAlpha => 0.5f;
     Color[] ISequencerBlockHost.blockOutlineColor => outlines;
