@@ -1,7 +1,5 @@
 using GustUI.Elements;
 using GustUI.Managers;
-using GustUI.Resources;
-using GustUI.Theme;
 using GustUI.Traits;
 using GustUI.TraitValues;
 using Microsoft.Xna.Framework.Input;
@@ -13,7 +11,7 @@ using Xunit;
 
 namespace RalriTor.Tests;
 
-public class SequencerTests : IClassFixture<GraphicsFixture>
+public class SequencerTests
 {
     private readonly WindowElement root = new();
     private readonly InputManager input = new();
@@ -21,14 +19,13 @@ public class SequencerTests : IClassFixture<GraphicsFixture>
     private readonly ISequencerBlockHost host;
     private readonly Song song;
 
-    public SequencerTests(GraphicsFixture fixture)
+    public SequencerTests()
     {
         _ = TestData.Root;
         SongRepository.EnsureLoading(new HttpClient());
         SongRepository.SwitchToSong(SynthDemoSong.Build());
         song = SongRepository.Song!;
         root.ElementTrait<SizeTrait>().Set(new TVVector(1280, 760));
-        StaticResources.Initialize(fixture.Game.GraphicsDevice, root, input, new ThemeColors());
         view = new SequencerView(root, input, new SequencerModel());
         host = view;
     }
