@@ -50,6 +50,7 @@ public class SequencerTests
     {
         var (synth, drums) = (song.Channels[0], song.Channels[1]);
         var loop = new LoopClip { LoopId = Guid.NewGuid(), Bar = 9, LengthBars = 2, Slice = 1 };
+        loop.QuarterTriggerFx[1] = new List<TriggerFx> { new() { EffectId = 40 } };
         drums.Clips.Add(loop);
         SongRepository.PeaksCache.SetPeaks(new WaveformSourceId(loop.LoopId!.Value, 1), new[] { -0.5f, 0.5f, -1f, 1f });
         var bass = synth.Clips[0];
@@ -71,6 +72,8 @@ public class SequencerTests
         Assert.NotNull(looped.Wave.Data);
         Assert.Equal(2, looped.Wave.TileCount);
         Assert.Equal(1, looped.LoopOutlineFill.SeamCount);
+        Assert.Equal("STP", looped.FxLabels[1][0].ElementTrait<TextTrait>().Value().Text);
+        Assert.Same(looped.Rect, looped.FxQuarters[1][0].Parent);
 
         var bassPattern = song.Patterns.Find(p => p.Id == bass.PatternId)!;
         SongRepository.GetOrCreateHistory(song).Do(new AddNoteEdit(bassPattern.Id, new Note { Pitch = 75, StartBeats = 3.5, LengthBeats = 0.5 }));
