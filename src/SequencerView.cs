@@ -342,20 +342,11 @@ public sealed partial class SequencerView : ISequencerBlockHost
             fade.ElementTrait<SizeTrait>().Set(new TVVector(0, 0));
     }
 
-    // A clip plays a pattern or a pack loop, never a sample region with an intro, so no block has an intro.
+    // A clip plays a pattern or a pack loop, never a sample region with an intro, so no block has an intro to bind.
     IntroLayout? ISequencerBlockHost.IntroLayoutOf(SequencerBlockVm block, float lengthBars) => null;
 
-    void ISequencerBlockHost.BindIntro(BlockView view, SequencerBlockVm block, IntroLayout? layout, float introPx, float width, int height, int row)
-    {
-        if (layout is not { ShowsIntro: true })
-        {
-            ((ISequencerBlockHost)this).HideIntro(view);
-            return;
-        }
-        view.IntroWave.ElementTrait<SizeTrait>().Set(new TVVector(introPx, height));
-        view.IntroVeil.ElementTrait<SizeTrait>().Set(new TVVector(introPx, height));
-        view.IntroWave.Tint = tints[row];
-    }
+    void ISequencerBlockHost.BindIntro(BlockView view, SequencerBlockVm block, IntroLayout? layout, float introPx, float width, int height, int row) =>
+        ((ISequencerBlockHost)this).HideIntro(view);
 
     void ISequencerBlockHost.HideIntro(BlockView view)
     {
