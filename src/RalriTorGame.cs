@@ -24,6 +24,8 @@ public class RalriTorGame : Game
     private readonly GraphicsDeviceManager graphics;
     private readonly InputManager input = new InputManager();
     private WindowElement root;
+    // Shown over the root from the start; the song loading closes it once the song is loaded.
+    private WelcomeView welcome;
 
     public RalriTorGame()
     {
@@ -50,6 +52,12 @@ public class RalriTorGame : Game
         title.ElementTrait<FontTrait>().Set(new TVFont { Family = "sans bold", Size = 20 });
         root.AddChild(title, "title");
         StaticResources.Initialize(GraphicsDevice, root, input, new GustUI.Theme.ThemeColors());
+        welcome = new WelcomeView();
+        root.AddChild(welcome, "welcome");
+        // Desktop has no page client: the roll comes from the cache and the service, the sheets
+        // from Content.
+        SupporterRoll.EnsureLoaded(null);
+        _ = WelcomeBackgroundLoader.LoadAsync(Content, welcome.Sheets);
         Window.FileDrop += (_, e) => { foreach (var file in e.Files) input.QueueFileDrop(file); };
         Window.TextInput += (_, e) => input.TextInput(e.Character);
         // The start-up auto-open: every MIDI input the backend lists is opened.

@@ -62,6 +62,9 @@ public class DrawManager : IDisposable
     /// <summary>A filled rectangle.</summary>
     public void DrawFilledRectangle(Rectangle rect, Color color) => batch.Draw(pixel, rect, color);
 
+    /// <summary>A texture stretched over a rectangle, tinted by <paramref name="color"/>.</summary>
+    public void DrawTexture(Texture2D texture, Rectangle rect, Color color) => batch.Draw(texture, rect, color);
+
     /// <summary>A rectangle outline <paramref name="thickness"/> pixels wide, inside the rectangle.</summary>
     public void DrawRectangle(Rectangle rect, Color color, int thickness)
     {
