@@ -29,6 +29,9 @@ public partial class RalriTorGame : Game
 
     /// <summary>Seconds between two recovery-copy checks.</summary>
     private const double AutosaveIntervalSeconds = 5;
+    // Shown over the root from the start; the song loading closes it once the song is loaded.
+    private WelcomeView welcome;
+    private Task welcomeShown;
 
     public RalriTorGame()
     {
@@ -50,14 +53,18 @@ public partial class RalriTorGame : Game
         root = new WindowElement();
         StaticResources.Initialize(GraphicsDevice, root, input, new GustUI.Theme.ThemeColors());
         LiveSequencer = new SequencerView(root, input, SequencerModel.Current());
+        welcome = new WelcomeView();
+        root.AddChild(welcome, "welcome");
+        // Desktop has no page client: the roll comes from the cache and the service, the sheets
+        // from Content.
+        SupporterRoll.EnsureLoaded(null);
+        _ = WelcomeBackgroundLoader.LoadAsync(Content, welcome.Sheets);
         Window.FileDrop += (_, e) => { foreach (var file in e.Files) input.QueueFileDrop(file); };
         Window.TextInput += (_, e) => input.TextInput(e.Character);
         // The start-up auto-open: every MIDI input the backend lists is opened.
         MidiInput.OpenAll();
-        // Builds the demo song and seeds the factory content on this thread; no request is made.
-        SongRepository.EnsureLoading(http);
-        Console.WriteLine($"[song] state {SongRepository.State}: {SongRepository.StatusText}");
-        RestoreRecoveryCopy();
+        // The song loads once the welcome screen has reached the screen, so it shows while it loads.
+        welcomeShown = FrameGate.Game.NextPresented();
         StartModuleUpdates();
         base.Initialize();
     }
@@ -68,6 +75,18 @@ public partial class RalriTorGame : Game
         root.ElementTrait<SizeTrait>().Set(new TVVector(bounds.Width, bounds.Height));
         // Input counts only while the window has focus, so a click elsewhere is not taken as ours.
         input.Update(root, IsActive ? Mouse.GetState() : input.CurrentMouseState, IsActive ? Keyboard.GetState() : default);
+        if (SongRepository.State == SongRepository.LoadState.NotStarted && welcomeShown.IsCompleted)
+        {
+            // Builds the demo song and seeds the factory content on this thread; no request is made.
+            SongRepository.EnsureLoading(http);
+            Console.WriteLine($"[song] state {SongRepository.State}: {SongRepository.StatusText}");
+            RestoreRecoveryCopy();
+        }
+        if (welcome != null && SongRepository.State == SongRepository.LoadState.Ready)
+        {
+            welcome.Close();
+            welcome = null;
+        }
         LiveSequencer?.Update(gameTime.ElapsedGameTime.TotalSeconds);
         root.Update();
         // MIDI arrives on the backend's reader thread and is taken here on the game's. Nothing plays

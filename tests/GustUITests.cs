@@ -12,6 +12,10 @@ using Xunit;
 namespace RalriTor.Tests;
 
 /// <summary>One hidden game for the class, for its GraphicsDevice (the tests run under Xvfb).</summary>
+/// <summary>One game and device for the whole run: MonoGame makes its device on one thread only.</summary>
+[CollectionDefinition("graphics")]
+public sealed class GraphicsCollection : ICollectionFixture<GraphicsFixture> { }
+
 public sealed class GraphicsFixture : IDisposable
 {
     public Game Game { get; } = new Game();
@@ -26,7 +30,8 @@ public sealed class GraphicsFixture : IDisposable
     public void Dispose() => Game.GraphicsDevice.Dispose();
 }
 
-public class GustUITests : IClassFixture<GraphicsFixture>
+[Collection("graphics")]
+public class GustUITests
 {
     private readonly GraphicsDevice device;
     private readonly WindowElement root = new();
