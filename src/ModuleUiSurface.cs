@@ -351,6 +351,7 @@ public class ModuleUiSurface
             if (bound.DepthStrip == null) continue;
             float? depth = ModDepthProvider?.Invoke(bound.Spec, bound.Owner);
             bound.DepthStrip.Visible = depth.HasValue && !hidden.Contains(bound.Spec.ComponentSlot);
+            bound.DepthStrip.FillColor = depth < 0 ? StaticResources.Theme.AccentModNegative : StaticResources.Theme.AccentModPositive;
             if (depth.HasValue && StaticResources.InputManager?.GetElementState(bound.DepthStrip) != InputManager.ElementState.Pressed)
                 bound.DepthStrip.Value = Math.Clamp((depth.Value + 1f) / 2f, 0f, 1f);
         }

@@ -89,18 +89,9 @@ public partial class RalriTorGame : Game
         }
         LiveSequencer?.Update(gameTime.ElapsedGameTime.TotalSeconds);
         root.Update();
-        // MIDI arrives on the backend's reader thread and is taken here on the game's. Nothing plays
-        // it through the live audition yet, so each message is logged.
-        while (MidiInput.TryTake(out var m))
-        {
-            Console.WriteLine(m.Kind switch
-            {
-                MidiMessageKind.NoteOn => $"[midi] note on {m.Number} vel {m.Value} ch {m.Channel + 1}",
-                MidiMessageKind.NoteOff => $"[midi] note off {m.Number} ch {m.Channel + 1}",
-                MidiMessageKind.Controller => $"[midi] cc {m.Number} = {m.Value} ch {m.Channel + 1}",
-                _ => $"[midi] pitch bend {m.Value} ch {m.Channel + 1}",
-            });
-        }
+        // MIDI arrives on the backend's reader thread and is taken here on the game's: notes play the armed channel.
+        while (MidiInput.TryTake(out var m)) LiveAudition.Midi(m);
+        UpdateModulePanels(gameTime);
         SongRepository.PumpDeferredPatternFaces(SongAudioBridge.IsPlaying);
         SongRepository.PumpNeededPatternPcm();
         PumpModuleUpdates();

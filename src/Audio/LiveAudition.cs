@@ -67,7 +67,7 @@ public static class LiveAudition
     /// <summary>Once a frame: keeps a few chunks queued while anything sounds.</summary>
     public static void Pump()
     {
-        while (streaming && LivePreviewStream.PendingChunks < QueuedChunks)
+        for (int queued = LivePreviewStream.PendingChunks; streaming && queued < QueuedChunks; queued++)
         {
             if (instrument == null || (instrument.Silent && held.Count == 0))
             {
