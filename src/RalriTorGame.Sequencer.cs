@@ -9,9 +9,6 @@ public partial class RalriTorGame
     /// <summary>Plays or stops the song from the sequencer's start bar; true when handled.</summary>
     public bool ToggleSongPlayback() => LiveSequencer?.TogglePlayback() ?? false;
 
-    /// <summary>Opens the wave picker for a pattern's sample slots.</summary>
-    public void OpenWavePicker(Guid patternId) => Console.WriteLine($"[sequencer] wave picker for pattern {patternId}: not available yet");
-
     /// <summary>Opens the instrument panel of a channel's device.</summary>
     public void OpenModuleUi(Guid channelId, Guid deviceId) => Console.WriteLine($"[sequencer] instrument panel for channel {channelId}, device {deviceId}: not available yet");
 }

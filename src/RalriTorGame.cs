@@ -50,7 +50,7 @@ public partial class RalriTorGame : Game
         root = new WindowElement();
         StaticResources.Initialize(GraphicsDevice, root, input, new GustUI.Theme.ThemeColors());
         LiveSequencer = new SequencerView(root, input, SequencerModel.Current());
-        Window.FileDrop += (_, e) => { foreach (var file in e.Files) input.QueueFileDrop(file); };
+        InitializeWavePickers();
         Window.TextInput += (_, e) => input.TextInput(e.Character);
         // The start-up auto-open: every MIDI input the backend lists is opened.
         MidiInput.OpenAll();
@@ -70,6 +70,7 @@ public partial class RalriTorGame : Game
         input.Update(root, IsActive ? Mouse.GetState() : input.CurrentMouseState, IsActive ? Keyboard.GetState() : default);
         LiveSequencer?.Update(gameTime.ElapsedGameTime.TotalSeconds);
         root.Update();
+        UpdateWavePickers(gameTime);
         // MIDI arrives on the backend's reader thread and is taken here on the game's. Nothing plays
         // it through the live audition yet, so each message is logged.
         while (MidiInput.TryTake(out var m))

@@ -43,6 +43,8 @@ public static class ServiceHost
     {
         var built = new ServiceRegistry();
         built.Register(new SelbevexCentralService());
+        built.Register(DroppedFileWaveSource.Service);
+        built.Register(RecordingWaveSource.Service);
         Console.WriteLine("[services] registry started");
         return built;
     }

@@ -66,7 +66,20 @@ public class SelbevexCentralService : ServiceBase
         LastError = $"\"{path}\" is in no held pack ({productId})";
         return null;
     }
+
+    /// <summary>A pack loop as the wave browser offers it.</summary>
+    public sealed class PackLoopHandle(PackLoopPack? pack, LegacyLoop loop)
+    {
+        /// <summary>The pack it came from, if known.</summary>
+        public PackLoopPack? Pack { get; } = pack;
+
+        /// <summary>The loop.</summary>
+        public LegacyLoop Loop { get; } = loop;
+    }
 }
+
+/// <summary>The pack of a <see cref="SelbevexCentralService.PackLoopHandle"/>.</summary>
+public sealed record PackLoopPack(Guid BetterPackId);
 
 /// <summary>The store service that pack loops are read through.</summary>
 public static class PackLicensing

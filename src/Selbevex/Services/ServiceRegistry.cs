@@ -89,6 +89,15 @@ public class ServiceRegistry
 
     /// <summary>The service with this id, or null.</summary>
     public ServiceBase? Find(string serviceId) => services.GetValueOrDefault(serviceId ?? "");
+
+    /// <summary>The registered source that turns drag handles (without their scheme) into files, with the id it
+    /// resolves; (null, "") when no service can.</summary>
+    public (IDragSource? Source, string Id) ResolveDragHandle(string handle) =>
+        services.Values.OfType<IDragSource>().FirstOrDefault() is { } source ? (source, handle) : (null, "");
+
+    /// <summary>The registered song importers, by service id.</summary>
+    public IEnumerable<(string Key, ISongImporter Importer)> SongImporters() =>
+        services.Values.OfType<ISongImporter>().Select(i => (((ServiceBase)i).Id, i));
 }
 
 /// <summary>How a service's last connection went.</summary>
