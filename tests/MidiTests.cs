@@ -92,8 +92,8 @@ public class MidiTests
 
     [DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
 
-    /// <summary>Needs the stand-in libasound.so.2 (stubs/alsa-seq) on LD_LIBRARY_PATH.</summary>
-    [Fact]
+    /// <summary>Needs the stand-in libasound.so.2 (stubs/alsa-seq) on LD_LIBRARY_PATH (tests/run.sh).</summary>
+    [Fact, Trait("Category", "AlsaStandIn")]
     public void AlsaSequencerListsOpensReadsAndReopensAReplugged()
     {
         var events = Path.Combine(TestData.NewFolder("midi"), "events");
