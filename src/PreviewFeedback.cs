@@ -47,7 +47,7 @@ public sealed class PreviewFeedback
     /// <summary>Follows a waveform for <paramref name="key"/>, giving it a progress line.</summary>
     public void TrackWave(string key, WaveformElement wave, object extra, int slice)
     {
-        var sweep = new FilledRectangleElement(-10, 0, 2, 0, new TVFillSolidColor(() => StaticResources.Theme.AccentPlayhead), 0) { Depth = 1 };
+        var sweep = new FilledRectangleElement(0, 0, 2, 0, new TVFillSolidColor(() => StaticResources.Theme.AccentPlayhead), 0) { Depth = 1 };
         wave.AddChild(sweep, "preview-sweep");
         waves.Add((key, wave, sweep));
     }
@@ -61,7 +61,8 @@ public sealed class PreviewFeedback
         {
             var size = wave.GetSize();
             double? at = OneShotProgress(key);
-            sweep.Set<PositionTrait>(new TVVector(at is { } f ? (float)(f * size.X) : -10, 0));
+            sweep.Visible = at != null;
+            sweep.Set<PositionTrait>(new TVVector((float)(at ?? 0) * size.X, 0));
             sweep.Set<SizeTrait>(new TVVector(2, size.Y));
         }
     }

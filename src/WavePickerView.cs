@@ -850,7 +850,7 @@ public class WavePickerView : IViewMenuContext
         }
         SyncRows();
 
-        host?.Retitle("Wave picker - " + selection.Title);
+        host?.Retitle("Wave picker - " + (pattern != null ? PatternTitle() : selection.Title));
 
         // After any edit the renderer's index is rebuilt, because slot positions may have shifted
         // when an entry was added or removed.
