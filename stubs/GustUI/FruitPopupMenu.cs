@@ -84,9 +84,11 @@ public class FruitPopupMenu : Element
         return top;
     }
 
-    /// <summary>Closes the menu when the left button goes down outside it (not on the frame it opened).</summary>
+    /// <summary>Rises above its siblings (the open windows) on the frame it opened; closes when the left button goes
+    /// down outside it later.</summary>
     public override void Update()
     {
+        if (!armed && Parent is { } parent && Outermost() == this) Depth = Math.Max(Depth, parent.Children.Max(c => c.Depth) + 1);
         var input = StaticResources.InputManager;
         if (armed && input != null && input.LeftPressed && Outermost() == this)
         {
