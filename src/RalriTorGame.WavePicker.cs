@@ -13,7 +13,7 @@ public partial class RalriTorGame
     private WavePickerView? wavePicker, samplePicker;
     private OpenAlCapture? recorder;
     private MemoryStream recorded = new();
-    private byte[] captureBuffer = [];
+    private double recordedSeconds;
 
     /// <summary>Routes OS file drops through DropImport/FileDrops and binds the recorder's shortcut; once, at start.</summary>
     private void InitializeWavePickers()
@@ -30,7 +30,7 @@ public partial class RalriTorGame
         wavePicker?.Update(gameTime);
         samplePicker?.Update(gameTime);
         SampleTempoBackground.Pump();
-        DrainRecorder();
+        DrainRecorder(gameTime.ElapsedGameTime.TotalSeconds);
     }
 
     /// <summary>Opens the wave picker on a pattern, for the channel whose clip plays it.</summary>
@@ -218,11 +218,11 @@ public partial class RalriTorGame
         {
             recorder = OpenAlCapture.TryOpen(44100, TimeSpan.FromMilliseconds(100), out var error);
             if (recorder == null) { Toasts.Keep("Could not record: " + error, ToastKind.Problem); return; }
-            (recorded, captureBuffer) = (new MemoryStream(), new byte[recorder.SampleRate * 2]);
+            (recorded, recordedSeconds) = (new MemoryStream(), 0);
             StatusBar.ShowTransient($"Recording from \"{recorder.Name}\" at {recorder.SampleRate} Hz — Ctrl+R stops");
             return;
         }
-        DrainRecorder();
+        DrainRecorder(1 / 60.0);
         var capture = recorder;
         recorder = null;
         capture.Stop();
@@ -238,9 +238,16 @@ public partial class RalriTorGame
         StatusBar.ShowTransient($"Recorded \"{entry.Name}\" ({DurationText.OfFrames(pcm.Length / 4, entry.SampleRate)}) into slot {song.WaveBank.Entries.Count - 1}");
     }
 
-    /// <summary>Moves what the input captured since the last frame into the take.</summary>
-    private void DrainRecorder()
+    /// <summary>Moves what the input captured since the last frame (<paramref name="seconds"/> ago) into the take:
+    /// never more than the time recorded so far (plus 0.1 s) can hold, so the take lasts as long as the recording did
+    /// even from an input that hands over more at once; the rest waits in the device.</summary>
+    private void DrainRecorder(double seconds)
     {
-        for (int n; recorder != null && (n = recorder.Read(captureBuffer)) > 0;) recorded.Write(captureBuffer, 0, n);
+        if (recorder == null) return;
+        recordedSeconds += seconds;
+        long room = (long)((recordedSeconds + 0.1) * recorder.SampleRate) - recorded.Length / 2;
+        if (room <= 0) return;
+        var buffer = new byte[Math.Min(room, recorder.SampleRate) * 2];
+        recorded.Write(buffer, 0, recorder.Read(buffer));
     }
 }
