@@ -26,7 +26,12 @@ public sealed class GraphicsFixture : IDisposable
     public void Dispose() => Game.GraphicsDevice.Dispose();
 }
 
-public class GustUITests : IClassFixture<GraphicsFixture>
+/// <summary>The classes sharing the one hidden game (MonoGame takes the thread that made the first as its UI thread).</summary>
+[CollectionDefinition("graphics")]
+public class GraphicsCollection : ICollectionFixture<GraphicsFixture>;
+
+[Collection("graphics")]
+public class GustUITests
 {
     private readonly GraphicsDevice device;
     private readonly WindowElement root = new();

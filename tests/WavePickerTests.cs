@@ -39,7 +39,8 @@ static class FileMicrophone
     static extern int setenv(string name, string value, int overwrite);
 }
 
-public class WavePickerTests : IClassFixture<GraphicsFixture>
+[Collection("graphics")]
+public class WavePickerTests
 {
     private readonly WindowElement root = new();
 
