@@ -161,15 +161,22 @@ public partial class RalriTorGame
         double energy = 0;
         for (int i = at; i < at + window; i++) energy += mono[i] * mono[i];
         if (energy / window < 1e-4) return null;
-        int best = 0;
-        double bestScore = 0;
-        for (int lag = rate / 1000; lag <= Math.Min(rate / 50, window / 2); lag++)
+        // Correlation per lag; past the lobe around lag 0 (where it first dips below zero), the period is the first
+        // peak within a tenth of the highest, so a multiple of the period does not win over the period itself.
+        int maxLag = Math.Min(rate / 50, window / 2), dip = 0;
+        var score = new double[maxLag + 2];
+        for (int lag = rate / 2000; lag <= maxLag + 1; lag++)
         {
             double sum = 0;
             for (int i = at; i + lag < at + window; i++) sum += mono[i] * mono[i + lag];
-            double score = sum / (energy * (window - lag) / window);
-            if (score > bestScore * 1.1) (best, bestScore) = (lag, score);
+            score[lag] = sum / (energy * (window - lag) / window);
+            if (dip == 0 && score[lag] <= 0) dip = lag;
         }
+        if (dip == 0 || dip > maxLag) return null;
+        double top = score.Skip(dip).Take(maxLag - dip + 1).Max();
+        int best = Array.FindIndex(score, dip, s => s >= top * 0.9);
+        while (best < maxLag && score[best + 1] > score[best]) best++;
+        double bestScore = score[best];
         return bestScore < 0.5 ? null : (int)Math.Round(69 + 12 * Math.Log2(rate / (double)best / 440));
     }
 
