@@ -12,6 +12,10 @@ using Xunit;
 namespace RalriTor.Tests;
 
 /// <summary>One hidden game for the class, for its GraphicsDevice (the tests run under Xvfb).</summary>
+/// <summary>One game and device for the whole run: MonoGame makes its device on one thread only.</summary>
+[CollectionDefinition("graphics")]
+public sealed class GraphicsCollection : ICollectionFixture<GraphicsFixture> { }
+
 public sealed class GraphicsFixture : IDisposable
 {
     public Game Game { get; } = new Game();
@@ -25,10 +29,6 @@ public sealed class GraphicsFixture : IDisposable
     // Only the device goes: disposing a Game shuts MonoGame's sound system for the rest of the run.
     public void Dispose() => Game.GraphicsDevice.Dispose();
 }
-
-/// <summary>The classes sharing the one hidden game (MonoGame takes the thread that made the first as its UI thread).</summary>
-[CollectionDefinition("graphics")]
-public class GraphicsCollection : ICollectionFixture<GraphicsFixture>;
 
 [Collection("graphics")]
 public class GustUITests
