@@ -59,7 +59,7 @@ public partial class RalriTorGame : Game
         // from Content.
         SupporterRoll.EnsureLoaded(null);
         _ = WelcomeBackgroundLoader.LoadAsync(Content, welcome.Sheets);
-        Window.FileDrop += (_, e) => { foreach (var file in e.Files) input.QueueFileDrop(file); };
+        InitializeWavePickers();
         Window.TextInput += (_, e) => input.TextInput(e.Character);
         // The start-up auto-open: every MIDI input the backend lists is opened.
         MidiInput.OpenAll();
@@ -89,6 +89,7 @@ public partial class RalriTorGame : Game
         }
         LiveSequencer?.Update(gameTime.ElapsedGameTime.TotalSeconds);
         root.Update();
+        UpdateWavePickers(gameTime);
         // MIDI arrives on the backend's reader thread and is taken here on the game's. Nothing plays
         // it through the live audition yet, so each message is logged.
         while (MidiInput.TryTake(out var m))
