@@ -195,11 +195,6 @@ public class RenderTests
 
         SongAudioBridge.RequestStop();
         Assert.False(SongAudioBridge.IsPlaying);
-        WaveOut.Pump(250);
-        var stopped = WaveOut.Written().Length;
-        WaveOut.Pump(400);
-        var after = WaveOut.Written();
-        Assert.True(after.Length > stopped + 4000, "the wave driver kept writing");
-        Assert.Equal(0, WaveOut.Loudest(after, stopped));
+        WaveOut.AssertFallsSilent();
     }
 }
