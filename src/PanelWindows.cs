@@ -12,13 +12,6 @@ using RalriTor.Data;
 
 namespace RalriTor;
 
-/// <summary>A view that supplies its host window's menu.</summary>
-public interface IViewMenuContext
-{
-    /// <summary>The menu's top-level sections.</summary>
-    List<MenuItemModel> MenuSections();
-}
-
 /// <summary>The toolbar buttons and menu strip of a panel's window.</summary>
 public class PanelChrome
 {
@@ -150,30 +143,6 @@ public class OwnedDialog
     public static void Focus(TextFieldElement field) => StaticResources.InputManager?.Focus(field);
 }
 
-/// <summary>Keyboard shortcuts by screen, listed by the help window.</summary>
-public static class ShortcutRegistry
-{
-    private static readonly List<(InputManager.KeyboardHook Hook, string Group, string Keys, string Description)> entries = new();
-
-    /// <summary>Registers a shortcut of <paramref name="group"/>; the hook removes it.</summary>
-    public static InputManager.KeyboardHook Add(string group, InputManager.KeyboardShortcut shortcut, Action action, string description)
-    {
-        var hook = StaticResources.InputManager.AddKeyboardHook(shortcut, action);
-        entries.Add((hook, group, shortcut.ToString(), description));
-        return hook;
-    }
-
-    /// <summary>Unregisters a shortcut.</summary>
-    public static void Remove(InputManager.KeyboardHook hook)
-    {
-        StaticResources.InputManager?.RemoveKeyboardHook(hook);
-        entries.RemoveAll(e => e.Hook == hook);
-    }
-
-    /// <summary>The registered shortcuts as "group: keys — description" lines.</summary>
-    public static IEnumerable<string> Lines => entries.Select(e => e.Group + ": " + e.Keys + " — " + e.Description);
-}
-
 /// <summary>Keyboard jamming: when on, the letter keys play notes on the open instrument.</summary>
 public static class JammingShortcuts
 {
@@ -216,23 +185,6 @@ public static class Ease
     /// <summary>Moves <paramref name="current"/> toward <paramref name="target"/> exponentially with the time constant.</summary>
     public static float Toward(float current, float target, float dtSeconds, float timeConstant) =>
         current + (target - current) * (1f - MathF.Exp(-dtSeconds / Math.Max(1e-4f, timeConstant)));
-}
-
-/// <summary>The F1 help: the shortcuts of the open screens and a few tips.</summary>
-public static class HelpModal
-{
-    private static readonly OwnedDialog dialog = new();
-
-    /// <summary>Shows the help over <paramref name="root"/>.</summary>
-    public static void Show(WindowElement root)
-    {
-        var lines = ShortcutRegistry.Lines.Append("Tip: drag a mod source's grip onto a knob, then drag the strip under the knob to set its depth.")
-            .Append("Tip: right-click a knob for its reset, LFO shapes or table designer.").ToList();
-        var body = new VerticalStackElement { Spacing = 4 };
-        foreach (var line in lines) body.AddChild(ModuleUpdatesModal.Paragraph(line), "line");
-        body.Set<SizeTrait>(new TVVector(580, lines.Count * 26), "Show");
-        dialog.Show(root, "help", "Controls and quick tips", body, null, new[] { OwnedDialog.FooterButton("Close", true, dialog.Close) });
-    }
 }
 
 /// <summary>The preferences window.</summary>
