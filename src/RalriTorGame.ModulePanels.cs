@@ -100,12 +100,12 @@ public partial class RalriTorGame
                 if (!left.Remove(index)) left.Add(index);
                 row!.Children.First().Set<TextTrait>(new TVText((left.Contains(index) ? "[ ] " : "[x] ") + text), "OpenModuleUiEditor");
             });
-            row.Set<SizeTrait>(new TVVector(300, 26), "OpenModuleUiEditor");
+            row.Set<SizeTrait>(new TVVector(380, 26), "OpenModuleUiEditor");
             list.AddChild(row, "input");
         }
         if (inputs.Count == 0) list.AddChild(ModuleUpdatesModal.Paragraph("This device exposes no inputs."), "none");
         uiEditorFor = (channelId, deviceId);
-        uiEditor = ToolWindow("Edit UI - " + ModuleRegistry.DeviceDisplayName(device, song.ModuleDefinitions), list, 340, inputs.Count * 28,
+        uiEditor = ToolWindow("Edit UI - " + ModuleRegistry.DeviceDisplayName(device, song.ModuleDefinitions), list, 400, inputs.Count * 28,
             ("Save layout", () =>
             {
                 var placed = inputs.Where((_, i) => !left.Contains(i)).ToList();
@@ -118,7 +118,7 @@ public partial class RalriTorGame
                 for (int n = 0; n < placed.Count; n++)
                     layout.Elements.Add(new UiElementSpec
                     {
-                        Kind = UiElementKind.Knob, ComponentSlot = placed[n].Slot, ParamId = placed[n].Param.Id, Label = placed[n].Slot + " " + placed[n].Param.Id,
+                        Kind = UiElementKind.Knob, ComponentSlot = placed[n].Slot, ParamId = placed[n].Param.Id, Label = (placed[n].Slot + " " + placed[n].Param.Id) is { Length: <= 14 } label ? label : placed[n].Param.Id,
                         X = 8 + n % 6 * 76, Y = 8 + n / 6 * 96, Width = 64, Height = 80,
                     });
                 ModuleUiLibrary.Save(layout);
