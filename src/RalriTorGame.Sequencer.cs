@@ -8,7 +8,4 @@ public partial class RalriTorGame
 
     /// <summary>Plays or stops the song from the sequencer's start bar; true when handled.</summary>
     public bool ToggleSongPlayback() => LiveSequencer?.TogglePlayback() ?? false;
-
-    /// <summary>Opens the instrument panel of a channel's device.</summary>
-    public void OpenModuleUi(Guid channelId, Guid deviceId) => Console.WriteLine($"[sequencer] instrument panel for channel {channelId}, device {deviceId}: not available yet");
 }
