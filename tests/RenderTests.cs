@@ -150,6 +150,27 @@ public class RenderTests
     }
 
     [Fact]
+    public void ARoutedEnvelopeOrLfoMovesTheFilterByItsDepthAndAnUnroutedOneAddsNothing()
+    {
+        float[] Render(string source, float depth)
+        {
+            var device = SynthDemoSong.Build().Channels[0].Chain[0];
+            ModMatrixMath.AddSource(device, "synth.lfo");
+            var from = ModMatrixMath.Sources(device.Components).Find(s => s.Label == source)!;
+            ModMatrixMath.Attach(device.Components, device.Wires, from, device.Components.Find(c => c.Name == "Filter")!, null, depth);
+            var instrument = ChainSound.Instrument(device, null, new GraphServices(), 44100)!;
+            instrument.NoteOn(1, 48, 1);
+            var (left, right) = (new float[8192], new float[8192]);
+            instrument.Render(left, right);
+            return left;
+        }
+        var dry = Render("Envelope", 0);
+        Assert.Equal(dry, Render("LFO", 0));
+        Assert.NotEqual(dry, Render("Envelope", 0.5f));
+        Assert.NotEqual(dry, Render("LFO", -0.5f));
+    }
+
+    [Fact]
     public void PreviewFitKeepsPitchAtTheTargetLengthAndStartsOnTheBarGrid()
     {
         var tone = Enumerable.Range(0, 22050).Select(i => (short)(10000 * Math.Sin(i * 2 * Math.PI * 441 / 22050))).ToArray();

@@ -47,9 +47,12 @@ internal interface IEffect
 /// 0 sine/1 saw/2 square/3 triangle, <c>detune</c> semitones, <c>level</c> default 1; inputs ignored),
 /// <c>synth.filter</c> (2-pole low-pass of the audio summed into it; <c>cutoff</c> Hz default 2000,
 /// <c>resonance</c> 0..1), <c>synth.env</c> (ADSR 0..1; <c>attack</c>, <c>decay</c>, <c>release</c> seconds,
-/// <c>sustain</c> 0..1), <c>synth.gain</c> (audio summed on port "in" times param <c>gain</c> (default 1) times the
-/// product of what is wired to port "gain"). The voice's output is the sum of the components nothing is wired from;
-/// a voice ends when its envelopes have released (with no envelope, 10 ms after its note ends).</item>
+/// <c>sustain</c> 0..1), <c>synth.lfo</c> (-1..1 per voice from its note's start; <c>rate</c> Hz, <c>wave</c> as the
+/// osc's, or the curve drawn in <see cref="LfoShape"/>), <c>synth.gain</c> (audio summed on port "in" times param
+/// <c>gain</c> (default 1) times the product of what is wired to port "gain"). A <see cref="ModMatrixMath"/> routing
+/// moves the osc's <c>level</c>, the filter's <c>cutoff</c> or the gain's <c>gain</c> by depth × source of the knob's
+/// travel (for an exponential param, of its ratio). The voice's output is the sum of the oscs, filters and gains
+/// nothing is wired from; a voice ends when its envelopes have released (with no envelope, 10 ms after its note ends).</item>
 /// </list>
 /// <para>Every <see cref="ChainDeviceKind.Effect"/> device then processes the channel in chain order, its components
 /// in list order, blended with the dry signal by <see cref="ChainDevice.Mix"/>: <c>fx.gain</c> (<c>gain</c> linear),
@@ -131,7 +134,10 @@ internal struct LowPass
 {
     float b0, b1, b2, a1, a2, x1, x2, y1, y2;
 
-    public LowPass(float cutoff, float resonance, int rate)
+    public LowPass(float cutoff, float resonance, int rate) => Tune(cutoff, resonance, rate);
+
+    /// <summary>Sets the coefficients, keeping the signal's state.</summary>
+    public void Tune(float cutoff, float resonance, int rate)
     {
         double w = 2 * Math.PI * Math.Clamp(cutoff, 20, rate * 0.45) / rate;
         double q = 0.707 + Math.Clamp(resonance, 0, 1) * 9.3;
@@ -140,7 +146,6 @@ internal struct LowPass
         b0 = b2 = b1 / 2;
         a1 = (float)(-2 * cos / a0);
         a2 = (float)((1 - alpha) / a0);
-        x1 = x2 = y1 = y2 = 0;
     }
 
     public float Next(float x)
@@ -154,29 +159,68 @@ internal struct LowPass
 /// <summary>A synth.* graph in evaluation order: each node's kind, params and wired inputs.</summary>
 internal sealed class SynthPlan
 {
-    public const int Osc = 0, Filter = 1, Env = 2, Gain = 3;
+    public const int Osc = 0, Filter = 1, Env = 2, Gain = 3, Lfo = 4;
+    static readonly string?[] MainParams = { "level", "cutoff", null, "gain", null };
     public int[] Kinds = [];
     public ModuleInstance[] Nodes = [];
     public int[][] AudioIn = [], GainIn = [];
     public int[] Outputs = [];
-    /// <summary>Per node: osc level or gain param, and osc wave shape.</summary>
+    /// <summary>Per node: its main param (osc level, filter cutoff, gain gain) and wave shape (osc, LFO).</summary>
     public float[] Level = [], Wave = [];
+    /// <summary>Per node: the main param's range, and the sources (node index, depth) routed to it.</summary>
+    public ParamDesc?[] Main = [];
+    public (int Source, float Depth)[][] Mods = [];
+    /// <summary>Per LFO node: its drawn curve, sorted by phase; empty for the built-in wave.</summary>
+    public LfoShape.Point[][] Curves = [];
 
     public static int KindOf(string typeId) => typeId switch
     {
-        "synth.osc" => Osc, "synth.filter" => Filter, "synth.env" => Env, "synth.gain" => Gain, _ => -1,
+        "synth.osc" => Osc, "synth.filter" => Filter, "synth.env" => Env, "synth.gain" => Gain, "synth.lfo" => Lfo, _ => -1,
     };
+
+    /// <summary>The main param of node <paramref name="i"/> moved by its routed sources' current values.</summary>
+    public float Modulated(int i, float[] values)
+    {
+        float by = 0;
+        foreach (var (source, depth) in Mods[i]) by += depth * values[source];
+        if (by == 0 || Main[i] is not { } d) return Level[i];
+        float moved = d.Scale == ParamScale.Exponential ? Level[i] * MathF.Pow(d.Max / d.Min, by) : Level[i] + by * (d.Max - d.Min);
+        return Math.Clamp(moved, d.Min, d.Max);
+    }
+
+    /// <summary>The osc/LFO wave at phase <paramref name="p"/>: 0 sine, 1 saw, 2 square, 3 triangle.</summary>
+    public static float Shape(float wave, double p) => wave switch
+    {
+        1 => (float)(2 * p - 1),
+        2 => p < 0.5 ? 1f : -1f,
+        3 => (float)(p < 0.5 ? 4 * p - 1 : 3 - 4 * p),
+        _ => (float)Math.Sin(2 * Math.PI * p),
+    };
+
+    /// <summary>A drawn curve at phase <paramref name="p"/>, straight between its points.</summary>
+    public static float Curve(LfoShape.Point[] points, double p)
+    {
+        int k = Array.FindIndex(points, q => q.X >= p);
+        if (k <= 0) return k == 0 ? points[0].Y : points[^1].Y;
+        var (a, b) = (points[k - 1], points[k]);
+        return a.Y + (b.Y - a.Y) * (float)((p - a.X) / Math.Max(1e-6f, b.X - a.X));
+    }
 
     /// <summary>Orders the known components so every node follows what feeds it; null when none makes sound.</summary>
     public static SynthPlan? Compile(List<ModuleInstance> components, List<Wire> wires)
     {
         var known = components.Where(c => KindOf(c.ModuleTypeId) >= 0).ToList();
+        var slots = PresetMath.ComponentSlots(components);
+        var routes = ModMatrixMath.Slots(components, wires)
+            .Select(r => (From: components.First(c => slots[c.Id] == r.SourceKey).Id, To: r.Destination.Id, r.Depth)).ToList();
+        // A routing orders its source before its destination, as a wire would.
+        var edges = wires.Concat(routes.Select(r => new Wire { FromModuleId = r.From, ToModuleId = r.To })).ToList();
         var order = new List<ModuleInstance>();
         var placed = new HashSet<Guid>();
         // Kahn's order; nodes left in a cycle are appended as they stand.
         while (order.Count < known.Count)
         {
-            var next = known.Find(c => !placed.Contains(c.Id) && wires.TrueForAll(w => w.ToModuleId != c.Id
+            var next = known.Find(c => !placed.Contains(c.Id) && edges.TrueForAll(w => w.ToModuleId != c.Id
                 || placed.Contains(w.FromModuleId) || !known.Exists(k => k.Id == w.FromModuleId)))
                 ?? known.First(c => !placed.Contains(c.Id));
             placed.Add(next.Id);
@@ -187,15 +231,20 @@ internal sealed class SynthPlan
         int[] Inputs(ModuleInstance c, bool gainPort) => wires
             .Where(w => w.ToModuleId == c.Id && (w.ToPortId == "gain") == gainPort).Select(w => IndexOf(w.FromModuleId))
             .Where(i => i >= 0).ToArray();
+        var main = order.Select(c => MainParams[KindOf(c.ModuleTypeId)] is { } id ? ModuleRegistry.Find(c)!.Param(id) : null).ToArray();
         return new SynthPlan
         {
             Nodes = order.ToArray(),
             Kinds = order.Select(c => KindOf(c.ModuleTypeId)).ToArray(),
             AudioIn = order.Select(c => Inputs(c, false)).ToArray(),
             GainIn = order.Select(c => Inputs(c, true)).ToArray(),
-            Level = order.Select(c => ChainSound.Param(c, KindOf(c.ModuleTypeId) == Osc ? "level" : "gain", 1)).ToArray(),
+            Main = main,
+            Level = order.Select((c, i) => main[i] is { } d ? ChainSound.Param(c, d.Id, d.Default) : 1).ToArray(),
             Wave = order.Select(c => ChainSound.Param(c, "wave", 0)).ToArray(),
-            Outputs = Enumerable.Range(0, order.Count).Where(i => !wires.Exists(w => w.FromModuleId == order[i].Id && IndexOf(w.ToModuleId) >= 0)).ToArray(),
+            Mods = order.Select(c => routes.Where(r => r.To == c.Id && IndexOf(r.From) >= 0).Select(r => (IndexOf(r.From), r.Depth)).ToArray()).ToArray(),
+            Curves = order.Select(c => KindOf(c.ModuleTypeId) == Lfo ? LfoShape.Read(c).OrderBy(p => p.X).ToArray() : []).ToArray(),
+            Outputs = Enumerable.Range(0, order.Count).Where(i => KindOf(order[i].ModuleTypeId) is Osc or Filter or Gain
+                && !wires.Exists(w => w.FromModuleId == order[i].Id && IndexOf(w.ToModuleId) >= 0)).ToArray(),
         };
     }
 }
@@ -229,6 +278,7 @@ internal sealed class SynthInstrument(SynthPlan plan, int rate, int maxVoices) :
         {
             var c = plan.Nodes[i];
             if (plan.Kinds[i] == SynthPlan.Osc) v.Step[i] = ChainSound.Hz(pitch + ChainSound.Param(c, "detune", 0)) / rate;
+            if (plan.Kinds[i] == SynthPlan.Lfo) v.Step[i] = ChainSound.Param(c, "rate", 2) / rate;
             if (plan.Kinds[i] == SynthPlan.Filter) v.Filters[i] = new LowPass(ChainSound.Param(c, "cutoff", 2000), ChainSound.Param(c, "resonance", 0), rate);
         }
         voices.Add(v);
@@ -265,17 +315,16 @@ internal sealed class SynthInstrument(SynthPlan plan, int rate, int maxVoices) :
                     switch (plan.Kinds[i])
                     {
                         case SynthPlan.Osc:
+                        case SynthPlan.Lfo:
                             double p = v.Phase[i];
-                            value = plan.Level[i] * (plan.Wave[i] switch
-                            {
-                                1 => (float)(2 * p - 1),
-                                2 => p < 0.5 ? 1f : -1f,
-                                3 => (float)(p < 0.5 ? 4 * p - 1 : 3 - 4 * p),
-                                _ => (float)Math.Sin(2 * Math.PI * p),
-                            });
+                            var curve = plan.Curves[i];
+                            value = curve.Length > 0 ? SynthPlan.Curve(curve, p) : SynthPlan.Shape(plan.Wave[i], p);
+                            if (plan.Kinds[i] == SynthPlan.Osc) value *= plan.Modulated(i, v.Value);
                             v.Phase[i] = (p + v.Step[i]) % 1;
                             break;
                         case SynthPlan.Filter:
+                            if (plan.Mods[i].Length > 0 && f % 32 == 0)
+                                v.Filters[i].Tune(plan.Modulated(i, v.Value), ChainSound.Param(c, "resonance", 0), rate);
                             value = v.Filters[i].Next(Sum(v, plan.AudioIn[i]));
                             break;
                         case SynthPlan.Env:
@@ -283,7 +332,7 @@ internal sealed class SynthInstrument(SynthPlan plan, int rate, int maxVoices) :
                             envOpen |= v.Stage[i] < 4;
                             break;
                         default:
-                            value = Sum(v, plan.AudioIn[i]) * plan.Level[i];
+                            value = Sum(v, plan.AudioIn[i]) * plan.Modulated(i, v.Value);
                             foreach (var g in plan.GainIn[i]) value *= v.Value[g];
                             break;
                     }
