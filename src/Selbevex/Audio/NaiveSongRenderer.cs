@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using Selbevex.Audio.WavPack;
 using Selbevex.Core;
 
@@ -214,30 +213,14 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
     {
         int rate = entry.SampleRate > 0 ? entry.SampleRate : 44100;
         short[] left, right;
-        if (entry.Pcm is { } pcm)
-        {
-            left = new short[pcm.Length / 4];
-            right = new short[left.Length];
-            for (int i = 0; i < left.Length; i++)
-            {
-                left[i] = BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i * 4));
-                right[i] = BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i * 4 + 2));
-            }
-        }
+        if (entry.Pcm is { } pcm) (left, right) = Pcm.Split(pcm, pcm.Length / 4);
         else
         {
             try
             {
                 using var wv = new WavPackDecoder(entry.PcmWv!);
                 var bytes = new byte[wv.SampleCount * 4];
-                int frames = wv.GetSamples(bytes, 0, wv.SampleCount);
-                left = new short[frames];
-                right = new short[frames];
-                for (int i = 0; i < frames; i++)
-                {
-                    left[i] = BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(i * 4));
-                    right[i] = BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(i * 4 + 2));
-                }
+                (left, right) = Pcm.Split(bytes, wv.GetSamples(bytes, 0, wv.SampleCount));
             }
             catch (Exception ex)
             {

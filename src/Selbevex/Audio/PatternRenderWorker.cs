@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using Selbevex.Core;
 
 namespace Selbevex.Audio;
@@ -93,7 +94,6 @@ public sealed class PatternRenderWorker
     readonly PatternEngine engine;
     readonly int sampleRate, peakColumns;
     readonly bool keepPcm;
-    readonly float[] mono;
     float[] scratchL = new float[2048], scratchR = new float[2048];
 
     /// <summary>A body render of <paramref name="pattern"/> on <paramref name="channel"/>. <paramref name="automation"/>
@@ -109,7 +109,6 @@ public sealed class PatternRenderWorker
         this.peakColumns = Math.Max(1, peakColumns);
         Left = new short[engine.Length];
         Right = new short[engine.Length];
-        mono = new float[engine.Length];
     }
 
     /// <summary>0..1 of the body rendered.</summary>
@@ -141,9 +140,8 @@ public sealed class PatternRenderWorker
         engine.Render(l, r);
         Pcm.ToShorts(l, Left.AsSpan(at, n));
         Pcm.ToShorts(r, Right.AsSpan(at, n));
-        for (int i = 0; i < n; i++) mono[at + i] = (Left[at + i] + Right[at + i]) * (1f / 65536f);
         if (!Done) return;
-        Peaks = WaveformPeaksCache.ComputePeaks(mono, peakColumns);
+        Peaks = WaveformPeaksCache.ComputePeaks(Pcm.Mono(Left, Right, 0, Left.Length), peakColumns);
         if (!keepPcm) (Left, Right) = ([], []);
     }
 
@@ -219,6 +217,15 @@ internal static class Pcm
     public static void ToShorts(ReadOnlySpan<float> from, Span<short> to)
     {
         for (int i = 0; i < from.Length; i++) to[i] = ToShort(from[i]);
+    }
+
+    /// <summary>The channels of <paramref name="frames"/> frames of interleaved 16-bit little-endian stereo.</summary>
+    public static (short[] L, short[] R) Split(ReadOnlySpan<byte> pcm, int frames)
+    {
+        var (left, right) = (new short[frames], new short[frames]);
+        for (int i = 0; i < frames; i++)
+            (left[i], right[i]) = (BinaryPrimitives.ReadInt16LittleEndian(pcm[(i * 4)..]), BinaryPrimitives.ReadInt16LittleEndian(pcm[(i * 4 + 2)..]));
+        return (left, right);
     }
 
     /// <summary>Mono (±1) of a stereo range.</summary>

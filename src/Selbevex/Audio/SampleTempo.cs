@@ -91,7 +91,7 @@ public sealed class SampleTempoJob
             while (songBpm - bpm / 2 < bpm - songBpm && bpm / 2 >= 40) bpm /= 2;
         }
         double bars = frames / (double)rate * bpm / 240;
-        if (bars >= 1 && Math.Abs(bars - Math.Round(bars)) / bars < 0.04)
+        if (SampleTempo.NearWholeBars(bars))
         {
             bars = Math.Round(bars);
             bpm = bars * 240 * rate / frames;
@@ -116,7 +116,7 @@ public static class ExternalWaveImport
             if (entry.SampleRate <= 0) (entry.SampleRate, filled) = (44100, filled + 1);
             if (entry.DeclaredBars is not null || entry.SourceBpm is not > 0) continue;
             double bars = pcm.Length / 4.0 / entry.SampleRate * entry.SourceBpm.Value / 240;
-            entry.DeclaredBars = bars >= 1 && Math.Abs(bars - Math.Round(bars)) / bars < 0.04 ? Math.Round(bars) : Math.Round(bars, 3);
+            entry.DeclaredBars = SampleTempo.NearWholeBars(bars) ? Math.Round(bars) : Math.Round(bars, 3);
             filled++;
         }
         if (filled > 0) Console.WriteLine($"[song] rehydrated {filled} imported wave field(s) of \"{song.Name}\"");

@@ -35,10 +35,12 @@ public static class SampleTempo
             : named.Count > 0 && int.Parse(named[^1].Groups[1].Value) is > 20 and < 400 and var n ? n : 0;
         if (bpm <= 0 || query.SampleRate <= 0 || query.Frames <= 0) return SampleTempoResult.None;
         double bars = acid is { Beats: > 0 } && acid.Bpm == bpm ? acid.Beats / 4.0 : query.Frames / (double)query.SampleRate * bpm / 240;
-        // Within 4 % of whole bars counts as whole bars, as ExternalWaveImport rounds.
-        if (bars >= 1 && Math.Abs(bars - Math.Round(bars)) / bars < 0.04) bars = Math.Round(bars);
+        if (NearWholeBars(bars)) bars = Math.Round(bars);
         return new SampleTempoResult(bpm, bars, 1);
     }
+
+    /// <summary>True within 4 % of a whole number (at least one) of bars, which then counts as whole.</summary>
+    internal static bool NearWholeBars(double bars) => bars >= 1 && Math.Abs(bars - Math.Round(bars)) / bars < 0.04;
 
     /// <summary>Writes a declared tempo into the entry; false (entry untouched) when there is none.</summary>
     public static bool ApplyTo(WaveBankEntry entry, SampleTempoResult resolution)

@@ -45,13 +45,7 @@ public static class ExternalAudioDecoder
         if (Is(file, 0, "RIFF") && Is(file, 8, "WAVE"))
         {
             var (pcm, rate, frames) = WavDecoder.Decode(file);
-            var left = new short[frames];
-            var right = new short[frames];
-            for (var i = 0; i < frames; i++)
-            {
-                left[i] = BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i * 4));
-                right[i] = BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i * 4 + 2));
-            }
+            var (left, right) = Pcm.Split(pcm, frames);
             return new DecodedAudio(left, right, rate);
         }
         if (Is(file, 0, "FORM") && (Is(file, 8, "AIFF") || Is(file, 8, "AIFC")))
@@ -84,8 +78,8 @@ public static class ExternalAudioDecoder
         while ((got = read(buffer, 0, buffer.Length)) > 0)
             for (var i = 0; i + channels <= got; i += channels)
             {
-                left.Add(ToShort(buffer[i]));
-                right.Add(ToShort(buffer[channels > 1 ? i + 1 : i]));
+                left.Add(Pcm.ToShort(buffer[i]));
+                right.Add(Pcm.ToShort(buffer[channels > 1 ? i + 1 : i]));
             }
         if (left.Count == 0) throw new InvalidDataException("the stream holds no audio");
         return new DecodedAudio(left.ToArray(), right.ToArray(), rate);
@@ -151,8 +145,6 @@ public static class ExternalAudioDecoder
         var value = mantissa * Math.Pow(2, exponent - 16383 - 63);
         return (b[0] & 0x80) != 0 ? -value : value;
     }
-
-    static short ToShort(float v) => (short)Math.Round(Math.Clamp(v, -1f, 1f) * 32767f);
 
     static bool Is(byte[] f, int at, string tag)
     {
