@@ -88,7 +88,7 @@ internal static class ChainSound
         if (components.Find(c => c.ModuleTypeId == "sampler.bank") is { } sampler)
             return services.WaveBank == null ? null : new SamplerInstrument(services.WaveBank, sampler, rate, voices);
         foreach (var c in components)
-            if (SynthPlan.KindOf(c.ModuleTypeId) < 0) LogUnknown(c.ModuleTypeId, "instrument");
+            if (SynthPlan.KindOf(c.ModuleTypeId) < 0 && c.ModuleTypeId != ModMatrixMath.AmountType) LogUnknown(c.ModuleTypeId, "instrument");
         var plan = SynthPlan.Compile(components, wires);
         return plan == null ? null : new SynthInstrument(plan, rate, voices);
     }

@@ -420,11 +420,13 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
                 {
                     var cut = length == patFrames ? pattern : new Pattern { Id = pattern.Id, LengthBars = (double)length / bar, Notes = pattern.Notes };
                     engine = PatternEngine.For(cut, channel, SampleRate, BarFrames, BeatsPerBar, song.ModuleDefinitions, GraphServices);
-                    // Joining a clip part-way plays its beginning silently first, so the voices are where they would be.
+                    // Joining a clip part-way plays its beginning silently first (into one thrown-away buffer), so the
+                    // voices are where they would be.
+                    float[] silent = from > start ? new float[4096] : [];
                     for (long skip = from - start; skip > 0; skip -= 4096)
                     {
-                        int n = (int)Math.Min(4096, skip);
-                        engine.Render(new float[n], new float[n]);
+                        var part = silent.AsSpan(0, (int)Math.Min(4096, skip));
+                        engine.Render(part, part);
                     }
                     state.Live[(clip.Id, start)] = engine;
                     if (channel.IsModuleChannel() && askedPcm.Add((channel.Id, pattern.Id))) neededPcm.Add((channel.Id, pattern.Id));
