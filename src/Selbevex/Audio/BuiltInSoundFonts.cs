@@ -26,9 +26,8 @@ public static class BuiltInSoundFonts
     /// <summary>Starts loading the built-in fonts on the thread pool.</summary>
     public static void PreloadInBackground() => Load();
 
-    /// <summary>The font with <paramref name="key"/>; null for an unknown key or a font that is not installed. Off the
-    ///  render threads (<see cref="AudioProbe.OfflineThread"/> or not playing) it waits for the load; a playback
-    ///  thread gets null until the load is done.</summary>
+    /// <summary>The font with <paramref name="key"/>; null for an unknown key or a font that is not installed. With
+    ///  <paramref name="wait"/> (an <see cref="AudioProbe.OfflineThread"/>) it waits for the load, else it is null until then.</summary>
     public static SoundFont? Get(string? key, bool wait)
     {
         if (key != null && !string.Equals(key, GeneralMidi, StringComparison.OrdinalIgnoreCase)) return null;
