@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using Selbevex.Audio.WavPack;
 using Selbevex.Core;
 
@@ -214,30 +213,14 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
     {
         int rate = entry.SampleRate > 0 ? entry.SampleRate : 44100;
         short[] left, right;
-        if (entry.Pcm is { } pcm)
-        {
-            left = new short[pcm.Length / 4];
-            right = new short[left.Length];
-            for (int i = 0; i < left.Length; i++)
-            {
-                left[i] = BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i * 4));
-                right[i] = BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i * 4 + 2));
-            }
-        }
+        if (entry.Pcm is { } pcm) (left, right) = Pcm.Split(pcm, pcm.Length / 4);
         else
         {
             try
             {
                 using var wv = new WavPackDecoder(entry.PcmWv!);
                 var bytes = new byte[wv.SampleCount * 4];
-                int frames = wv.GetSamples(bytes, 0, wv.SampleCount);
-                left = new short[frames];
-                right = new short[frames];
-                for (int i = 0; i < frames; i++)
-                {
-                    left[i] = BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(i * 4));
-                    right[i] = BinaryPrimitives.ReadInt16LittleEndian(bytes.AsSpan(i * 4 + 2));
-                }
+                (left, right) = Pcm.Split(bytes, wv.GetSamples(bytes, 0, wv.SampleCount));
             }
             catch (Exception ex)
             {
@@ -437,11 +420,13 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
                 {
                     var cut = length == patFrames ? pattern : new Pattern { Id = pattern.Id, LengthBars = (double)length / bar, Notes = pattern.Notes };
                     engine = PatternEngine.For(cut, channel, SampleRate, BarFrames, BeatsPerBar, song.ModuleDefinitions, GraphServices);
-                    // Joining a clip part-way plays its beginning silently first, so the voices are where they would be.
+                    // Joining a clip part-way plays its beginning silently first (into one thrown-away buffer), so the
+                    // voices are where they would be.
+                    float[] silent = from > start ? new float[4096] : [];
                     for (long skip = from - start; skip > 0; skip -= 4096)
                     {
-                        int n = (int)Math.Min(4096, skip);
-                        engine.Render(new float[n], new float[n]);
+                        var part = silent.AsSpan(0, (int)Math.Min(4096, skip));
+                        engine.Render(part, part);
                     }
                     state.Live[(clip.Id, start)] = engine;
                     if (channel.IsModuleChannel() && askedPcm.Add((channel.Id, pattern.Id))) neededPcm.Add((channel.Id, pattern.Id));
