@@ -161,7 +161,13 @@ public sealed partial class SequencerView : ISequencerBlockHost
         var song = sequencerModel.Song;
         scrollY = Math.Min(scrollY, Math.Max(0, (song?.Channels.Count ?? 0) * RowHeight - bodySize.Y));
         bool changed = sequencerModel.Refresh();
-        if (changed) pitchRanges.Clear();
+        if (changed)
+        {
+            pitchRanges.Clear();
+            // A pattern's face gets a new id with each edit: the waveforms no block shows any more go.
+            var shown = sequencerModel.Blocks.SelectMany(b => new[] { b.WaveSource, b.TailWaveSource }).OfType<WaveformSourceId>().ToHashSet();
+            foreach (var gone in waves.Keys.Where(k => !shown.Contains(k)).ToList()) waves.Remove(gone);
+        }
         if (song != headerSong || song?.Channels.Count != headerCount) BuildRows(song);
         bool full = changed || size != laidOutSize || scrollY != laidOutScroll.Y || peaksVersion != SongRepository.PeaksCache.Version;
         if (full || scrollX != laidOutScroll.X) Relayout(!full);
@@ -231,7 +237,6 @@ public sealed partial class SequencerView : ISequencerBlockHost
     {
         headerSong = song;
         headerCount = song?.Channels.Count ?? 0;
-        waves.Clear();
         foreach (var old in headers.Children.ToList()) old.Kill();
         int rows = Math.Max(1, headerCount);
         Color Shade(int r, float f) => Color.Lerp(Color.Black, Hues[r % Hues.Length], f);

@@ -11,7 +11,6 @@ using Xunit;
 
 namespace RalriTor.Tests;
 
-/// <summary>One hidden game for the class, for its GraphicsDevice (the tests run under Xvfb).</summary>
 /// <summary>One game and device for the whole run: MonoGame makes its device on one thread only.</summary>
 [CollectionDefinition("graphics")]
 public sealed class GraphicsCollection : ICollectionFixture<GraphicsFixture> { }
@@ -206,13 +205,13 @@ public class GustUITests
         root.AddChild(left, "left");
         root.AddChild(right, "right");
 
-        input.QueueFileDrop(file);
-        input.Update(root, Mouse(20, 20), default);   // over the label inside the left target
+        ModalWindowElement walk = null;
+        // Over the label inside the left target.
+        FileDropRouter.Drop(root, new DroppedFileEventArgs("Kick.WAV", file, null, new Vector2(20, 20)), ref walk);
         Assert.Equal(new[] { "left Kick.WAV 2" }, got);
 
         got.Clear();
-        input.QueueFileDrop(Path.ChangeExtension(file, ".png"));
-        input.Update(root, Mouse(20, 20), default);
+        FileDropRouter.Drop(root, new DroppedFileEventArgs("Kick.png", file, null, new Vector2(20, 20)), ref walk);
         Assert.Empty(got);
     }
 }

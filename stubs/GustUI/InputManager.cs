@@ -11,13 +11,11 @@ namespace GustUI.Managers;
 /// <summary>
 /// Takes the mouse and keyboard once a frame (<see cref="Update"/>) and hands them to the elements: presses, releases,
 /// drags and wheel turns to the handlers of the element under the pointer and its ancestors (stopping at one that
-/// swallows the pointer), key presses to the registered keyboard hooks, typed text to the focused field, and queued
-/// file drops to the drop target under the pointer.
+/// swallows the pointer), key presses to the registered keyboard hooks, and typed text to the focused field.
 /// </summary>
 public class InputManager
 {
     private readonly List<KeyboardHook> hooks = new();
-    private readonly List<string> drops = new();
     private HashSet<Element> hovered = new();
     private List<Element> pressPath = new();
     private Element captured, focused;
@@ -54,9 +52,6 @@ public class InputManager
 
     /// <summary>Unregisters a hook.</summary>
     public void RemoveKeyboardHook(KeyboardHook hook) => hooks.Remove(hook);
-
-    /// <summary>A file dropped on the window (MonoGame's FileDrop); handed to the drop target under the pointer on the next update.</summary>
-    public void QueueFileDrop(string path) => drops.Add(path);
 
     /// <summary>A typed character (MonoGame's TextInput), for the focused text field.</summary>
     public void TextInput(char character) => (focused as TextFieldElement)?.Type(character);
@@ -130,14 +125,6 @@ public class InputManager
         }
         else if (keys.IsKeyDown(Keys.Escape) && !previousKeys.IsKeyDown(Keys.Escape)) focused = null;
         previousKeys = keys;
-
-        ModalWindowElement walk = null;
-        foreach (var path in drops.ToList())
-        {
-            var outcome = FileDropRouter.Drop(root, new DroppedFileEventArgs(Path.GetFileName(path), path, null, point), ref walk);
-            Console.WriteLine($"[gustui] drop {Path.GetFileName(path)} -> {outcome}");
-        }
-        drops.Clear();
     }
 
     internal static Element HitTest(Element root, Vector2 point)
