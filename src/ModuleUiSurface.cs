@@ -45,9 +45,9 @@ public class ModuleUiSurface
         public string Format(float value) => value.ToString(Math.Abs(value) >= 100 ? "0" : "0.###", System.Globalization.CultureInfo.CurrentCulture);
 
         /// <summary>The knob position 0..1 of a value.</summary>
-        internal float ToUnit(float value) => Scale == ParamScale.Exponential && Desc.Min > 0
+        internal float ToUnit(float value) => Math.Clamp(Scale == ParamScale.Exponential && Desc.Min > 0
             ? MathF.Log(Math.Max(value, Desc.Min) / Desc.Min) / MathF.Log(Desc.Max / Desc.Min)
-            : Math.Clamp((value - Desc.Min) / Math.Max(1e-6f, Desc.Max - Desc.Min), 0f, 1f);
+            : (value - Desc.Min) / Math.Max(1e-6f, Desc.Max - Desc.Min), 0f, 1f);
 
         /// <summary>The value of a knob position.</summary>
         internal float FromUnit(float t) => Scale == ParamScale.Exponential && Desc.Min > 0

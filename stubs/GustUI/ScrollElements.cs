@@ -75,7 +75,8 @@ public class VerticalStackElement : Element
             float y = 0f, width = 0f;
             foreach (var child in Children.Where(c => c.Visible))
             {
-                child.ElementTrait<PositionTrait>().Set(new TVVector(0, y));
+                // Asked several times a frame: a child already in place keeps its position value.
+                if (child.LocalPosition != new Vector2(0, y)) child.ElementTrait<PositionTrait>().Set(new TVVector(0, y));
                 Vector2 size = child.ActualSize;
                 y += size.Y + Spacing;
                 width = Math.Max(width, size.X);

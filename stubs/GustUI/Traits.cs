@@ -14,16 +14,8 @@ public abstract class Trait<TValue> : IUntypedTrait
 {
     private TValue value;
 
-    internal string Source { get; private set; }
-
-    internal bool HasValue { get; private set; }
-
     /// <summary>Sets the value.</summary>
-    public void Set(TValue value)
-    {
-        this.value = value;
-        HasValue = value != null;
-    }
+    public void Set(TValue value) => this.value = value;
 
     /// <summary>The value; default until set.</summary>
     public TValue Value() => value;
@@ -33,7 +25,6 @@ public abstract class Trait<TValue> : IUntypedTrait
         if (value != null && value is not TValue)
             throw new ArgumentException($"{GetType().Name} takes {typeof(TValue).Name}, not {value.GetType().Name} (set by {source ?? "?"})");
         Set((TValue)value);
-        Source = source;
     }
 }
 
