@@ -199,12 +199,12 @@ public static class PreferencesModal
     private static void Show(WindowElement window)
     {
         var body = OwnedDialog.Label("Play in time: loop previews are fitted to the song's tempo. Now "
-            + (UserPreferences.PlayInTime ? "on." : "off."), 0, 0, 420);
+            + (PlayInTime.Enabled ? "on." : "off."), 0, 0, 420);
         dialog.Show(window, "preferences", "Preferences", body, null, new[]
         {
-            OwnedDialog.FooterButton(UserPreferences.PlayInTime ? "Turn off" : "Turn on", true, () =>
+            OwnedDialog.FooterButton(PlayInTime.Enabled ? "Turn off" : "Turn on", true, () =>
             {
-                UserPreferences.PlayInTime = !UserPreferences.PlayInTime;
+                PlayInTime.Enabled = !PlayInTime.Enabled;
                 Show(window);
             }),
             OwnedDialog.FooterButton("Close", false, dialog.Close),

@@ -165,4 +165,16 @@ public class ModulePanelTests
             (LivePreviewStream.DesktopStart, LivePreviewStream.DesktopSubmit, LivePreviewStream.DesktopPendingChunks) = (start, submit, pending);
         }
     }
+
+    [Fact]
+    public void ThePreferencesSwitchTurnsPlayInTimeOverAtOnce()
+    {
+        bool before = PlayInTime.Enabled;
+        PreferencesModal.MenuItem(root, game!).Action(null!);
+        var toggle = Tree(root).OfType<BasicButtonElement>().Single(b => b.Children.First().ElementTrait<TextTrait>().Value()?.Text is "Turn off" or "Turn on");
+        toggle.ElementTrait<OnMouseRelease>().Value().Invoke(new ClickEventArgs(default, new TVVector(0, 0)));
+        Assert.Equal(!before, PlayInTime.Enabled);
+        Assert.Equal(!before, UserPreferences.PlayInTime);
+        PlayInTime.Enabled = before;
+    }
 }
