@@ -185,8 +185,13 @@ public partial class RalriTorGame
     private ModalWindowElement ToolWindow(string title, Element content, int width, int height, params (string Label, Action Click)[] buttons)
     {
         content.Set<SizeTrait>(new TVVector(width, height), "ToolWindow");
-        var window = new ModalWindowElement(title, content, buttons.Select(b => ModuleUpdatesModal.Button(b.Label, false, b.Click)).ToList(),
-            size: new TVVector(width + 20, Math.Min(height + 100, root.GetSize().Y - 40)));
+        // A list taller than the window scrolls.
+        float shown = Math.Min(height, root.GetSize().Y - 140);
+        var view = new VerticalScrollElement();
+        view.Set<SizeTrait>(new TVVector(width, shown), "ToolWindow");
+        view.AddChild(content, "list");
+        var window = new ModalWindowElement(title, view, buttons.Select(b => ModuleUpdatesModal.Button(b.Label, false, b.Click)).ToList(),
+            size: new TVVector(width + 20, shown + 100));
         root.AddChild(window, "tool-window");
         return window;
     }
