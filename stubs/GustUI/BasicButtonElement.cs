@@ -24,4 +24,12 @@ public class BasicButtonElement : Element
         text.ElementTrait<PositionTrait>().Set(new TVVector(0, (size.Y - 18) / 2));
         AddChild(text, "label");
     }
+
+    /// <summary>Keeps the label centred across the button when it was resized after it was made.</summary>
+    public override void Update()
+    {
+        if (Children["label"] is { } label && label.ActualSize.X != ActualSize.X)
+            label.ElementTrait<SizeTrait>().Set(new TVVector(ActualSize.X, 0));
+        base.Update();
+    }
 }
