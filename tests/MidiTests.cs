@@ -117,6 +117,11 @@ public class MidiTests
 
         Send("plug");
         WaitFor(() => MidiInput.Devices.Count == 2);
+        // A device plugged in after the start is opened too.
+        var second = MidiInput.Devices.Single(d => d.Id != source.Id);
+        got.Clear();
+        Send("2: 90 30 10");
+        WaitFor(() => { got.AddRange(Take(second.Id)); return got.Count > 0; });
         // An open device that goes away and comes back is opened again.
         Send("unplug 1");
         WaitFor(() => MidiInput.Devices.Count == 1);

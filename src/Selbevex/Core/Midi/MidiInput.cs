@@ -54,8 +54,8 @@ public static class MidiInput
     }
 
     /// <summary>Replaces the device list after a hot-plug: an opened device that vanished is closed and
-    /// remembered, and every remembered one that is listed is opened again (opening an open one is
-    /// harmless, and a port that went and came back within one re-list needs it).</summary>
+    /// remembered, every remembered one that is listed is opened again (opening an open one is
+    /// harmless, and a port that went and came back within one re-list needs it), and a new one is opened.</summary>
     public static void Refresh(IReadOnlyList<MidiDeviceInfo> list)
     {
         lock (sync)
@@ -73,6 +73,8 @@ public static class MidiInput
                 }
                 if (now != null && Open(now) && device == null) Console.WriteLine($"[midi] {name} is back");
             }
+            foreach (var device in list.Where(d => !opened.ContainsKey(d.Name)))
+                if (Open(device)) Console.WriteLine($"[midi] {device.Name} plugged in");
         }
     }
 
