@@ -187,16 +187,13 @@ public interface IModulePackagePreparer
 }
 
 /// <summary>The signed-in account's module key: only signing in to the store gives one.</summary>
-public class ModuleKey(byte[] key, byte[] signingPublicKey, int keyVersion = 1)
+public class ModuleKey(byte[] key, byte[] signingPublicKey)
 {
     /// <summary>The 32-byte grant key.</summary>
     public byte[] Key { get; } = key;
 
     /// <summary>The store's signing key, SPKI DER.</summary>
     public byte[] SigningPublicKey { get; } = signingPublicKey;
-
-    /// <summary>Key version.</summary>
-    public int KeyVersion { get; } = keyVersion;
 }
 
 /// <summary>Holds the account's module key for the session; empty until a sign-in stores one.</summary>

@@ -48,9 +48,6 @@ public class PresetPackListing
 
     /// <summary>The target's name here.</summary>
     public string TargetName { get; init; } = "";
-
-    /// <summary>Whether the target is on this machine.</summary>
-    public bool TargetResolved { get; init; }
 }
 
 /// <summary>Presets of one owner: the user's own (<see cref="Flc"/> null) or one pack's.</summary>
@@ -93,7 +90,7 @@ public static class PresetPackMath
     public static PresetPackListing Describe(InstalledModuleEntry entry, PresetPackTarget target) => new()
     {
         Flc = entry.Flc, Name = entry.Name, AuthorName = entry.AuthorName, PresetCount = entry.PresetCount,
-        TargetName = target.Name, TargetResolved = target.Resolved,
+        TargetName = target.Name,
     };
 
     /// <summary>
