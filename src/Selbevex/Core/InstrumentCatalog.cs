@@ -3,7 +3,7 @@ namespace Selbevex.Core;
 /// <summary>
 /// The factory instruments and effects, defined in code from the components the audio engine plays:
 /// <c>synth.*</c> voices, the <c>sampler.bank</c> player and the <c>fx.gain</c>, <c>fx.filter</c> and
-/// <c>fx.delay</c> effects (see <see cref="SynthDemoSong"/>). Ids have the factory form
+/// <c>fx.delay</c> effects. Ids have the factory form
 /// <c>tttttttt-tttt-4000-8000-0000000000rr</c>: the first two groups name the instrument across
 /// releases, the last its revision.
 /// </summary>
@@ -51,7 +51,7 @@ public static class InstrumentCatalog
         /// <summary>Builds its factory presets.</summary>
         public Func<IEnumerable<Preset>>? BuildPresets { get; }
 
-        private string TargetTypeId => "user." + id.ToString("N");
+        internal string TargetTypeId => "user." + id.ToString("N");
 
         /// <summary>A new copy of its definition (same ids every time).</summary>
         public ModuleDefinition BuildDefinition()
@@ -197,7 +197,7 @@ public static class StoreModuleSources
 
     /// <summary>Every code-authored module with a panel.</summary>
     public static IReadOnlyList<Source> All { get; } = InstrumentCatalog.All.Where(e => e.BuildUi is not null)
-        .Select(e => new Source(e.Name, "user." + e.BuildDefinition().Id.ToString("N"), e.BuildUi!)).ToList();
+        .Select(e => new Source(e.Name, e.TargetTypeId, e.BuildUi!)).ToList();
 
     /// <summary>The code-authored panel for a target, or null.</summary>
     public static ModuleUiLayout? PanelFallback(string targetTypeId) =>

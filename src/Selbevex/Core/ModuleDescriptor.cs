@@ -66,7 +66,7 @@ public static partial class ModuleRegistry
     public static ModuleDescriptor? Find(ModuleInstance component, IEnumerable<ModuleDefinition>? definitions)
     {
         if (Find(component) is { } known) return known;
-        var definition = definitions?.FirstOrDefault(d => "user." + d.Id.ToString("N") == component.ModuleTypeId);
+        var definition = UserDefinition(component, definitions);
         return definition == null ? null : new ModuleDescriptor(component.ModuleTypeId, [], definition.CustomPorts);
     }
 
@@ -74,7 +74,9 @@ public static partial class ModuleRegistry
     public static string ControlLabel(ModuleInstance component, List<ModuleInstance> components, List<Wire> wires, IEnumerable<ModuleDefinition>? definitions)
     {
         if (!string.IsNullOrWhiteSpace(component.Name)) return component.Name;
-        var definition = definitions?.FirstOrDefault(d => "user." + d.Id.ToString("N") == component.ModuleTypeId);
-        return definition?.Name is { Length: > 0 } name ? name : component.ModuleTypeId;
+        return UserDefinition(component, definitions)?.Name is { Length: > 0 } name ? name : component.ModuleTypeId;
     }
+
+    private static ModuleDefinition? UserDefinition(ModuleInstance component, IEnumerable<ModuleDefinition>? definitions) =>
+        PresetPackMath.Classify(component.ModuleTypeId, out var id) == PresetPackTargetKind.Device ? definitions?.FirstOrDefault(d => d.Id == id) : null;
 }

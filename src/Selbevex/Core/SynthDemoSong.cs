@@ -3,18 +3,9 @@ using System.Buffers.Binary;
 namespace Selbevex.Core;
 
 /// <summary>
-/// The song shown at start: a synth channel and a sample channel over eight bars.
-/// The synth channel's instrument is a module device built from the "Demo Synth" definition in the
-/// song's palette. Its components, by module type id:
-/// <list type="bullet">
-/// <item><c>synth.osc</c>: oscillator; params wave (0 sine, 1 saw, 2 square, 3 triangle), detune (semitones), level.</item>
-/// <item><c>synth.filter</c>: low-pass; params cutoff (Hz), resonance (0..1); audio in on port "in".</item>
-/// <item><c>synth.env</c>: ADSR envelope per note; params attack, decay, release (seconds), sustain (0..1).</item>
-/// <item><c>synth.gain</c>: amplifier, the device's output; audio in on port "in", its gain scaled by port "gain".</item>
-/// </list>
-/// Wires: osc → filter.in → gain.in, env → gain.gain. The sample channel's instrument holds one
-/// <c>sampler.bank</c> component (param gain) with <see cref="PatternEditorKind.Sampler"/>: a note plays
-/// the wave-bank slot its pitch names.
+/// The song shown at start, over eight bars: a synth channel whose instrument is built from the "Demo Synth"
+/// definition in the song's palette (osc → filter "in" → gain "in", envelope → gain "gain"), and a sample channel
+/// whose <c>sampler.bank</c> instrument (<see cref="PatternEditorKind.Sampler"/>) plays the wave-bank slot a note's pitch names.
 /// </summary>
 public static class SynthDemoSong
 {
