@@ -83,18 +83,8 @@ public class PackageImages : PackageTable<PackageImage>
     public PackageImage? FindById(Guid id) => All.FirstOrDefault(i => i.Id == id);
 }
 
-/// <summary>An image lent by a package.</summary>
-public class PackageImage
-{
-    /// <summary>The asset id panels name.</summary>
-    public Guid Id { get; set; }
-
-    /// <summary>File name.</summary>
-    public string Name { get; set; } = "";
-
-    /// <summary>Image bytes.</summary>
-    public byte[] Bytes { get; set; } = Array.Empty<byte>();
-}
+/// <summary>An image lent by a package (the same fields as one a bundle carries).</summary>
+public class PackageImage : ModuleBundleImageAsset;
 
 /// <summary>Listen packages: opened for one session only, never installed.</summary>
 public class ListenSessions
@@ -113,17 +103,7 @@ public class ListenSessions
     /// <summary>Keeps only the listen packages <paramref name="song"/> plays.</summary>
     public void RetainFor(Song song)
     {
-        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        void Walk(IEnumerable<ChainDevice> chain)
-        {
-            foreach (var device in chain)
-            {
-                if (device.Ref is { } reference) used.Add(reference.ProductCode);
-                Walk(device.SubDevices);
-                foreach (var component in device.Components) Walk(component.Chain);
-            }
-        }
-        foreach (var channel in song.Channels) Walk(channel.Chain);
+        var used = SongModules.ReferencedDevices(song).Select(d => d.Ref!.ProductCode).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var flc in packages.Keys.Where(k => !used.Contains(k)).ToList()) packages.Remove(flc);
     }
 }
