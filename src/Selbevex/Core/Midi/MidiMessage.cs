@@ -3,9 +3,13 @@ namespace Selbevex.Core.Midi;
 /// <summary>What a parsed channel message does.</summary>
 public enum MidiMessageKind
 {
+    /// <summary>A key pressed.</summary>
     NoteOn,
+    /// <summary>A key released (or pressed at velocity 0).</summary>
     NoteOff,
+    /// <summary>A controller moved.</summary>
     Controller,
+    /// <summary>The pitch wheel moved.</summary>
     PitchBend,
 }
 
