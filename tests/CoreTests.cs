@@ -199,6 +199,13 @@ public class CoreTests
     }
 
     [Fact]
+    public void ComponentSlotsStayDistinctWhenANameLooksLikeARepeat()
+    {
+        var device = new ChainDevice { Components = { new() { Name = "Osc 2" }, new() { Name = "Osc" }, new() { Name = "Osc" } } };
+        Assert.Equal(new[] { "Osc 2", "Osc", "Osc 3" }, PresetMath.CaptureValues(device).Keys);
+    }
+
+    [Fact]
     public void RenderDebounceHoldsUntilQuietOrTheMaximumHold()
     {
         var debounce = new EditRenderDebounce<int, string>(400, 10000);

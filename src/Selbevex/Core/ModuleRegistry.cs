@@ -113,16 +113,17 @@ public static class InterfaceHash
 /// <summary>Preset targets and component slots.</summary>
 public static class PresetMath
 {
-    /// <summary>Component id → stable slot name: its name (else its type), with " 2", " 3"… for repeats in list order.</summary>
+    /// <summary>Component id → stable, distinct slot name: its name (else its type), with " 2", " 3"… for repeats in list order.</summary>
     public static Dictionary<Guid, string> ComponentSlots(List<ModuleInstance> components)
     {
         var slots = new Dictionary<Guid, string>();
-        var used = new Dictionary<string, int>(StringComparer.Ordinal);
+        var taken = new HashSet<string>(StringComparer.Ordinal);
         foreach (var component in components)
         {
             var name = string.IsNullOrWhiteSpace(component.Name) ? component.ModuleTypeId : component.Name;
-            int n = used[name] = used.GetValueOrDefault(name) + 1;
-            slots[component.Id] = n == 1 ? name : name + " " + n;
+            var slot = name;
+            for (int n = 2; !taken.Add(slot); n++) slot = name + " " + n;
+            slots[component.Id] = slot;
         }
         return slots;
     }
