@@ -73,7 +73,7 @@ internal interface ISequencerBlockHost
 internal readonly record struct IntroLayout(bool ShowsIntro, long IntroSongTicks);
 
 /// <summary>The arrangement, the program's main screen: a row per channel, time in bars, a block per clip.</summary>
-public sealed partial class SequencerView : ISequencerBlockHost
+public sealed partial class SequencerView : ISequencerBlockHost, IViewMenuContext
 {
     private const int HeaderWidth = 150, RulerHeight = 22, RowHeight = 58;
     private const float BarWidth = 96f;
@@ -135,8 +135,12 @@ public sealed partial class SequencerView : ISequencerBlockHost
         Window = new ModalWindowElement("Sequencer", content, closable: false, resizable: false, movable: false);
         Window.ElementTrait<PositionTrait>().Set(new TVVector(0, 0));
         root.AddChild(Window, "sequencer");
+        Window.SetMenu(MenuSections());
         input.AddKeyboardHook(new InputManager.KeyboardShortcut(Keys.Space), () => TogglePlayback());
     }
+
+    /// <summary>The sequencer's menu bar: File (songs) and Modules.</summary>
+    public List<GustUI.Models.MenuItemModel> MenuSections() => [FileSection(), ModulesSection()];
 
     /// <summary>Plays the song from <see cref="PlayFromBar"/>, or stops it; false when there is no song.</summary>
     public bool TogglePlayback()
