@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Selbevex.Audio.WavPack;
 using Selbevex.Core;
 
@@ -219,8 +220,9 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
             try
             {
                 using var wv = new WavPackDecoder(entry.PcmWv!);
-                var bytes = new byte[wv.SampleCount * 4];
-                (left, right) = Pcm.Split(bytes, wv.GetSamples(bytes, 0, wv.SampleCount));
+                var bytes = new byte[wv.SampleCount * 2 * wv.Channels];
+                var split = Legacy.WavPack.WavePackDecoder.GetAudioData(bytes[..(wv.GetSamples(bytes, 0, wv.SampleCount) * 2 * wv.Channels)], wv.Channels);
+                (left, right) = (MemoryMarshal.Cast<byte, short>(split.LeftBytes).ToArray(), MemoryMarshal.Cast<byte, short>(split.RightBytes).ToArray());
             }
             catch (Exception ex)
             {
