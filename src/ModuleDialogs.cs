@@ -169,6 +169,8 @@ public static class ModuleAboutModal
             "not-installed" => "Refused: its store package is not installed here (that needs a selbevex central account). ",
             "withdrawn" => "Refused: its author withdrew every version. ",
             "not-a-module" => "Refused: this store product is a pack, not a module. ",
+            "version-not-installed" => "Refused: the installed package does not list this version. ",
+            "no-permissions" => "Refused: the installed package does not say what this version's licence permits. ",
             "graph-closed" => "Refused: its author keeps its graph closed. ",
             "panel-locked" => "Refused: its author locked its panel. ",
             "embed-not-allowed" => "Refused: its licence does not allow embedding it. ",

@@ -80,6 +80,12 @@ public class ModuleTests
 
         voice.Origin.OpenedByAuthor = true;
         Assert.Null(ModuleBundleExport.Write(pad, song, 1).Error);
+
+        // Only opening the package under the author grant sets the flag: a file neither keeps nor gives it.
+        var json = SongSerializer.SerializeDefinition(voice);
+        Assert.DoesNotContain("OpenedByAuthor", json);
+        song.ModuleDefinitions[1] = SongSerializer.DeserializeDefinition(json.Replace("\"Origin\":{", "\"Origin\":{\"OpenedByAuthor\":true,"));
+        Assert.Contains("licence does not allow exporting", ModuleBundleExport.Write(pad, song, 1).Error!.Message);
     }
 
     [Fact]
@@ -183,25 +189,26 @@ public class ModuleTests
     }
 
     [Fact]
-    public void StoreModulesStayBehindSignIn()
+    public void StoreModulesStayBehindSignInAndTheIndexRowGrantsOnlyItsVersionsPermissions()
     {
         var installed = InstalledModules.Current;
-        var refused = Assert.Throws<InvalidOperationException>(() => installed.Install(new byte[64]));
-        Assert.StartsWith("Sign in to selbevex central first", refused.Message);
-        Assert.Empty(installed.Entries);
-
-        var stored = new ChainDevice { Ref = new ModuleRef { ProductCode = "ABCD", Version = 1 } };
-        Assert.False(ModuleGate.For(stored).CanUse);
         Assert.True(ModuleGate.For(new ChainDevice()).CanEmbed);
 
-        // A package installed before a sign-out stays closed until the account signs in again.
+        // A row written by hand: its author grant opens nothing until the package itself opens under it; a version
+        // the row lacks, or one without permissions, is refused whatever the song's reference says.
         var index = InstalledModuleIndex.Parse(null);
-        index.Upsert(new InstalledModuleEntry { Flc = "ABCD", Name = "Pads", Versions = { new SealedVersion { N = 1 } } });
+        index.Upsert(new InstalledModuleEntry { Flc = "ABCD", Name = "Pads", Grant = ModuleGrant.MachinisticAuthor,
+            Versions = { new SealedVersion { N = 1, Permissions = new ModulePermissions { OpenGraph = false } }, new SealedVersion { N = 2 } } });
         DesktopStore.Set(InstalledModules.IndexSettingKey, index.Serialize());
         ServiceHost.CacheFor("selbevex-central").PutBlob(InstalledModules.BlobKey("ABCD"), new byte[64], sensitive: true);
         installed.Reload();
-        Assert.True(ModuleGate.For(stored).CanUse);
-        Assert.False(installed.TryMaterialize(stored, out var reason));
+        ModuleAccessDecision Gate(int version) => ModuleGate.For(new ChainDevice { Ref = new ModuleRef { ProductCode = "ABCD", Version = version, Permissions = ModulePermissions.Open } });
+        Assert.Equal(new ModuleAccessDecision(true, false, true, true, ""), Gate(1));
+        Assert.Equal((false, "no-permissions"), (Gate(2).CanUse, Gate(2).Reason));
+        Assert.Equal((false, "version-not-installed"), (Gate(3).CanUse, Gate(3).Reason));
+
+        // The package stays closed until the account signs in again.
+        Assert.False(installed.TryMaterialize(new ChainDevice { Ref = new ModuleRef { ProductCode = "ABCD", Version = 1 } }, out var reason));
         Assert.StartsWith("Sign in to selbevex central first", reason);
         Assert.True(installed.Uninstall("ABCD") && installed.WasRemovedOnPurpose("ABCD"));
         Assert.Empty(ServiceHost.CacheFor("selbevex-central").GetBlob(InstalledModules.BlobKey("ABCD"))!);

@@ -139,8 +139,8 @@ public record ModuleRef
     /// <summary>How the device follows newer versions.</summary>
     public ModulePinPolicy PinPolicy { get; init; }
 
-    /// <summary>What the version's licence permits.</summary>
-    public ModulePermissions Permissions { get; init; } = ModulePermissions.Open;
+    /// <summary>What the version's licence permits, as the installed index lists it; null when it does not say.</summary>
+    public ModulePermissions? Permissions { get; init; }
 
     /// <summary>The version a song-open prompt last offered; 0 = none.</summary>
     public int UpdatePromptedVersion { get; init; }

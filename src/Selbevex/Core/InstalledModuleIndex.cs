@@ -69,7 +69,7 @@ public class InstalledModuleEntry
     public ModuleRef ToRef(int version, ModulePinPolicy policy) => new()
     {
         ProductCode = Flc, Name = Name, AuthorName = AuthorName, ModuleId = ModuleId, Version = version, PinPolicy = policy,
-        Permissions = FindVersion(version)?.Permissions ?? ModulePermissions.Open,
+        Permissions = FindVersion(version)?.Permissions,
     };
 
     /// <summary>

@@ -49,7 +49,9 @@ public class ModuleOrigin
     /// <summary>The store version it was published as.</summary>
     public ModuleRef? PublishedAs { get; set; }
 
-    /// <summary>True when its author opened it for editing.</summary>
+    /// <summary>True when its author opened it for editing: set only when the package opens under the author grant,
+    /// never read from or written to a file.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public bool OpenedByAuthor { get; set; }
 }
 

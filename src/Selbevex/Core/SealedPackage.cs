@@ -220,8 +220,8 @@ public class SealedVersion
     /// <summary>Hash of its public interface (see <see cref="Core.InterfaceHash"/>).</summary>
     public string? InterfaceHash { get; set; }
 
-    /// <summary>What its licence permits.</summary>
-    public ModulePermissions Permissions { get; set; } = ModulePermissions.Open;
+    /// <summary>What its licence permits; null when the header does not say, which permits nothing.</summary>
+    public ModulePermissions? Permissions { get; set; }
 }
 
 /// <summary>A decrypted module body: a zip of <c>bundle.json</c> (the versions) and <c>assets/&lt;sha256&gt;</c>.</summary>
