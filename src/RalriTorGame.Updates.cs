@@ -9,12 +9,23 @@ public partial class RalriTorGame
     private Task<IReadOnlyList<ModuleSync.ModuleJob>>? moduleSync;
     private Song? linkAsked;
 
-    /// <summary>Shows the toasts, settles the installed products as the baseline, then starts a store sync.</summary>
+    /// <summary>Shows the toasts, settles the installed products as the baseline, then starts a store sync and the pack loader.</summary>
     private void StartModuleUpdates()
     {
         root.AddChild(new ToastView { Depth = 10 }, "toasts");
         ModuleUpdateCheck.BaselineInstalled();
         moduleSync = new ModuleSync().RunAsync();
+        _ = LoadLicensedPacksAsync();
+    }
+
+    /// <summary>Asks the central service for its state, then loads the packs the user holds a licence for while it is reachable.</summary>
+    private static async Task LoadLicensedPacksAsync()
+    {
+        if (Selbevex.Services.Providers.SelbevexCentral.PackLicensing.Central is not { } central) return;
+        await central.ConnectAsync();
+        Console.WriteLine($"[packs] selbevex central is {central.State}: "
+            + (central.State == Selbevex.Services.ServiceConnectionState.Reachable ? "loading the licensed packs" : "no licensed pack loads"));
+        await SongRepository.EnsureLicensedPacksAsync();
     }
 
     /// <summary>Hands a finished sync to the update check, runs its deferred live apply, and asks about a newly current song.</summary>
