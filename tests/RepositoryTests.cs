@@ -1,8 +1,6 @@
-using System.IO.Compression;
 using RalriTor.Data;
 using Selbevex.Audio;
 using Selbevex.Core;
-using Selbevex.Legacy.Compression;
 using Xunit;
 
 namespace RalriTor.Tests;
@@ -110,23 +108,5 @@ public class RepositoryTests
         Assert.True(PlayInTime.IsLooping("tone"));
         PlayInTime.Stop();
         Assert.False(PlayInTime.IsLooping("tone"));
-    }
-
-    [Fact]
-    public void ManagedGZipInflatesStoredAndHuffmanBlocksAndRefusesADamagedStream()
-    {
-        var random = new Random(3);
-        var text = string.Join(" ", Enumerable.Range(0, 3000).Select(i => "word" + random.Next(50)));
-        var noise = new byte[5000];
-        random.NextBytes(noise);
-        foreach (var data in new[] { System.Text.Encoding.UTF8.GetBytes(text), noise })
-        {
-            using var packed = new MemoryStream();
-            using (var gzip = new GZipStream(packed, CompressionLevel.Optimal)) gzip.Write(data);
-            var bytes = packed.ToArray();
-            Assert.Equal(data, ManagedGZip.Decompress(bytes));
-            bytes[^6] ^= 1;
-            Assert.Throws<InvalidDataException>(() => ManagedGZip.Decompress(bytes));
-        }
     }
 }

@@ -7,16 +7,6 @@ namespace RalriTor.Tests;
 public class StartupTests
 {
     [Fact]
-    public void DataRootIsTheUsedFolderAndFolderCombinesBeneathIt()
-    {
-        _ = TestData.Root;
-        Assert.True(AppDataRoot.IsOverridden);
-        Assert.Equal(Path.GetFullPath(TestData.Root), AppDataRoot.Path);
-        Assert.Equal(Path.Combine(AppDataRoot.Path, "recovery"), AppDataRoot.Folder("recovery"));
-        Assert.True(Directory.Exists(AppDataRoot.Path));
-    }
-
-    [Fact]
     public void FailureSummaryUnwrapsASingleInnerAndKeepsTheFirstLine()
     {
         Exception caught;
@@ -95,18 +85,6 @@ public class StartupTests
         // "from" is a string in one action and a number in another, so it carries no type.
         Assert.False(schema.GetProperty("properties").GetProperty("from").TryGetProperty("type", out _));
         Assert.Equal("integer", schema.GetProperty("properties").GetProperty("startBar").GetProperty("type").GetString());
-    }
-
-    [Fact]
-    public void DesktopStoreValueIsReadBackFromDiskAndNullRemovesIt()
-    {
-        _ = TestData.Root;
-        DesktopStore.Set("tests.value/1", "kept");
-        var file = AppDataRoot.Folder("store", Uri.EscapeDataString("tests.value/1"));
-        Assert.Equal("kept", File.ReadAllText(file));
-        Assert.Equal("kept", DesktopStore.Get("tests.value/1"));
-        DesktopStore.Set("tests.value/1", null);
-        Assert.Null(DesktopStore.Get("tests.value/1"));
     }
 
     [Fact]

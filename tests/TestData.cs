@@ -1,4 +1,6 @@
+using Microsoft.Xna.Framework;
 using RalriTor.Data;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -18,4 +20,22 @@ public static class TestData
         Directory.CreateDirectory(dir);
         return dir;
     }
+}
+
+/// <summary>One game and device for the whole run: MonoGame makes its device on one thread only.</summary>
+[CollectionDefinition("graphics")]
+public sealed class GraphicsCollection : ICollectionFixture<GraphicsFixture> { }
+
+public sealed class GraphicsFixture : IDisposable
+{
+    public Game Game { get; } = new Game();
+
+    public GraphicsFixture()
+    {
+        _ = new GraphicsDeviceManager(Game) { PreferredBackBufferWidth = 320, PreferredBackBufferHeight = 200 };
+        Game.RunOneFrame();
+    }
+
+    // Only the device goes: disposing a Game shuts MonoGame's sound system for the rest of the run.
+    public void Dispose() => Game.GraphicsDevice.Dispose();
 }

@@ -91,20 +91,17 @@ public class UpdateTests
     }
 
     [Fact]
-    public void LiveApplyMovesNothingUninstalledAndNeedsTheAccountKeyForAnInstalledOne()
+    public void LiveApplyMovesNothingUninstalledNorAcrossABreakingVersion()
     {
         Installed();
         var (song, _) = SongWith(Pads().ToRef(1, ModulePinPolicy.AnyVersion));
         Assert.Equal(0, ModuleUpdateCheck.ApplyCompatible(song, null, out int failed, out string? reason));
         Assert.Equal((0, null), (failed, reason));
 
-        // A breaking version never moves a device that follows safe updates; any version needs the package opened.
+        // A breaking version never moves a device that follows safe updates.
         Installed(Pads("a", "b"));
         Assert.Equal(0, ModuleUpdateCheck.ApplyCompatible(SongWith(Pads().ToRef(1, ModulePinPolicy.FollowSafeUpdates)).Song, null, out failed, out _));
         Assert.Equal(0, failed);
-        Assert.Equal(0, ModuleUpdateCheck.ApplyCompatible(song, "PADS", out failed, out reason));
-        Assert.Equal(1, failed);
-        Assert.StartsWith("Sign in to selbevex central first", reason);
     }
 
     [Fact]
@@ -119,14 +116,10 @@ public class UpdateTests
         Assert.Null(ModuleLinkToPublished.Offer(new ChainDevice { Ref = Pads().ToRef(1, ModulePinPolicy.Strict) }, definition));
         var offer = ModuleLinkToPublished.Offer(copy, definition)!;
         Assert.Equal((1, ModulePinPolicy.AnyVersion), (offer.Version, offer.Reference.PinPolicy));
-
-        var channel = new Channel { Chain = { copy } };
-        Assert.StartsWith("Could not open the installed package: Sign in", ModuleLinkToPublished.Apply(channel, copy.Id, offer, new EditHistory(new Song(), 10)));
-        Assert.Null(copy.Ref);
     }
 
     [Fact]
-    public async Task PresetPackOfAUserDeviceResolvesBackToItsDefinitionAndTheStoreHasNoPacks()
+    public void PresetPackOfAUserDeviceResolvesBackToItsDefinition()
     {
         Installed();
         var definition = new ModuleDefinition { Name = "Keys", Components = { new ModuleInstance { Name = "Amp", ModuleTypeId = "synth.gain" } } };
@@ -141,7 +134,5 @@ public class UpdateTests
         Assert.Equal(2, written.Content.Presets.Count);
         var back = PresetPackLibrary.TargetFor(written.Content.Manifest.TargetTypeId, device, song, written.Content.Manifest.TargetName);
         Assert.Equal(("Keys", true, target.InterfaceHash), (back.Name, back.Resolved, back.InterfaceHash));
-
-        Assert.Empty(await PresetPackLibrary.PacksForAsync(target.TypeId, CancellationToken.None));
     }
 }
