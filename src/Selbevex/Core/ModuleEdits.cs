@@ -78,17 +78,12 @@ public class SetModulePinPolicyEdit(Guid channelId, Guid deviceId, ModulePinPoli
 /// Replaces a device's graph with the published one and links it (one undo step): components,
 /// wires, sub-devices, ports, kind and pattern editor come from the published version, the link
 /// from <c>reference</c>, and the knob values are kept in <see cref="ChainDevice.RefState"/>.
-/// The id <c>remap</c> (old component → new one) is for the channel's automation lanes, which
-/// this song model does not hold yet.
 /// </summary>
 public class LinkDeviceToPublishedEdit(Guid channelId, Guid deviceId, ModuleRef reference, List<ModuleInstance> components,
     List<Wire> wires, List<ChainDevice> subDevices, List<PortDescriptor> customPorts, ChainDeviceKind kind,
     PatternEditorKind? patternEditor, Dictionary<string, Dictionary<string, float>> knobValues, Dictionary<Guid, Guid> remap) : IEdit
 {
     private DeviceState before;
-
-    /// <summary>Old component id → the published graph's component of the same slot.</summary>
-    public IReadOnlyDictionary<Guid, Guid> Remap => remap;
 
     /// <inheritdoc/>
     public string Description => $"link to {reference.Name}";

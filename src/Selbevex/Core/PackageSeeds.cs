@@ -94,9 +94,6 @@ public class ListenSessions
     /// <summary>The session's listen packages.</summary>
     public static ListenSessions Current { get; } = new();
 
-    /// <summary>Holds an opened listen package for this session.</summary>
-    public void Hold(OpenedSealedPackage package) => packages[package.Header.Flc] = package;
-
     /// <summary>Drops every listen package (on an account change).</summary>
     public void Clear() => packages.Clear();
 
