@@ -144,7 +144,8 @@ public static class SongAudioBridge
     {
         lock (gate)
         {
-            int first = spans.FindIndex(s => streamFrame >= s.StreamFrame && streamFrame < s.StreamFrame + s.Frames);
+            // At the end of the queued stream (where HeardStreamFrameAt clamps) the last span still holds the position.
+            int first = streamFrame >= streamFrames ? spans.Count - 1 : spans.FindIndex(s => streamFrame >= s.StreamFrame && streamFrame < s.StreamFrame + s.Frames);
             if (first < 0) return 0;
             int count = Math.Min(Math.Min(max, into.Length), spans.Count - first);
             spans.CopyTo(first, into, 0, count);

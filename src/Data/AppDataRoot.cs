@@ -24,7 +24,7 @@ public static class AppDataRoot
 
     /// <summary>The root used when no override is set.</summary>
     public static string Default => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ralritor");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ralritor");
 
     /// <summary>True once this process has been given its own root.</summary>
     public static bool IsOverridden => overridden != null;
