@@ -378,7 +378,8 @@ public class WavePickerView : IViewMenuContext
             // so nothing needs undoing.
             if (draft.Decode.IsFaulted || draft.Decode.IsCanceled) {
                 var failure = draft.Decode.Exception?.GetBaseException();
-                Toasts.Keep("Could not import \"" + draft.Name + "\": " + (failure?.Message ?? "it was cancelled"),
+                if (failure != null) Console.WriteLine("[wavepicker] import of \"" + draft.Name + "\" failed: " + FailureSummary.Describe(failure));
+                Toasts.Keep("Could not import \"" + draft.Name + "\": " + (failure != null ? FailureSummary.UserMessage(failure) : "it was cancelled"),
                     ToastKind.Problem);
                 continue;
             }

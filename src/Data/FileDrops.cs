@@ -146,10 +146,10 @@ public static class FileDrops
             catch (Exception ex)
             {
                 // One bad file must not poison the batch.
-                Console.WriteLine($"[drop] {dropped.Name}: {ex}");
+                Console.WriteLine($"[drop] {dropped.Name}: {FailureSummary.Describe(ex)}");
                 // The toast is kept, not transient, so the user sees which file failed even when
                 // the batch held others.
-                Toasts.Keep("Could not use \"" + dropped.Name + "\": " + ex.Message, ToastKind.Problem);
+                Toasts.Keep("Could not use \"" + dropped.Name + "\": " + FailureSummary.UserMessage(ex), ToastKind.Problem);
                 continue;
             }
             Console.WriteLine($"[drop] {dropped.Name} at {(dropped.Point is { } at ? $"{(int)at.X},{(int)at.Y}" : "no point")} -> {walk?.ActiveTitle ?? "no window"}: {outcome}");
@@ -201,8 +201,8 @@ public static class FileDrops
         try { return drop.Bytes; }
         catch (Exception ex)
         {
-            System.Console.WriteLine("[drop] read failed: " + ex.Message);
-            Toasts.Keep("Could not read \"" + drop.Name + "\": " + ex.Message, ToastKind.Problem);
+            System.Console.WriteLine("[drop] read failed: " + FailureSummary.Describe(ex));
+            Toasts.Keep("Could not read \"" + drop.Name + "\": " + FailureSummary.UserMessage(ex), ToastKind.Problem);
             return null;
         }
     }

@@ -67,8 +67,8 @@ public static class SaveFilePicker
         }
         catch (Exception ex)
         {
-            Console.WriteLine("[filesave] save failed: " + ex.Message);
-            return SaveOutcome.Failed_(ex.Message);
+            Console.WriteLine("[filesave] save failed: " + FailureSummary.Describe(ex));
+            return SaveOutcome.Failed_(FailureSummary.UserMessage(ex));
         }
         // Reached only when no path was chosen; any exception, including one from the dialog,
         // becomes a failure instead.
