@@ -53,6 +53,7 @@ public partial class RalriTorGame : Game
         root = new WindowElement();
         StaticResources.Initialize(GraphicsDevice, root, input, new GustUI.Theme.ThemeColors());
         LiveSequencer = new SequencerView(root, input, SequencerModel.Current());
+        LiveSequencer.AttachFileCommands();
         welcome = new WelcomeView();
         root.AddChild(welcome, "welcome");
         // Desktop has no page client: the roll comes from the cache and the service, the sheets

@@ -2,8 +2,9 @@ using Selbevex.Services;
 
 namespace RalriTor.Data;
 
-/// <summary>The registry identity of files dropped on the window (see <see cref="DroppedFileWaveSource"/>).</summary>
-public sealed class DroppedFileService : ServiceBase
+/// <summary>The registry identity of files dropped on the window (see <see cref="DroppedFileWaveSource"/>); it imports
+/// dropped project files as songs.</summary>
+public sealed class DroppedFileService : ServiceBase, ISongImporter
 {
     /// <inheritdoc/>
     public override string Id => "dropped-file";
@@ -16,6 +17,9 @@ public sealed class DroppedFileService : ServiceBase
 
     /// <inheritdoc/>
     public override ServiceCapabilities Capabilities => ServiceCapabilities.WaveSource;
+
+    /// <summary>Project files open as songs.</summary>
+    public IEnumerable<string> ImportExtensions => new[] { AtomicFile.ProjectExtension };
 
     /// <summary>Local files need no connection.</summary>
     public override Task ConnectAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;

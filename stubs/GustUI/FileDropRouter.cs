@@ -23,6 +23,8 @@ public class DroppedFileEventArgs
 
     /// <summary>The file name.</summary>
     public string Name { get; }
+    /// <summary>The dropped file's path; null when only bytes were dropped.</summary>
+    public string Path => path;
     /// <summary>The bytes, read from the path on first use (which may throw).</summary>
     public byte[] Bytes => bytes ??= File.ReadAllBytes(path);
     internal Vector2? Point { get; }
