@@ -81,7 +81,7 @@ public partial class RalriTorGame : Game
             // Builds the demo song and seeds the factory content on this thread; no request is made.
             SongRepository.EnsureLoading(http);
             Console.WriteLine($"[song] state {SongRepository.State}: {SongRepository.StatusText}");
-            RestoreRecoveryCopy();
+            OfferRecoveryCopy();
         }
         if (welcome != null && SongRepository.State == SongRepository.LoadState.Ready)
         {
@@ -106,21 +106,34 @@ public partial class RalriTorGame : Game
         base.Update(gameTime);
     }
 
-    /// <summary>A recovery copy left by a crash is restored as the current song, unsaved, so the
-    /// next autosave keeps it until it is saved.</summary>
-    private static void RestoreRecoveryCopy()
+    /// <summary>A recovery copy left by a crash is offered in a kept toast: Restore makes it the current song, Discard
+    /// removes it.</summary>
+    private static void OfferRecoveryCopy()
     {
-        if (AutosaveRecovery.Pending() is not { } info || AutosaveRecovery.ReadBytes() is not { } bytes) return;
+        if (AutosaveRecovery.Pending() is not { } info) return;
+        string when = DateTime.TryParse(info.SavedAtUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var at)
+            ? at.ToLocalTime().ToString("MMM d HH:mm") : "unsaved";
+        Toasts.Action($"Recover \"{info.Name}\", {when}?", "Restore", () => RestoreRecoveryCopy(info), ToastKind.Warning)!
+            .Second = ("Discard", () => { AutosaveRecovery.Clear(); Console.WriteLine("[recovery] discarded the recovery copy"); });
+    }
+
+    /// <summary>Restores the recovery copy as the current song, unsaved, so the next autosave keeps it until it is saved;
+    /// a save goes to the project file it came from.</summary>
+    private static void RestoreRecoveryCopy(AutosaveRecovery.Info info)
+    {
+        if (AutosaveRecovery.ReadBytes() is not { } bytes) return;
         try
         {
             using var stream = new System.IO.MemoryStream(bytes);
             SongRepository.SwitchToSong(Selbevex.Core.SongSerializer.Read(stream));
             SongRepository.MarkSongDirty();
+            SongRepository.CurrentProjectPath = info.ProjectPath;
             Console.WriteLine($"[recovery] restored \"{info.Name}\" (saved {info.SavedAtUtc}, from \"{info.ProjectPath}\")");
         }
         catch (Exception ex)
         {
-            Console.WriteLine($"[recovery] the recovery copy could not be read: {ex.Message}");
+            Console.WriteLine($"[recovery] the recovery copy could not be read: {FailureSummary.Describe(ex)}");
+            Toasts.Keep("Could not restore \"" + info.Name + "\": " + FailureSummary.UserMessage(ex), ToastKind.Problem);
         }
     }
 

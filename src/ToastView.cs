@@ -31,9 +31,10 @@ public class ToastView : Element
                 y -= Row + 6;
                 FilledRectangleElement row = new((int)(size.X - Width - 10), (int)y, Width, Row,
                     new TVFillSolidColor(() => kind == ToastKind.Problem ? new Color(120, 44, 44) : StaticResources.Theme.SurfaceHeader), 0) { SwallowsPointer = true };
-                row.AddChild(Label(TextElement.Ellipsise(message, Width - (toast is null ? 20 : 180), StaticResources.Theme.UiFontSecondary), 10), "text");
+                row.AddChild(Label(TextElement.Ellipsise(message, Width - (toast is null ? 20 : toast.Second is null ? 180 : 310), StaticResources.Theme.UiFontSecondary), 10), "text");
                 if (toast is not null)
                 {
+                    if (toast.Second is { } second) row.AddChild(Button(second.Label, Width - 286, 124, () => { second.Run(); toast.Dismiss(); }), "second");
                     if (toast.ActionLabel is { } action) row.AddChild(Button(action, Width - 156, 124, toast.Act), "action");
                     row.AddChild(Button("×", Width - 26, 22, toast.Dismiss), "close");
                 }

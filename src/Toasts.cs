@@ -79,6 +79,9 @@ public sealed class Toast(string message, ToastKind kind, string? actionLabel, A
     /// <summary>The action button's label; null for none.</summary>
     public string? ActionLabel => actionLabel;
 
+    /// <summary>A second button beside the action: its label and what it runs before the toast is dismissed; null for none.</summary>
+    public (string Label, Action Run)? Second { get; set; }
+
     /// <summary>Run once when the toast is dismissed.</summary>
     public Action? OnDismissed { get; set; }
 
