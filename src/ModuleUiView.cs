@@ -34,7 +34,7 @@ namespace RalriTor
     /// panel and the Studio see the same values and edits live; any number may
     /// be open, and the device panel / presets / Studio stay usable.
     /// </summary>
-    public class ModuleUiView : IViewMenuContext
+    public partial class ModuleUiView : IViewMenuContext
     {
         /// <summary>Space above the stage inside the panel.</summary>
         private static int HeaderHeight => 0;
@@ -1433,15 +1433,7 @@ namespace RalriTor
         {
             var presets = new System.Collections.Generic.List<GustUI.Models.MenuItemModel>();
             if (device != null)
-                foreach (var preset in PresetLibrary.PresetsFor(PresetMath.ResolveTargetTypeId(device)))
-                {
-                    var captured = preset;
-                    presets.Add(new GustUI.Models.MenuItemModel
-                    {
-                        Text = string.IsNullOrWhiteSpace(preset.Name) ? "(unnamed)" : preset.Name,
-                        Action = _ => ApplyPresetFromMenu(captured),
-                    });
-                }
+                presets.AddRange(PresetMenuItems());
             if (presets.Count == 0)
                 presets.Add(new GustUI.Models.MenuItemModel { Text = "(none saved yet)", Enabled = false });
             presets.Add(new GustUI.Models.MenuItemModel
@@ -1449,6 +1441,7 @@ namespace RalriTor
                 Text = "Save current as...", Icon = UIFont.Icon(UIFont.Symbol.SaveDisk),
                 Action = _ => DevicePresets.OpenSaveDialog(window, song, device, RefreshMenu, this),
             });
+            presets.Add(ExportPresetPackItem());
 
             return new System.Collections.Generic.List<GustUI.Models.MenuItemModel>
             {
@@ -1463,6 +1456,8 @@ namespace RalriTor
                             Action = _ => game.OpenModuleUiEditor(ChannelId, DeviceId),
                             Enabled = ModuleGate.For(device).CanEditPanel,
                         },
+                        LibraryMenuItem(),
+                        ExportMenuItem(),
                         new GustUI.Models.MenuItemModel { Text = "", Icon = null },
                         PreferencesModal.MenuItem(window, game),
                         new GustUI.Models.MenuItemModel

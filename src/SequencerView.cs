@@ -187,6 +187,7 @@ public sealed partial class SequencerView : ISequencerBlockHost, IViewMenuContex
         playhead.ElementTrait<PositionTrait>().Set(new TVVector(at, 0));
         playhead.ElementTrait<SizeTrait>().Set(new TVVector(SongAudioBridge.IsPlaying ? 2 : 0, bodySize.Y));
         fromMarker.ElementTrait<PositionTrait>().Set(new TVVector(PlayFromBar * BarWidth - scrollX, 0));
+        RefreshModulesMenu();
     }
 
     /// <summary>Binds every block in view to a pool slot, parking and detaching the slots left over.</summary>

@@ -54,7 +54,7 @@ public static class SynthDemoSong
         var gain = new ModuleInstance { Name = "Amp", ModuleTypeId = "synth.gain", Params = { ["gain"] = 0.7f } };
         return new ChainDevice
         {
-            Name = "Demo Synth", Kind = ChainDeviceKind.Instrument, MaxVoices = 8, SourceDefinitionId = Guid.NewGuid(),
+            Name = "Demo Synth", Kind = ChainDeviceKind.Instrument, MaxVoices = 8, SourceDefinitionId = new Guid("f0c7de30-0001-4000-8000-000000000001"),
             Components = { osc, filter, env, gain },
             Wires =
             {
