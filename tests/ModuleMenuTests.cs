@@ -1,0 +1,144 @@
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using GustUI.Elements;
+using GustUI.Managers;
+using GustUI.Models;
+using GustUI.Resources;
+using GustUI.Traits;
+using GustUI.TraitValues;
+using RalriTor.Data;
+using Selbevex.Core;
+using Xunit;
+
+namespace RalriTor.Tests;
+
+/// <summary>The sequencer's Modules menu and the module panel's File and Presets menus, chosen as a user does.</summary>
+public class ModuleMenuTests
+{
+    private static RalriTorGame? game;
+    private readonly WindowElement root = new();
+    private readonly SequencerModel model = new();
+    private readonly SequencerView sequencer;
+    private readonly Song song;
+    private readonly Channel synth;
+
+    public ModuleMenuTests()
+    {
+        _ = TestData.Root;
+        var input = new InputManager();
+        root.ElementTrait<SizeTrait>().Set(new TVVector(1280, 760));
+        typeof(StaticResources).GetProperty(nameof(StaticResources.InputManager))!.SetValue(null, input);
+        typeof(StaticResources).GetProperty(nameof(StaticResources.RootWindow))!.SetValue(null, root);
+        SongRepository.EnsureLoading(new HttpClient());
+        SongRepository.SwitchToSong(SynthDemoSong.Build());
+        song = SongRepository.Song!;
+        synth = song.Channels[0];
+        sequencer = new SequencerView(root, input, model);
+        game ??= (RalriTorGame)RuntimeHelpers.GetUninitializedObject(typeof(RalriTorGame));
+    }
+
+    /// <summary>Chooses the item along <paramref name="path"/>, e.g. Modules, Add to channel, Filter.</summary>
+    private static void Choose(List<MenuItemModel> menu, params string[] path)
+    {
+        MenuItemModel item = null!;
+        foreach (var text in path) (item, menu) = (menu.Single(i => i.Text == text), menu.Single(i => i.Text == text).SubItems);
+        Assert.True(item.Enabled);
+        item.Action(item);
+    }
+
+    private void SelectSynthClip()
+    {
+        model.Select(synth.Clips[0]);
+        sequencer.Update(0.05);
+    }
+
+    private ModuleUiView Panel(int device) => new(root, game!, synth.Id, synth.Chain[device].Id);
+
+    [Fact]
+    public void AddToChannelPutsAnEffectAfterTheInstrumentAndAnInstrumentInItsPlaceEachAsOneUndoableStep()
+    {
+        var demo = synth.Chain[0];
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Filter");
+        Assert.Equal("Select a clip first: the module goes on its channel", StatusBar.Text);
+        Assert.Equal(new[] { demo }, synth.Chain);
+
+        SelectSynthClip();
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Filter");
+        Assert.Equal((demo, "Filter", ChainDeviceKind.Effect), (synth.Chain[0], synth.Chain[1].Name, synth.Chain[1].Kind));
+        Assert.Contains(song.ModuleDefinitions, d => d.Id == synth.Chain[1].SourceDefinitionId);
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Square Bass");
+        Assert.Equal(new[] { "Square Bass", "Filter" }, synth.Chain.Select(d => d.Name));
+
+        var history = SongRepository.GetOrCreateHistory(song);
+        history.Undo();
+        Assert.Equal(new[] { "Demo Synth", "Filter" }, synth.Chain.Select(d => d.Name));
+        history.Undo();
+        Assert.Equal(new[] { demo }, synth.Chain);
+        Assert.DoesNotContain(song.ModuleDefinitions, d => d.Name == "Filter");
+    }
+
+    [Fact]
+    public void TheSynthSavedToMyModulesAndExportedImportsUnderAddToChannelWhileATextFileIsRefused()
+    {
+        var id = synth.Chain[0].SourceDefinitionId!.Value;
+        var folder = TestData.NewFolder("modules");
+        var (bundle, text) = (Path.Combine(folder, "synth.ezmodsrc"), Path.Combine(folder, "notes.txt"));
+        File.WriteAllText(text, "not a module");
+        var panel = Panel(0);
+        Choose(panel.MenuSections(), "File", "Save to My Modules");
+        Assert.True(ModuleLibrary.InLibrary(id));
+        SaveFilePicker.Queue(bundle);
+        Choose(panel.MenuSections(), "File", "Export module...");
+        Choose(panel.MenuSections(), "File", "Remove from My Modules");
+        panel.Close();
+        Assert.False(ModuleLibrary.InLibrary(id));
+
+        FilePicker.Queue(text);
+        Choose(sequencer.MenuSections(), "Modules", "Import module...");
+        Assert.StartsWith("Could not import \"notes.txt\"", StatusBar.Text);
+        FilePicker.Queue(bundle);
+        Choose(sequencer.MenuSections(), "Modules", "Import module...");
+        Assert.StartsWith("Imported \"Demo Synth\"", StatusBar.Text);
+        Assert.Contains(sequencer.MenuSections()[1].SubItems[0].SubItems, i => i.Text == "Demo Synth");
+        ModuleLibrary.RemoveFromLibrary(id);
+    }
+
+    [Fact]
+    public void InstallPackageIsRefusedWithoutAnAccountKey()
+    {
+        var package = Path.Combine(TestData.NewFolder("package"), "any.ezmod");
+        File.WriteAllBytes(package, new byte[] { 1, 2, 3 });
+        FilePicker.Queue(package);
+        Choose(sequencer.MenuSections(), "Modules", "Install package...");
+        Assert.Contains("no account key is stored", StatusBar.Text);
+        Assert.Empty(InstalledModules.Current.Entries);
+    }
+
+    [Fact]
+    public void ThePresetsMenuListsADevicesPresetsAndExportsThemAsAPackButRefusesADeviceWithNone()
+    {
+        SelectSynthClip();
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Filter");
+        var filter = Panel(1);
+        Assert.Equal(new[] { "Muffled", "Resonant" }, filter.MenuSections()[1].SubItems.Take(2).Select(i => i.Text));
+        var pack = Path.Combine(TestData.NewFolder("pack"), "filter.ezmodsrc");
+        SaveFilePicker.Queue(pack);
+        Choose(filter.MenuSections(), "Presets", "Export preset pack...");
+        filter.Close();
+        using (var zip = ZipFile.OpenRead(pack)) Assert.Equal(2, zip.Entries.Count);
+
+        var demo = Panel(0);
+        Choose(demo.MenuSections(), "Presets", "Export preset pack...");
+        demo.Close();
+        Assert.Equal("Choose at least one preset for the pack.", StatusBar.Text);
+    }
+
+    [Fact]
+    public void APanelLayoutSavedForTheDemoSynthIsShownForTheNextRunsDemoSynth()
+    {
+        var target = PresetMath.ResolveTargetTypeId(synth.Chain[0]);
+        ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Kept", TargetTypeId = target, UserEdited = true });
+        Assert.Equal("Kept", ModuleUiLibrary.ShownLayoutFor(SynthDemoSong.Build().Channels[0].Chain[0])?.Name);
+        ModuleUiLibrary.Delete(target);
+    }
+}
