@@ -172,7 +172,7 @@ public sealed partial class SequencerView : ISequencerBlockHost, IViewMenuContex
             var shown = sequencerModel.Blocks.SelectMany(b => new[] { b.WaveSource, b.TailWaveSource }).OfType<WaveformSourceId>().ToHashSet();
             foreach (var gone in waves.Keys.Where(k => !shown.Contains(k)).ToList()) waves.Remove(gone);
         }
-        if (song != headerSong || song?.Channels.Count != headerCount) BuildRows(song);
+        if (changed || song != headerSong || song?.Channels.Count != headerCount) BuildRows(song);
         bool full = changed || size != laidOutSize || scrollY != laidOutScroll.Y || peaksVersion != SongRepository.PeaksCache.Version;
         if (full || scrollX != laidOutScroll.X) Relayout(!full);
         binder.UpdateClipDimming(dt);

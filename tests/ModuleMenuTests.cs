@@ -52,6 +52,8 @@ public class ModuleMenuTests
         sequencer.Update(0.05);
     }
 
+    private static IEnumerable<Element> Tree(Element e) => e.Children.SelectMany(Tree).Prepend(e);
+
     private ModuleUiView Panel(int device) => new(root, game!, synth.Id, synth.Chain[device].Id);
 
     [Fact]
@@ -68,6 +70,8 @@ public class ModuleMenuTests
         Assert.Contains(song.ModuleDefinitions, d => d.Id == synth.Chain[1].SourceDefinitionId);
         Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Square Bass");
         Assert.Equal(new[] { "Square Bass", "Filter" }, synth.Chain.Select(d => d.Name));
+        sequencer.Update(0.05);
+        Assert.Contains(Tree(sequencer.Window), e => e is TextElement t && t.ElementTrait<TextTrait>().Value()?.Text == "Square Bass");
 
         var history = SongRepository.GetOrCreateHistory(song);
         history.Undo();
