@@ -25,8 +25,8 @@ public class ModuleDescriptor(string typeId, List<ParamDesc> parameters, List<Po
     public List<PortDescriptor> Ports { get; } =
         parameters.Select(p => new PortDescriptor(p.Id, p.Name, PortDirection.Input, PortKind.Control)).Concat(ports).ToList();
 
-    /// <summary>The editor drawn for a component of this type; none of these types has one.</summary>
-    public UiElementKind? EditorKind => null;
+    /// <summary>The editor drawn for a component of this type (the LFO's curve); null for none.</summary>
+    public UiElementKind? EditorKind { get; init; }
 
     /// <summary>The ports a knob can set: the param inputs.</summary>
     public IEnumerable<PortDescriptor> BasicPorts() => Ports.Where(p => p.Kind == PortKind.Control && p.Direction == PortDirection.Input);
@@ -48,7 +48,7 @@ public static partial class ModuleRegistry
         new("synth.env", [new("attack", "Attack (s)", 0.001f, 5, 0.01f, ParamScale.Exponential), new("decay", "Decay (s)", 0.001f, 5, 0.2f, ParamScale.Exponential),
             new("sustain", "Sustain", 0, 1, 1), new("release", "Release (s)", 0.001f, 10, 0.25f, ParamScale.Exponential)], [ControlOut]),
         new("synth.gain", [new("gain", "Gain", 0, 2, 1)], [AudioIn, AudioOut]),
-        new("synth.lfo", [new("rate", "Rate (Hz)", 0.01f, 40, 2, ParamScale.Exponential), new("wave", "Wave", 0, 3, 0)], [ControlOut]),
+        new("synth.lfo", [new("rate", "Rate (Hz)", 0.01f, 40, 2, ParamScale.Exponential), new("wave", "Wave", 0, 3, 0)], [ControlOut]) { EditorKind = UiElementKind.LfoCurve },
         new("sampler.bank", [new("gain", "Gain", 0, 2, 1), new("slot", "Sample slot", -1, 127, -1)], [AudioOut]),
         new("synth.soundfont", [new("preset", "Preset", 0, 127, 0), new("bank", "Bank", 0, 128, 0), new("gain", "Gain", 0, 2, 1)], [AudioOut]),
         new("fx.gain", [new("gain", "Gain", 0, 4, 1)], [AudioIn, AudioOut]),

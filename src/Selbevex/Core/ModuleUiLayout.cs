@@ -73,4 +73,6 @@ public enum UiElementKind
     Image,
     /// <summary>The modulation-source rail.</summary>
     ModSources,
+    /// <summary>An LFO's curve, drawn by clicking (a component's editor on its mod-source card).</summary>
+    LfoCurve,
 }
