@@ -11,7 +11,7 @@ namespace GustUI.Managers;
 /// <summary>
 /// Takes the mouse and keyboard once a frame (<see cref="Update"/>) and hands them to the elements: presses, releases,
 /// drags and wheel turns to the handlers of the element under the pointer and its ancestors (stopping at one that
-/// swallows the pointer), key presses to the registered keyboard hooks, and typed text to the focused field.
+/// swallows the pointer), key presses to the newest keyboard hook registered for them, and typed text to the focused field.
 /// </summary>
 public class InputManager
 {
@@ -42,7 +42,7 @@ public class InputManager
         return hovered.Contains(element) ? ElementState.Hovered : ElementState.Default;
     }
 
-    /// <summary>Registers an action for a key and modifiers; it fires once each time the key goes down.</summary>
+    /// <summary>Registers an action for a key and modifiers; it fires once each time the key goes down, unless a newer hook takes the same shortcut.</summary>
     public KeyboardHook AddKeyboardHook(KeyboardShortcut shortcut, Action action)
     {
         var hook = new KeyboardHook(shortcut, action);
@@ -119,8 +119,8 @@ public class InputManager
             foreach (var key in now)
             {
                 if (previousKeys.IsKeyDown(key)) continue;
-                foreach (var hook in hooks.ToList())
-                    if (hook.Shortcut.Matches(key, keys)) hook.Action();
+                // Only the newest hook of a shortcut fires: a window opened over another takes its keys.
+                hooks.LastOrDefault(hook => hook.Shortcut.Matches(key, keys))?.Action();
             }
         }
         else if (keys.IsKeyDown(Keys.Escape) && !previousKeys.IsKeyDown(Keys.Escape)) focused = null;
