@@ -107,7 +107,9 @@ public class OwnedDialog
         var content = new Element();
         content.AddChild(body, "body");
         Vector2 size = body.GetSize().AsXna;
-        window = new ModalWindowElement(title, content, buttons, size: new TVVector(Math.Max(320, size.X + 24), size.Y + 96)) { IsModalQuestion = true };
+        // Wide enough for the body and for the footer's row of buttons.
+        float width = Math.Max(Math.Max(320, size.X + 24), buttons.Sum(b => b.GetSize().X + 10) + 14);
+        window = new ModalWindowElement(title, content, buttons, size: new TVVector(width, size.Y + 96)) { IsModalQuestion = true };
         host.AddChild(window, name);
     }
 

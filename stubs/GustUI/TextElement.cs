@@ -59,11 +59,13 @@ public class TextElement : Element
     {
         get
         {
-            if (Find<SizeTrait>()?.Value() is { } size && (!WordWrap || size.Y > 0)) return size.AsXna;
+            // A wrapped text is as tall as its lines, at least its set height.
+            var size = Find<SizeTrait>()?.Value();
+            if (size != null && !WordWrap) return size.AsXna;
             var lines = Lines();
             float w = lines.Max(l => StaticResources.FontManager.MeasureSdfText(Font, l).X);
             float h = lines.Count * Font.Size * 1.25f;
-            return new Vector2(Find<SizeTrait>()?.Value()?.X ?? w, h);
+            return new Vector2(size?.X ?? w, Math.Max(size?.Y ?? 0f, h));
         }
     }
 
