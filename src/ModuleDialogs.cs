@@ -80,7 +80,7 @@ public static class PresetBrowserModal
 {
     private static readonly OwnedDialog dialog = new();
 
-    /// <summary>Lists the presets for the device's type.</summary>
+    /// <summary>Lists the presets for the device's type; <paramref name="extra"/> is the view whose closing closes its save dialog.</summary>
     public static void Open(WindowElement window, Song song, Channel channel, ChainDevice device, EditHistory history, object extra)
     {
         if (channel == null || device == null) return;
@@ -96,10 +96,13 @@ public static class PresetBrowserModal
         list.Set<SizeTrait>(new TVVector(380, Math.Max(1, presets.Count) * 34), "Open");
         dialog.Show(window, "preset-browser", "Presets - " + ModuleRegistry.DeviceDisplayName(device, song?.ModuleDefinitions), list, null, new[]
         {
-            OwnedDialog.FooterButton("Save current as...", false, () => { dialog.Close(); DevicePresets.OpenSaveDialog(window, song, device, null, null); }),
+            OwnedDialog.FooterButton("Save current as...", false, () => { dialog.Close(); DevicePresets.OpenSaveDialog(window, song, device, null, extra as IViewMenuContext); }),
             OwnedDialog.FooterButton("Close", true, dialog.Close),
         });
     }
+
+    /// <summary>Closes the browser, if open.</summary>
+    public static void Close() => dialog.Close();
 }
 
 /// <summary>The oscillator's table designer: picks the waveform its table plays, committed as one edit.</summary>

@@ -359,6 +359,7 @@ namespace RalriTor
         {
             if (closed || device == null) return false;
             layout = ModuleUiLibrary.ShownLayoutFor(device);
+            fitted = false;
             RebuildSurface();
             return true;
         }
@@ -1093,13 +1094,14 @@ namespace RalriTor
         private void OpenPresetPopup(Vector2 screenPos)
         {
             ClosePresetPopup();
-            PresetBrowserModal.Open(window, SongRepository.Song, channel, device, history, null);
+            PresetBrowserModal.Open(window, SongRepository.Song, channel, device, history, this);
         }
 
         private void ClosePresetPopup()
         {
             presetPopup?.Kill();
             presetPopup = null;
+            PresetBrowserModal.Close();
         }
 
         public void Update(GameTime gameTime)
