@@ -7,6 +7,8 @@ using GustUI.Resources;
 using GustUI.Traits;
 using GustUI.TraitValues;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using RalriTor.Data;
 using Selbevex.Audio;
 using Selbevex.Core;
 using Selbevex.Core.Editing;
@@ -15,7 +17,7 @@ namespace RalriTor;
 
 /// <summary>
 /// Builds a panel layout's elements into a host element: knobs bound to params, labels (a click folds the controls of
-/// their component), image placeholders, the mod-source rail, sample and content pickers, and the lanes of a band
+/// their component), images (and the layout's background), the mod-source rail, sample and content pickers, and the lanes of a band
 /// container. Values follow the song live; a knob's right-click menu resets it or opens its LFO shapes or table designer.
 /// </summary>
 public class ModuleUiSurface
@@ -149,13 +151,14 @@ public class ModuleUiSurface
     /// <summary>Folds the groups a surface before it had folded.</summary>
     public void RestoreGroups(HashSet<string> hidden) => this.hidden = hidden ?? new HashSet<string>(StringComparer.Ordinal);
 
-    /// <summary>Only a knob row can be built for a component on its own.</summary>
-    public static bool CanBuildComponentEditor(UiElementKind kind) => kind == UiElementKind.Knob;
+    /// <summary>A knob row, or an LFO's curve beside its knobs, can be built for a component on its own.</summary>
+    public static bool CanBuildComponentEditor(UiElementKind kind) => kind is UiElementKind.Knob or UiElementKind.LfoCurve;
 
     /// <summary>Builds the elements at <paramref name="origin"/>, clipped to <paramref name="size"/>.</summary>
     public void Build(Vector2 origin, Vector2 size)
     {
-        root = new FilledRectangleElement((int)origin.X, (int)origin.Y, (int)size.X, (int)size.Y, new TVFillSolidColor(Color.Transparent), 0) { ClipChildren = true };
+        root = new FilledRectangleElement((int)origin.X, (int)origin.Y, (int)size.X, (int)size.Y,
+            new TVFillImage { Texture = () => ImageAssetLibrary.Texture(layout.BackgroundImageAssetId) }, 0) { ClipChildren = true };
         host.AddChild(root, "surface");
         foreach (var spec in layout.Elements)
         {
@@ -169,7 +172,8 @@ public class ModuleUiSurface
                     root.AddChild(label, "label");
                     break;
                 case UiElementKind.Image:
-                    root.AddChild(new FilledRectangleElement(spec.X, spec.Y, spec.Width, spec.Height, new TVFillSolidColor(new Color(40, 42, 52)), 0), "image");
+                    Guid? image = spec.ImageAssetId;
+                    root.AddChild(new FilledRectangleElement(spec.X, spec.Y, spec.Width, spec.Height, new TVFillImage { Texture = () => ImageAssetLibrary.Texture(image) }, 0), "image");
                     break;
                 case UiElementKind.ModSources:
                     BuildModSources?.Invoke(root, spec.X, spec.Y, spec.Width, spec.Height);
@@ -306,7 +310,7 @@ public class ModuleUiSurface
         }
     }
 
-    /// <summary>Builds a knob row for one component into <paramref name="parent"/>.</summary>
+    /// <summary>Builds a knob row for one component into <paramref name="parent"/>; for <see cref="UiElementKind.LfoCurve"/>, its curve first.</summary>
     public void BuildComponentEditor(Element parent, ChainDevice device, ModuleInstance component, UiElementKind kind, int x, int y, int w, int h, string accentHex)
     {
         if (!CanBuildComponentEditor(kind) || ModuleRegistry.Find(component, Definitions?.Invoke()) is not { } descriptor) return;
@@ -315,10 +319,41 @@ public class ModuleUiSurface
         parent.AddChild(editor, "component-editor");
         editors.Add(editor);
         string slot = PresetMath.ComponentSlots(device.Components)[component.Id];
-        int pitch = Math.Max(40, w / Math.Max(1, descriptor.Params.Count));
+        int left = 0;
+        if (kind == UiElementKind.LfoCurve)
+        {
+            left = w - descriptor.Params.Count * 48;
+            var curve = new LfoCurveElement(component, accentHex);
+            curve.Set<PositionTrait>(new TVVector(0, 4), "BuildComponentEditor");
+            curve.Set<SizeTrait>(new TVVector(left - 4, h - 8), "BuildComponentEditor");
+            curve.Set<OnMouseRelease>(new TVEvent<ClickEventArgs>(click => DrawPoint(curve, component, click.MouseState)), "BuildComponentEditor");
+            curve.Set<OnRightClickTrait>(new TVEvent<ClickEventArgs>(_ => OpenLfoShapes?.Invoke(component)), "BuildComponentEditor");
+            TooltipElement.Attach(curve, "Click to add a point or move the nearest one; right-click for saved shapes");
+            editor.AddChild(curve, "lfo-curve");
+        }
+        int pitch = Math.Max(40, (w - left) / Math.Max(1, descriptor.Params.Count));
         for (int i = 0; i < descriptor.Params.Count; i++)
             AddControl(editor, new UiElementSpec { Kind = UiElementKind.Knob, ComponentSlot = slot, ParamId = descriptor.Params[i].Id, Label = descriptor.Params[i].Name },
-                device == DeviceProvider?.Invoke() ? null : device, i * pitch, 0, pitch, h);
+                device == DeviceProvider?.Invoke() ? null : device, left + i * pitch, 0, pitch, h);
+        SyncModDepths();
+    }
+
+    /// <summary>A click on an LFO's curve: moves the point nearest in phase (within 4 %), else adds one (an empty curve
+    /// starts from its wave's ends), written as one edit.</summary>
+    private void DrawPoint(Element curve, ModuleInstance lfo, MouseState mouse)
+    {
+        Rectangle box = curve.Bounds;
+        var point = new LfoShape.Point(Math.Clamp((mouse.X - box.X) / (float)Math.Max(1, box.Width), 0f, 1f),
+            Math.Clamp(1f - 2f * (mouse.Y - box.Y) / Math.Max(1, box.Height), -1f, 1f));
+        var points = LfoShape.Read(lfo);
+        float wave = lfo.Params.GetValueOrDefault("wave");
+        if (points.Count == 0) points.AddRange([new(0f, SynthPlan.Shape(wave, 0)), new(1f, SynthPlan.Shape(wave, 0.999))]);
+        int near = points.FindIndex(p => Math.Abs(p.X - point.X) < 0.04f);
+        if (near >= 0) points[near] = point;
+        else points.Add(point);
+        var before = new Dictionary<string, float>(lfo.Params);
+        LfoShape.Write(lfo, points.OrderBy(p => p.X).ToList());
+        CommitComponentParams?.Invoke(lfo, before, new Dictionary<string, float>(lfo.Params), "draw " + lfo.Name + " shape");
     }
 
     /// <summary>Removes the component editors.</summary>
@@ -431,6 +466,24 @@ public class ModuleUiSurface
     {
         for (; e != null; e = e.Parent) if (e == ancestor) return true;
         return false;
+    }
+}
+
+/// <summary>An LFO's curve across its rectangle: its drawn points, else its built-in wave.</summary>
+public class LfoCurveElement(ModuleInstance lfo, string accentHex) : Element
+{
+    private readonly Color accent = new(Convert.ToByte(accentHex[1..3], 16), Convert.ToByte(accentHex[3..5], 16), Convert.ToByte(accentHex[5..7], 16));
+
+    internal override void DrawContent(DrawManager draw, Rectangle rect, float opacity)
+    {
+        draw.DrawFilledRectangle(rect, new Color(16, 18, 24) * opacity);
+        var points = LfoShape.Read(lfo).OrderBy(p => p.X).ToArray();
+        float wave = lfo.Params.GetValueOrDefault("wave");
+        Vector2 At(double p, float y) => new(rect.X + (float)p * rect.Width, rect.Center.Y - y * (rect.Height - 4) / 2f);
+        Vector2 On(double p) => At(p, points.Length > 0 ? SynthPlan.Curve(points, p) : SynthPlan.Shape(wave, p));
+        for (int i = 0; i < 64; i++) draw.DrawLine(On(i / 64.0), On((i + 1) / 64.0), accent * opacity, 1.5f);
+        foreach (var p in points)
+            draw.DrawFilledRectangle(new Rectangle((int)At(p.X, p.Y).X - 2, (int)At(p.X, p.Y).Y - 2, 5, 5), Color.White * opacity);
     }
 }
 

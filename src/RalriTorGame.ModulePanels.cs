@@ -56,12 +56,14 @@ public partial class RalriTorGame
         Console.WriteLine($"[module-ui] opened panel of device {deviceId}");
     }
 
-    /// <summary>Closes the open panel.</summary>
+    /// <summary>Closes the open panel, and its panel editor and content picker with it.</summary>
     public void CloseModuleUi()
     {
         var panel = OpenModulePanel;
         OpenModulePanel = null;
         panel?.Close();
+        Close(ref uiEditor);
+        Close(ref contentPicker);
     }
 
     /// <summary>Closes the panel and editors whose device has left the song.</summary>
@@ -83,8 +85,7 @@ public partial class RalriTorGame
             || ChainMath.Find(song, channelId, deviceId).Device is not { } device) return;
         Close(ref uiEditor);
         var inputs = PresetMath.ComponentSlots(device.Components)
-            .SelectMany(s => (ModuleRegistry.Find(device.Components.Find(c => c.Id == s.Key)!, song.ModuleDefinitions)?.Params ?? new())
-                .Select(p => (Slot: s.Value, Param: p))).ToList();
+            .SelectMany(s => InputsOf(device.Components.Find(c => c.Id == s.Key)!, song).Select(p => (Slot: s.Value, Param: p))).ToList();
         // What the shown layout leaves out starts unticked.
         var shown = ModuleUiLibrary.ShownLayoutFor(device);
         var left = new HashSet<int>(Enumerable.Range(0, inputs.Count).Where(i => shown != null
@@ -104,8 +105,22 @@ public partial class RalriTorGame
             list.AddChild(row, "input");
         }
         if (inputs.Count == 0) list.AddChild(ModuleUpdatesModal.Paragraph("This device exposes no inputs."), "none");
+        var images = shown?.Elements.Where(e => e.Kind == UiElementKind.Image).ToList() ?? new();
+        foreach (var image in images) list.AddChild(ModuleUpdatesModal.Paragraph("Image: " + image.Label), "image");
         uiEditorFor = (channelId, deviceId);
-        uiEditor = ToolWindow("Edit UI - " + ModuleRegistry.DeviceDisplayName(device, song.ModuleDefinitions), list, 400, inputs.Count * 28,
+        uiEditor = ToolWindow("Edit UI - " + ModuleRegistry.DeviceDisplayName(device, song.ModuleDefinitions), list, 400, (inputs.Count + images.Count) * 28,
+            ("Add image...", () =>
+            {
+                FilePicker.Open("image/*");
+                if (FilePicker.TakePicked() is not { } picked) return;
+                if (AddImage(picked.Name, picked.Bytes, images) is { } refusal)
+                {
+                    Toasts.Show(refusal, ToastKind.Problem);
+                    return;
+                }
+                list.AddChild(ModuleUpdatesModal.Paragraph("Image: " + picked.Name), "image");
+                list.Set<SizeTrait>(new TVVector(400, (inputs.Count + images.Count) * 28), "OpenModuleUiEditor");
+            }),
             ("Save layout", () =>
             {
                 var placed = inputs.Where((_, i) => !left.Contains(i)).ToList();
@@ -118,13 +133,44 @@ public partial class RalriTorGame
                 for (int n = 0; n < placed.Count; n++)
                     layout.Elements.Add(new UiElementSpec
                     {
-                        Kind = UiElementKind.Knob, ComponentSlot = placed[n].Slot, ParamId = placed[n].Param.Id, Label = (placed[n].Slot + " " + placed[n].Param.Id) is { Length: <= 14 } label ? label : placed[n].Param.Id,
+                        Kind = UiElementKind.Knob, ComponentSlot = placed[n].Slot, ParamId = placed[n].Param.Id, Label = (placed[n].Slot + " " + placed[n].Param.Id).Trim() is { Length: <= 14 } label ? label : placed[n].Param.Id,
                         X = 8 + n % 6 * 76, Y = 8 + n / 6 * 96, Width = 64, Height = 80,
                     });
+                // The images go below the knobs, one under another.
+                int y = 8 + (placed.Count + 5) / 6 * 96;
+                foreach (var image in images)
+                {
+                    (image.X, image.Y) = (8, y);
+                    y += image.Height + 8;
+                    layout.Elements.Add(image);
+                    layout.Width = Math.Max(layout.Width, image.Width + 16);
+                }
+                layout.Height = Math.Max(layout.Height, y);
                 ModuleUiLibrary.Save(layout);
                 if (OpenModulePanel is { } panel && panel.DeviceId == deviceId) panel.ReloadLayout();
                 StatusBar.ShowTransient("Saved the panel of " + layout.Name);
             }), ("Close", () => Close(ref uiEditor)));
+    }
+
+    /// <summary>A component's params; a content item or an attached sample, which has none, as one input of its own.</summary>
+    private static List<ParamDesc> InputsOf(ModuleInstance component, Song song) =>
+        ModuleRegistry.Find(component, song.ModuleDefinitions)?.Params is { Count: > 0 } parameters ? parameters
+        : component.ModuleTypeId is "content.item" or "script.lua" ? [new ParamDesc("", component.ModuleTypeId == "script.lua" ? "Sample" : "Content item", 0, 0, 0)] : [];
+
+    /// <summary>Imports an image file and adds an element showing it to <paramref name="images"/>; else says why not.</summary>
+    private static string? AddImage(string name, byte[] bytes, List<UiElementSpec> images)
+    {
+        if (ImageAssetLibrary.Import(name, bytes) is not { } id)
+            return "\"" + name + "\" was not added: " + (bytes.Length == 0 ? "the file is empty." : "an image may be at most " + ImageAssetLibrary.MaxBytes / 1000 + " kB.");
+        if (ImageAssetLibrary.Texture(id) is not { } texture)
+        {
+            ImageAssetLibrary.Delete(id);
+            return "\"" + name + "\" was not added: it is not an image (PNG, JPEG, GIF or BMP).";
+        }
+        float scale = Math.Min(1f, Math.Min(440f / texture.Width, 160f / texture.Height));
+        images.Add(new UiElementSpec { Kind = UiElementKind.Image, ImageAssetId = id, Label = name, Width = (int)(texture.Width * scale), Height = (int)(texture.Height * scale) });
+        Console.WriteLine($"[module-ui] image \"{name}\" added to the panel being edited");
+        return null;
     }
 
     /// <summary>The graph editor: the device's components and wires; a component can be removed (undoable).</summary>
@@ -167,7 +213,9 @@ public partial class RalriTorGame
                     () => { selection.Write?.Invoke(p, it); selection.Close?.Invoke(); }), "item");
                 rows++;
             }
-        if (rows == 0) list.AddChild(ModuleUpdatesModal.Paragraph("No installed content pack holds " + (selection.Formats.Count == 0 ? "items." : string.Join(", ", selection.Formats) + " items.")), "none");
+        if (rows == 0) list.AddChild(ModuleUpdatesModal.Paragraph(InstalledContentPacks.All.Count == 0
+            ? "No content pack is installed. Packs install from the store, which needs a selbevex central account."
+            : "No installed content pack holds " + (selection.Formats.Count == 0 ? "items." : string.Join(", ", selection.Formats) + " items.")), "none");
         contentPicker = ToolWindow(selection.Title, list, 380, Math.Max(1, rows) * 34,
             ("Clear", () => { selection.Clear?.Invoke(); selection.Close?.Invoke(); }), ("Close", () => selection.Close?.Invoke()));
     }
@@ -191,7 +239,7 @@ public partial class RalriTorGame
         view.Set<SizeTrait>(new TVVector(width, shown), "ToolWindow");
         view.AddChild(content, "list");
         var window = new ModalWindowElement(title, view, buttons.Select(b => ModuleUpdatesModal.Button(b.Label, false, b.Click)).ToList(),
-            size: new TVVector(width + 20, shown + 100));
+            size: new TVVector(Math.Max(width + 20, buttons.Length * 180 + 14), shown + 100));
         root.AddChild(window, "tool-window");
         return window;
     }

@@ -87,7 +87,7 @@ public class ModuleTests
     {
         Type[] stores = { typeof(ModuleLibrary) };
         var (song, mine, _) = UserModule("Mine");
-        var retired = new ModuleDefinition { Id = new Guid("f0c70000-0009-4000-8000-000000000001"), Name = "Old Organ" };
+        var retired = new ModuleDefinition { Id = new Guid("f0c70000-0008-4000-8000-000000000001"), Name = "Old Organ" };
         var superseded = new ModuleDefinition { Id = new Guid("f0c70000-0001-4000-8000-000000000000"), Name = "Saw Lead (old)" };
 
         // The run before: the organ was still shipped and the lead had an older revision.

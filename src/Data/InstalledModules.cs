@@ -839,6 +839,7 @@ public sealed class InstalledModules
             () => ModuleKeyStore.Current.Get());
 
         modules.Preparer = BrowserPreparerFactory?.Invoke();
+        ContentPackInstaller ??= InstalledContentPacks.Install;
 
         // When the account key changes, the opened definitions and the listen sessions go with it.
         ModuleKeyStore.Current.Changed += modules.ClearSession;

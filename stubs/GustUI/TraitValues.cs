@@ -99,10 +99,15 @@ public class TVSmartFill : TVFill
     }
 }
 
-/// <summary>An image fill; with no artwork here it paints nothing (a blank placeholder).</summary>
+/// <summary>An image fill: its texture stretched over the rectangle; with none it paints nothing (a blank placeholder).</summary>
 public class TVFillImage : TVFill
 {
-    internal override void Draw(DrawManager draw, Rectangle rect, Element owner, float opacity) { }
+    /// <summary>The texture, read every frame; null paints nothing.</summary>
+    public Func<Microsoft.Xna.Framework.Graphics.Texture2D> Texture { get; set; }
+    internal override void Draw(DrawManager draw, Rectangle rect, Element owner, float opacity)
+    {
+        if (Texture?.Invoke() is { } texture) draw.DrawTexture(texture, rect, Color.White * opacity);
+    }
 }
 
 /// <summary>An outline with vertical seam lines where a loop repeats.</summary>

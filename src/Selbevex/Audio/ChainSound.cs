@@ -43,6 +43,9 @@ internal interface IEffect
 /// the note's pitch, rounded, names the wave-bank slot, which plays once to its end at its own pitch (the note's
 /// length does not cut it). With <c>slot</c> ≥ 0 that slot plays pitched from root note 60 (a semitone per note),
 /// held until the note ends and then faded out over 10 ms.</item>
+/// <item><c>script.lua</c> with an attached sample (<see cref="ModuleInstance.LuaFile"/>, 16-bit stereo PCM): that sample
+/// plays as a <c>sampler.bank</c> slot does (pitched from root note 60), at the value of the graph's "Sample Level"
+/// control (default 1). The script itself is not run.</item>
 /// <item>otherwise the <c>synth.*</c> graph, run per voice in wire order: <c>synth.osc</c> (params <c>wave</c>
 /// 0 sine/1 saw/2 square/3 triangle, <c>detune</c> semitones, <c>level</c> default 1; inputs ignored),
 /// <c>synth.filter</c> (2-pole low-pass of the audio summed into it; <c>cutoff</c> Hz default 2000,
@@ -87,6 +90,11 @@ internal static class ChainSound
         }
         if (components.Find(c => c.ModuleTypeId == "sampler.bank") is { } sampler)
             return services.WaveBank == null ? null : new SamplerInstrument(services.WaveBank, sampler, rate, voices);
+        if (components.Find(c => c.ModuleTypeId == "script.lua" && c.LuaFile?.Data is { Length: >= 8 }) is { } script)
+            return new SamplerInstrument(new AttachedSample(script.LuaFile!), new ModuleInstance { Params =
+            {
+                ["slot"] = 0, ["gain"] = components.Find(c => c.Name == "Sample Level")?.Params.GetValueOrDefault("value", 1f) ?? 1f,
+            } }, rate, voices);
         foreach (var c in components)
             if (SynthPlan.KindOf(c.ModuleTypeId) < 0 && c.ModuleTypeId != ModMatrixMath.AmountType) LogUnknown(c.ModuleTypeId, "instrument");
         var plan = SynthPlan.Compile(components, wires);
@@ -441,6 +449,26 @@ internal sealed class SamplerInstrument(IWaveBankSampleSource bank, ModuleInstan
             }
             if (f < left.Length) voices.RemoveAt(vi);
         }
+    }
+}
+
+/// <summary>A script component's attached sample as a bank whose every slot is that sample.</summary>
+internal sealed class AttachedSample : IWaveBankSampleSource
+{
+    readonly short[] left, right;
+    readonly int rate;
+
+    public AttachedSample(LuaComponentFile file)
+    {
+        int frames = file.Data!.Length / 4;
+        (left, right, rate) = (new short[frames], new short[frames], file.SampleRate);
+        for (int i = 0; i < frames; i++) (left[i], right[i]) = (BitConverter.ToInt16(file.Data, i * 4), BitConverter.ToInt16(file.Data, i * 4 + 2));
+    }
+
+    public bool TryGetSample(int slot, out short[] left, out short[] right, out int rate)
+    {
+        (left, right, rate) = (this.left, this.right, this.rate);
+        return true;
     }
 }
 

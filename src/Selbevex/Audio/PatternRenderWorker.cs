@@ -271,6 +271,8 @@ public static class PatternCacheChecksum
                 AddString(ref hash, c.ModuleTypeId);
                 AddGuid(ref hash, c.Id);
                 AddGuid(ref hash, c.SoundFontId ?? Guid.Empty);
+                AddString(ref hash, c.LuaFile?.Name ?? "");
+                hash.Add(c.LuaFile?.Data?.Length ?? -1);
                 foreach (var (id, value) in c.Params.OrderBy(p => p.Key, StringComparer.Ordinal))
                 {
                     AddString(ref hash, id);

@@ -2,7 +2,8 @@ namespace Selbevex.Core;
 
 /// <summary>
 /// The factory instruments and effects, defined in code from the components the audio engine plays:
-/// <c>synth.*</c> voices, the <c>sampler.bank</c> player and the <c>fx.gain</c>, <c>fx.filter</c> and
+/// <c>synth.*</c> voices, the <c>sampler.bank</c> player, the Sample Player that holds its own copy of a sample
+/// (<see cref="BifrostModule"/>) and the <c>fx.gain</c>, <c>fx.filter</c> and
 /// <c>fx.delay</c> effects. Ids have the factory form
 /// <c>tttttttt-tttt-4000-8000-0000000000rr</c>: the first two groups name the instrument across
 /// releases, the last its revision.
@@ -82,12 +83,13 @@ public static class InstrumentCatalog
             layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Label, Label = Name, X = 8, Y = 8, Width = 200, Height = 20 });
             int n = 0;
             foreach (var (slot, component) in components.Select(c => c.Name).Zip(components))
-                foreach (var (param, _) in component.Params)
+                // A component without params (the Sample Player's) gets its picker button.
+                foreach (var (param, _) in component.Params.DefaultIfEmpty(("", 0f)))
                 {
                     layout.Elements.Add(new UiElementSpec
                     {
                         Kind = UiElementKind.Knob, ComponentSlot = slot, ParamId = param, Label = param,
-                        X = 8 + n % 6 * 76, Y = 36 + n / 6 * 92, Width = 64, Height = 80,
+                        X = 8 + n % 6 * 76, Y = 36 + n / 6 * 92, Width = param.Length > 0 ? 64 : 140, Height = 80,
                     });
                     n++;
                 }
@@ -107,6 +109,8 @@ public static class InstrumentCatalog
         new Entry(new Guid("f0c70000-0003-4000-8000-000000000001"), "Sample Player", "Sampler", false, PatternEditorKind.Sampler,
             [("Sample Player", "sampler.bank", [("gain", 1f)])], [],
             [("Full", [("Sample Player", "gain", 1f)]), ("Quiet", [("Sample Player", "gain", 0.5f)])]),
+        new Entry(BifrostModule.DefinitionId, "Sample Player (own copy)", "Sampler", false, null,
+            [("Sample Level", "control.value", [("value", 0f)]), (BifrostModule.SamplePlayerSlot, "script.lua", [])], [], []),
         new Entry(new Guid("f0c70000-0004-4000-8000-000000000001"), "Gain", "Effect", true, null,
             [("Gain", "fx.gain", [("gain", 1f)])], [],
             [("Unity", [("Gain", "gain", 1f)]), ("Boost", [("Gain", "gain", 2f)])]),
