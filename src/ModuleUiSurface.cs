@@ -81,6 +81,7 @@ public class ModuleUiSurface
     private readonly bool live;
     private readonly List<BoundControl> controls = new();
     private readonly List<Element> editors = new();
+    private readonly List<(Element Button, Func<string> Label)> pickers = new();
     private HashSet<string> hidden = new(StringComparer.Ordinal);
     private Element root;
 
@@ -196,12 +197,14 @@ public class ModuleUiSurface
         string caption = spec.Label.Length > 0 ? spec.Label : spec.ParamId;
         if (owner == null && component?.ModuleTypeId == "content.item")
         {
-            AddButton(parent, x, y, w, caption + ": " + (PackItemName?.Invoke(spec) ?? "(choose)"), () => OnPickPack?.Invoke(spec));
+            Func<string> label = () => caption + ": " + (PackItemName?.Invoke(spec) ?? "(choose)");
+            pickers.Add((AddButton(parent, x, y, w, label(), () => OnPickPack?.Invoke(spec)), label));
             return;
         }
-        if (owner == null && spec.ParamId.Length == 0 && AttachedSampleName?.Invoke(spec) is { } attached)
+        if (owner == null && spec.ParamId.Length == 0 && AttachedSampleName?.Invoke(spec) != null)
         {
-            AddButton(parent, x, y, w, "Sample: " + (attached.Length > 0 ? attached : "(none)"), () => OnPickSample?.Invoke(spec));
+            Func<string> label = () => "Sample: " + (AttachedSampleName?.Invoke(spec) is { Length: > 0 } attached ? attached : "(none)");
+            pickers.Add((AddButton(parent, x, y, w, label(), () => OnPickSample?.Invoke(spec)), label));
             return;
         }
         ControlBinding binding = owner == null ? Binder?.Invoke(spec) : ItemBinder?.Invoke(owner, spec);
@@ -367,9 +370,10 @@ public class ModuleUiSurface
     /// <summary>The knobs built.</summary>
     public IEnumerable<BoundControl> BoundControls() => controls;
 
-    /// <summary>Moves every knob not being dragged to its param's value.</summary>
+    /// <summary>Moves every knob not being dragged to its param's value, and names what each picker button holds.</summary>
     public void SyncValues()
     {
+        foreach (var (button, label) in pickers) button.Children.First().Set<TextTrait>(new TVText(label()), "SyncValues");
         foreach (var bound in controls)
         {
             if (bound.Element is KnobElement knob && StaticResources.InputManager?.GetElementState(knob) != InputManager.ElementState.Pressed)
@@ -405,6 +409,7 @@ public class ModuleUiSurface
         root?.Kill();
         root = null;
         controls.Clear();
+        pickers.Clear();
     }
 
     private void ShowValue(BoundControl bound)
@@ -443,11 +448,12 @@ public class ModuleUiSurface
         StaticResources.RootWindow.AddChild(menu, "surface-menu");
     }
 
-    private static void AddButton(Element parent, int x, int y, int w, string label, Action click)
+    private static Element AddButton(Element parent, int x, int y, int w, string label, Action click)
     {
         var button = new BasicButtonElement(label, () => StaticResources.Theme.BodyText, new TVSmartFill { States = StaticResources.Theme.NeutralButtonStates },
             new TVVector(x, y), new TVVector(w, 26), new TVEvent<ClickEventArgs>(_ => click()));
         parent.AddChild(button, "button");
+        return button;
     }
 
     private static TextElement Text(string text, int x, int y, int w, TVFont font)
