@@ -56,7 +56,7 @@ public partial class RalriTorGame
         Console.WriteLine($"[module-ui] opened panel of device {deviceId}");
     }
 
-    /// <summary>Closes the open panel, and its panel editor and content picker with it.</summary>
+    /// <summary>Closes the open panel, and its panel editor, content picker and sample picker with it.</summary>
     public void CloseModuleUi()
     {
         var panel = OpenModulePanel;
@@ -64,6 +64,7 @@ public partial class RalriTorGame
         panel?.Close();
         Close(ref uiEditor);
         Close(ref contentPicker);
+        CloseSamplePicker();
     }
 
     /// <summary>Closes the panel and editors whose device has left the song.</summary>
