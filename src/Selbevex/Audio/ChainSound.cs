@@ -460,9 +460,8 @@ internal sealed class AttachedSample : IWaveBankSampleSource
 
     public AttachedSample(LuaComponentFile file)
     {
-        int frames = file.Data!.Length / 4;
-        (left, right, rate) = (new short[frames], new short[frames], file.SampleRate);
-        for (int i = 0; i < frames; i++) (left[i], right[i]) = (BitConverter.ToInt16(file.Data, i * 4), BitConverter.ToInt16(file.Data, i * 4 + 2));
+        (left, right) = Pcm.Split(file.Data!, file.Data!.Length / 4);
+        rate = file.SampleRate;
     }
 
     public bool TryGetSample(int slot, out short[] left, out short[] right, out int rate)
