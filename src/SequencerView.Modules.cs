@@ -87,7 +87,8 @@ public sealed partial class SequencerView
         }
         catch (Exception ex)
         {
-            StatusBar.ShowTransient($"Could not install \"{file.Name}\": {ex.Message}");
+            Console.WriteLine($"[modules] could not install \"{file.Name}\": {FailureSummary.Describe(ex)}");
+            StatusBar.ShowTransient($"Could not install \"{file.Name}\": {FailureSummary.UserMessage(ex)}");
         }
     }
 
