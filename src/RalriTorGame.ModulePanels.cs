@@ -78,7 +78,8 @@ public partial class RalriTorGame
 
     /// <summary>
     /// The panel editor: the device's exposed inputs (each component's params), ticked when the shown layout places
-    /// them; "Save layout" stores a knob for each ticked one as the layout of the device's type and the open panel shows it.
+    /// them, and the layout's images ("Add image..." imports one); "Save layout" stores a knob for each ticked one and
+    /// the images below them as the layout of the device's type and the open panel shows it.
     /// </summary>
     public void OpenModuleUiEditor(Guid channelId, Guid deviceId)
     {

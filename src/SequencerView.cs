@@ -152,7 +152,8 @@ public sealed partial class SequencerView : ISequencerBlockHost, IViewMenuContex
     }
 
     /// <summary>Once a frame: follows the window's size, the song, the selection, scrolling and arriving waveforms,
-    /// rebinding the blocks when any changed, then steps the dimming, render progress and playhead.</summary>
+    /// rebinding the blocks when any changed, then steps the dimming, render progress and playhead, and re-sets the menu
+    /// bar when My Modules changed.</summary>
     public void Update(double dt)
     {
         var size = Window.Parent?.GetSize().AsXna ?? laidOutSize;
