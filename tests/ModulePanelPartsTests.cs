@@ -165,7 +165,6 @@ public class ModulePanelPartsTests
     [Fact]
     public void DialogsFitTheirButtonsAndWrappedParagraphsStackBelowEachOther()
     {
-        PresetLibrary.Save(new Preset { Name = "Wide", TargetTypeId = PresetMath.ResolveTargetTypeId(device), Values = PresetMath.CaptureValues(device) });
         PresetBrowserModal.Open(root, song, synth, device, SongRepository.GetOrCreateHistory(song), null);
         Frame();
         var save = Tree(root).OfType<BasicButtonElement>().Single(b => TextOf(b.Children.First()) == "Save current as...");
