@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Selbevex.Core.Midi;
 using Xunit;
 
@@ -90,15 +89,13 @@ public class MidiTests
         }, got);
     }
 
-    [DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
-
     /// <summary>Needs the stand-in libasound.so.2 (stubs/alsa-seq) on LD_LIBRARY_PATH (tests/run.sh).</summary>
     [Fact, Trait("Category", "AlsaStandIn")]
     public void AlsaSequencerListsOpensReadsAndReopensAReplugged()
     {
         var events = Path.Combine(TestData.NewFolder("midi"), "events");
         File.WriteAllText(events, "");
-        setenv("ALSA_STANDIN_EVENTS", events, 1);
+        TestData.setenv("ALSA_STANDIN_EVENTS", events, 1);
         void Send(string line) => File.AppendAllText(events, line + "\n");
         void WaitFor(Func<bool> done)
         {

@@ -1,11 +1,5 @@
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using GustUI.Elements;
-using GustUI.Managers;
-using GustUI.Models;
-using GustUI.Resources;
-using GustUI.Traits;
-using GustUI.TraitValues;
 using RalriTor.Data;
 using Selbevex.Core;
 using Xunit;
@@ -13,38 +7,13 @@ using Xunit;
 namespace RalriTor.Tests;
 
 /// <summary>The sequencer's Modules menu and the module panel's File and Presets menus, chosen as a user does.</summary>
-public class ModuleMenuTests
+[Collection("graphics")]
+public class ModuleMenuTests : DemoSongWindow
 {
-    private static RalriTorGame? game;
-    private readonly WindowElement root = new();
     private readonly SequencerModel model = new();
     private readonly SequencerView sequencer;
-    private readonly Song song;
-    private readonly Channel synth;
 
-    public ModuleMenuTests()
-    {
-        _ = TestData.Root;
-        var input = new InputManager();
-        root.ElementTrait<SizeTrait>().Set(new TVVector(1280, 760));
-        typeof(StaticResources).GetProperty(nameof(StaticResources.InputManager))!.SetValue(null, input);
-        typeof(StaticResources).GetProperty(nameof(StaticResources.RootWindow))!.SetValue(null, root);
-        SongRepository.EnsureLoading(new HttpClient());
-        SongRepository.SwitchToSong(SynthDemoSong.Build());
-        song = SongRepository.Song!;
-        synth = song.Channels[0];
-        sequencer = new SequencerView(root, input, model);
-        game ??= (RalriTorGame)RuntimeHelpers.GetUninitializedObject(typeof(RalriTorGame));
-    }
-
-    /// <summary>Chooses the item along <paramref name="path"/>, e.g. Modules, Add to channel, Filter.</summary>
-    private static void Choose(List<MenuItemModel> menu, params string[] path)
-    {
-        MenuItemModel item = null!;
-        foreach (var text in path) (item, menu) = (menu.Single(i => i.Text == text), menu.Single(i => i.Text == text).SubItems);
-        Assert.True(item.Enabled);
-        item.Action(item);
-    }
+    public ModuleMenuTests(GraphicsFixture fixture) : base(fixture) => sequencer = new SequencerView(root, input, model);
 
     private void SelectSynthClip()
     {
@@ -52,9 +21,7 @@ public class ModuleMenuTests
         sequencer.Update(0.05);
     }
 
-    private static IEnumerable<Element> Tree(Element e) => e.Children.SelectMany(Tree).Prepend(e);
-
-    private ModuleUiView Panel(int device) => new(root, game!, synth.Id, synth.Chain[device].Id);
+    private ModuleUiView Panel(int device) => new(root, game, synth.Id, synth.Chain[device].Id);
 
     [Fact]
     public void AddToChannelPutsAnEffectAfterTheInstrumentAndAnInstrumentInItsPlaceEachAsOneUndoableStep()
@@ -71,7 +38,7 @@ public class ModuleMenuTests
         Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Square Bass");
         Assert.Equal(new[] { "Square Bass", "Filter" }, synth.Chain.Select(d => d.Name));
         sequencer.Update(0.05);
-        Assert.Contains(Tree(sequencer.Window), e => e is TextElement t && t.ElementTrait<TextTrait>().Value()?.Text == "Square Bass");
+        Assert.Contains(Tree(sequencer.Window), e => e is TextElement t && TextOf(t) == "Square Bass");
 
         var history = SongRepository.GetOrCreateHistory(song);
         history.Undo();
@@ -99,7 +66,7 @@ public class ModuleMenuTests
 
         FilePicker.Queue(text);
         Choose(sequencer.MenuSections(), "Modules", "Import module...");
-        Assert.StartsWith("Could not import \"notes.txt\"", StatusBar.Text);
+        Assert.StartsWith("Could not import \"notes.txt\": The bundle is damaged", StatusBar.Text);
         FilePicker.Queue(bundle);
         Choose(sequencer.MenuSections(), "Modules", "Import module...");
         Assert.StartsWith("Imported \"Demo Synth\"", StatusBar.Text);

@@ -1,8 +1,8 @@
+using System.IO.Compression;
 using GustUI.Elements;
 using GustUI.Elements.InputElements;
 using GustUI.Managers;
 using GustUI.Resources;
-using GustUI.Traits;
 using GustUI.TraitValues;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -10,47 +10,22 @@ using RalriTor.Audio;
 using RalriTor.Data;
 using Selbevex.Audio;
 using Selbevex.Core;
+using Selbevex.Core.Editing;
 using Selbevex.Core.Midi;
 using Xunit;
 
 namespace RalriTor.Tests;
 
-public class ModulePanelTests
+/// <summary>The module panel: its knobs, mod sources, LFO curve, images, content packs, attached sample, keys, windows and layout.</summary>
+[Collection("graphics")]
+public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
 {
-    private static RalriTorGame? game;
-    private readonly WindowElement root = new();
-    private readonly InputManager input = new();
-    private readonly Song song;
-    private readonly Channel synth;
-    private readonly ChainDevice device;
-
-    public ModulePanelTests()
-    {
-        _ = TestData.Root;
-        root.ElementTrait<SizeTrait>().Set(new TVVector(1280, 760));
-        // Nothing is drawn here, so the UI gets its root and input without a graphics device.
-        typeof(StaticResources).GetProperty(nameof(StaticResources.InputManager))!.SetValue(null, input);
-        typeof(StaticResources).GetProperty(nameof(StaticResources.RootWindow))!.SetValue(null, root);
-        SongRepository.EnsureLoading(new HttpClient());
-        SongRepository.SwitchToSong(SynthDemoSong.Build());
-        song = SongRepository.Song!;
-        synth = song.Channels[0];
-        device = synth.Chain[0];
-        // The panel only calls back into the game; a second running Game would take the shared device's window.
-        game ??= (RalriTorGame)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(RalriTorGame));
-    }
-
-    private static MouseState Mouse(int x, int y, bool left) =>
-        new(x, y, 0, left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
-
-    private void Frame(ModuleUiView view, MouseState mouse, KeyboardState keys = default)
+    private void Frame(MouseState mouse = default, KeyboardState keys = default)
     {
         input.Update(root, mouse, keys);
         root.Update();
-        view.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(16)));
+        game.OpenModulePanel?.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(16)));
     }
-
-    private static IEnumerable<Element> Tree(Element e) => e.Children.SelectMany(Tree).Prepend(e);
 
     private float[] RenderNote()
     {
@@ -62,45 +37,39 @@ public class ModulePanelTests
     }
 
     [Fact]
-    public void OpeningOnAMissingDeviceClosesWithoutAWindow()
-    {
-        var view = new ModuleUiView(root, game!, synth.Id, Guid.NewGuid());
-        Assert.Null(view.Window);
-        Assert.DoesNotContain(root.Children, c => c is ModalWindowElement);
-    }
-
-    [Fact]
     public void ADeviceWithoutALayoutShowsTheEmptyStateAndAKnobDragIsOneUndoableEditThatChangesTheSound()
     {
-        var empty = new ModuleUiView(root, game!, song.Channels[1].Id, song.Channels[1].Chain[0].Id);
-        Frame(empty, Mouse(0, 0, false));
-        Assert.Contains(Tree(root), e => e is TextElement t && t.ElementTrait<TextTrait>().Value()?.Text == "No custom UI yet");
-        empty.Close();
+        Assert.Null(new ModuleUiView(root, game, synth.Id, Guid.NewGuid()).Window);
+        Assert.DoesNotContain(root.Children, c => c is ModalWindowElement);
+        game.OpenModuleUi(song.Channels[1].Id, song.Channels[1].Chain[0].Id);
+        Frame();
+        Assert.Contains(Tree(root), e => e is TextElement t && TextOf(t) == "No custom UI yet");
 
         ModuleUiLibrary.Save(new ModuleUiLayout
         {
             Name = "Demo", TargetTypeId = PresetMath.ResolveTargetTypeId(device),
             Elements = { new UiElementSpec { Kind = UiElementKind.Knob, ComponentSlot = "Filter", ParamId = "cutoff", X = 8, Y = 8, Width = 64, Height = 80 } },
         });
-        var view = new ModuleUiView(root, game!, synth.Id, device.Id);
-        Frame(view, Mouse(0, 0, false));
-        Frame(view, Mouse(0, 0, false));
-        var knob = Tree(root).OfType<KnobElement>().Single();
-        var at = knob.GetActualXnaPosition(null, false) + new Vector2(10, 10);
+        int older = 0;
+        var hook = input.AddKeyboardHook(new InputManager.KeyboardShortcut(Keys.Z, InputManager.KeyboardModifiers.Control), () => older++);
+        game.OpenModuleUi(synth.Id, device.Id);
+        Frame();
+        Frame();
+        var at = Tree(root).OfType<KnobElement>().Single().GetActualXnaPosition(null, false) + new Vector2(10, 10);
         var filter = device.Components.Find(c => c.Name == "Filter")!;
         float before = filter.Params["cutoff"];
         var sound = RenderNote();
-        Frame(view, Mouse((int)at.X, (int)at.Y, true));
-        for (int dy = 10; dy <= 40; dy += 10) Frame(view, Mouse((int)at.X, (int)at.Y + dy, true));
-        Frame(view, Mouse((int)at.X, (int)at.Y + 40, false));
+        for (int dy = 0; dy <= 40; dy += 10) Frame(Mouse(at + new Vector2(0, dy), true));
+        Frame(Mouse(at + new Vector2(0, 40), false));
         Assert.True(filter.Params["cutoff"] < before);
         Assert.NotEqual(sound, RenderNote());
 
-        // Ctrl+Z through the panel's shortcut undoes the whole drag at once.
-        Frame(view, Mouse(0, 0, false), new KeyboardState(Keys.LeftControl, Keys.Z));
-        Assert.Equal(before, filter.Params["cutoff"]);
+        // Ctrl+Z runs only the newest hook of the shortcut, the panel's, which undoes the whole drag at once.
+        Frame(default, new KeyboardState(Keys.LeftControl, Keys.Z));
+        input.RemoveKeyboardHook(hook);
+        Assert.Equal((0, before), (older, filter.Params["cutoff"]));
         Assert.Null(SongRepository.GetOrCreateHistory(song)!.NextUndo);
-        view.Close();
+        game.CloseModuleUi();
     }
 
     [Fact]
@@ -137,8 +106,7 @@ public class ModulePanelTests
         Assert.False(ModuleLocks.MayUse(device));
         Assert.False(ModuleLocks.MayEditPanel(synth.Id, device.Id));
         Assert.True(ModuleLocks.MayUse(song.Channels[1].Chain[0]));
-        var about = Assert.Single(root.Children.OfType<ModalWindowElement>());
-        Assert.Equal("About Bought Synth", about.Title);
+        Assert.Equal("About Bought Synth", Assert.Single(root.Children.OfType<ModalWindowElement>()).Title);
     }
 
     [Fact]
@@ -146,9 +114,7 @@ public class ModulePanelTests
     {
         var (start, submit, pending) = (LivePreviewStream.DesktopStart, LivePreviewStream.DesktopSubmit, LivePreviewStream.DesktopPendingChunks);
         var chunks = new List<byte[]>();
-        LivePreviewStream.DesktopStart = _ => true;
-        LivePreviewStream.DesktopSubmit = chunks.Add;
-        LivePreviewStream.DesktopPendingChunks = () => 0;
+        (LivePreviewStream.DesktopStart, LivePreviewStream.DesktopSubmit, LivePreviewStream.DesktopPendingChunks) = (_ => true, chunks.Add, () => 0);
         try
         {
             LiveAudition.ArmedChannelId = synth.Id;
@@ -170,11 +136,116 @@ public class ModulePanelTests
     public void ThePreferencesSwitchTurnsPlayInTimeOverAtOnce()
     {
         bool before = PlayInTime.Enabled;
-        PreferencesModal.MenuItem(root, game!).Action(null!);
-        var toggle = Tree(root).OfType<BasicButtonElement>().Single(b => b.Children.First().ElementTrait<TextTrait>().Value()?.Text is "Turn off" or "Turn on");
-        toggle.ElementTrait<OnMouseRelease>().Value().Invoke(new ClickEventArgs(default, new TVVector(0, 0)));
+        PreferencesModal.MenuItem(root, game).Action(null!);
+        Press(before ? "Turn off" : "Turn on");
         Assert.Equal(!before, PlayInTime.Enabled);
         Assert.Equal(!before, UserPreferences.PlayInTime);
         PlayInTime.Enabled = before;
+    }
+
+    [Fact]
+    public void AClickOnAnLfoCardDrawsItsCurveAsOneUndoableEdit()
+    {
+        var lfo = (ModuleInstance)ModMatrixMath.AddSource(device, "synth.lfo")!;
+        ModuleUiLibrary.Save(new ModuleUiLayout
+        {
+            Name = "Rail", TargetTypeId = PresetMath.ResolveTargetTypeId(device), UserEdited = true, Width = 1100,
+            Elements = { new UiElementSpec { Kind = UiElementKind.ModSources, X = 0, Y = 0, Width = 1100, Height = 110 } },
+        });
+        game.OpenModuleUi(synth.Id, device.Id);
+        Frame();
+        Frame();
+        var at = Tree(root).OfType<LfoCurveElement>().Single().Bounds.Center.ToVector2();
+        Frame(Mouse(at, true));
+        Frame(Mouse(at, false));
+        Assert.Equal(3, LfoShape.Read(lfo).Count);
+        Frame(default, new KeyboardState(Keys.LeftControl, Keys.Z));
+        Assert.Empty(LfoShape.Read(lfo));
+        game.CloseModuleUi();
+    }
+
+    [Fact]
+    public void TheUiEditorAddsAnImageThatThePanelDrawsAndRefusesATextFile()
+    {
+        string text = Path.Combine(TestData.Root, "notes.txt"), png = Path.Combine(TestData.Root, "dot.png");
+        File.WriteAllText(text, "not an image");
+        using (var file = File.Create(png)) new Microsoft.Xna.Framework.Graphics.Texture2D(StaticResources.GraphicsDevice, 4, 4).SaveAsPng(file, 4, 4);
+        game.OpenModuleUiEditor(synth.Id, device.Id);
+        FilePicker.Queue(text);
+        Press("Add image...");
+        FilePicker.Queue(png);
+        Press("Add image...");
+        Press("Save layout");
+        var image = Assert.Single(ModuleUiLibrary.ShownLayoutFor(device)!.Elements, e => e.Kind == UiElementKind.Image);
+        Assert.Equal("dot.png", image.Label);
+        game.OpenModuleUi(synth.Id, device.Id);
+        Frame();
+        Frame();
+        Assert.Contains(Tree(root), e => e.ElementTrait<GustUI.Traits.BackgroundFillTrait>().Value() is TVFillImage { Texture: { } t } && t() != null);
+        game.CloseModuleUi();
+    }
+
+    [Fact]
+    public void AContentPackUnpacksThroughTheInstallerAndThePickerSaysNoneIsInstalled()
+    {
+        Assert.NotNull(InstalledModules.Current);
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (var entry = archive.CreateEntry("drums/kick.wav").Open()) entry.Write(new byte[] { 1, 2, 3 });
+        var installed = InstalledModules.ContentPackInstaller!("PACK1.zip", zip.ToArray(), "PACK1");
+        Assert.Equal((1, "wav"), (installed.ItemCount, installed.Formats));
+        Assert.Empty(InstalledContentPacks.All);
+        game.OpenContentPicker(new ContentSelection { Title = "Pack" });
+        Assert.Contains(Tree(root), e => e is TextElement t && TextOf(t).StartsWith("No content pack is installed"));
+        game.CloseContentPicker();
+    }
+
+    [Fact]
+    public void TheSeededSamplePlayerPlaysItsAttachedSampleOnANote()
+    {
+        var definition = InstrumentCatalog.All.Single(e => e.BuildDefinition().Id == BifrostModule.DefinitionId).BuildDefinition();
+        var player = new ChainDevice { Kind = ChainDeviceKind.Instrument, SourceDefinitionId = definition.Id };
+        ModuleMaterializer.Materialize(player, definition);
+        Assert.Null(ChainSound.Instrument(player, null, new GraphServices(), 44100));
+        var tone = Enumerable.Range(0, 4410).Select(i => (short)(8000 * Math.Sin(i * 0.1))).ToArray();
+        ModuleUiMath.ResolveComponent(player, BifrostModule.SamplePlayerSlot)!.LuaFile = BifrostModule.SampleFile("tone.wav", tone, tone, 44100, out _, out _);
+        player.Components.Find(c => c.Name == "Sample Level")!.Params["value"] = 0.8f;
+        var instrument = ChainSound.Instrument(player, null, new GraphServices(), 44100)!;
+        instrument.NoteOn(1, 60, 1);
+        var (left, right) = (new float[1024], new float[1024]);
+        instrument.Render(left, right);
+        Assert.Equal(0.8f * (short)(8000 * Math.Sin(0.5)) / 32768f, left[5], 4);
+    }
+
+    [Fact]
+    public void EscapeClosesThePanelWithItsPresetBrowserAndUiEditor()
+    {
+        game.OpenModuleUi(synth.Id, device.Id);
+        PresetBrowserModal.Open(root, song, synth, device, SongRepository.GetOrCreateHistory(song), game.OpenModulePanel);
+        game.OpenModuleUiEditor(synth.Id, device.Id);
+        Assert.Equal(3, root.Children.OfType<ModalWindowElement>().Count());
+        Frame(default, new KeyboardState(Keys.Escape));
+        Assert.Empty(root.Children.OfType<ModalWindowElement>());
+    }
+
+    [Fact]
+    public void DialogsFitTheirButtonsAndWrappedParagraphsStackBelowEachOther()
+    {
+        var (drums, kit) = (song.Channels[1], song.Channels[1].Chain[0]);
+        PresetLibrary.Save(new Preset { Name = "Wide", TargetTypeId = PresetMath.ResolveTargetTypeId(kit), Values = PresetMath.CaptureValues(kit) });
+        PresetBrowserModal.Open(root, song, drums, kit, SongRepository.GetOrCreateHistory(song), null);
+        Frame();
+        Assert.True(Tree(root).OfType<BasicButtonElement>().Single(b => TextOf(b.Children.First()) == "Save current as...").LocalPosition.X >= 0);
+        PresetBrowserModal.Close();
+
+        var offer = new ModuleLinkToPublished.Offered(null!, new InstalledModuleEntry { Name = "Pad", Flc = "FLC1" }, 2, null!, new ModuleDefinition { Name = "Pad" });
+        ModuleLinkToPublished.Ask(root, synth, device.Id, offer, SongRepository.GetOrCreateHistory(song)!);
+        Frame();
+        var stack = Tree(root).OfType<VerticalStackElement>().Last(s => s.Children["status"] != null);
+        var (what, cost, status) = (stack.Children["what"]!, stack.Children["cost"]!, stack.Children["status"]!);
+        Assert.True(what.ActualSize.Y > 40);
+        Assert.True(cost.LocalPosition.Y >= what.LocalPosition.Y + what.ActualSize.Y);
+        Assert.True(status.LocalPosition.Y >= cost.LocalPosition.Y + cost.ActualSize.Y);
+        ModuleLinkToPublished.Close();
     }
 }

@@ -63,39 +63,27 @@ public class RenderTests
     }
 
     [Fact]
-    public void BankEntryWaveformPeaksMatchItsPcm()
+    public void AWavPackBankEntryDecodesToTheToneItHoldsAndItsWaveformPeaksMatchItsPcm()
     {
+        // tests/data/tone.wv: sox's 0.05 s of a 440 Hz sine at half scale, mono at 8 kHz, packed by the wavpack tool.
         var song = SynthDemoSong.Build();
+        var entry = new WaveBankEntry { Name = "tone", SampleRate = 8000, PcmWv = File.ReadAllBytes(TestData.DataFile("tone.wv")) };
+        song.WaveBank.Entries.Add(entry);
         var renderer = new NaiveSongRenderer(song, 44100, true);
-        var entry = song.WaveBank.Entries[0];
+        Assert.True(renderer.TryGetBankEntryPcm(entry.Id, out var left, out var right, out var rate));
+        Assert.Equal((400, 8000), (left.Length, rate));
+        Assert.Equal(left, right);
+        Assert.InRange(Loudest(left), 16000, 16400);
+        Assert.Equal(21, left.Zip(left.Skip(1)).Count(p => p.First < 0 && p.Second >= 0));
+
         var cache = new WaveformPeaksCache(8);
         var source = new WaveBankEntryWaveformSource(renderer, entry.Id);
         cache.Register(source);
         Assert.Equal(1, cache.ComputePending(1 << 20));
         Assert.True(cache.TryGet(source.Id, out var peaks));
-
-        Assert.True(renderer.TryGetBankEntryPcm(entry.Id, out var left, out var right, out var rate));
-        Assert.Equal(44100, rate);
         var mono = left.Select((l, i) => (l + right[i]) / 65536f).ToArray();
         Assert.Equal(WaveformPeaksCache.ComputePeaks(mono, cache.ColumnsFor(mono.Length)), peaks.MinMax);
     }
-
-    [Fact]
-    public void AWavPackBankEntryDecodesToTheToneItHolds()
-    {
-        // tests/data/tone.wv: sox's 0.05 s of a 440 Hz sine at half scale, mono at 8 kHz, packed by the wavpack tool.
-        var song = SynthDemoSong.Build();
-        var entry = new WaveBankEntry { Name = "tone", SampleRate = 8000, PcmWv = File.ReadAllBytes(DataFile("tone.wv")) };
-        song.WaveBank.Entries.Add(entry);
-        Assert.True(new NaiveSongRenderer(song, 44100, true).TryGetBankEntryPcm(entry.Id, out var left, out var right, out var rate));
-        Assert.Equal((400, 8000), (left.Length, rate));
-        Assert.Equal(left, right);
-        Assert.InRange(Loudest(left), 16000, 16400);
-        Assert.Equal(21, left.Zip(left.Skip(1)).Count(p => p.First < 0 && p.Second >= 0));
-    }
-
-    static string DataFile(string name, [System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
-        Path.Combine(Path.GetDirectoryName(here)!, "data", name);
 
     [Fact]
     public void SongRendererMixesChannelsThroughTheirEffectsAndPrefersACurrentCachedBody()

@@ -1,7 +1,4 @@
-using GustUI.Elements;
-using GustUI.Managers;
 using GustUI.Traits;
-using GustUI.TraitValues;
 using Microsoft.Xna.Framework.Input;
 using RalriTor.Audio;
 using RalriTor.Data;
@@ -11,24 +8,13 @@ using Xunit;
 
 namespace RalriTor.Tests;
 
-public class SequencerTests
+[Collection("graphics")]
+public class SequencerTests : DemoSongWindow
 {
-    private readonly WindowElement root = new();
-    private readonly InputManager input = new();
     private readonly SequencerView view;
     private readonly ISequencerBlockHost host;
-    private readonly Song song;
 
-    public SequencerTests()
-    {
-        _ = TestData.Root;
-        SongRepository.EnsureLoading(new HttpClient());
-        SongRepository.SwitchToSong(SynthDemoSong.Build());
-        song = SongRepository.Song!;
-        root.ElementTrait<SizeTrait>().Set(new TVVector(1280, 760));
-        view = new SequencerView(root, input, new SequencerModel());
-        host = view;
-    }
+    public SequencerTests(GraphicsFixture fixture) : base(fixture) => host = view = new SequencerView(root, input, new SequencerModel());
 
     private SequencerView.BlockView ViewOf(LoopClip clip) =>
         host.blockPool.Take(host.blockPoolAttached).Single(v => v.BoundBlock?.Clip == clip);
@@ -48,7 +34,7 @@ public class SequencerTests
     [Fact]
     public void PatternSampleAndLoopClipsBindTheirKindColourNotesAndWaveAndAnEditRebinds()
     {
-        var (synth, drums) = (song.Channels[0], song.Channels[1]);
+        var drums = song.Channels[1];
         var loop = new LoopClip { LoopId = Guid.NewGuid(), Bar = 9, LengthBars = 2, Slice = 1 };
         loop.QuarterTriggerFx[1] = new List<TriggerFx> { new() { EffectId = 40 } };
         drums.Clips.Add(loop);
@@ -94,7 +80,7 @@ public class SequencerTests
         Assert.Null(first.Rect.Parent);
         Assert.Null(first.BoundBlock);
         Assert.Equal(-10000, first.Rect.ElementTrait<PositionTrait>().Value().X);
-        input.Update(root, new MouseState(600, 300, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released), default);
+        input.Update(root, Mouse(new(600, 300), false), default);
         Frames(1);
         Assert.Same(first, host.blockPool[0]);
         Assert.Same(host.bodyPanel, first.Rect.Parent);
@@ -110,9 +96,8 @@ public class SequencerTests
     {
         Frames(1);
         var (bass, kick) = (song.Channels[0].Clips[1], song.Channels[1].Clips[0]);
-        var at = ViewOf(bass).Rect.GetActualXnaPosition(null, false);
-        var mouse = (bool down) => new MouseState((int)at.X + 10, (int)at.Y + 10, 0, down ? ButtonState.Pressed : ButtonState.Released,
-            ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        var at = ViewOf(bass).Rect.GetActualXnaPosition(null, false) + new Microsoft.Xna.Framework.Vector2(10, 10);
+        var mouse = (bool down) => Mouse(at, down);
         input.Update(root, mouse(true), default);
         input.Update(root, mouse(false), default);
         Frames(20);

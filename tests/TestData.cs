@@ -1,5 +1,17 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using GustUI.Elements;
+using GustUI.Managers;
+using GustUI.Models;
+using GustUI.Resources;
+using GustUI.Theme;
+using GustUI.Traits;
+using GustUI.TraitValues;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using RalriTor.Data;
+using Selbevex.Core;
 using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +32,13 @@ public static class TestData
         Directory.CreateDirectory(dir);
         return dir;
     }
+
+    /// <summary>A file in tests/data.</summary>
+    public static string DataFile(string name, [CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "data", name);
+
+    /// <summary>Sets a variable in the native environment: managed SetEnvironmentVariable does not reach getenv.</summary>
+    [DllImport("libc")]
+    public static extern int setenv(string name, string value, int overwrite);
 }
 
 /// <summary>One game and device for the whole run: MonoGame makes its device on one thread only.</summary>
@@ -38,4 +57,50 @@ public sealed class GraphicsFixture : IDisposable
 
     // Only the device goes: disposing a Game shuts MonoGame's sound system for the rest of the run.
     public void Dispose() => Game.GraphicsDevice.Dispose();
+}
+
+/// <summary>The setup of the tests that drive the UI: the demo song loaded as the game loads it, a 1280x760 root
+///  window with its input on the shared device, and the game that views call back into.</summary>
+public abstract class DemoSongWindow
+{
+    /// <summary>Never run: a second running Game would take the shared device's window.</summary>
+    protected static readonly RalriTorGame game = (RalriTorGame)RuntimeHelpers.GetUninitializedObject(typeof(RalriTorGame));
+    protected readonly WindowElement root = new();
+    protected readonly InputManager input = new();
+    protected readonly Song song;
+    protected readonly Channel synth;
+    protected readonly ChainDevice device;
+
+    protected DemoSongWindow(GraphicsFixture fixture)
+    {
+        _ = TestData.Root;
+        root.ElementTrait<SizeTrait>().Set(new TVVector(1280, 760));
+        StaticResources.Initialize(fixture.Game.GraphicsDevice, root, input, new ThemeColors());
+        typeof(RalriTorGame).GetField("root", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(game, root);
+        SongRepository.EnsureLoading(new HttpClient());
+        SongRepository.SwitchToSong(SynthDemoSong.Build());
+        song = SongRepository.Song!;
+        synth = song.Channels[0];
+        device = synth.Chain[0];
+    }
+
+    protected static IEnumerable<Element> Tree(Element e) => e.Children.SelectMany(Tree).Prepend(e);
+
+    protected static string TextOf(Element e) => e.ElementTrait<TextTrait>().Value()?.Text ?? "";
+
+    /// <summary>Clicks the newest button labelled <paramref name="label"/>.</summary>
+    protected void Press(string label) => Tree(root).OfType<BasicButtonElement>().Last(b => TextOf(b.Children.First()) == label)
+        .ElementTrait<OnMouseRelease>().Value().Invoke(new ClickEventArgs(default, new TVVector(0, 0)));
+
+    protected static MouseState Mouse(Vector2 at, bool left) =>
+        new((int)at.X, (int)at.Y, 0, left ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+
+    /// <summary>Chooses the item along <paramref name="path"/>, e.g. Modules, Add to channel, Filter.</summary>
+    protected static void Choose(List<MenuItemModel> menu, params string[] path)
+    {
+        MenuItemModel item = null!;
+        foreach (var text in path) (item, menu) = (menu.Single(i => i.Text == text), menu.Single(i => i.Text == text).SubItems);
+        Assert.True(item.Enabled);
+        item.Action(item);
+    }
 }

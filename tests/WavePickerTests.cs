@@ -1,11 +1,6 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using GustUI.Elements;
-using GustUI.Managers;
-using GustUI.Resources;
-using GustUI.Theme;
 using GustUI.Traits;
-using GustUI.TraitValues;
 using Microsoft.Xna.Framework;
 using RalriTor.Audio;
 using RalriTor.Data;
@@ -14,56 +9,14 @@ using Xunit;
 
 namespace RalriTor.Tests;
 
-/// <summary>The stand-in microphone: ALSA's default device is a file plugin whose capture reads
-///  <see cref="Raw"/> (a 440 Hz tone, 16-bit mono at 44100 Hz), set up as the test assembly loads.</summary>
-static class FileMicrophone
-{
-    public static string Raw = "";
-
-    [ModuleInitializer]
-    internal static void Install()
-    {
-        var dir = Path.Combine(TestData.Root, "mic");
-        Directory.CreateDirectory(dir);
-        Raw = Path.Combine(dir, "mic.raw");
-        var tone = new byte[44100 * 2 * 3];
-        for (int i = 0; i < tone.Length / 2; i++)
-            BitConverter.TryWriteBytes(tone.AsSpan(i * 2), (short)(Math.Sin(2 * Math.PI * 440 * i / 44100) * 16384));
-        File.WriteAllBytes(Raw, tone);
-        var conf = Path.Combine(dir, "asound.conf");
-        File.WriteAllText(conf, $"pcm.!default {{ type file slave.pcm {{ type null }} file \"/dev/null\" infile \"{Raw}\" format \"raw\" }}\n");
-        setenv("ALSA_CONFIG_PATH", conf, 1);
-    }
-
-    [DllImport("libc")]
-    static extern int setenv(string name, string value, int overwrite);
-}
-
 [Collection("graphics")]
-public class WavePickerTests
+public class WavePickerTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
 {
-    private readonly WindowElement root = new();
-
-    public WavePickerTests(GraphicsFixture fixture)
-    {
-        _ = TestData.Root;
-        root.ElementTrait<SizeTrait>().Set(new TVVector(1280, 760));
-        StaticResources.Initialize(fixture.Game.GraphicsDevice, root, new InputManager(), new ThemeColors());
-        SongRepository.EnsureLoading(new HttpClient());
-        SongRepository.SwitchToSong(SynthDemoSong.Build());
-    }
-
-    private static string Ogg([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "data", "tone.ogg");
-
-    private static byte[] Wav() => AudioTests.Wav(1, 1, 16, new byte[2000]);
-
     [Fact]
-    public void DecodeAudioReadsWavAndOggAsStereoAndRefusesJunk()
+    public void DecodeAudioReadsOggAsStereoAndRefusesJunk()
     {
-        var (pcm, rate, frames) = WavePickerView.DecodeAudio(Wav());
-        Assert.Equal((22050, 1000, 4000), (rate, frames, pcm.Length));
-        (pcm, rate, frames) = WavePickerView.DecodeAudio(File.ReadAllBytes(Ogg()));
-        Assert.Equal(8000, rate);
+        var (pcm, rate, frames) = WavePickerView.DecodeAudio(File.ReadAllBytes(TestData.DataFile("tone.ogg")));
+        Assert.Equal((8000, frames * 4), (rate, pcm.Length));
         Assert.InRange(frames, 1900, 2100);
         Assert.Contains(pcm, b => b != 0);
         var junk = Assert.Throws<InvalidDataException>(() => WavePickerView.DecodeAudio("not audio at all"u8.ToArray()));
@@ -92,14 +45,12 @@ public class WavePickerTests
     [Fact]
     public void DroppedAudioIsAddedInOrderOthersAreRefusedAndAPickMakesOneFullNote()
     {
-        var song = SongRepository.Song!;
-        var drums = song.Channels[1];
         var kick = song.Patterns.Single(p => p.Name == "Kick");
-        var picker = new WavePickerView(root, null!, kick.Id, drums.Id);
+        var picker = new WavePickerView(root, null!, kick.Id, song.Channels[1].Id);
         root.Update();
         var dir = TestData.NewFolder("drops");
-        File.WriteAllBytes(Path.Combine(dir, "one.wav"), Wav());
-        File.Copy(Ogg(), Path.Combine(dir, "two.ogg"));
+        File.WriteAllBytes(Path.Combine(dir, "one.wav"), AudioTests.Wav(1, 1, 16, new byte[2000]));
+        File.Copy(TestData.DataFile("tone.ogg"), Path.Combine(dir, "two.ogg"));
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "x");
         DropImport.EnqueuePaths(new[] { "one.wav", "two.ogg", "notes.txt" }.Select(n => Path.Combine(dir, n)), new Vector2(640, 400));
         FileDrops.Pump();
@@ -122,6 +73,7 @@ public class WavePickerTests
         Assert.DoesNotContain(modal, root.Children);
     }
 
+    /// <summary>ALSA's default device is a file plugin whose capture reads a 440 Hz tone (see WaveOut.Install).</summary>
     [Fact]
     public void CaptureRecordsTheFileMicrophone()
     {

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # The whole test run. Every test runs on the system libasound, which the stand-in microphone (ALSA's file plugin,
-# see FileMicrophone in WavePickerTests.cs) needs; then the tests in the AlsaStandIn category run again with the
+# see WaveOut in AudioTests.cs) needs; then the tests in the AlsaStandIn category run again with the
 # stand-in ALSA sequencer (stubs/alsa-seq, whose PCM functions all fail) first on the library path.
 set -euo pipefail
 cd "$(dirname "$0")/.."
