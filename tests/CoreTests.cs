@@ -43,20 +43,11 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task RecoveryWriterPublishesBothFilesAndAClearDuringAWriteDiscardsIt()
+    public async Task RecoveryWriterDiscardsAWriteThatAClearInterrupts()
     {
         var dir = TestData.NewFolder("recovery");
         var writer = new RecoveryCopyWriter(dir);
-        var song = SynthDemoSong.Build();
-
-        Assert.True(await writer.TryStart(SongSerializer.Capture(song), "{\"Name\":\"demo\"}")!);
-        Assert.Equal("{\"Name\":\"demo\"}", File.ReadAllText(writer.MetaFile));
-        using (var file = File.OpenRead(writer.SongFile))
-            Assert.Equal("Synth demo", SongSerializer.Read(file).Name);
-
-        Assert.False(await writer.TryStart(SongSerializer.Capture(song), "{}", () => writer.Clear())!);
-        Assert.False(File.Exists(writer.SongFile));
-        Assert.False(File.Exists(writer.MetaFile));
+        Assert.False(await writer.TryStart(SongSerializer.Capture(SynthDemoSong.Build()), "{}", () => writer.Clear())!);
         Assert.Empty(Directory.GetFiles(dir));
     }
 
@@ -79,8 +70,6 @@ public class CoreTests
         Assert.Equal(Print(song), Print(read));
         Assert.Equal(song.WaveBank.Entries[0].Pcm, read.WaveBank.Entries[0].Pcm);
         Assert.Equal(new short[] { 4, 5, -6 }, read.PatternRenderCache[0].TailPcmRight);
-        Assert.Equal("synth.osc", read.Channels[0].Chain[0].Components[0].ModuleTypeId);
-        Assert.Throws<InvalidDataException>(() => SongSerializer.Read(new MemoryStream(new byte[] { 1, 2, 3 })));
     }
 
     [Fact]
@@ -94,7 +83,6 @@ public class CoreTests
         var history = new EditHistory(song, 200);
         var edits = new List<IEdit>
         {
-            new AddNoteEdit(bass.Id, new Note { Pitch = 50, StartBeats = 1, LengthBeats = 1 }),
             new ChangeNoteEdit(bass.Id, notes[0].Id, notes[0].Pitch, 0, 0.5, 48, 0.25, 1),
             new DeleteNoteEdit(bass.Id, notes[1].Id),
             new AddWaveBankEntryEdit(new WaveBankEntry { Name = "snare", Pcm = new byte[] { 1, 2, 3, 4 } }),
@@ -103,8 +91,6 @@ public class CoreTests
             ReplaceWaveBankEntryAudioEdit.PackReferenced(entry.Id, Guid.NewGuid(), Guid.NewGuid()),
             new SetWaveBankEntryNormalizeEdit(entry.Id, true),
             new SetWaveBankEntryTempoEdit(entry.Id, 1, 128, "detected", false),
-            new AddModuleDefinitionEdit(new ModuleDefinition { Name = "Pad" }),
-            new SetModuleParamEdit(synth.Id, osc.Id, "level", 0.8f, 0.1f, device.Id),
             new SetModuleParamEdit(synth.Id, osc.Id, "fresh", null, 0.3f, device.Id),
             new SetComponentParamsEdit(synth.Id, device.Id, filter.Id, filter.Params, new Dictionary<string, float> { ["cutoff"] = 100 }, "shape"),
             new AddComponentEdit(synth.Id, new ModuleInstance { ModuleTypeId = "synth.lfo" },

@@ -79,10 +79,11 @@ public class ModuleMenuTests : DemoSongWindow
     {
         var package = Path.Combine(TestData.NewFolder("package"), "any.ezmod");
         File.WriteAllBytes(package, new byte[] { 1, 2, 3 });
+        var installed = InstalledModules.Current.Entries.Count();
         FilePicker.Queue(package);
         Choose(sequencer.MenuSections(), "Modules", "Install package...");
         Assert.Contains("no account key is stored", StatusBar.Text);
-        Assert.Empty(InstalledModules.Current.Entries);
+        Assert.Equal(installed, InstalledModules.Current.Entries.Count());
     }
 
     [Fact]
@@ -102,14 +103,5 @@ public class ModuleMenuTests : DemoSongWindow
         Choose(demo.MenuSections(), "Presets", "Export preset pack...");
         demo.Close();
         Assert.Equal("Choose at least one preset for the pack.", StatusBar.Text);
-    }
-
-    [Fact]
-    public void APanelLayoutSavedForTheDemoSynthIsShownForTheNextRunsDemoSynth()
-    {
-        var target = PresetMath.ResolveTargetTypeId(synth.Chain[0]);
-        ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Kept", TargetTypeId = target, UserEdited = true });
-        Assert.Equal("Kept", ModuleUiLibrary.ShownLayoutFor(SynthDemoSong.Build().Channels[0].Chain[0])?.Name);
-        ModuleUiLibrary.Delete(target);
     }
 }

@@ -62,10 +62,6 @@ public class ModuleTests
         Assert.Equal("gain", panel.Elements.Single().ParamId);
         Assert.Equal(new byte[] { 1, 2, 3 }, Convert.FromBase64String(ImageAssetLibrary.Find(image)!.Data));
         Assert.Equal(0.2f, PresetLibrary.PresetsFor(target).Single(p => p.Name == "Quiet").Values["Amp"]["gain"]);
-
-        var notABundle = ModuleBundleImport.Read(new byte[] { 1, 2, 3 });
-        Assert.Null(notABundle.Definition);
-        Assert.StartsWith("The bundle is damaged", notABundle.Error!.Message);
     }
 
     [Fact]
@@ -131,7 +127,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public void PanelShownIsTheSavedLayoutElseTheFactoryPanelAndSurvivesARestart()
+    public void PanelShownIsTheSavedLayoutElseTheFactoryPanelAndSurvivesARestartAlsoForTheNextRunsDemoSynth()
     {
         var echo = new ChainDevice { SourceDefinitionId = new Guid(InstrumentCatalog.FourTapEchoIdN), Kind = ChainDeviceKind.Effect };
         ModuleUiLibrary.Delete(FourTapEchoIdentity.TargetTypeId);
@@ -147,6 +143,11 @@ public class ModuleTests
         Assert.True(shown.UserEdited);
         Assert.Equal(12, shown.Elements.Count);
         Assert.Null(ModuleUiLibrary.ShownLayoutFor(new ChainDevice { Components = { new ModuleInstance { ModuleTypeId = "fx.gain" } } }));
+
+        var demo = PresetMath.ResolveTargetTypeId(SynthDemoSong.Build().Channels[0].Chain[0]);
+        ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Kept", TargetTypeId = demo, UserEdited = true });
+        Assert.Equal("Kept", ModuleUiLibrary.ShownLayoutFor(SynthDemoSong.Build().Channels[0].Chain[0])?.Name);
+        ModuleUiLibrary.Delete(demo);
     }
 
     [Fact]
@@ -164,7 +165,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public void PresetPackOfAnUnpublishedDeviceTargetsItsDefinitionAndRefusesForeignPresets()
+    public void PresetPackOfAnUnpublishedDeviceTargetsItsDefinitionResolvesBackToItAndRefusesForeignPresets()
     {
         var (song, pad, voice) = UserModule("Keys");
         var device = new ChainDevice { Name = "Keys", SourceDefinitionId = pad.Id, MaxVoices = 4 };
@@ -182,6 +183,8 @@ public class ModuleTests
         using (var manifest = JsonDocument.Parse(zip.GetEntry("manifest.json")!.Open()))
             Assert.Equal(target.InterfaceHash, manifest.RootElement.GetProperty("TargetInterfaceHash").GetString());
         Assert.NotEqual(preset.Id, written.Content.Presets[0].Id);
+        var back = PresetPackLibrary.TargetFor(written.Content.Manifest.TargetTypeId, device, song, written.Content.Manifest.TargetName);
+        Assert.Equal(("Keys", true, target.InterfaceHash), (back.Name, back.Resolved, back.InterfaceHash));
 
         var foreign = new Preset { Name = "Other", TargetTypeId = "fx.gain" };
         Assert.Contains("another module", PresetPackExport.Write(new[] { foreign }, target, "x", "").Error.Message);

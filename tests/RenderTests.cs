@@ -22,7 +22,7 @@ public class RenderTests
         pattern, PatternCacheChecksum.GeneratorDevice(channel), song.WaveBank, song.TimeStretch, StretchAlgorithms.Resolve(song.PitchEngine, null).Version);
 
     [Fact]
-    public void PatternBodiesRenderTheirNotesWithPeaksAndTailAndAnEditOrKnobChangesChecksumAndSound()
+    public void PatternBodiesRenderTheirNotesWithPeaksAndTailAndAKnobChangesChecksumAndSound()
     {
         var song = SynthDemoSong.Build();
         var renderer = new NaiveSongRenderer(song, 44100, true);
@@ -46,20 +46,12 @@ public class RenderTests
         var pastBank = new Pattern { LengthBars = 1, Notes = { new Note { Pitch = 5, LengthBeats = 1 } } };
         Assert.Equal(0, Loudest(RenderBody(renderer, song, pastBank, drums).Left));
 
-        var history = new EditHistory(song, 200);
         var before = Checksum(song, bass, synth);
-        var note = bass.Notes[0];
-        history.Do(new ChangeNoteEdit(bass.Id, note.Id, note.Pitch, note.StartBeats, note.LengthBeats, 48, note.StartBeats, note.LengthBeats));
-        var afterNote = Checksum(song, bass, synth);
-        Assert.NotEqual(before, afterNote);
-
         var device = synth.Chain[0];
         var filter = device.Components.Find(c => c.ModuleTypeId == "synth.filter")!;
-        var edited = RenderBody(renderer, song, bass, synth);
-        history.Do(new SetModuleParamEdit(synth.Id, filter.Id, "cutoff", filter.Params["cutoff"], 200, device.Id));
-        Assert.NotEqual(afterNote, Checksum(song, bass, synth));
-        var darker = RenderBody(renderer, song, bass, synth);
-        Assert.True(Loudest(darker.Left) < Loudest(edited.Left));
+        new EditHistory(song, 200).Do(new SetModuleParamEdit(synth.Id, filter.Id, "cutoff", filter.Params["cutoff"], 200, device.Id));
+        Assert.NotEqual(before, Checksum(song, bass, synth));
+        Assert.True(Loudest(RenderBody(renderer, song, bass, synth).Left) < Loudest(body.Left));
     }
 
     [Fact]

@@ -7,12 +7,13 @@ namespace RalriTor.Tests;
 
 public class RepositoryTests
 {
-    /// <summary>The repository's song, loaded the way the game starts it.</summary>
+    /// <summary>The repository loaded the way the game starts it, with the demo song (another test may have opened a song).</summary>
     static Song Loaded()
     {
         _ = TestData.Root;
         SongRepository.EnsureLoading(new HttpClient());
         Assert.Equal(SongRepository.LoadState.Ready, SongRepository.State);
+        SongRepository.SwitchToSong(SynthDemoSong.Build());
         return SongRepository.Song!;
     }
 
@@ -32,7 +33,6 @@ public class RepositoryTests
     public void RepositoryLoadsTheDemoSongAndAScheduledFaceGetsPeaksAndANewChecksumAfterAnEdit()
     {
         var song = Loaded();
-        Assert.Equal("Synth demo", song.Name);
         var (synth, bass) = (song.Channels[0], song.Patterns.Find(p => p.Name == "Bassline")!);
         long Checksum() => song.PatternRenderCache.Find(e => e.PatternId == bass.Id)?.BodyChecksum ?? 0;
 

@@ -27,11 +27,12 @@ public class SongFileTests
         Assert.True(File.Exists(path));
         Assert.Equal(path, SongRepository.CurrentProjectPath);
         Assert.False(SongRepository.IsSongDirty);
+        var saved = File.ReadAllBytes(path);
 
         song.Bpm = 97;
         SongRepository.MarkSongDirty();
         Choose("Save");
-        Assert.True(File.Exists(path + ".bak"));
+        Assert.Equal(saved, File.ReadAllBytes(path + ".bak"));
         Assert.False(SongRepository.IsSongDirty);
 
         var text = Path.Combine(dir, "notes.txt");

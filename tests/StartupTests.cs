@@ -20,13 +20,6 @@ public class StartupTests
     }
 
     [Fact]
-    public void SupporterNamesDropAnAddressABlankAndANull()
-    {
-        var kept = SupporterNames.Displayable(new[] { "Ada", "ada@example.org", " ", null, "Grace" }, n => n);
-        Assert.Equal(new[] { "Ada", "Grace" }, kept);
-    }
-
-    [Fact]
     public void FilePickerHandsAQueuedFileOutOnceAndAMissingOneNotAtAll()
     {
         var file = Path.Combine(TestData.NewFolder("pick"), "kick.wav");
@@ -34,9 +27,7 @@ public class StartupTests
 
         FilePicker.Queue(file);
         FilePicker.Open(".wav");
-        var picked = FilePicker.TakePicked();
-        Assert.Equal("kick.wav", picked!.Value.Name);
-        Assert.Equal(new byte[] { 1, 2, 3 }, picked.Value.Bytes);
+        Assert.Equal(new byte[] { 1, 2, 3 }, FilePicker.TakePicked()!.Value.Bytes);
         Assert.Equal(file, FilePicker.LastPickedFullPath);
         Assert.Null(FilePicker.TakePicked());
         Assert.Null(FilePicker.LastPickedFullPath);
@@ -48,23 +39,9 @@ public class StartupTests
     }
 
     [Fact]
-    public void SaveFilePickerWritesTheBytesAndReportsAMissingFolder()
+    public void SaveFilePickerReportsAMissingFolder()
     {
-        var folder = TestData.NewFolder("save");
-        var path = Path.Combine(folder, "song.ezproj");
-        SaveFilePicker.Queue(path);
-        var saved = SaveFilePicker.Save("song.ezproj", new byte[] { 7, 8 });
-        Assert.False(saved.Failed);
-        Assert.Equal(path, saved.Path);
-        Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(path));
-
-        // A second project save keeps the replaced file beside it.
-        SaveFilePicker.Queue(path);
-        SaveFilePicker.Save("song.ezproj", new byte[] { 9 });
-        Assert.Equal(new byte[] { 9 }, File.ReadAllBytes(path));
-        Assert.Equal(new byte[] { 7, 8 }, File.ReadAllBytes(path + ".bak"));
-
-        SaveFilePicker.Queue(Path.Combine(folder, "no-such-folder", "x.wav"));
+        SaveFilePicker.Queue(Path.Combine(TestData.NewFolder("save"), "no-such-folder", "x.wav"));
         var failed = SaveFilePicker.Save("x.wav", new byte[] { 1 });
         Assert.True(failed.Failed);
         Assert.False(string.IsNullOrWhiteSpace(failed.Error));

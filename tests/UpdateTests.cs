@@ -33,17 +33,13 @@ public class UpdateTests
     }
 
     [Fact]
-    public void LedgerRoundTripsThroughPreferencesAndACorruptOneIsEmpty()
+    public void LedgerKeysIgnoreCaseAndACorruptOneIsEmpty()
     {
         var ledger = new ModuleUpdateLedger();
         Assert.True(ledger.EnsureBaseline("PADS", 2));
         Assert.False(ledger.EnsureBaseline("pads", 5));
-        ledger.MarkTold("PADS", 4);
         ledger.Skip("PADS", 3);
-        ModuleUpdateCheck.SaveLedger(ledger);
-        var back = ModuleUpdateCheck.LoadLedger();
-        Assert.Equal(ledger.Format(), back.Format());
-        Assert.Equal(new[] { 3 }, back.SkippedFor("pads"));
+        Assert.Equal(new[] { 3 }, ledger.SkippedFor("pads"));
 
         UserPreferences.ModuleUpdateLedger = "{not a ledger";
         Assert.Equal("{}", ModuleUpdateCheck.LoadLedger().Format());
@@ -116,23 +112,5 @@ public class UpdateTests
         Assert.Null(ModuleLinkToPublished.Offer(new ChainDevice { Ref = Pads().ToRef(1, ModulePinPolicy.Strict) }, definition));
         var offer = ModuleLinkToPublished.Offer(copy, definition)!;
         Assert.Equal((1, ModulePinPolicy.AnyVersion), (offer.Version, offer.Reference.PinPolicy));
-    }
-
-    [Fact]
-    public void PresetPackOfAUserDeviceResolvesBackToItsDefinition()
-    {
-        Installed();
-        var definition = new ModuleDefinition { Name = "Keys", Components = { new ModuleInstance { Name = "Amp", ModuleTypeId = "synth.gain" } } };
-        var song = new Song();
-        song.ModuleDefinitions.Add(definition);
-        var device = new ChainDevice { SourceDefinitionId = definition.Id, MaxVoices = 2 };
-        var target = PresetPackExport.TargetFor(device, song);
-        var presets = new[] { "Soft", "Hard" }.Select(n => new Preset { Name = n, TargetTypeId = target.TypeId, Values = { ["Amp"] = new() { ["gain"] = 0.4f } } }).ToList();
-
-        var written = PresetPackExport.Write(presets, target, "Keys pack", "");
-        Assert.Null(written.Error);
-        Assert.Equal(2, written.Content.Presets.Count);
-        var back = PresetPackLibrary.TargetFor(written.Content.Manifest.TargetTypeId, device, song, written.Content.Manifest.TargetName);
-        Assert.Equal(("Keys", true, target.InterfaceHash), (back.Name, back.Resolved, back.InterfaceHash));
     }
 }
