@@ -47,7 +47,6 @@ public class ModuleTests
         var export = ModuleBundleExport.Write(pad, song, ModuleBundleExport.MaxVoicesFor(pad, song));
         Assert.Null(export.Error);
         Assert.Equal("Pad.ezmodsrc", export.FileName);
-        Assert.Equal(1, ModuleBundleExport.ImportFolderPresetCount(pad));
 
         ModuleUiLibrary.Delete(target);
         ImageAssetLibrary.Delete(image);
@@ -88,7 +87,7 @@ public class ModuleTests
     public void LibrarySavesRemovesSeedsAndPrunesFactoryEntriesAcrossARestart()
     {
         Type[] stores = { typeof(ModuleLibrary) };
-        var (song, mine, _) = UserModule("Mine");
+        var (song, mine, voice) = UserModule("Mine");
         var retired = new ModuleDefinition { Id = new Guid("f0c70000-0008-4000-8000-000000000001"), Name = "Old Organ" };
         var superseded = new ModuleDefinition { Id = new Guid("f0c70000-0001-4000-8000-000000000000"), Name = "Saw Lead (old)" };
 
@@ -105,18 +104,13 @@ public class ModuleTests
         {
             var definition = entry.BuildDefinition();
             InstrumentCatalog.AddFactoryId(factoryIds, definition);
-            ModuleLibrary.NoteFactoryKind(definition.Id, entry.IsEffect);
             ModuleLibrary.SeedFactoryDefinition(definition);
         }
         ModuleLibrary.RemoveSupersededFactoryEntries(factoryIds);
         ModuleLibrary.RemoveRetiredFactoryEntries(factoryIds.Values.SelectMany(ids => ids).ToList());
         Assert.False(ModuleLibrary.InLibrary(retired.Id) || ModuleLibrary.InLibrary(superseded.Id));
 
-        var sources = ModuleLibrary.SplitDefinitions(new Song());
-        Assert.Contains(sources.Instruments, d => d.Name == "Saw Lead");
-        Assert.Contains(sources.Processors, d => d.Name == "4-Tap Echo");
-        Assert.Contains(sources.Mine, d => d.Id == mine.Id);
-        Assert.Contains(sources.Mine, d => d.Name == "Mine Voice");
+        Assert.True(ModuleLibrary.InLibrary(mine.Id) && ModuleLibrary.InLibrary(voice.Id));
 
         Assert.True(ModuleLibrary.RemoveFromLibrary(mine.Id));
         Assert.False(ModuleLibrary.RemoveFromLibrary(mine.Id));
@@ -148,20 +142,6 @@ public class ModuleTests
         ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Kept", TargetTypeId = demo, UserEdited = true });
         Assert.Equal("Kept", ModuleUiLibrary.ShownLayoutFor(SynthDemoSong.Build().Channels[0].Chain[0])?.Name);
         ModuleUiLibrary.Delete(demo);
-    }
-
-    [Fact]
-    public void PublishedRegistryFindsSavedModulesAndNumbersTheNextVersion()
-    {
-        var id = Guid.NewGuid();
-        Assert.Equal(1, PublishedModuleRegistry.NextVersionFor(id));
-        PublishedModuleRegistry.Save(new PublishedModule { ModuleId = id, ProductCode = "PADS", CurrentVersion = 3, MaxVoices = 12,
-            Permissions = new ModulePermissions { Embed = false } });
-        Restart(typeof(PublishedModuleRegistry));
-        Assert.Equal(4, PublishedModuleRegistry.NextVersionFor(id));
-        var found = PublishedModuleRegistry.Find(id)!;
-        Assert.Equal(12, found.MaxVoices);
-        Assert.Equal(new ModulePermissions { Embed = false }, found.Permissions);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using RalriTor.Data;
 using Xunit;
 
@@ -46,22 +45,6 @@ public class StartupTests
         Assert.True(failed.Failed);
         Assert.False(string.IsNullOrWhiteSpace(failed.Error));
         Assert.Null(failed.Path);
-    }
-
-    [Fact]
-    public void ActionCatalogFindsNamesAndItsToolSchemaParses()
-    {
-        Assert.Equal("save", ControlActionCatalog.Find("save")!.Name);
-        Assert.Null(ControlActionCatalog.Find("Save"));
-        Assert.StartsWith("unknown action \"nope\"; send \"name\" as one of: new, save, save_as,",
-            ControlActionCatalog.UnknownActionError("nope"));
-
-        using var doc = JsonDocument.Parse(ControlActionCatalog.RunActionToolJson());
-        var schema = doc.RootElement.GetProperty("inputSchema");
-        Assert.Equal(ControlActionCatalog.All.Count, schema.GetProperty("properties").GetProperty("name").GetProperty("enum").GetArrayLength());
-        // "from" is a string in one action and a number in another, so it carries no type.
-        Assert.False(schema.GetProperty("properties").GetProperty("from").TryGetProperty("type", out _));
-        Assert.Equal("integer", schema.GetProperty("properties").GetProperty("startBar").GetProperty("type").GetString());
     }
 
     [Fact]

@@ -36,7 +36,7 @@ public static class TestData
     /// <summary>A file in tests/data.</summary>
     public static string DataFile(string name, [CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "data", name);
 
-    /// <summary>Sets a variable in the native environment: managed SetEnvironmentVariable does not reach getenv.</summary>
+    /// <summary>Managed SetEnvironmentVariable does not reach getenv.</summary>
     [DllImport("libc")]
     public static extern int setenv(string name, string value, int overwrite);
 }
@@ -59,8 +59,7 @@ public sealed class GraphicsFixture : IDisposable
     public void Dispose() => Game.GraphicsDevice.Dispose();
 }
 
-/// <summary>The setup of the tests that drive the UI: the demo song loaded as the game loads it, a 1280x760 root
-///  window with its input on the shared device, and the game that views call back into.</summary>
+/// <summary>The setup of the tests that drive the UI: the demo song, a root window with its input, and the game.</summary>
 public abstract class DemoSongWindow
 {
     /// <summary>Never run: a second running Game would take the shared device's window.</summary>

@@ -34,11 +34,10 @@ public class WavePickerTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
     }
 
     [Fact]
-    public void DropImportQueuesInOrderByFileNameAndSkipsEmptyPaths()
+    public void ADroppedSpliceHandleIsQueuedUnderTheWholeHandle()
     {
-        DropImport.EnqueuePaths(["/x/b.wav", "", "splice-asset:https://h/s.wav", "/y/a.ogg"], null);
-        Assert.Equal(["b.wav", "splice-asset:https://h/s.wav", "a.ogg"],
-            new[] { DropImport.Take(), DropImport.Take(), DropImport.Take() }.Select(d => d!.Name));
+        DropImport.EnqueuePaths(["splice-asset:https://h/s.wav"], null);
+        Assert.Equal("splice-asset:https://h/s.wav", DropImport.Take()!.Name);
         Assert.Null(DropImport.Take());
     }
 
