@@ -144,13 +144,12 @@ public class CoreTests
         var refusals = new List<string>();
         history.Refused += refusals.Add;
 
-        // A knob drag: one step, undone to the value before the drag.
         history.Do(new SetModuleParamEdit(synth.Id, osc.Id, "level", 0.8f, 0.6f, device.Id));
         var first = history.NextUndo;
         history.Do(new SetModuleParamEdit(synth.Id, osc.Id, "level", 0.6f, 0.2f, device.Id));
         Assert.Same(first, history.NextUndo);
         Assert.Equal(new[] { EditHistoryChangeKind.Done, EditHistoryChangeKind.Coalesced }, kinds);
-        // Another param, or the same one after a break, starts a new step.
+        // Another param starts a new step.
         history.Do(new SetModuleParamEdit(synth.Id, osc.Id, "wave", 1f, 2f, device.Id));
         Assert.NotSame(first, history.NextUndo);
         history.Undo();
@@ -165,10 +164,7 @@ public class CoreTests
         Assert.Equal(6, guarded); // three applies, two undos, one refused apply
 
         // Capacity 2: the oldest of three steps is forgotten.
-        foreach (var pitch in new[] { 1f, 2f, 3f })
-        {
-            history.Do(new AddNoteEdit(bass.Id, new Note { Pitch = pitch }));
-        }
+        foreach (var pitch in new[] { 1f, 2f, 3f }) history.Do(new AddNoteEdit(bass.Id, new Note { Pitch = pitch }));
         Assert.True(history.Undo());
         Assert.True(history.Undo());
         Assert.False(history.Undo());

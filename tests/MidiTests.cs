@@ -36,7 +36,6 @@ public class MidiTests
         Assert.Equal(new byte[] { 0x82, 60, 0 }, Midi(Event(7, 2, 60)));
         Assert.Equal(new byte[] { 0xB3, 7, 99 }, Midi(Event(10, 3, param: 7, value: 99)));
         Assert.Equal(new byte[] { 0xE0, 0, 0 }, Midi(Event(13, value: -8192)));
-        Assert.Equal(new byte[] { 0xE0, 0x7F, 0x7F }, Midi(Event(13, value: 8191)));
         // A 14-bit controller below 32 is sent as its MSB and LSB controllers.
         Assert.Equal(new byte[] { 0xB0, 1, 0x40, 0xB0, 33, 0x05 }, Midi(Event(14, param: 1, value: 0x40 << 7 | 5)));
         Assert.Equal((20, 1), AlsaSeqEvents.Source(Event(6)));

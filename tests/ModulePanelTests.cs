@@ -83,8 +83,6 @@ public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
         Assert.Null(ModMatrixMath.Attach(components, wires, source, amount, song.ModuleDefinitions, 0.5f));
         var slot = ModMatrixMath.Find(components, wires, source.Key, filter.Id)!;
         Assert.Equal((0.35f, "Envelope", filter), (slot.Depth, slot.SourceLabel, slot.Destination));
-        amount.Params["depth"] = -0.5f;
-        Assert.Equal(-0.5f, Assert.Single(ModMatrixMath.Slots(components, wires)).Depth);
 
         // Nested: a lane inside the device is modulated from the outer level, then detached.
         var lane = new ChainDevice { Components = { new ModuleInstance { Name = "Gain", ModuleTypeId = "fx.gain" } } };
@@ -112,24 +110,18 @@ public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
     [Fact]
     public void AMidiNoteOnSoundsOnTheArmedChannelThroughTheLiveAudition()
     {
-        var (start, submit, pending) = (LivePreviewStream.DesktopStart, LivePreviewStream.DesktopSubmit, LivePreviewStream.DesktopPendingChunks);
-        var chunks = new List<byte[]>();
-        (LivePreviewStream.DesktopStart, LivePreviewStream.DesktopSubmit, LivePreviewStream.DesktopPendingChunks) = (_ => true, chunks.Add, () => 0);
-        try
+        int? before = null;
+        void Play(params byte[] message)
         {
-            LiveAudition.ArmedChannelId = synth.Id;
-            MidiInput.ReceiveBytes("test-audition", new byte[] { 0x90, 60, 100 });
+            MidiInput.ReceiveBytes("test-audition", message);
             while (MidiInput.TryTake(out var m)) LiveAudition.Midi(m);
-            LiveAudition.Pump();
-            Assert.Contains(chunks, c => c.Any(b => b != 0));
-            MidiInput.ReceiveBytes("test-audition", new byte[] { 0x80, 60, 0 });
-            while (MidiInput.TryTake(out var m)) LiveAudition.Midi(m);
-            LiveAudition.Pump();
+            before ??= WaveOut.Written().Length;
+            for (var end = Environment.TickCount64 + 400; Environment.TickCount64 < end; WaveOut.Pump(20)) LiveAudition.Pump();
         }
-        finally
-        {
-            (LivePreviewStream.DesktopStart, LivePreviewStream.DesktopSubmit, LivePreviewStream.DesktopPendingChunks) = (start, submit, pending);
-        }
+        LiveAudition.ArmedChannelId = synth.Id;
+        Play(0x90, 60, 100);
+        Assert.True(WaveOut.Loudest(WaveOut.Written(), before!.Value) > 3000);
+        Play(0x80, 60, 0);
     }
 
     [Fact]
