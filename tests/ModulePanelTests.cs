@@ -10,7 +10,6 @@ using RalriTor.Audio;
 using RalriTor.Data;
 using Selbevex.Audio;
 using Selbevex.Core;
-using Selbevex.Core.Editing;
 using Selbevex.Core.Midi;
 using Xunit;
 

@@ -4,7 +4,6 @@ using GustUI.Traits;
 using Microsoft.Xna.Framework;
 using RalriTor.Audio;
 using RalriTor.Data;
-using Selbevex.Core;
 using Xunit;
 
 namespace RalriTor.Tests;
