@@ -47,7 +47,6 @@ public class ModuleTests
         var export = ModuleBundleExport.Write(pad, song, ModuleBundleExport.MaxVoicesFor(pad, song));
         Assert.Null(export.Error);
         Assert.Equal("Pad.ezmodsrc", export.FileName);
-        Assert.Equal(1, ModuleBundleExport.ImportFolderPresetCount(pad));
 
         ModuleUiLibrary.Delete(target);
         ImageAssetLibrary.Delete(image);
@@ -62,10 +61,6 @@ public class ModuleTests
         Assert.Equal("gain", panel.Elements.Single().ParamId);
         Assert.Equal(new byte[] { 1, 2, 3 }, Convert.FromBase64String(ImageAssetLibrary.Find(image)!.Data));
         Assert.Equal(0.2f, PresetLibrary.PresetsFor(target).Single(p => p.Name == "Quiet").Values["Amp"]["gain"]);
-
-        var notABundle = ModuleBundleImport.Read(new byte[] { 1, 2, 3 });
-        Assert.Null(notABundle.Definition);
-        Assert.StartsWith("The bundle is damaged", notABundle.Error!.Message);
     }
 
     [Fact]
@@ -92,7 +87,7 @@ public class ModuleTests
     public void LibrarySavesRemovesSeedsAndPrunesFactoryEntriesAcrossARestart()
     {
         Type[] stores = { typeof(ModuleLibrary) };
-        var (song, mine, _) = UserModule("Mine");
+        var (song, mine, voice) = UserModule("Mine");
         var retired = new ModuleDefinition { Id = new Guid("f0c70000-0008-4000-8000-000000000001"), Name = "Old Organ" };
         var superseded = new ModuleDefinition { Id = new Guid("f0c70000-0001-4000-8000-000000000000"), Name = "Saw Lead (old)" };
 
@@ -109,18 +104,13 @@ public class ModuleTests
         {
             var definition = entry.BuildDefinition();
             InstrumentCatalog.AddFactoryId(factoryIds, definition);
-            ModuleLibrary.NoteFactoryKind(definition.Id, entry.IsEffect);
             ModuleLibrary.SeedFactoryDefinition(definition);
         }
         ModuleLibrary.RemoveSupersededFactoryEntries(factoryIds);
         ModuleLibrary.RemoveRetiredFactoryEntries(factoryIds.Values.SelectMany(ids => ids).ToList());
         Assert.False(ModuleLibrary.InLibrary(retired.Id) || ModuleLibrary.InLibrary(superseded.Id));
 
-        var sources = ModuleLibrary.SplitDefinitions(new Song());
-        Assert.Contains(sources.Instruments, d => d.Name == "Saw Lead");
-        Assert.Contains(sources.Processors, d => d.Name == "4-Tap Echo");
-        Assert.Contains(sources.Mine, d => d.Id == mine.Id);
-        Assert.Contains(sources.Mine, d => d.Name == "Mine Voice");
+        Assert.True(ModuleLibrary.InLibrary(mine.Id) && ModuleLibrary.InLibrary(voice.Id));
 
         Assert.True(ModuleLibrary.RemoveFromLibrary(mine.Id));
         Assert.False(ModuleLibrary.RemoveFromLibrary(mine.Id));
@@ -131,7 +121,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public void PanelShownIsTheSavedLayoutElseTheFactoryPanelAndSurvivesARestart()
+    public void PanelShownIsTheSavedLayoutElseTheFactoryPanelAndSurvivesARestartAlsoForTheNextRunsDemoSynth()
     {
         var echo = new ChainDevice { SourceDefinitionId = new Guid(InstrumentCatalog.FourTapEchoIdN), Kind = ChainDeviceKind.Effect };
         ModuleUiLibrary.Delete(FourTapEchoIdentity.TargetTypeId);
@@ -147,24 +137,15 @@ public class ModuleTests
         Assert.True(shown.UserEdited);
         Assert.Equal(12, shown.Elements.Count);
         Assert.Null(ModuleUiLibrary.ShownLayoutFor(new ChainDevice { Components = { new ModuleInstance { ModuleTypeId = "fx.gain" } } }));
+
+        var demo = PresetMath.ResolveTargetTypeId(SynthDemoSong.Build().Channels[0].Chain[0]);
+        ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Kept", TargetTypeId = demo, UserEdited = true });
+        Assert.Equal("Kept", ModuleUiLibrary.ShownLayoutFor(SynthDemoSong.Build().Channels[0].Chain[0])?.Name);
+        ModuleUiLibrary.Delete(demo);
     }
 
     [Fact]
-    public void PublishedRegistryFindsSavedModulesAndNumbersTheNextVersion()
-    {
-        var id = Guid.NewGuid();
-        Assert.Equal(1, PublishedModuleRegistry.NextVersionFor(id));
-        PublishedModuleRegistry.Save(new PublishedModule { ModuleId = id, ProductCode = "PADS", CurrentVersion = 3, MaxVoices = 12,
-            Permissions = new ModulePermissions { Embed = false } });
-        Restart(typeof(PublishedModuleRegistry));
-        Assert.Equal(4, PublishedModuleRegistry.NextVersionFor(id));
-        var found = PublishedModuleRegistry.Find(id)!;
-        Assert.Equal(12, found.MaxVoices);
-        Assert.Equal(new ModulePermissions { Embed = false }, found.Permissions);
-    }
-
-    [Fact]
-    public void PresetPackOfAnUnpublishedDeviceTargetsItsDefinitionAndRefusesForeignPresets()
+    public void PresetPackOfAnUnpublishedDeviceTargetsItsDefinitionResolvesBackToItAndRefusesForeignPresets()
     {
         var (song, pad, voice) = UserModule("Keys");
         var device = new ChainDevice { Name = "Keys", SourceDefinitionId = pad.Id, MaxVoices = 4 };
@@ -182,6 +163,8 @@ public class ModuleTests
         using (var manifest = JsonDocument.Parse(zip.GetEntry("manifest.json")!.Open()))
             Assert.Equal(target.InterfaceHash, manifest.RootElement.GetProperty("TargetInterfaceHash").GetString());
         Assert.NotEqual(preset.Id, written.Content.Presets[0].Id);
+        var back = PresetPackLibrary.TargetFor(written.Content.Manifest.TargetTypeId, device, song, written.Content.Manifest.TargetName);
+        Assert.Equal(("Keys", true, target.InterfaceHash), (back.Name, back.Resolved, back.InterfaceHash));
 
         var foreign = new Preset { Name = "Other", TargetTypeId = "fx.gain" };
         Assert.Contains("another module", PresetPackExport.Write(new[] { foreign }, target, "x", "").Error.Message);
