@@ -99,9 +99,13 @@ public class ModuleMenuTests : DemoSongWindow
         filter.Close();
         using (var zip = ZipFile.OpenRead(pack)) Assert.Equal(2, zip.Entries.Count);
 
+        // A path stands queued, so a wrongly allowed export writes it instead of opening a real dialog.
         var demo = Panel(0);
+        SaveFilePicker.Queue(pack + "2");
         Choose(demo.MenuSections(), "Presets", "Export preset pack...");
+        SaveFilePicker.Queue(null!);
         demo.Close();
         Assert.Equal("Choose at least one preset for the pack.", StatusBar.Text);
+        Assert.False(File.Exists(pack + "2"));
     }
 }
