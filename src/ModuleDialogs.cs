@@ -174,6 +174,7 @@ public static class ModuleAboutModal
             "not-a-module" => "Refused: this store product is a pack, not a module. ",
             "version-not-installed" => "Refused: the installed package does not list this version. ",
             "no-permissions" => "Refused: the installed package does not say what this version's licence permits. ",
+            "package-closed" => "Refused: its installed package does not open here (that needs this account's module key). ",
             "graph-closed" => "Refused: its author keeps its graph closed. ",
             "panel-locked" => "Refused: its author locked its panel. ",
             "embed-not-allowed" => "Refused: its licence does not allow embedding it. ",

@@ -37,7 +37,8 @@ public sealed partial class SequencerView
 
     /// <summary>Puts a device of <paramref name="definition"/> on the selected clip's channel as one undoable step,
     /// with the definitions the song's palette lacks: an instrument takes the instrument's place, an effect goes after
-    /// it. Then its panel opens.</summary>
+    /// it. A store module's definition goes in with its store reference, so the licence gate decides for it. Then its
+    /// panel opens.</summary>
     private void AddToChannel(ModuleDefinition definition)
     {
         var song = sequencerModel.Song;
@@ -51,7 +52,7 @@ public sealed partial class SequencerView
         var device = new ChainDevice
         {
             Name = definition.Name, Kind = effect ? ChainDeviceKind.Effect : ChainDeviceKind.Instrument,
-            MaxVoices = definition.MaxVoices, SourceDefinitionId = definition.Id,
+            MaxVoices = definition.MaxVoices, SourceDefinitionId = definition.Id, Ref = definition.Origin?.PublishedAs,
         };
         ModuleMaterializer.Materialize(device, definition);
         // EnsureDefinitionInSong stages the missing definitions; they go in with the device as one step.

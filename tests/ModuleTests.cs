@@ -172,13 +172,14 @@ public class ModuleTests
     }
 
     [Fact]
-    public void StoreModulesStayBehindSignInAndTheIndexRowGrantsOnlyItsVersionsPermissions()
+    public void StoreModulesStayBehindSignInAndAWrittenIndexRowGrantsNothing()
     {
         var installed = InstalledModules.Current;
         Assert.True(ModuleGate.For(new ChainDevice()).CanEmbed);
 
-        // A row written by hand: its author grant opens nothing until the package itself opens under it; a version
-        // the row lacks, or one without permissions, is refused whatever the song's reference says.
+        // A row written by hand grants nothing until the package itself opens: not its author grant, nor a version it
+        // lists with permissions; a version the row lacks, or one without permissions, is refused whatever the song's
+        // reference says.
         var index = InstalledModuleIndex.Parse(null);
         index.Upsert(new InstalledModuleEntry { Flc = "ABCD", Name = "Pads", Grant = ModuleGrant.MachinisticAuthor,
             Versions = { new SealedVersion { N = 1, Permissions = new ModulePermissions { OpenGraph = false } }, new SealedVersion { N = 2 } } });
@@ -186,7 +187,7 @@ public class ModuleTests
         ServiceHost.CacheFor("selbevex-central").PutBlob(InstalledModules.BlobKey("ABCD"), new byte[64], sensitive: true);
         installed.Reload();
         ModuleAccessDecision Gate(int version) => ModuleGate.For(new ChainDevice { Ref = new ModuleRef { ProductCode = "ABCD", Version = version, Permissions = ModulePermissions.Open } });
-        Assert.Equal(new ModuleAccessDecision(true, false, true, true, ""), Gate(1));
+        Assert.Equal(new ModuleAccessDecision(false, false, false, false, "package-closed"), Gate(1));
         Assert.Equal((false, "no-permissions"), (Gate(2).CanUse, Gate(2).Reason));
         Assert.Equal((false, "version-not-installed"), (Gate(3).CanUse, Gate(3).Reason));
 

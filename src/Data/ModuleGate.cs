@@ -13,7 +13,8 @@ public sealed record ModuleAccessDecision(bool CanUse, bool CanOpenGraph, bool C
 /// The licence gate of a module. A device with no store reference is the user's own and may do
 /// anything. A store module needs its package installed and a version not withdrawn; its author, once
 /// the package opened under the author grant, may then do anything, anyone else what the installed
-/// index lists for that version, and nothing when the index lacks the version or its permissions.
+/// index lists for that version once its package opens, and nothing when the index lacks the version
+/// or its permissions.
 /// </summary>
 public static class ModuleGate
 {
@@ -36,6 +37,7 @@ public static class ModuleGate
         if (InstalledModules.Current.IsOpenedByAuthor(entry.Flc)) return ModuleAccessDecision.Own;
         if (version is null) return new(false, false, false, false, "version-not-installed");
         if (version.Permissions is not { } permissions) return new(false, false, false, false, "no-permissions");
+        if (!InstalledModules.Current.TryOpen(entry.Flc)) return new(false, false, false, false, "package-closed");
         return new(true, permissions.OpenGraph, permissions.EditPanel, permissions.Embed, "");
     }
 }
