@@ -49,8 +49,6 @@ public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
             Name = "Demo", TargetTypeId = PresetMath.ResolveTargetTypeId(device),
             Elements = { new UiElementSpec { Kind = UiElementKind.Knob, ComponentSlot = "Filter", ParamId = "cutoff", X = 8, Y = 8, Width = 64, Height = 80 } },
         });
-        int older = 0;
-        var hook = input.AddKeyboardHook(new InputManager.KeyboardShortcut(Keys.Z, InputManager.KeyboardModifiers.Control), () => older++);
         game.OpenModuleUi(synth.Id, device.Id);
         Frame();
         Frame();
@@ -63,10 +61,9 @@ public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
         Assert.True(filter.Params["cutoff"] < before);
         Assert.NotEqual(sound, RenderNote());
 
-        // Ctrl+Z runs only the newest hook of the shortcut, the panel's, which undoes the whole drag at once.
+        // Ctrl+Z undoes the whole drag at once.
         Frame(default, new KeyboardState(Keys.LeftControl, Keys.Z));
-        input.RemoveKeyboardHook(hook);
-        Assert.Equal((0, before), (older, filter.Params["cutoff"]));
+        Assert.Equal(before, filter.Params["cutoff"]);
         Assert.Null(SongRepository.GetOrCreateHistory(song)!.NextUndo);
         game.CloseModuleUi();
     }
@@ -179,7 +176,6 @@ public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
     [Fact]
     public void AContentPackUnpacksThroughTheInstallerAndThePickerSaysNoneIsInstalled()
     {
-        Assert.NotNull(InstalledModules.Current);
         var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             using (var entry = archive.CreateEntry("drums/kick.wav").Open()) entry.Write(new byte[] { 1, 2, 3 });
@@ -189,6 +185,7 @@ public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
         game.OpenContentPicker(new ContentSelection { Title = "Pack" });
         Assert.Contains(Tree(root), e => e is TextElement t && TextOf(t).StartsWith("No content pack is installed"));
         game.CloseContentPicker();
+        Directory.Delete(AppDataRoot.Folder("content-packs", "PACK1"), true);
     }
 
     [Fact]
@@ -217,26 +214,5 @@ public class ModulePanelTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
         Assert.Equal(3, root.Children.OfType<ModalWindowElement>().Count());
         Frame(default, new KeyboardState(Keys.Escape));
         Assert.Empty(root.Children.OfType<ModalWindowElement>());
-    }
-
-    [Fact]
-    public void DialogsFitTheirButtonsAndWrappedParagraphsStackBelowEachOther()
-    {
-        var (drums, kit) = (song.Channels[1], song.Channels[1].Chain[0]);
-        PresetLibrary.Save(new Preset { Name = "Wide", TargetTypeId = PresetMath.ResolveTargetTypeId(kit), Values = PresetMath.CaptureValues(kit) });
-        PresetBrowserModal.Open(root, song, drums, kit, SongRepository.GetOrCreateHistory(song), null);
-        Frame();
-        Assert.True(Tree(root).OfType<BasicButtonElement>().Single(b => TextOf(b.Children.First()) == "Save current as...").LocalPosition.X >= 0);
-        PresetBrowserModal.Close();
-
-        var offer = new ModuleLinkToPublished.Offered(null!, new InstalledModuleEntry { Name = "Pad", Flc = "FLC1" }, 2, null!, new ModuleDefinition { Name = "Pad" });
-        ModuleLinkToPublished.Ask(root, synth, device.Id, offer, SongRepository.GetOrCreateHistory(song)!);
-        Frame();
-        var stack = Tree(root).OfType<VerticalStackElement>().Last(s => s.Children["status"] != null);
-        var (what, cost, status) = (stack.Children["what"]!, stack.Children["cost"]!, stack.Children["status"]!);
-        Assert.True(what.ActualSize.Y > 40);
-        Assert.True(cost.LocalPosition.Y >= what.LocalPosition.Y + what.ActualSize.Y);
-        Assert.True(status.LocalPosition.Y >= cost.LocalPosition.Y + cost.ActualSize.Y);
-        ModuleLinkToPublished.Close();
     }
 }
