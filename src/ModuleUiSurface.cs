@@ -480,16 +480,19 @@ public class LfoCurveElement(ModuleInstance lfo, string accentHex) : Element
 {
     private readonly Color accent = new(Convert.ToByte(accentHex[1..3], 16), Convert.ToByte(accentHex[3..5], 16), Convert.ToByte(accentHex[5..7], 16));
 
-    internal override void DrawContent(DrawManager draw, Rectangle rect, float opacity)
+    public override void Draw()
     {
-        draw.DrawFilledRectangle(rect, new Color(16, 18, 24) * opacity);
+        var draw = StaticResources.DrawManager;
+        Vector2 position = GetActualXnaPosition(null, true), size = this.GetSize().AsXna;
+        var rect = new Rectangle((int)position.X, (int)position.Y, (int)size.X, (int)size.Y);
+        draw.DrawFilledRectangle(rect, new Color(16, 18, 24));
         var points = LfoShape.Read(lfo).OrderBy(p => p.X).ToArray();
         float wave = lfo.Params.GetValueOrDefault("wave");
         Vector2 At(double p, float y) => new(rect.X + (float)p * rect.Width, rect.Center.Y - y * (rect.Height - 4) / 2f);
         Vector2 On(double p) => At(p, points.Length > 0 ? SynthPlan.Curve(points, p) : SynthPlan.Shape(wave, p));
-        for (int i = 0; i < 64; i++) draw.DrawLine(On(i / 64.0), On((i + 1) / 64.0), accent * opacity, 1.5f);
+        for (int i = 0; i < 64; i++) draw.DrawLine(On(i / 64.0), On((i + 1) / 64.0), accent, 1.5f);
         foreach (var p in points)
-            draw.DrawFilledRectangle(new Rectangle((int)At(p.X, p.Y).X - 2, (int)At(p.X, p.Y).Y - 2, 5, 5), Color.White * opacity);
+            draw.DrawFilledRectangle(new Rectangle((int)At(p.X, p.Y).X - 2, (int)At(p.X, p.Y).Y - 2, 5, 5), Color.White);
     }
 }
 

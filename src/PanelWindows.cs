@@ -108,7 +108,7 @@ public class OwnedDialog
         content.AddChild(body, "body");
         Vector2 size = body.GetSize().AsXna;
         // Wide enough for the body and for the footer's row of buttons.
-        float width = Math.Max(Math.Max(320, size.X + 24), buttons.Sum(b => b.GetSize().X + 10) + 14);
+        float width = Math.Max(Math.Max(320, size.X + 24), ButtonRowWidth(buttons));
         window = new ModalWindowElement(title, content, buttons, size: new TVVector(width, size.Y + 96)) { IsModalQuestion = true };
         host.AddChild(window, name);
     }
@@ -119,6 +119,9 @@ public class OwnedDialog
         window?.Close();
         window = null;
     }
+
+    /// <summary>The width a footer's row of buttons takes.</summary>
+    public static float ButtonRowWidth(IEnumerable<Element> buttons) => buttons.Sum(b => b.GetSize().X + 10) + 14;
 
     /// <summary>A label.</summary>
     public static Element Label(string text, float x, float y, float w)

@@ -240,8 +240,8 @@ public partial class RalriTorGame
         var view = new VerticalScrollElement();
         view.Set<SizeTrait>(new TVVector(width, shown), "ToolWindow");
         view.AddChild(content, "list");
-        var window = new ModalWindowElement(title, view, buttons.Select(b => ModuleUpdatesModal.Button(b.Label, false, b.Click)).ToList(),
-            size: new TVVector(Math.Max(width + 20, buttons.Length * 180 + 14), shown + 100));
+        var row = buttons.Select(b => ModuleUpdatesModal.Button(b.Label, false, b.Click)).ToList();
+        var window = new ModalWindowElement(title, view, row, size: new TVVector(Math.Max(width + 20, OwnedDialog.ButtonRowWidth(row)), shown + 100));
         root.AddChild(window, "tool-window");
         return window;
     }

@@ -10,6 +10,7 @@ public sealed partial class SequencerView
 {
     private List<ModuleDefinition> menuLibrary = new();
 
+    /// <summary>The Modules menu: Add to channel (the module library), Import module... and Install package....</summary>
     private MenuItemModel ModulesSection()
     {
         menuLibrary = ModuleLibrary.LibraryDefinitions().ToList();

@@ -16,6 +16,7 @@ public sealed partial class SequencerView
     private static readonly KeyboardShortcut OpenKeys = new(Keys.O, KeyboardModifiers.Control),
         SaveKeys = new(Keys.S, KeyboardModifiers.Control), SaveAsKeys = new(Keys.S, KeyboardModifiers.Control, KeyboardModifiers.Shift);
 
+    /// <summary>The File menu: Open..., Save and Save as..., with their shortcuts.</summary>
     private MenuItemModel FileSection() => new()
     {
         Text = "File",
