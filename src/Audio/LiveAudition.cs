@@ -1,3 +1,4 @@
+using GustUI.Resources;
 using Microsoft.Xna.Framework.Input;
 using RalriTor.Data;
 using Selbevex.Audio;
@@ -101,7 +102,7 @@ public static class NoteAudition
     /// <summary>Starts the notes of keys newly down and releases those let go; <paramref name="held"/> tracks them.</summary>
     public static void Update(HashSet<Keys> held, Channel channel, Song song)
     {
-        KeyboardState keys = JammingShortcuts.Enabled ? Keyboard.GetState() : default;
+        KeyboardState keys = JammingShortcuts.Enabled && StaticResources.InputManager?.TextFieldFocused != true ? Keyboard.GetState() : default;
         bool control = keys.IsKeyDown(Keys.LeftControl) || keys.IsKeyDown(Keys.RightControl);
         foreach (var (key, pitch) in Map)
         {

@@ -29,6 +29,9 @@ public class InputManager
 
     internal bool LeftPressed { get; private set; }
 
+    /// <summary>Whether a text field has the keyboard focus, so the keys type into it.</summary>
+    public bool TextFieldFocused => focused is TextFieldElement;
+
     /// <summary>Takes the field's focus away, so keys go to the hooks again.</summary>
     public void ClearFocus() => focused = null;
 
