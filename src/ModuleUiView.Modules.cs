@@ -64,14 +64,15 @@ namespace RalriTor
             return items;
         }
 
-        /// <summary>Export preset pack...: the device's presets as a pack file.</summary>
+        /// <summary>Export preset pack...: the user's own presets for the device as a pack file.</summary>
         private MenuItemModel ExportPresetPackItem() => new()
         {
             Text = "Export preset pack...", Icon = UIFont.Icon(UIFont.Symbol.SaveDisk),
             Action = _ =>
             {
                 var target = PresetPackExport.TargetFor(device, song);
-                var result = PresetPackExport.Write(PresetLibrary.PresetsFor(target.TypeId).ToList(), target, target.Display + " presets", "");
+                var own = PresetPackLibrary.Grouped(PresetLibrary.PresetsFor(target.TypeId).ToList(), target.TypeId, device, song).Find(g => g.Flc == null);
+                var result = PresetPackExport.Write(own?.Presets ?? new(), target, target.Display + " presets", "");
                 SaveOrRefuse(result.Error?.Message, result.FileName, result.Bytes);
             },
         };

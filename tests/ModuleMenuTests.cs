@@ -95,7 +95,10 @@ public class ModuleMenuTests : DemoSongWindow
         Assert.Equal(new[] { "Muffled", "Resonant" }, filter.MenuSections()[1].SubItems.Take(2).Select(i => i.Text));
         var pack = Path.Combine(TestData.NewFolder("pack"), "filter.ezmodsrc");
         SaveFilePicker.Queue(pack);
+        // A pack's lent preset stays out of the export instead of refusing it.
+        PackageSeeds.Presets.Add("LENT", new Preset { Name = "Lent", TargetTypeId = "user.f0c70000000540008000000000000001" });
         Choose(filter.MenuSections(), "Presets", "Export preset pack...");
+        PackageSeeds.Clear("LENT");
         filter.Close();
         using (var zip = ZipFile.OpenRead(pack)) Assert.Equal(2, zip.Entries.Count);
 
