@@ -1036,7 +1036,8 @@ public class WavePickerView : IViewMenuContext
     private static string SourceTag(WaveBankEntry entry) {
         string tag = entry switch {
             { Pcm: not null } => "file · " + DurationText.OfFrames(entry.Pcm.Length / 4, entry.SampleRate) + " @ " + entry.SampleRate + "Hz",
-            { PcmWv: not null } => "file (wv) · " + entry.PcmWv.Length / 1024 + " KB @ " + entry.SampleRate + "Hz",
+            { PcmWv: not null } => "file (wv) · " + entry.PcmWv.Length / 1024 + " KB @ "
+                + (SongRepository.Renderer?.TryGetBankEntryPcm(entry.Id, out _, out _, out int rate) == true ? rate : entry.SampleRate) + "Hz",
             _ => "pack loop",
         };
         return tag + (entry.Normalize ? " · normalised" : "");

@@ -59,7 +59,7 @@ public class RenderTests
     {
         // tests/data/tone.wv: sox's 0.05 s of a 440 Hz sine at half scale, mono at 8 kHz, packed by the wavpack tool.
         var song = SynthDemoSong.Build();
-        var entry = new WaveBankEntry { Name = "tone", SampleRate = 8000, PcmWv = File.ReadAllBytes(TestData.DataFile("tone.wv")) };
+        var entry = new WaveBankEntry { Name = "tone", PcmWv = File.ReadAllBytes(TestData.DataFile("tone.wv")) };
         song.WaveBank.Entries.Add(entry);
         var renderer = new NaiveSongRenderer(song, 44100, true);
         Assert.True(renderer.TryGetBankEntryPcm(entry.Id, out var left, out var right, out var rate));

@@ -187,6 +187,7 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
             if (entry == null) return false;
             if (bank.TryGetValue(entryId, out var known) && ReferenceEquals(known.Source, entry.Pcm ?? entry.PcmWv))
             {
+                if (known.L == null) return false;
                 (left, right, rate) = (known.L, known.R, known.Rate);
                 return true;
             }
@@ -198,8 +199,9 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
             }
         }
         var decoded = Decode(entry);
+        // A slot that can't be decoded is kept as such, so it is not decoded again on every request.
+        lock (gate) bank[entryId] = decoded ?? (entry.PcmWv, null!, null!, 0);
         if (decoded == null) return false;
-        lock (gate) bank[entryId] = decoded.Value;
         (left, right, rate) = (decoded.Value.L, decoded.Value.R, decoded.Value.Rate);
         return true;
     }
@@ -220,6 +222,7 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
             try
             {
                 using var wv = new WavPackDecoder(entry.PcmWv!);
+                rate = entry.SampleRate > 0 ? entry.SampleRate : wv.SampleRate;
                 var bytes = new byte[wv.SampleCount * 2 * wv.Channels];
                 var split = Legacy.WavPack.WavePackDecoder.GetAudioData(bytes[..(wv.GetSamples(bytes, 0, wv.SampleCount) * 2 * wv.Channels)], wv.Channels);
                 (left, right) = (MemoryMarshal.Cast<byte, short>(split.LeftBytes).ToArray(), MemoryMarshal.Cast<byte, short>(split.RightBytes).ToArray());

@@ -13,6 +13,7 @@ public sealed class WavPackDecoder : IDisposable
     [DllImport(Lib)] static extern nint WavpackOpenFileInput([MarshalAs(UnmanagedType.LPUTF8Str)] string path, byte[] error, int flags, int normOffset);
     [DllImport(Lib)] static extern int WavpackGetNumChannels(nint context);
     [DllImport(Lib)] static extern uint WavpackGetNumSamples(nint context);
+    [DllImport(Lib)] static extern uint WavpackGetSampleRate(nint context);
     [DllImport(Lib)] static extern int WavpackGetBytesPerSample(nint context);
     [DllImport(Lib)] static extern int WavpackGetMode(nint context);
     [DllImport(Lib)] static extern uint WavpackUnpackSamples(nint context, int[] buffer, uint samples);
@@ -41,6 +42,7 @@ public sealed class WavPackDecoder : IDisposable
         if (context == 0)
             throw new InvalidDataException("not a WavPack file: " + System.Text.Encoding.UTF8.GetString(error).TrimEnd('\0'));
         Channels = WavpackGetNumChannels(context);
+        SampleRate = (int)WavpackGetSampleRate(context);
         var total = WavpackGetNumSamples(context);
         SampleCount = total == uint.MaxValue ? 0 : (int)Math.Min(total, int.MaxValue / 4);
         shift = WavpackGetBytesPerSample(context) * 8 - 16;
@@ -49,6 +51,9 @@ public sealed class WavPackDecoder : IDisposable
 
     /// <summary>Channels in the stream.</summary>
     public int Channels { get; }
+
+    /// <summary>The file's sample rate.</summary>
+    public int SampleRate { get; }
 
     /// <summary>Frames the file holds.</summary>
     public int SampleCount { get; }
