@@ -215,9 +215,9 @@ public partial class RalriTorGame
                     () => { selection.Write?.Invoke(p, it); selection.Close?.Invoke(); }), "item");
                 rows++;
             }
-        if (rows == 0) list.AddChild(ModuleUpdatesModal.Paragraph(InstalledContentPacks.All.Count == 0
+        if (rows == 0) list.AddChild(OwnedDialog.Label(InstalledContentPacks.All.Count == 0
             ? "No content pack is installed. Packs install from the store, which needs a selbevex central account."
-            : "No installed content pack holds " + (selection.Formats.Count == 0 ? "items." : string.Join(", ", selection.Formats) + " items.")), "none");
+            : "No installed content pack holds " + (selection.Formats.Count == 0 ? "items." : string.Join(", ", selection.Formats) + " items."), 0, 0, 380), "none");
         contentPicker = ToolWindow(selection.Title, list, 380, Math.Max(1, rows) * 34,
             ("Clear", () => { selection.Clear?.Invoke(); selection.Close?.Invoke(); }), ("Close", () => selection.Close?.Invoke()));
     }

@@ -28,10 +28,14 @@ public class ToastView : Element
             foreach ((string message, ToastKind kind, Toast? toast) in brief.Select(t => (t.Message, t.Kind, (Toast?)null))
                 .Concat(kept.Select(t => (t.Message, t.Kind, (Toast?)t))).Reverse())
             {
-                y -= Row + 6;
-                FilledRectangleElement row = new((int)(size.X - Width - 10), (int)y, Width, Row,
+                TextElement text = Label(message, 10);
+                text.WordWrap = true;
+                text.Set<SizeTrait>(new TVVector(Width - (toast is null ? 20 : toast.Second is null ? 180 : 310), 0));
+                int height = Math.Max(Row, (int)text.GetSize().Y + 16);
+                y -= height + 6;
+                FilledRectangleElement row = new((int)(size.X - Width - 10), (int)y, Width, height,
                     new TVFillSolidColor(() => kind == ToastKind.Problem ? new Color(120, 44, 44) : StaticResources.Theme.SurfaceHeader), 0) { SwallowsPointer = true };
-                row.AddChild(Label(TextElement.Ellipsise(message, Width - (toast is null ? 20 : toast.Second is null ? 180 : 310), StaticResources.Theme.UiFontSecondary), 10), "text");
+                row.AddChild(text, "text");
                 if (toast is not null)
                 {
                     if (toast.Second is { } second) row.AddChild(Button(second.Label, Width - 286, 124, () => { second.Run(); toast.Dismiss(); }), "second");
