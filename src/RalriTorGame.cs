@@ -113,7 +113,7 @@ public partial class RalriTorGame : Game
         if (AutosaveRecovery.Pending() is not { } info) return;
         string when = DateTime.TryParse(info.SavedAtUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var at)
             ? at.ToLocalTime().ToString("MMM d HH:mm") : "unsaved";
-        Toasts.Action($"Recover \"{info.Name}\", {when}?", "Restore", () => RestoreRecoveryCopy(info), ToastKind.Warning)!
+        (AutosaveRecovery.Offer = Toasts.Action($"Recover \"{info.Name}\", {when}?", "Restore", () => RestoreRecoveryCopy(info), ToastKind.Warning)!)
             .Second = ("Discard", () => { AutosaveRecovery.Clear(); Console.WriteLine("[recovery] discarded the recovery copy"); });
     }
 

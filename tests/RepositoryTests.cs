@@ -1,3 +1,4 @@
+using System.Reflection;
 using RalriTor.Data;
 using Selbevex.Audio;
 using Selbevex.Core;
@@ -69,7 +70,7 @@ public class RepositoryTests
     }
 
     [Fact]
-    public void AnEditLeavesARecoveryCopyThatReadsBackAndASaveClearsIt()
+    public void AnEditLeavesARecoveryCopyThatReadsBackStaysAsItIsWhileOfferedAndASaveClearsItAndTheOffer()
     {
         var song = Loaded();
         var lead = song.Patterns.Find(p => p.Name == "Lead")!;
@@ -83,7 +84,15 @@ public class RepositoryTests
         using (var stream = new MemoryStream(AutosaveRecovery.ReadBytes()!))
             Assert.Contains(SongSerializer.Read(stream).Patterns.Find(p => p.Id == lead.Id)!.Notes, n => n.Pitch == 90);
 
+        // Offered after a crash, the copy stays as it is through later edits until a save takes it and the offer away.
+        var copy = AutosaveRecovery.ReadBytes();
+        typeof(RalriTorGame).GetMethod("OfferRecoveryCopy", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+        var offer = Assert.Single(Toasts.Kept, t => t.ActionLabel == "Restore");
+        SongRepository.GetOrCreateHistory(song).Do(new AddNoteEdit(lead.Id, new Note { Pitch = 91, StartBeats = 2, LengthBeats = 1 }));
+        for (int i = 0; i < 50; i++, Thread.Sleep(10)) AutosaveRecovery.WriteIfChanged();
+        Assert.Equal(copy, AutosaveRecovery.ReadBytes());
         SongRepository.MarkSongSaved(SongRepository.StampForSave(song));
+        Assert.DoesNotContain(offer, Toasts.Kept);
         Assert.False(SongRepository.IsSongDirty);
         Assert.Null(AutosaveRecovery.Pending());
         Assert.Null(AutosaveRecovery.ReadBytes());

@@ -26,6 +26,10 @@ public static class AutosaveRecovery
     private static Task<bool>? pending;
     private static object? pendingMarker;
 
+    /// <summary>The kept toast offering a copy left by a crash: while it is up no copy is written, and removing the copy
+    /// takes it down.</summary>
+    public static Toast? Offer { get; set; }
+
     private static string SongFile => Writer.SongFile;
     private static string MetaFile => Writer.MetaFile;
 
@@ -45,8 +49,9 @@ public static class AutosaveRecovery
     {
         try
         {
-            // Clears only a copy this process began. A copy left by an earlier crash survives
-            // until it is restored.
+            // A copy left by an earlier crash stays as it is while it is on offer.
+            if (Offer != null && Toasts.Kept.Contains(Offer)) return;
+            // Clears only a copy this process began.
             if (!SongRepository.IsSongDirty && Writer.Owned)
             {
                 Clear();
@@ -113,6 +118,7 @@ public static class AutosaveRecovery
         pending = null;
         pendingMarker = null;
         Writer.Clear(settle);
+        Offer?.Dismiss();
     }
 
     /// <summary>Recovery copy still on disk (left by a crash/force-close), if any.</summary>
