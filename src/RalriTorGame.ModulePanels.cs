@@ -67,13 +67,15 @@ public partial class RalriTorGame
         CloseSamplePicker();
     }
 
-    /// <summary>Closes the panel and editors whose device has left the song.</summary>
-    public void CloseWindowsOfRemovedDevices()
+    /// <summary>Closes the panel and editors whose device has left the song; all of them, and the wave picker, when the
+    /// song is being replaced.</summary>
+    public void CloseWindowsOfRemovedDevices(bool songReplaced = false)
     {
-        bool Gone(Guid channel, Guid device) => SongRepository.Song is not { } song || ChainMath.Find(song, channel, device).Device == null;
+        bool Gone(Guid channel, Guid device) => songReplaced || SongRepository.Song is not { } song || ChainMath.Find(song, channel, device).Device == null;
         if (OpenModulePanel is { } panel && Gone(panel.ChannelId, panel.DeviceId)) CloseModuleUi();
         if (uiEditor != null && Gone(uiEditorFor.Channel, uiEditorFor.Device)) Close(ref uiEditor);
         if (moduleEditor != null && Gone(moduleEditorFor.Channel, moduleEditorFor.Device)) Close(ref moduleEditor);
+        if (songReplaced) CloseWavePicker();
     }
 
     /// <summary>

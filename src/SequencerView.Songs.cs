@@ -1,5 +1,4 @@
 using GustUI.Models;
-using GustUI.Resources;
 using GustUI.Traits;
 using GustUI.TraitValues;
 using Microsoft.Xna.Framework.Input;
@@ -33,14 +32,8 @@ public sealed partial class SequencerView
         ShortcutRegistry.Add("Sequencer", OpenKeys, () => OpenSong(), "Open a song file");
         ShortcutRegistry.Add("Sequencer", SaveKeys, () => SaveSong(SongRepository.CurrentProjectPath), "Save the song (asks for a file the first time)");
         ShortcutRegistry.Add("Sequencer", SaveAsKeys, () => SaveSong(null), "Save the song to a new file");
-        // The services start with the sequencer: a dropped file asks their song importers.
-        _ = ServiceHost.Registry;
-        content.AddTrait<FileDropTrait>().Set(TVFileDrop.For(null, drop =>
-        {
-            if (!FileDrops.IsSongImport(drop.Name))
-                PromptModal.Tell(StaticResources.RootWindow, "Can't use that here", FileDrops.RefusalMessage("Sequencer", [drop.Name]));
-            else if (FileDrops.ReadBytes(drop) is { } bytes) OpenSong(drop.Name, bytes, drop.Path);
-        }));
+        content.AddTrait<FileDropTrait>().Set(TVFileDrop.For([AtomicFile.ProjectExtension],
+            drop => { if (FileDrops.ReadBytes(drop) is { } bytes) OpenSong(drop.Name, bytes, drop.Path); }));
     }
 
     /// <summary>Asks for a project file and makes it the current song.</summary>
@@ -80,7 +73,7 @@ public sealed partial class SequencerView
         using var bytes = new MemoryStream();
         SongSerializer.Capture(song).WriteTo(bytes);
         if (!string.IsNullOrEmpty(path)) SaveFilePicker.Queue(path);
-        var outcome = SaveFilePicker.Save(song.Name + AtomicFile.ProjectExtension, bytes.ToArray());
+        var outcome = SaveFilePicker.Save(string.IsNullOrWhiteSpace(song.Name) ? null : song.Name + AtomicFile.ProjectExtension, bytes.ToArray());
         if (outcome.Failed) Toasts.Keep($"Could not save \"{song.Name}\": {outcome.Error}", ToastKind.Problem);
         if (outcome.Path == null) return;
         SongRepository.CurrentProjectPath = outcome.Path;

@@ -77,6 +77,8 @@ public static class SongRepository
     {
         if (song == null || http == null)
             return;
+        // No window keeps editing the song this one replaces.
+        RalriTorGame.Current?.CloseWindowsOfRemovedDevices(songReplaced: true);
         ActivateSong(song);
     }
 
