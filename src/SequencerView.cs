@@ -275,7 +275,7 @@ public sealed partial class SequencerView : ISequencerBlockHost, IViewMenuContex
             }));
             headers.AddChild(header, "row" + row);
         }
-        Window.Title = song == null ? "Sequencer" : "Sequencer - " + song.Name;
+        Window.Title = song == null ? "Sequencer" : "Sequencer — " + song.Name;
     }
 
     /// <summary>A press in the body selects the clip under it (nothing on empty space); a second press on a pattern

@@ -57,6 +57,6 @@ public class SongFileTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
         FileDrops.Pump();
         Assert.NotSame(opened, SongRepository.Song);
         var prompt = Assert.Single(root.Children.OfType<ModalWindowElement>(), w => w.Title == "Can't use that here");
-        Assert.Contains(Tree(prompt), e => TextOf(e).EndsWith(" doesn't know what to do with .txt files."));
+        Assert.Contains(Tree(prompt), e => TextOf(e) == "Sequencer doesn't know what to do with .txt files.");
     }
 }
