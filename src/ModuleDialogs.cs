@@ -92,7 +92,7 @@ public static class PresetBrowserModal
                 DevicePresets.ApplyPreset(channel, device, preset, history, null);
                 dialog.Close();
             }), "preset");
-        if (presets.Count == 0) list.AddChild(ModuleUpdatesModal.Paragraph("No presets for this device yet. Save the current sound as one."), "none");
+        if (presets.Count == 0) list.AddChild(OwnedDialog.Label("No presets for this device yet. Save the current sound as one.", 0, 0, 380), "none");
         list.Set<SizeTrait>(new TVVector(380, Math.Max(1, presets.Count) * 34), "Open");
         dialog.Show(window, "preset-browser", "Presets - " + ModuleRegistry.DeviceDisplayName(device, song?.ModuleDefinitions), list, null, new[]
         {
