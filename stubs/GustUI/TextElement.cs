@@ -49,6 +49,14 @@ public class TextElement : Element
                     line = word;
                 }
                 else line = tried;
+                // A word wider than the line breaks where it stops fitting.
+                while (line.Length > 1 && Measure(Font, line).X > width)
+                {
+                    int fit = line.Length - 1;
+                    while (fit > 1 && Measure(Font, line[..fit]).X > width) fit--;
+                    lines.Add(line[..fit]);
+                    line = line[fit..];
+                }
             }
             lines.Add(line);
         }
