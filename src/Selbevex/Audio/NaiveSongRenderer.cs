@@ -222,7 +222,7 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
             try
             {
                 using var wv = new WavPackDecoder(entry.PcmWv!);
-                rate = entry.SampleRate > 0 ? entry.SampleRate : wv.SampleRate;
+                if (entry.SampleRate <= 0) rate = wv.SampleRate;
                 var bytes = new byte[wv.SampleCount * 2 * wv.Channels];
                 var split = Legacy.WavPack.WavePackDecoder.GetAudioData(bytes[..(wv.GetSamples(bytes, 0, wv.SampleCount) * 2 * wv.Channels)], wv.Channels);
                 (left, right) = (MemoryMarshal.Cast<byte, short>(split.LeftBytes).ToArray(), MemoryMarshal.Cast<byte, short>(split.RightBytes).ToArray());
