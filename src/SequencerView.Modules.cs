@@ -8,47 +8,74 @@ namespace RalriTor;
 /// <summary>The sequencer's Modules section: add a module to a channel, import and install.</summary>
 public sealed partial class SequencerView
 {
-    private List<ModuleDefinition> menuLibrary = new();
+    private ModuleLibrary.Sources menuSources;
 
-    /// <summary>The Modules menu: Add to channel (the module library), Import module... and Install package....</summary>
+    /// <summary>The Modules menu: Add to channel (the Modules column's sections), Import module... and Install
+    /// package....</summary>
     private MenuItemModel ModulesSection()
     {
-        menuLibrary = ModuleLibrary.LibraryDefinitions().ToList();
+        menuSources = ModuleLibrary.SplitDefinitions(sequencerModel.Song);
+        var sections = new List<MenuItemModel>();
+        void Section(string name, IReadOnlyList<ModuleDefinition> rows)
+        {
+            if (rows.Count > 0) sections.Add(new() { Text = name, SubItems = rows.Select(d => new MenuItemModel { Text = d.Name, Action = _ => AddToChannel(d) }).ToList() });
+        }
+        Section("In song", menuSources.InSong);
+        Section("Instruments", menuSources.Instruments);
+        Section("Processors", menuSources.Processors);
+        Section("Mine", menuSources.Mine);
+        if (menuSources.Installed.Count > 0)
+        {
+            sections.Add(new()
+            {
+                Text = "Installed",
+                SubItems = menuSources.Installed.Select(g => new MenuItemModel
+                {
+                    Text = g.AuthorName, SubItems = g.Entries.Select(e => new MenuItemModel { Text = e.Name, Action = _ => AddInstalled(e) }).ToList(),
+                }).ToList(),
+            });
+        }
         return new()
         {
             Text = "Modules",
             SubItems = new List<MenuItemModel>
             {
-                new()
-                {
-                    Text = "Add to channel", Enabled = menuLibrary.Count > 0,
-                    SubItems = menuLibrary.Select(d => new MenuItemModel { Text = d.Name, Action = _ => AddToChannel(d) }).ToList(),
-                },
+                new() { Text = "Add to channel", Enabled = sections.Count > 0, SubItems = sections },
                 new() { Text = "Import module...", Action = _ => ImportModule() },
                 new() { Text = "Install package...", Action = _ => InstallPackage() },
             },
         };
     }
 
-    /// <summary>Re-sets the menu bar once My Modules differs from what Add to channel lists.</summary>
+    /// <summary>Re-sets the menu bar once the Modules column's sections differ from what Add to channel lists: My
+    /// Modules, the song's palette (a song switch) or the installed modules changed.</summary>
     private void RefreshModulesMenu()
     {
-        if (!ModuleLibrary.LibraryDefinitions().SequenceEqual(menuLibrary)) Window.SetMenu(MenuSections());
+        var now = ModuleLibrary.SplitDefinitions(sequencerModel.Song);
+        if (!now.InSong.SequenceEqual(menuSources.InSong) || !now.Instruments.SequenceEqual(menuSources.Instruments)
+            || !now.Processors.SequenceEqual(menuSources.Processors) || !now.Mine.SequenceEqual(menuSources.Mine)
+            || !now.Installed.SelectMany(g => g.Entries).SequenceEqual(menuSources.Installed.SelectMany(g => g.Entries)))
+            Window.SetMenu(MenuSections());
     }
 
-    /// <summary>Puts a device of <paramref name="definition"/> on the selected clip's channel as one undoable step,
-    /// with the definitions the song's palette lacks: an instrument takes the instrument's place, an effect goes after
-    /// it. A store module's definition goes in with its store reference, so the licence gate decides for it. Then its
-    /// panel opens.</summary>
-    private void AddToChannel(ModuleDefinition definition)
+    /// <summary>The selected clip's channel; null, with a hint on the status line, when no clip is selected.</summary>
+    private Channel? SelectedChannel()
     {
         var song = sequencerModel.Song;
-        if (song == null || sequencerModel.Blocks.FirstOrDefault(b => b.Selected)?.Channel is not { } row || row >= song.Channels.Count)
-        {
-            StatusBar.ShowTransient("Select a clip first: the module goes on its channel");
-            return;
-        }
-        var channel = song.Channels[row];
+        if (song != null && sequencerModel.Blocks.FirstOrDefault(b => b.Selected)?.Channel is { } row && row < song.Channels.Count) return song.Channels[row];
+        StatusBar.ShowTransient("Select a clip first: the module goes on its channel");
+        return null;
+    }
+
+    /// <summary>Puts a device of <paramref name="definition"/> on the selected clip's channel, with the definitions the
+    /// song's palette lacks. A store module's definition goes in with its store reference, and only when the licence
+    /// check allows its installed module, so the gate decides for it.</summary>
+    private void AddToChannel(ModuleDefinition definition)
+    {
+        if (SelectedChannel() is not { } channel) return;
+        if (definition.Origin?.PublishedAs is { } published && InstalledModules.Current.Find(published.ProductCode) is { } entry
+            && !ModuleLocks.MayInstantiate(entry)) return;
+        var song = sequencerModel.Song!;
         bool effect = definition.CustomPorts.Exists(p => p.Direction == PortDirection.Input && p.Kind == PortKind.Audio);
         var device = new ChainDevice
         {
@@ -59,12 +86,39 @@ public sealed partial class SequencerView
         // EnsureDefinitionInSong stages the missing definitions; they go in with the device as one step.
         var staged = new Song();
         ModuleLibrary.EnsureDefinitionInSong(song, definition, new EditHistory(staged, int.MaxValue));
-        var edits = staged.ModuleDefinitions.Select(d => (IEdit)new AddModuleDefinitionEdit(d)).Append(new PutDeviceEdit(channel.Id, device)).ToList();
-        var history = SongRepository.GetOrCreateHistory(song);
+        PutOnChannel(channel, device, staged.ModuleDefinitions);
+    }
+
+    /// <summary>Puts the device of an installed store module on the selected clip's channel, once its licence check
+    /// allows it; a package that doesn't open or holds no module goes on the status line.</summary>
+    private void AddInstalled(InstalledModuleEntry entry)
+    {
+        if (SelectedChannel() is not { } channel || !ModuleLocks.MayInstantiate(entry)) return;
+        ChainDevice device;
+        try
+        {
+            device = InstalledModules.Current.CreateDevice(entry.Flc);
+        }
+        catch (Exception ex) when (ex is SealedPackageException or InvalidOperationException)
+        {
+            Console.WriteLine($"[modules] could not add \"{entry.Name}\": {FailureSummary.Describe(ex)}");
+            StatusBar.ShowTransient(FailureSummary.UserMessage(ex));
+            return;
+        }
+        PutOnChannel(channel, device, new List<ModuleDefinition>());
+    }
+
+    /// <summary>Puts <paramref name="device"/>, and the <paramref name="definitions"/> it needs, on
+    /// <paramref name="channel"/> as one undoable step: an instrument takes the instrument's place, an effect goes
+    /// after it. Then its panel opens.</summary>
+    private void PutOnChannel(Channel channel, ChainDevice device, List<ModuleDefinition> definitions)
+    {
+        var edits = definitions.Select(d => (IEdit)new AddModuleDefinitionEdit(d)).Append(new PutDeviceEdit(channel.Id, device)).ToList();
+        var history = SongRepository.GetOrCreateHistory(sequencerModel.Song!);
         history.BreakCoalescing();
-        history.Do(new CompositeEdit($"add \"{definition.Name}\" to \"{channel.Name}\"", edits));
+        history.Do(new CompositeEdit($"add \"{device.Name}\" to \"{channel.Name}\"", edits));
         history.BreakCoalescing();
-        Console.WriteLine($"[modules] added \"{definition.Name}\" to \"{channel.Name}\" as {device.Kind}");
+        Console.WriteLine($"[modules] added \"{device.Name}\" to \"{channel.Name}\" as {device.Kind}");
         RalriTorGame.Current?.OpenModuleUi(channel.Id, device.Id);
     }
 

@@ -23,29 +23,58 @@ public class ModuleMenuTests : DemoSongWindow
 
     private ModuleUiView Panel(int device) => new(root, game, synth.Id, synth.Chain[device].Id);
 
+    /// <summary>The row texts under the Modules menu's <paramref name="path"/>.</summary>
+    private string[] Rows(params string[] path)
+    {
+        var menu = sequencer.MenuSections();
+        foreach (var text in path) menu = menu.Single(i => i.Text == text).SubItems;
+        return menu.Select(i => i.Text).ToArray();
+    }
+
     [Fact]
-    public void AddToChannelPutsAnEffectAfterTheInstrumentAndAnInstrumentInItsPlaceEachAsOneUndoableStep()
+    public void AddToChannelListsItsSectionsPutsEachDeviceAsOneUndoableStepAndLeavesTheSongAsItIsWhenAStoreModuleIsRefused()
     {
         var demo = synth.Chain[0];
-        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Filter");
+        Assert.Equal(new[] { "In song", "Instruments", "Processors" }, Rows("Modules", "Add to channel").Take(3));
+        Assert.Contains("Demo Synth", Rows("Modules", "Add to channel", "In song"));
+        Assert.Contains("Saw Lead", Rows("Modules", "Add to channel", "Instruments"));
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Processors", "Filter");
         Assert.Equal("Select a clip first: the module goes on its channel", StatusBar.Text);
         Assert.Equal(new[] { demo }, synth.Chain);
 
         SelectSynthClip();
-        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Filter");
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Processors", "Filter");
         Assert.Equal((demo, "Filter", ChainDeviceKind.Effect), (synth.Chain[0], synth.Chain[1].Name, synth.Chain[1].Kind));
-        Assert.Contains(song.ModuleDefinitions, d => d.Id == synth.Chain[1].SourceDefinitionId);
-        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Square Bass");
+        Assert.Contains("Filter", Rows("Modules", "Add to channel", "In song"));
+        Assert.DoesNotContain("Filter", Rows("Modules", "Add to channel", "Processors"));
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Instruments", "Square Bass");
         Assert.Equal(new[] { "Square Bass", "Filter" }, synth.Chain.Select(d => d.Name));
         sequencer.Update(0.05);
         Assert.Contains(Tree(sequencer.Window), e => e is TextElement t && TextOf(t) == "Square Bass");
-
         var history = SongRepository.GetOrCreateHistory(song);
         history.Undo();
         Assert.Equal(new[] { "Demo Synth", "Filter" }, synth.Chain.Select(d => d.Name));
         history.Undo();
         Assert.Equal(new[] { demo }, synth.Chain);
         Assert.DoesNotContain(song.ModuleDefinitions, d => d.Name == "Filter");
+
+        // A store module is refused without this account's module key: through its Installed row, and through a
+        // definition that was published as it.
+        var index = InstalledModuleIndex.Parse(null);
+        index.Upsert(new InstalledModuleEntry { Flc = "WXYZ", Name = "Pads", AuthorName = "Ann", Versions = { new SealedVersion { N = 1, Permissions = ModulePermissions.Open } } });
+        DesktopStore.Set(InstalledModules.IndexSettingKey, index.Serialize());
+        InstalledModules.Current.Reload();
+        song.ModuleDefinitions.Add(new ModuleDefinition { Name = "Pads copy", Origin = new() { PublishedAs = index.Entries[0].ToRef(1, ModulePinPolicy.Exact) } });
+        var (revision, undo) = (history.Revision, history.NextUndo);
+        foreach (var path in new[] { new[] { "Installed", "Ann", "Pads" }, new[] { "In song", "Pads copy" } })
+        {
+            Choose(sequencer.MenuSections(), new[] { "Modules", "Add to channel" }.Concat(path).ToArray());
+            Assert.Contains(Tree(root), e => e is TextElement t && TextOf(t).StartsWith("Refused: its installed package does not open"));
+            Press("Close");
+            Assert.Equal((demo, revision, undo), (synth.Chain.Single(), history.Revision, history.NextUndo));
+        }
+        InstalledModules.Current.Uninstall("WXYZ");
+        Assert.DoesNotContain("Installed", Rows("Modules", "Add to channel"));
     }
 
     [Fact]
@@ -70,7 +99,7 @@ public class ModuleMenuTests : DemoSongWindow
         FilePicker.Queue(bundle);
         Choose(sequencer.MenuSections(), "Modules", "Import module...");
         Assert.StartsWith("Imported \"Demo Synth\"", StatusBar.Text);
-        Assert.Contains(sequencer.MenuSections()[1].SubItems[0].SubItems, i => i.Text == "Demo Synth");
+        Assert.True(ModuleLibrary.InLibrary(id));
         ModuleLibrary.RemoveFromLibrary(id);
     }
 
@@ -90,7 +119,7 @@ public class ModuleMenuTests : DemoSongWindow
     public void ThePresetsMenuListsADevicesPresetsAndExportsThemAsAPackButRefusesADeviceWithNone()
     {
         SelectSynthClip();
-        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Filter");
+        Choose(sequencer.MenuSections(), "Modules", "Add to channel", "Processors", "Filter");
         var filter = Panel(1);
         Assert.Equal(new[] { "Muffled", "Resonant" }, filter.MenuSections()[1].SubItems.Take(2).Select(i => i.Text));
         var pack = Path.Combine(TestData.NewFolder("pack"), "filter.ezmodsrc");
