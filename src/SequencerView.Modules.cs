@@ -8,28 +8,38 @@ namespace RalriTor;
 /// <summary>The sequencer's Modules section: add a module to a channel, import and install.</summary>
 public sealed partial class SequencerView
 {
-    private ModuleLibrary.Sources menuSources;
+    private List<object?> menuInputs = new();
+
+    /// <summary>What the Modules column's sections are made from: the song, its palette, My Modules and the installed
+    /// entries, each list after its length.</summary>
+    private List<object?> MenuInputs()
+    {
+        var palette = sequencerModel.Song?.ModuleDefinitions ?? new List<ModuleDefinition>();
+        var library = ModuleLibrary.LibraryDefinitions();
+        return [sequencerModel.Song, palette.Count, .. palette, library.Count, .. library, .. InstalledModules.Current.Entries];
+    }
 
     /// <summary>The Modules menu: Add to channel (the Modules column's sections), Import module... and Install
     /// package....</summary>
     private MenuItemModel ModulesSection()
     {
-        menuSources = ModuleLibrary.SplitDefinitions(sequencerModel.Song);
+        menuInputs = MenuInputs();
+        var sources = ModuleLibrary.SplitDefinitions(sequencerModel.Song);
         var sections = new List<MenuItemModel>();
         void Section(string name, IReadOnlyList<ModuleDefinition> rows)
         {
             if (rows.Count > 0) sections.Add(new() { Text = name, SubItems = rows.Select(d => new MenuItemModel { Text = d.Name, Action = _ => AddToChannel(d) }).ToList() });
         }
-        Section("In song", menuSources.InSong);
-        Section("Instruments", menuSources.Instruments);
-        Section("Processors", menuSources.Processors);
-        Section("Mine", menuSources.Mine);
-        if (menuSources.Installed.Count > 0)
+        Section("In song", sources.InSong);
+        Section("Instruments", sources.Instruments);
+        Section("Processors", sources.Processors);
+        Section("Mine", sources.Mine);
+        if (sources.Installed.Count > 0)
         {
             sections.Add(new()
             {
                 Text = "Installed",
-                SubItems = menuSources.Installed.Select(g => new MenuItemModel
+                SubItems = sources.Installed.Select(g => new MenuItemModel
                 {
                     Text = g.AuthorName, SubItems = g.Entries.Select(e => new MenuItemModel { Text = e.Name, Action = _ => AddInstalled(e) }).ToList(),
                 }).ToList(),
@@ -47,15 +57,11 @@ public sealed partial class SequencerView
         };
     }
 
-    /// <summary>Re-sets the menu bar once the Modules column's sections differ from what Add to channel lists: My
-    /// Modules, the song's palette (a song switch) or the installed modules changed.</summary>
+    /// <summary>Re-sets the menu bar once what the Modules column's sections are made from changed: My Modules, the
+    /// song's palette (a song switch) or the installed modules.</summary>
     private void RefreshModulesMenu()
     {
-        var now = ModuleLibrary.SplitDefinitions(sequencerModel.Song);
-        if (!now.InSong.SequenceEqual(menuSources.InSong) || !now.Instruments.SequenceEqual(menuSources.Instruments)
-            || !now.Processors.SequenceEqual(menuSources.Processors) || !now.Mine.SequenceEqual(menuSources.Mine)
-            || !now.Installed.SelectMany(g => g.Entries).SequenceEqual(menuSources.Installed.SelectMany(g => g.Entries)))
-            Window.SetMenu(MenuSections());
+        if (!MenuInputs().SequenceEqual(menuInputs)) Window.SetMenu(MenuSections());
     }
 
     /// <summary>The selected clip's channel; null, with a hint on the status line, when no clip is selected.</summary>
