@@ -1110,7 +1110,10 @@ namespace RalriTor
             if (closeRequested)
             {
                 closeRequested = false;
-                game.CloseModuleUi();
+                if (game.OpenModulePanel == this)
+                    game.CloseModuleUi();
+                else
+                    Close();
                 return;
             }
             if (storeOfferArrived)

@@ -118,6 +118,26 @@ public class ModuleTests
         Assert.False(ModuleLibrary.InLibrary(mine.Id));
         Assert.True(ModuleLibrary.InLibrary(factoryIds["f0c70000-0006"][0]));
         Assert.False(ModuleLibrary.InLibrary(retired.Id));
+
+        // A store module its author opened, playing a SoundFont of the song, is saved as their own, of its category.
+        var font = new SoundFontEntry { Data = new byte[] { 1 } };
+        song.SoundFonts.Add(font);
+        voice.Components.Add(new ModuleInstance { Name = "Font", ModuleTypeId = "synth.sf2", SoundFontId = font.Id });
+        (voice.Category, voice.Origin) = ("Keys", new ModuleOrigin { PublishedAs = new ModuleRef { ProductCode = "ABCD" }, OpenedByAuthor = true });
+        ModuleLibrary.SaveToLibrary(voice, song.ModuleDefinitions, song);
+        var kept = ModuleLibrary.LibraryDefinitions().Single(d => d.Id == voice.Id);
+        Assert.Equal(("Keys", null, font.Id), (kept.Category, kept.Origin, kept.SoundFonts.Single().Id));
+
+        // An entry the library could not read is still listed after a save in that run, once it reads again.
+        var key = "selbevex.moduleLibrary." + voice.Id;
+        var body = DesktopStore.Get(key);
+        DesktopStore.Set(key, "not json");
+        Restart(stores);
+        var other = UserModule("Other");
+        ModuleLibrary.SaveToLibrary(other.Pad, other.Song.ModuleDefinitions, other.Song);
+        DesktopStore.Set(key, body);
+        Restart(stores);
+        Assert.True(ModuleLibrary.InLibrary(voice.Id));
     }
 
     [Fact]
@@ -138,10 +158,18 @@ public class ModuleTests
         Assert.Equal(12, shown.Elements.Count);
         Assert.Null(ModuleUiLibrary.ShownLayoutFor(new ChainDevice { Components = { new ModuleInstance { ModuleTypeId = "fx.gain" } } }));
 
+        // A layout the library could not read is still there after a save in that run, once it reads again.
+        var key = "selbevex.moduleUiLibrary." + shown.Id;
+        var body = DesktopStore.Get(key);
+        DesktopStore.Set(key, "not json");
+        Restart(typeof(ModuleUiLibrary));
         var demo = PresetMath.ResolveTargetTypeId(SynthDemoSong.Build().Channels[0].Chain[0]);
         ModuleUiLibrary.Save(new ModuleUiLayout { Name = "Kept", TargetTypeId = demo, UserEdited = true });
         Assert.Equal("Kept", ModuleUiLibrary.ShownLayoutFor(SynthDemoSong.Build().Channels[0].Chain[0])?.Name);
         ModuleUiLibrary.Delete(demo);
+        DesktopStore.Set(key, body);
+        Restart(typeof(ModuleUiLibrary));
+        Assert.Equal(12, ModuleUiLibrary.ShownLayoutFor(echo)!.Elements.Count);
     }
 
     [Fact]
@@ -208,5 +236,15 @@ public class ModuleTests
         Assert.Equal("dot.png", ImageAssetLibrary.Find(id)!.Name);
         ImageAssetLibrary.Delete(id);
         Assert.Null(ImageAssetLibrary.Find(id));
+
+        // An index that can't be read is left as it is by the next import.
+        const string key = "selbevex.imageAssets.index";
+        var unreadable = DesktopStore.Get(key) + "]";
+        DesktopStore.Set(key, unreadable);
+        Restart(typeof(ImageAssetLibrary));
+        ImageAssetLibrary.Import("dot.png", new byte[] { 9 });
+        Assert.Equal(unreadable, DesktopStore.Get(key));
+        DesktopStore.Set(key, unreadable[..^1]);
+        Restart(typeof(ImageAssetLibrary));
     }
 }

@@ -81,6 +81,12 @@ public class RepositoryTests
             return AutosaveRecovery.Pending() != null;
         }, "the recovery copy");
         Assert.Equal("Synth demo", AutosaveRecovery.Pending()!.Name);
+        // A crash that cut the metadata short still leaves the copy on offer.
+        var meta = AppDataRoot.Folder("recovery", "recovery.json");
+        var text = File.ReadAllText(meta);
+        File.WriteAllText(meta, text[..(text.Length / 2)]);
+        Assert.Equal("Recovered song", AutosaveRecovery.Pending()!.Name);
+        File.WriteAllText(meta, text);
         using (var stream = new MemoryStream(AutosaveRecovery.ReadBytes()!))
             Assert.Contains(SongSerializer.Read(stream).Patterns.Find(p => p.Id == lead.Id)!.Notes, n => n.Pitch == 90);
 

@@ -33,11 +33,19 @@ public class WavePickerTests(GraphicsFixture fixture) : DemoSongWindow(fixture)
     }
 
     [Fact]
-    public void ADroppedSpliceHandleIsQueuedUnderTheWholeHandle()
+    public void ADroppedSpliceHandleIsQueuedUnderTheWholeHandleAndDropsFromTheWindowThreadAllArrive()
     {
         DropImport.EnqueuePaths(["splice-asset:https://h/s.wav"], null);
         Assert.Equal("splice-asset:https://h/s.wav", DropImport.Take()!.Name);
         Assert.Null(DropImport.Take());
+
+        // The native hook queues on its own thread while the loop takes.
+        var dropper = Task.Run(() => { for (int i = 0; i < 100000; i++) DropImport.EnqueuePaths(["/d/" + i + ".wav"], null); });
+        var names = new List<string>();
+        while (!dropper.IsCompleted)
+            if (DropImport.Take() is { } next) names.Add(next.Name);
+        while (DropImport.Take() is { } rest) names.Add(rest.Name);
+        Assert.Equal(Enumerable.Range(0, 100000).Select(i => i + ".wav"), names);
     }
 
     [Fact]

@@ -129,7 +129,9 @@ public static class AutosaveRecovery
             if (!File.Exists(SongFile)) return null;
             if (File.Exists(MetaFile))
             {
-                var meta = JsonSerializer.Deserialize<Info>(File.ReadAllText(MetaFile));
+                Info? meta = null;
+                try { meta = JsonSerializer.Deserialize<Info>(File.ReadAllText(MetaFile)); }
+                catch (JsonException ex) { Console.WriteLine($"[recovery] metadata unreadable: {ex.Message}"); }
                 if (meta is not null) return meta;
             }
             // A bundle without readable metadata is still offered for restore, under a generic

@@ -18,7 +18,7 @@ namespace RalriTor.Data;
 public static class DropImport
 {
     /// <summary>
-    /// Not locked: the native drop hook and the UI loop share it without synchronization.
+    /// Locked on itself: the native drop hook fills it on the window-proc thread while the UI loop empties it.
     /// </summary>
     private static readonly Queue<Dropped> queue = new();
     /// <summary>
@@ -118,9 +118,12 @@ public static class DropImport
         // A drop needs a name plus either bytes or a path; anything less could not be read later,
         // so it is dropped without queueing.
         if (string.IsNullOrEmpty(name) || (bytes == null && string.IsNullOrEmpty(path))) return;
-        queue.Enqueue(new Dropped(name, path, bytes, point));
+        lock (queue) queue.Enqueue(new Dropped(name, path, bytes, point));
     }
 
     /// Pop one dropped file, or null when nothing is waiting. UI thread only.
-    public static Dropped? Take() => queue.Count > 0 ? queue.Dequeue() : null;
+    public static Dropped? Take()
+    {
+        lock (queue) return queue.Count > 0 ? queue.Dequeue() : null;
+    }
 }

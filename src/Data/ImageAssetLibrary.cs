@@ -36,6 +36,11 @@ public static class ImageAssetLibrary
     private static List<ImageAsset>? cache;
 
     /// <summary>
+    /// Set when the stored library could not be read; it is then not written over this run.
+    /// </summary>
+    private static bool libraryUnreadable;
+
+    /// <summary>
     /// Decoded <b>renderer</b> caches (<c>ImageTexture</c>) keyed on the id.
     /// </summary>
     /// <remarks>
@@ -58,7 +63,7 @@ public static class ImageAssetLibrary
     {
         if (cache != null) return cache;
         // The cache is set before reading, so a failed or partial read still leaves a list and is
-        // never retried this run.
+        // never retried this run; Persist then leaves the stored library as it is.
         cache = new List<ImageAsset>();
         try
         {
@@ -77,6 +82,7 @@ public static class ImageAssetLibrary
         catch (Exception ex)
         {
             Console.WriteLine("[images] library read failed: " + ex.Message);
+            libraryUnreadable = true;
         }
         return cache;
     }
@@ -186,6 +192,13 @@ public static class ImageAssetLibrary
 
     private static void Persist()
     {
+        // An index written from a failed read would drop every asset it did not read, so this
+        // run's changes stay in memory only.
+        if (libraryUnreadable)
+        {
+            Console.WriteLine("[images] library not written, as the stored library could not be read");
+            return;
+        }
         try
         {
             var index = new List<IndexEntry>();

@@ -45,6 +45,9 @@ namespace RalriTor.Data
         private static FactoryProvenance provenance;
         private static List<ModuleDefinition> cache;
 
+        // Set when the stored library could not be read whole; it is then not written over this run.
+        private static bool libraryUnreadable;
+
         // Instrument/effect kind of each factory definition, noted per run.
         private static readonly Dictionary<Guid, bool> factoryKinds = new();
 
@@ -191,8 +194,8 @@ namespace RalriTor.Data
         public static IReadOnlyList<ModuleDefinition> LibraryDefinitions()
         {
             // The cache is filled once and then edited in place by every save, removal and prune;
-            // the store is read again only on the next run. A failed read still caches an empty
-            // list, so nothing retries before then.
+            // the store is read again only on the next run. A failed read still caches what it
+            // read, so nothing retries before then, and Persist leaves the stored library as it is.
             if (cache != null) return cache;
             var result = new List<ModuleDefinition>();
             try
@@ -214,6 +217,7 @@ namespace RalriTor.Data
             catch (Exception ex)
             {
                 Console.WriteLine("[modules] library read failed: " + ex.Message);
+                libraryUnreadable = true;
             }
 
             return cache = result;
@@ -369,6 +373,13 @@ namespace RalriTor.Data
 
         private static void Persist(string what)
         {
+            // FAIL OPEN, as with the factory-id record: an index written from a partial read would
+            // drop the entries that were not read, so this run's changes stay in memory only.
+            if (libraryUnreadable)
+            {
+                Console.WriteLine($"[modules] {what}; not written, as the stored library could not be read");
+                return;
+            }
             try
             {
                 var index = new List<IndexEntry>();

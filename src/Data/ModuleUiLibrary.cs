@@ -15,13 +15,15 @@ namespace RalriTor.Data
         private const string IndexKey = "selbevex.moduleUiLibrary.index";
         private const string EntryPrefix = "selbevex.moduleUiLibrary.";
         private static List<ModuleUiLayout>? cache;
+        // Set when the stored layouts could not be read whole; they are then not written over this run.
+        private static bool libraryUnreadable;
 
         public static IReadOnlyList<ModuleUiLayout> AllLayouts()
         {
             // The cache is filled once; later store changes made outside this class are not seen.
             if (cache is not null) return cache;
             // The cache is set before reading, so a failed or partial read still leaves a usable
-            // list and is never retried.
+            // list and is never retried; Persist then leaves the stored layouts as they are.
             cache = new List<ModuleUiLayout>();
             try
             {
@@ -42,6 +44,7 @@ namespace RalriTor.Data
             {
                 // A read failure keeps whatever layouts were added before it.
                 Console.WriteLine("[module-ui] library read failed: " + ex.Message);
+                libraryUnreadable = true;
             }
             return cache;
         }
@@ -128,6 +131,13 @@ namespace RalriTor.Data
         /// </summary>
         private static void Persist()
         {
+            // An index written from a partial read would drop the layouts that were not read, so
+            // this run's changes stay in memory only.
+            if (libraryUnreadable)
+            {
+                Console.WriteLine("[module-ui] library not written, as the stored layouts could not be read");
+                return;
+            }
             try
             {
                 var index = new List<IndexEntry>();
