@@ -244,6 +244,9 @@ internal sealed class SequencerBlockBinder
         for (var q = 0; q < 4; q++)
         for (var s = 0; s < MaxFxStackPerQuarter; s++)
             view.Rect.AddChild(view.FxQuarters[q][s], "fx" + q + "_" + s);
+        // The edit mark goes last again, as in ReattachBlockDetail, so it keeps drawing over them.
+        view.Rect.Children.Remove(view.EditMark);
+        view.Rect.AddChild(view.EditMark, "editmark");
     }
 
     /// <summary>True if any quarter of the clip has at least one Trigger-FX slot (matches BindTriggerFxIndicators guard).</summary>

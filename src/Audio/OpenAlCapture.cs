@@ -83,13 +83,13 @@ internal sealed class OpenAlCapture {
     }
 
     foreach (var (rate, channels) in CaptureFormats.Candidates(preferredRate)) {
-      // Four bytes a frame covers stereo 16-bit; at 48000 Hz and 0.1 s this is 19200 bytes, and
-      // never under 1024.
-      var bufferBytes = Math.Max(1024, (int)(rate * buffer.TotalSeconds) * 4);
+      // The device takes its ring's size in sample frames; at 48000 Hz and 0.1 s this is 4800
+      // frames, and never under 256.
+      var bufferFrames = Math.Max(256, (int)(rate * buffer.TotalSeconds));
       var format      = channels == 2 ? AlFormatStereo16 : AlFormatMono16;
       // A null device name opens the default capture device; checked makes a negative rate throw
       // rather than wrap.
-      var device      = openDevice(nint.Zero, checked((uint)rate), format, bufferBytes);
+      var device      = openDevice(nint.Zero, checked((uint)rate), format, bufferFrames);
       // alcGetError both reads and clears the pending error.
       if (device == nint.Zero) { getError(nint.Zero); continue; } // clear the error so the next attempt is clean
 

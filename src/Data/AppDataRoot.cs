@@ -36,9 +36,10 @@ public static class AppDataRoot
         if (string.IsNullOrWhiteSpace(path)) return;
         // Resolved to a full path immediately, so a later change of working directory does not
         // move the root.
-        overridden = System.IO.Path.GetFullPath(path);
-        // Throws if the folder cannot be created, after the override has already been set.
-        Directory.CreateDirectory(overridden);
+        var full = System.IO.Path.GetFullPath(path);
+        // Throws if the folder cannot be created, before the override is set, so the root stays as it was.
+        Directory.CreateDirectory(full);
+        overridden = full;
         Console.WriteLine("[data] this instance keeps its data in " + overridden);
     }
 

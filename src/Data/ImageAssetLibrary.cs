@@ -147,8 +147,8 @@ public static class ImageAssetLibrary
         All();
         cache!.RemoveAll(a => a.Id == asset.Id);
         cache.Add(asset);
-        // The id's decoded texture is evicted so the next draw decodes the new content.
-        textures.Remove(asset.Id);
+        // The id's decoded texture is evicted and released, so the next draw decodes the new content.
+        if (textures.Remove(asset.Id, out var old)) old?.Dispose();
         Persist();
     }
 
@@ -157,8 +157,10 @@ public static class ImageAssetLibrary
         All();
         // An unknown id changes nothing and skips the write.
         if (cache!.RemoveAll(a => a.Id == id) == 0) return;
-        textures.Remove(id);
+        if (textures.Remove(id, out var old)) old?.Dispose();
         Persist();
+        // Its content goes too, once the index no longer names it.
+        BrowserStore.Set(EntryPrefix + id, null!);
     }
 
     /// <summary>
@@ -202,8 +204,7 @@ public static class ImageAssetLibrary
         try
         {
             var index = new List<IndexEntry>();
-            // Every content entry is rewritten on each save, and entries for deleted assets are
-            // never removed from the store.
+            // Every content entry is rewritten on each save; Delete removes a deleted asset's.
             foreach (var asset in cache!)
             {
                 index.Add(new IndexEntry { Id = asset.Id, Name = asset.Name });

@@ -128,8 +128,9 @@ static class LinuxNativeDialogs
             using var process = Process.Start(psi);
             if (process is null) return null;
 
-            // Stdout is read to the end before waiting, so a full pipe cannot stall the tool while
-            // this thread waits for it to exit. Stderr is redirected but never read.
+            // Stdout is read to the end before waiting, and stderr is drained in the background, so
+            // neither full pipe can stall the tool while this thread waits for it to exit.
+            process.BeginErrorReadLine();
             var stdout = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0) return null;

@@ -143,8 +143,8 @@ public static class PlayInTime
     public static void Toggle(string key, short[] left, short[] right,
         int from, int count, int sampleRate, System.Guid source, double sourceBars)
     {
-        
-        if (IsLooping(key)) { Stop(); return; }
+        // A key still being fitted counts as playing, so a second toggle stops it before it starts.
+        if (IsLooping(key) || IsFitting(key)) { Stop(); return; }
         Play(key, left, right, from, count, sampleRate, source, sourceBars);
     }
 

@@ -856,9 +856,10 @@ public static class SongRepository
             foreach (var loop in packs.SelectMany(t => t.Packs).SelectMany(p => p.Loops))
                 if (!loopSources.ContainsKey(loop.BetterId))
                     loopSources[loop.BetterId] = (productId, loop.Path);
+            // Indexed under the pack lock, so two packs finishing at once never index together.
+            IndexLoops();
         }
-        // Indexing and the change event run outside the pack lock.
-        IndexLoops();
+        // The change event runs outside the pack lock.
         PacksChanged?.Invoke();
         Console.WriteLine($"[packs] loaded \"{packs.FirstOrDefault()?.PackName ?? productId.ToString()}\": " +
             $"{packs.Count} channel types, {packs.Sum(t => t.Packs.Sum(p => p.Loops.Count))} loops " +
@@ -1245,17 +1246,21 @@ public static class SongRepository
 
     public static (long BodyBytes, int BodyCount, long TailBytes, int TailCount, int Queued) CacheMemoryReport()
     {
-        long bodyBytes = 0;
-        foreach (var render in patternBodyRenderByChecksum.Values)
+        // Read under the cache lock the face workers publish and evict under.
+        lock (patternCacheGate)
         {
-            bodyBytes += (render.Peaks?.Length ?? 0) * 4L;
-            bodyBytes += render.Body?.Bytes ?? 0L;
+            long bodyBytes = 0;
+            foreach (var render in patternBodyRenderByChecksum.Values)
+            {
+                bodyBytes += (render.Peaks?.Length ?? 0) * 4L;
+                bodyBytes += render.Body?.Bytes ?? 0L;
+            }
+            long tailBytes = 0;
+            foreach (var tail in patternTailRenderByChecksum.Values)
+                tailBytes += ((long)(tail.Left?.Length ?? 0) + (tail.Right?.Length ?? 0)) * 2L;
+            return (bodyBytes, patternBodyRenderByChecksum.Count, tailBytes, patternTailRenderByChecksum.Count,
+                patternBodyRenderQueue.Count + patternTailRenderQueue.Count);
         }
-        long tailBytes = 0;
-        foreach (var tail in patternTailRenderByChecksum.Values)
-            tailBytes += ((long)(tail.Left?.Length ?? 0) + (tail.Right?.Length ?? 0)) * 2L;
-        return (bodyBytes, patternBodyRenderByChecksum.Count, tailBytes, patternTailRenderByChecksum.Count,
-            patternBodyRenderQueue.Count + patternTailRenderQueue.Count);
     }
 
     public static void SetRenderPriority(HashSet<Guid>? patternIds)
@@ -1821,7 +1826,9 @@ public static class SongRepository
             {
                 patternIdByFace.Remove(faceId);
                 patternBodyFaces.Remove(faceId);
-                patternBodyRenderQueue.Remove(faceId);
+                // A dropped queued render counts as done, as in ForgetStaleTail.
+                if (patternBodyRenderQueue.Remove(faceId))
+                    PatternRendersDone++;
                 if (patternBodyChecksums.TryGetValue(faceId, out var checksum))
                 {
                     patternBodyChecksums.Remove(faceId);
