@@ -24,7 +24,7 @@ public static class DevicePresets
         foreach (var (slot, values) in preset.Values)
             if (ModuleUiMath.ResolveComponent(device, slot) is { } component)
                 foreach (var (param, value) in values)
-                    edits.Add(new SetModuleParamEdit(channel.Id, component.Id, param, component.Params.TryGetValue(param, out var b) ? b : null, value, device.Id));
+                    edits.Add(new SetModuleParamEdit(channel.Id, component.Id, param, component.Params.TryGetValue(param, out var before) ? before : null, value, device.Id));
         if (device.Ref != null) edits.Add(new SetRefPresetEdit(channel.Id, device.Id, preset));
         if (edits.Count == 0 || history == null) return;
         history.BreakCoalescing();
@@ -80,8 +80,8 @@ public static class PresetBrowserModal
 {
     private static readonly OwnedDialog dialog = new();
 
-    /// <summary>Lists the presets for the device's type; <paramref name="extra"/> is the view whose closing closes its save dialog.</summary>
-    public static void Open(WindowElement window, Song song, Channel channel, ChainDevice device, EditHistory history, object extra)
+    /// <summary>Lists the presets for the device's type; <paramref name="owner"/> is the view whose closing closes its save dialog.</summary>
+    public static void Open(WindowElement window, Song song, Channel channel, ChainDevice device, EditHistory history, object owner)
     {
         if (channel == null || device == null) return;
         var list = new VerticalStackElement { Spacing = 4 };
@@ -96,7 +96,7 @@ public static class PresetBrowserModal
         list.Set<SizeTrait>(new TVVector(380, Math.Max(1, presets.Count) * 34), "Open");
         dialog.Show(window, "preset-browser", "Presets - " + ModuleRegistry.DeviceDisplayName(device, song?.ModuleDefinitions), list, null, new[]
         {
-            OwnedDialog.FooterButton("Save current as...", false, () => { dialog.Close(); DevicePresets.OpenSaveDialog(window, song, device, null, extra as IViewMenuContext); }),
+            OwnedDialog.FooterButton("Save current as...", false, () => { dialog.Close(); DevicePresets.OpenSaveDialog(window, song, device, null, owner as IViewMenuContext); }),
             OwnedDialog.FooterButton("Close", true, dialog.Close),
         });
     }

@@ -139,7 +139,7 @@ static class ModuleLinkToPublished
             // A slot whose component keeps the same id needs no remap entry. A slot missing from
             // the published graph is counted as dropped; for example, old slots A, B and C against
             // new slots A and C give dropped = 1.
-            if (newSlots.TryGetValue(pair.Value, out Guid now) && now != pair.Key) remap[pair.Key] = now;
+            if (newSlots.TryGetValue(pair.Value, out Guid newId) && newId != pair.Key) remap[pair.Key] = newId;
             else if (!newSlots.ContainsKey(pair.Value)) dropped++;
         }
         // The whole replacement, including graph, kind, knob values and id remap for automation

@@ -167,9 +167,8 @@ public class ModuleUiSurface
             {
                 case UiElementKind.Label:
                     var label = Text(spec.Label, spec.X, spec.Y, spec.Width, StaticResources.Theme.UiFontSecondary);
-                    UiElementSpec group = spec;
-                    if (group.ComponentSlot.Length > 0)
-                        label.Set<OnMouseRelease>(new TVEvent<ClickEventArgs>(_ => Fold(group.ComponentSlot)), "Build");
+                    if (spec.ComponentSlot.Length > 0)
+                        label.Set<OnMouseRelease>(new TVEvent<ClickEventArgs>(_ => Fold(spec.ComponentSlot)), "Build");
                     root.AddChild(label, "label");
                     break;
                 case UiElementKind.Image:
@@ -290,13 +289,12 @@ public class ModuleUiSurface
             x += 64;
             foreach (var lane in bands[b].Chain)
             {
-                ChainDevice captured = lane;
                 AddButton(root, x, y, 110, lane.Name, () => ShowMenu(new List<MenuItemModel>
                 {
-                    new() { Text = "Presets...", Action = _ => OpenDevicePresets?.Invoke(captured) },
-                    new() { Text = "Open panel", Action = _ => OpenDeviceUi?.Invoke(captured) },
-                    new() { Text = "Open editor", Action = _ => OpenDeviceEditor?.Invoke(captured) },
-                    new() { Text = "Remove", Action = _ => RemoveDevice?.Invoke(captured) },
+                    new() { Text = "Presets...", Action = _ => OpenDevicePresets?.Invoke(lane) },
+                    new() { Text = "Open panel", Action = _ => OpenDeviceUi?.Invoke(lane) },
+                    new() { Text = "Open editor", Action = _ => OpenDeviceEditor?.Invoke(lane) },
+                    new() { Text = "Remove", Action = _ => RemoveDevice?.Invoke(lane) },
                 }));
                 var first = lane.Components.FirstOrDefault();
                 if (first != null && ModuleRegistry.Find(first) is { } descriptor)
@@ -527,7 +525,7 @@ public static class ModuleUiBinding
         {
             int at = key.LastIndexOf('/');
             if (at > 0 && ModuleUiMath.ResolveComponent(device, key[..at]) is { } c)
-                edits.Add(new SetModuleParamEdit(channelId, c.Id, key[(at + 1)..], c.Params.TryGetValue(key[(at + 1)..], out var b) ? b : null, value, device.Id));
+                edits.Add(new SetModuleParamEdit(channelId, c.Id, key[(at + 1)..], c.Params.TryGetValue(key[(at + 1)..], out var before) ? before : null, value, device.Id));
         }
         if (edits.Count > 0) history?.Do(new CompositeEdit("set " + edits.Count + " values", edits));
     };

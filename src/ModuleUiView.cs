@@ -43,7 +43,7 @@ namespace RalriTor
         private const int SourceKnobSize = 28;
         private const int SourceKnobPitchX = 52;
         private const int PaletteHeight = 112;
-        private const int CardTop = 24;
+        private const int WindowBottomInset = 24;
         private const int CardHeight = 72;
         private const int SourceCardMinWidth = 84;
         private const int HeadingWidth = 36;
@@ -184,7 +184,7 @@ namespace RalriTor
                 (layout != null && !string.IsNullOrWhiteSpace(layout.Name)
                     ? layout.Name : DeviceTitle()) + " - " + ChannelTitle(),
                 panel, null, null, new TVVector(size), false, true, true,
-                new Vector2(420, 260), true, true);
+                MinWindow, true, true);
             modal.ElementTrait<BackgroundFillTrait>().Set(new TVFillSolidColor(
                 () => StaticResources.Theme.SurfaceBackdrop));
             modal.OnCloseRequested = () => { closeRequested = true; windowCloseRequested = true; };
@@ -212,7 +212,7 @@ namespace RalriTor
                 }
             };
             modal.Tabable = true;
-            modal.BottomInset = CardTop;
+            modal.BottomInset = WindowBottomInset;
 
             window.AddChild(modal, "module-ui-modal");
 
@@ -250,7 +250,7 @@ namespace RalriTor
             if (device?.Ref != null)
                 chrome.Button(UIFont.Icon(UIFont.Symbol.Info), "about-module",
                     "About " + device.Ref.Name + " - who made it, and what you may do with it",
-                    () => ModuleAboutModal.ShowFor(window, device, (string)null));
+                    () => ModuleAboutModal.ShowFor(window, device, null));
             modButton = chrome.Toggle(UIFont.Icon(UIFont.Symbol.Modulation), "mod-sources", "Mod sources — drag one onto any knob", () =>
             {
                 if (railIsEmbedded)
@@ -320,9 +320,7 @@ namespace RalriTor
             var items = new List<MenuItemModel>();
             foreach (var (effect, blueprint, _) in StockEffects.All)
             {
-                string name = effect;
-                Func<ModuleDefinition> make = blueprint;
-                items.Add(new MenuItemModel { Text = name, Action = _ => AddToBand(band, name, make) });
+                items.Add(new MenuItemModel { Text = effect, Action = _ => AddToBand(band, effect, blueprint) });
             }
             ShowPopup(new FruitPopupMenu(items, 190, null), "module-ui-add-menu");
         }
@@ -473,13 +471,13 @@ namespace RalriTor
             bool narrow = w < 640;
             int routingWidth = narrow ? Math.Max(40, w - HeadingWidth - 8 - RoutingChevronWidth) : Math.Min(320, w / 2);
             if (!routingListOpen.HasValue || routingReveal < 0f)
-                routingReveal = RoutingTarget(w) ? 1f : 0f;
+                routingReveal = RoutingListShown(w) ? 1f : 0f;
             railWidth = w;
             railRoutingWidth = routingWidth;
             railNarrow = narrow;
             track = new HorizontalScrollElement();
             track.Set<PositionTrait>(new TVVector(HeadingWidth, 4f), "BuildRail");
-            track.Set<SizeTrait>(new TVVector(Math.Max(40, RoutingTrackWidth(RoutingTarget(w) ? 1f : 0f)), Math.Max(30, h - 8)), "BuildRail");
+            track.Set<SizeTrait>(new TVVector(Math.Max(40, RoutingTrackWidth(RoutingListShown(w) ? 1f : 0f)), Math.Max(30, h - 8)), "BuildRail");
             track.ElementTrait<BackgroundFillTrait>().Set(new TVFillSolidColor(Color.Transparent));
             palette.AddChild(track, "mod-track");
             routingPane = BuildRoutingList(palette, w - routingWidth - 4, 4, routingWidth, h - 8);
@@ -508,7 +506,6 @@ namespace RalriTor
 
         private int SourceCard(ModMatrixMath.Source source, int x)
         {
-            ModMatrixMath.Source captured = source;
             int assigned = AssignedRowCount(source.Key);
             UiElementKind? editorKind = EditorKindOf(source);
             List<(PortDescriptor port, string slot)> ports = editorKind.HasValue
@@ -536,9 +533,9 @@ namespace RalriTor
             card.AddChild(grip, "grip");
             grip.ElementTrait<OnMousePress>().Set(new TVEvent<ClickEventArgs>(args =>
             {
-                draggingSource = captured;
+                draggingSource = source;
                 grip.CapturePointer();
-                ShowDragGhost(captured.Label, args.MouseState.X, args.MouseState.Y);
+                ShowDragGhost(source.Label, args.MouseState.X, args.MouseState.Y);
             }));
             grip.ElementTrait<OnMouseButtonHeldDown>().Set(new TVEvent<ClickEventArgs>(args =>
                 MoveDragGhost(args.MouseState.X, args.MouseState.Y)));
@@ -627,7 +624,7 @@ namespace RalriTor
             if (device == null || !(source.ComponentId is Guid id)) return null;
             ModuleInstance component = device.Components.Find(c => c.Id == id);
             UiElementKind? kind = component == null
-                ? (UiElementKind?)null
+                ? null
                 : ModuleRegistry.Find(component, song?.ModuleDefinitions)?.EditorKind;
             if (kind is UiElementKind editorKind && ModuleUiSurface.CanBuildComponentEditor(editorKind))
                 return editorKind;
@@ -739,15 +736,13 @@ namespace RalriTor
             var items = new List<MenuItemModel>();
             foreach (var (label, type) in ModMatrixMath.AddableSources(device))
             {
-                string name = label;
-                string sourceType = type;
                 items.Add(new MenuItemModel
                 {
-                    Text = name,
+                    Text = label,
                     Action = _ =>
                     {
-                        if (!Restructure("add " + name, draft => ModMatrixMath.AddSource(draft, sourceType) != null))
-                            Toasts.Show("Could not add " + name, ToastKind.Problem);
+                        if (!Restructure("add " + label, draft => ModMatrixMath.AddSource(draft, type) != null))
+                            Toasts.Show("Could not add " + label, ToastKind.Problem);
                     },
                 });
             }
@@ -1370,7 +1365,7 @@ namespace RalriTor
                     string current = AttachedSampleName(spec) ?? "";
                     int index = current.Length == 0 ? -1 : song.WaveBank.Entries.FindIndex(e =>
                         string.Equals(Path.GetFileNameWithoutExtension(e.Name), current, StringComparison.Ordinal));
-                    return index >= 0 ? index : (int?)null;
+                    return index >= 0 ? index : null;
                 },
                 Write = slot => AttachFromBank(spec, slot),
                 Clear = () => AttachSample(spec, null, "clear sample"),
@@ -1409,7 +1404,7 @@ namespace RalriTor
                 if (file == null) return edits;
                 ModuleInstance level = target.Components.Find(c =>
                     c.Name == "Sample Level" && StackMath.IsControlType(c.ModuleTypeId));
-                float? current = level != null && level.Params.TryGetValue("value", out float value) ? value : (float?)null;
+                float? current = level != null && level.Params.TryGetValue("value", out float value) ? value : null;
                 if (level != null && current.GetValueOrDefault() <= 0f)
                     edits.Add(new SetModuleParamEdit(channelId, level.Id, "value", current, 0.8f, target.Id));
                 if (target.Ref != null && target.RefPreset == null)
@@ -1434,28 +1429,28 @@ namespace RalriTor
         /// <summary>The view menu joins its File and Presets sections with the
         /// shared Preferences item — a single separator above it, like the main
         /// window, never a doubled one.</summary>
-        public System.Collections.Generic.List<GustUI.Models.MenuItemModel> MenuSections()
+        public List<MenuItemModel> MenuSections()
         {
-            var presets = new System.Collections.Generic.List<GustUI.Models.MenuItemModel>();
+            var presets = new List<MenuItemModel>();
             if (device != null)
                 presets.AddRange(PresetMenuItems());
             if (presets.Count == 0)
-                presets.Add(new GustUI.Models.MenuItemModel { Text = "(none saved yet)", Enabled = false });
-            presets.Add(new GustUI.Models.MenuItemModel
+                presets.Add(new MenuItemModel { Text = "(none saved yet)", Enabled = false });
+            presets.Add(new MenuItemModel
             {
                 Text = "Save current as...", Icon = UIFont.Icon(UIFont.Symbol.SaveDisk),
                 Action = _ => DevicePresets.OpenSaveDialog(window, song, device, RefreshMenu, this),
             });
             presets.Add(ExportPresetPackItem());
 
-            return new System.Collections.Generic.List<GustUI.Models.MenuItemModel>
+            return new List<MenuItemModel>
             {
-                new GustUI.Models.MenuItemModel
+                new MenuItemModel
                 {
                     Text = "File", Icon = UIFont.Icon(UIFont.Symbol.Hamburger),
-                    SubItems = new System.Collections.Generic.List<GustUI.Models.MenuItemModel>
+                    SubItems = new List<MenuItemModel>
                     {
-                        new GustUI.Models.MenuItemModel
+                        new MenuItemModel
                         {
                             Text = "Edit this UI...", Icon = UIFont.Icon(UIFont.Symbol.DrumMachine),
                             Action = _ => game.OpenModuleUiEditor(ChannelId, DeviceId),
@@ -1463,16 +1458,16 @@ namespace RalriTor
                         },
                         LibraryMenuItem(),
                         ExportMenuItem(),
-                        new GustUI.Models.MenuItemModel { Text = "", Icon = null },
+                        new MenuItemModel { Text = "", Icon = null },
                         PreferencesModal.MenuItem(window, game),
-                        new GustUI.Models.MenuItemModel
+                        new MenuItemModel
                         {
                             Text = "Close", Icon = UIFont.Icon(UIFont.Symbol.Close),
                             Action = _ => game.CloseModuleUi(),
                         },
                     },
                 },
-                new GustUI.Models.MenuItemModel
+                new MenuItemModel
                 {
                     Text = "Presets", Icon = UIFont.Icon(UIFont.Symbol.Bookmark),
                     SubItems = presets,
@@ -1582,7 +1577,7 @@ namespace RalriTor
                 new TVSmartFill { States = StaticResources.Theme.NeutralButtonStates }, name, tooltip, click);
         }
 
-        private bool RoutingTarget(int w) => routingListOpen ?? w >= 640;
+        private bool RoutingListShown(int w) => routingListOpen ?? w >= 640;
 
         private float RoutingPaneLeft(float reveal) => railWidth - 4 - railRoutingWidth * reveal;
 
@@ -1599,11 +1594,11 @@ namespace RalriTor
             chevron.Set<SizeTrait>(new TVVector(RoutingChevronWidth, RoutingChevronHeight), "BuildRoutingChevron");
             chevron.Set<ForegroundColorTrait>(new TVColor(() => TextColor), "BuildRoutingChevron");
             button.AddChild(chevron, "chevron");
-            TooltipElement.Attach(button, () => RoutingTarget(railWidth) ? "Hide routings" : "Show routings");
+            TooltipElement.Attach(button, () => RoutingListShown(railWidth) ? "Hide routings" : "Show routings");
             button.Set<OnMousePress>(new TVEvent<ClickEventArgs>(_ => button.CapturePointer()), "BuildRoutingChevron");
             button.Set<OnMouseRelease>(new TVEvent<ClickEventArgs>(_ =>
             {
-                routingListOpen = !RoutingTarget(railWidth);
+                routingListOpen = !RoutingListShown(railWidth);
                 TooltipElement.Hide();
             }), "BuildRoutingChevron");
             routingChevronButton = button;
@@ -1633,7 +1628,7 @@ namespace RalriTor
                 : (float)Math.Min(0.25, (double)(now - routingRevealTicks) / Stopwatch.Frequency);
             routingRevealTicks = now;
             if (routingReveal < 0f || routingPane == null) return;
-            float target = RoutingTarget(railWidth) ? 1f : 0f;
+            float target = RoutingListShown(railWidth) ? 1f : 0f;
             if (routingReveal == target) return;
             float next = Ease.Toward(routingReveal, target, elapsed, 0.15f);
             if (Math.Abs(next - target) < 0.002f) next = target;
@@ -1800,7 +1795,7 @@ namespace RalriTor
                 draw.PushScissor(clip);
                 try
                 {
-                    int label = 0;
+                    int labelIndex = 0;
                     foreach (var candidate in view.cachedRows)
                     {
                         if (Math.Abs(candidate.Depth) <= 0.0001f || candidate.Destination == null) continue;
@@ -1835,7 +1830,7 @@ namespace RalriTor
                             Vector2 at = new Vector2(
                                 MathHelper.Clamp((start.X + end.X) / 2f,
                                     clip.Left + 4, Math.Max(clip.Left + 4, clip.Right - size.X - 12f)),
-                                MathHelper.Clamp(middle + (label++ % 4) * (size.Y + 4f),
+                                MathHelper.Clamp(middle + (labelIndex++ % 4) * (size.Y + 4f),
                                     clip.Top + 4, Math.Max(clip.Top + 4, clip.Bottom - size.Y - 8f)));
                             draw.DrawFilledRectangle(new Rectangle((int)at.X - 4, (int)at.Y - 2,
                                 (int)size.X + 8, (int)size.Y + 4),
