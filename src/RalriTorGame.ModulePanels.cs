@@ -212,9 +212,8 @@ public partial class RalriTorGame
         foreach (var pack in InstalledContentPacks.All)
             foreach (var item in pack.Items.Where(i => selection.Formats.Count == 0 || selection.Formats.Contains(ContentFormats.Normalise(i.Format))))
             {
-                var (p, it) = (pack, item);
                 list.AddChild(ModuleUpdatesModal.Button(pack.Manifest.Name + " / " + item.Name, selection.Read?.Invoke()?.item == item.Id,
-                    () => { selection.Write?.Invoke(p, it); selection.Close?.Invoke(); }), "item");
+                    () => { selection.Write?.Invoke(pack, item); selection.Close?.Invoke(); }), "item");
                 rows++;
             }
         if (rows == 0) list.AddChild(OwnedDialog.Label(InstalledContentPacks.All.Count == 0

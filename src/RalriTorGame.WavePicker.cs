@@ -176,15 +176,14 @@ public partial class RalriTorGame
         double top = score.Skip(dip).Take(maxLag - dip + 1).Max();
         int best = Array.FindIndex(score, dip, s => s >= top * 0.9);
         while (best < maxLag && score[best + 1] > score[best]) best++;
-        double bestScore = score[best];
-        return bestScore < 0.5 ? null : (int)Math.Round(69 + 12 * Math.Log2(rate / (double)best / 440));
+        return score[best] < 0.5 ? null : (int)Math.Round(69 + 12 * Math.Log2(rate / (double)best / 440));
     }
 
     /// <summary>Adds a channel playing <paramref name="pattern"/> from bar 0 on a catalogue instrument of the
     /// category, with the pads it plays, as one undoable edit.</summary>
     private static string AddChannel(Song song, string category, Pattern pattern, List<WaveBankEntry> pads, string what)
     {
-        var instrument = Selbevex.Core.InstrumentCatalog.All.First(e => !e.IsEffect && e.Category == category);
+        var instrument = InstrumentCatalog.All.First(e => !e.IsEffect && e.Category == category);
         var device = new ChainDevice { Name = instrument.Name, Kind = ChainDeviceKind.Instrument, MaxVoices = 8 };
         ModuleMaterializer.Materialize(device, instrument.BuildDefinition());
         double beats = pattern.Notes.Max(n => n.StartBeats + n.LengthBeats);

@@ -24,7 +24,7 @@ public partial class RalriTorGame : Game
     private readonly GraphicsDeviceManager graphics;
     private readonly InputManager input = new InputManager();
     private WindowElement root;
-    private readonly System.Net.Http.HttpClient http = new();
+    private readonly HttpClient http = new();
     private double autosaveSeconds;
 
     /// <summary>Seconds between two recovery-copy checks.</summary>
@@ -124,7 +124,7 @@ public partial class RalriTorGame : Game
         if (AutosaveRecovery.ReadBytes() is not { } bytes) return;
         try
         {
-            using var stream = new System.IO.MemoryStream(bytes);
+            using var stream = new MemoryStream(bytes);
             SongRepository.SwitchToSong(Selbevex.Core.SongSerializer.Read(stream));
             SongRepository.MarkSongDirty();
             SongRepository.CurrentProjectPath = info.ProjectPath;

@@ -401,10 +401,10 @@ internal sealed class SequencerBlockBinder
     // ---------- Binding ----------
 
     public void BindBlock(SequencerView.BlockView view, SequencerBlockVm block,
-        int channel, float x, float width, float lengthBars)
+        int row, float x, float width, float lengthBars)
     {
         // Hidden row: park the block degenerate so nothing of it is drawn.
-        if (host.RowIsHidden(channel))
+        if (host.RowIsHidden(row))
         {
             // −1 never equals the host generation, so the next bind of this slot can never take
             // the slide-only fast path and always rebinds fully.
@@ -419,7 +419,7 @@ internal sealed class SequencerBlockBinder
         // Slide-only fast path: the same block keeps its element and only x changes.
         if (SequencerViewMath.CanSlideBoundBlock(host.rebindPanOnly,
                 host.mode == SequencerView.DragMode.None, view.BindGeneration, host.bindGeneration,
-                ReferenceEquals(view.BoundBlock, block), view.BoundChannel, channel,
+                ReferenceEquals(view.BoundBlock, block), view.BoundChannel, row,
                 view.BoundWidth, width))
         {
             // The slide path skips the full bind, so opacity is reapplied here to follow a dimming
@@ -438,14 +438,13 @@ internal sealed class SequencerBlockBinder
         }
         // Full bind.
         view.BindGeneration = host.bindGeneration;
-        view.BoundChannel = channel;
+        view.BoundChannel = row;
         view.BoundWidth = width;
         view.Rect.ClipChildren = false;
         view.BoundBlock = block;
         ApplyBlockOpacity(view, DimShownOf(block)); // mid-dim while a selection change is in flight
-        var row = channel;
-        var height = host.RowHeightOf(channel) - 2;
-        view.Rect.ElementTrait<PositionTrait>().Set(new TVVector(x, host.RowScreenTop(channel) + 1f));
+        var height = host.RowHeightOf(row) - 2;
+        view.Rect.ElementTrait<PositionTrait>().Set(new TVVector(x, host.RowScreenTop(row) + 1f));
         view.Rect.ElementTrait<SizeTrait>().Set(new TVVector(width, height));
         BindEditMark(view, block, width, height);
 
@@ -505,10 +504,10 @@ internal sealed class SequencerBlockBinder
                 // 192 ticks per bar in this conversion. Example: 384 intro ticks are 2 bars; in an
                 // 8-bar block 400 px wide that is introPx = 2 / 8 × 400 = 100.
                 var introBars = intro.IntroSongTicks / 192.0;
-                introPx = System.Math.Clamp((float)(introBars / lengthBars * width), 0f, width);
+                introPx = Math.Clamp((float)(introBars / lengthBars * width), 0f, width);
                 // The floor of 0.0001 bar keeps the tile math away from zero or negative body
                 // length when the intro fills the whole block.
-                var bodyBars = System.Math.Max(0.0001, lengthBars - introBars);
+                var bodyBars = Math.Max(0.0001, lengthBars - introBars);
                 tileCount = SequencerViewMath.TileCount(bodyBars, block.TileLengthBars);
                 lastTileFraction = SequencerViewMath.LastTileFraction(bodyBars, block.TileLengthBars);
             }
@@ -516,8 +515,8 @@ internal sealed class SequencerBlockBinder
 
         var sourceClip = ClipOfBlock(block);
         var isPatternClip = sourceClip != null && sourceClip.PatternId.HasValue;
-        var channelModel = isPatternClip && host.model.Song != null && channel < host.model.Song.Channels.Count
-            ? host.model.Song.Channels[channel] : null;
+        var channelModel = isPatternClip && host.model.Song != null && row < host.model.Song.Channels.Count
+            ? host.model.Song.Channels[row] : null;
         var miniRollActive = host.GlobalMiniRoll && channelModel != null
             && ChainMath.ChannelPatternEditor(channelModel) != PatternEditorKind.Sampler;
         // A non-pattern clip that has no loop key is shown with the FX-only fill.
@@ -546,11 +545,10 @@ internal sealed class SequencerBlockBinder
 
             // A pattern clip whose wave isn't cached yet but whose body the renderer holds
             // is pending.
-            var renderClip = block.IsGhost ? block.GhostSourceClip : block.Clip;
             PcmBuffer patternBody = default;
             // Pending only when the wave cache is empty and the renderer already holds the pattern
             // body; with no renderer the block is never pending.
-            var pending = isPatternClip && cachedWave.Data == null && renderClip?.PatternId is { } renderPatternId
+            var pending = isPatternClip && cachedWave.Data == null && sourceClip?.PatternId is { } renderPatternId
                 && SongRepository.Renderer != null
                 && SongRepository.Renderer.TryGetPatternBody(renderPatternId, ref patternBody);
 
@@ -693,7 +691,7 @@ internal sealed class SequencerBlockBinder
                          && width >= 16f
                          && Math.Abs(tempo - 1.0) > 0.001
             ? $"{tempo:0.##}x"
-            : (string)null;
+            : null;
         // Hiding uses the hidden font instead of removing the element, so the child list stays as
         // it is.
         view.ResizeModeLabel.ElementTrait<FontTrait>().Set(modeTag != null ? host.fontSmall : host.fontHidden);
@@ -730,13 +728,13 @@ internal sealed class SequencerBlockBinder
         {
             foreach (var n in pattern.Notes)
             {
-                var noteV = new MiniRollNote
+                var rollNote = new MiniRollNote
                 {
                     Pitch = n.Pitch, StartBeats = n.StartBeats, LengthBeats = n.LengthBeats,
                     Velocity = n.Velocity, BendOffsets = MiniRollBendOffsets(n),
                 };
-                if (block.IsGhost) miniRoll.OverlayNotes.Add(noteV);
-                else miniRoll.Notes.Add(noteV);
+                if (block.IsGhost) miniRoll.OverlayNotes.Add(rollNote);
+                else miniRoll.Notes.Add(rollNote);
             }
         }
         miniRoll.OverlayNotes.AddRange(risenNotes);

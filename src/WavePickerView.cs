@@ -78,14 +78,14 @@ public class WavePickerView : IViewMenuContext
 
     private string ToolbarHintText => selection?.Hint ?? PatternHintText;
 
-    private static Microsoft.Xna.Framework.Color RowText => StaticResources.Theme.BodyText;
-    private static Microsoft.Xna.Framework.Color RowTextDim => StaticResources.Theme.SecondaryText;
-    private static Microsoft.Xna.Framework.Color Accent => StaticResources.Theme.AccentSelection;
+    private static Color RowText => StaticResources.Theme.BodyText;
+    private static Color RowTextDim => StaticResources.Theme.SecondaryText;
+    private static Color Accent => StaticResources.Theme.AccentSelection;
 
     private static TVFillSolidColor RowEven => new TVFillSolidColor(() => StaticResources.Theme.SurfacePanel);
     private static TVFillSolidColor RowOdd => new TVFillSolidColor(() => StaticResources.Theme.SurfaceBackdrop);
     private static TVFillSolidColor RowSelected =>
-        new TVFillSolidColor(() => Microsoft.Xna.Framework.Color.Lerp(StaticResources.Theme.SurfacePanel, Accent, 0.22f));
+        new TVFillSolidColor(() => Color.Lerp(StaticResources.Theme.SurfacePanel, Accent, 0.22f));
 
     private readonly List<Element> rowElements = new();
     private readonly Dictionary<Guid, WaveformElement> rowWaves = new();
@@ -94,7 +94,7 @@ public class WavePickerView : IViewMenuContext
     private int lastPeaksVersion = -1;
     private bool pendingScrollToSelection = true;
     private readonly List<KeyboardHook> hooks = new();
-    private Vector2 lastWindowSize = Vector2.Zero;
+    private Vector2 lastBodySize = Vector2.Zero;
     private readonly Queue<(string Name, byte[] Bytes)> droppedFiles = new();
     private readonly List<PendingDecode> decoding = new();
 
@@ -201,7 +201,7 @@ public class WavePickerView : IViewMenuContext
         BuildToolbar();
 
         listViewport = new FilledRectangleElement(Margin, HeaderHeight + ToolbarHeight, 100, 100,
-            new TVFillSolidColor(new Microsoft.Xna.Framework.Color(16, 16, 21)), 1, new Microsoft.Xna.Framework.Color(40, 40, 52));
+            new TVFillSolidColor(new Color(16, 16, 21)), 1, new Color(40, 40, 52));
         listViewport.ClipChildren = true;
         listViewport.AddTrait<OnScrollWheelChanged>().Set(new(HandleScroll));
         body.AddChild(listViewport, "wavepicker-list");
@@ -211,14 +211,14 @@ public class WavePickerView : IViewMenuContext
         scrollbar.OnUserScroll = pos => { scroll = pos; Reposition(); };
         body.AddChild(scrollbar, "wavepicker-scroll");
 
-        playhead = new FilledRectangleElement(-10, 0, 2, 48, new TVFillSolidColor(() => StaticResources.Theme.AccentPlayhead), 0, default(Microsoft.Xna.Framework.Color?));
+        playhead = new FilledRectangleElement(-10, 0, 2, 48, new TVFillSolidColor(() => StaticResources.Theme.AccentPlayhead), 0, default(Color?));
         playhead.Depth = 100;
         listViewport.AddChild(playhead, "playhead");
     }
 
     private void BuildToolbar() {
         toolbar = new FilledRectangleElement(Margin, HeaderHeight, 100, ToolbarHeight,
-            new TVFillSolidColor(new Microsoft.Xna.Framework.Color(18, 18, 23)), 1, new Microsoft.Xna.Framework.Color(40, 40, 52));
+            new TVFillSolidColor(new Color(18, 18, 23)), 1, new Color(40, 40, 52));
         body.AddChild(toolbar, "wavepicker-toolbar");
 
         toolbarHint = MakeText(ToolbarHintText, new(() => RowTextDim), 560);
@@ -226,7 +226,7 @@ public class WavePickerView : IViewMenuContext
         toolbar.AddChild(toolbarHint, "hint");
 
         loopsButton = new FilledRectangleElement(0, 4, 90, 22,
-            new TVFillSolidColor(new Microsoft.Xna.Framework.Color(42, 42, 54)), 1, new Microsoft.Xna.Framework.Color(70, 70, 86));
+            new TVFillSolidColor(new Color(42, 42, 54)), 1, new Color(70, 70, 86));
         loopsButton.ElementTrait<OnMouseRelease>().Set(new((_) => { ToggleLoopBrowser(); }));
         toolbar.AddChild(loopsButton, "loops-toggle");
         var loopsText = MakeText("Loops »", new(() => RowText), 90);
@@ -236,7 +236,7 @@ public class WavePickerView : IViewMenuContext
         TooltipElement.Attach(loopsButton, "Browse installed sample packs to import a legacy loop into the wave bank");
 
         importSelectedButton = new FilledRectangleElement(0, 4, 130, 22,
-            new TVFillSolidColor(new Microsoft.Xna.Framework.Color(58, 84, 58)), 1, new Microsoft.Xna.Framework.Color(70, 70, 86));
+            new TVFillSolidColor(new Color(58, 84, 58)), 1, new Color(70, 70, 86));
         importSelectedButton.ElementTrait<OnMouseRelease>().Set(new((_) => { ImportSelectedLoop(); }));
         toolbar.AddChild(importSelectedButton, "import-selected");
         var importSelectedText = MakeText("Import selected", new(() => RowText), 130);
@@ -246,7 +246,7 @@ public class WavePickerView : IViewMenuContext
         TooltipElement.Attach(importSelectedButton, "Add the loop browser's selected loop as a new wave (or replace an [R]-armed slot)");
 
         loadFileButton = new FilledRectangleElement(0, 4, 100, 22,
-            new TVFillSolidColor(new Microsoft.Xna.Framework.Color(42, 42, 54)), 1, new Microsoft.Xna.Framework.Color(70, 70, 86));
+            new TVFillSolidColor(new Color(42, 42, 54)), 1, new Color(70, 70, 86));
         loadFileButton.ElementTrait<OnMouseRelease>().Set(new((_) => { FilePicker.Open(AudioAccept); }));
         toolbar.AddChild(loadFileButton, "load-file");
         var loadFileText = MakeText("Load file…", new(() => RowText), 100);
@@ -316,8 +316,8 @@ public class WavePickerView : IViewMenuContext
         Vector2 bodySize = this.body.GetSize().AsXna;
         // The layout is redone only when the body size actually changes and is non-zero, so a
         // window that is minimised or not yet measured keeps its last layout.
-        if (bodySize != lastWindowSize && bodySize.X > 0 && bodySize.Y > 0) {
-            lastWindowSize = bodySize;
+        if (bodySize != lastBodySize && bodySize.X > 0 && bodySize.Y > 0) {
+            lastBodySize = bodySize;
             Layout();
         }
 
@@ -545,7 +545,7 @@ public class WavePickerView : IViewMenuContext
     /// in the bank (the generic "add slot" path).
     /// </summary>
     private void ToggleReplaceArm(int row) {
-        replaceArmedRow = replaceArmedRow == row ? (int?)null : row;
+        replaceArmedRow = replaceArmedRow == row ? null : row;
         SyncRows();
         if (replaceArmedRow != null) {
             string label = row < song.WaveBank.Entries.Count ? song.WaveBank.Entries[row].Name : "(empty)";
@@ -595,7 +595,7 @@ public class WavePickerView : IViewMenuContext
         if (clip != null && SongAudioBridge.IsPlaying) {
             // If the song is not playing inside this pattern's clip, there is no beat position
             // here, and the playhead stays hidden.
-            var pos = PatternSignals.PatternBeatAt(pattern, clip, SongAudioBridge.PositionBars, 4);
+            var pos = PatternSignals.PatternBeatAt(pattern, clip, SongAudioBridge.PositionBars, PatternBeats.PerBar);
             if (pos != null) beats = pos.Value;
         }
 
@@ -688,8 +688,7 @@ public class WavePickerView : IViewMenuContext
     private void HandleScroll(ScrollEventArgs args) {
         // One wheel notch reports a delta of 120, so each notch scrolls 1.5 × 56 = 84 px.
         scrollbar.ScrollPosition += args.ScrollWheelDelta / 120f * (float) (RowHeight * 1.5);
-        // The scroll value is read back from the scrollbar, presumably so it picks up any clamping
-        // the scrollbar applies.
+        // The scroll value is read back from the scrollbar, so it picks up the scrollbar's clamping.
         scroll = scrollbar.ScrollPosition;
         Reposition();
     }
@@ -846,8 +845,8 @@ public class WavePickerView : IViewMenuContext
             // pattern face is redrawn.
             foreach (var editedChannel in song.Channels)
                 foreach (var clip in editedChannel.Clips)
-                    if (clip.PatternId is Guid clipPatternId && song.Patterns.Find(p => p.Id == clipPatternId) is { } editor)
-                        SongRepository.InvalidatePatternFace(editor, editedChannel, clip);
+                    if (clip.PatternId is Guid clipPatternId && song.Patterns.Find(p => p.Id == clipPatternId) is { } clipPattern)
+                        SongRepository.InvalidatePatternFace(clipPattern, editedChannel, clip);
         }
         SyncRows();
 
@@ -896,7 +895,7 @@ public class WavePickerView : IViewMenuContext
             bool isSelected = selectedSlot == i;
             var row = new FilledRectangleElement(0, (int) (i * RowHeight - scroll), (int) canvasWidth, RowHeight - 2,
                 isSelected ? RowSelected : (i & 1) == 0 ? RowEven : RowOdd,
-                isSelected ? 2 : 0, () => isSelected ? Accent : Microsoft.Xna.Framework.Color.Transparent);
+                isSelected ? 2 : 0, () => isSelected ? Accent : Color.Transparent);
             // The index is copied into a local so that each row's handlers capture their own slot
             // number and not the loop variable.
             int capturedSlot = i;
@@ -917,7 +916,7 @@ public class WavePickerView : IViewMenuContext
             // Preview
             int pvY = (RowHeight - 2) / 2 - PreviewButtonWidth / 2;
             var previewBtn = new FilledRectangleElement(6, pvY, PreviewButtonWidth, PreviewButtonWidth,
-                new TVFillSolidColor(new Microsoft.Xna.Framework.Color(42, 42, 54)), 1, new Microsoft.Xna.Framework.Color(70, 70, 86));
+                new TVFillSolidColor(new Color(42, 42, 54)), 1, new Color(70, 70, 86));
             // This button swallows pointer events so that clicking preview does not also select
             // the row underneath it.
             previewBtn.SwallowsPointer = true;
@@ -927,7 +926,7 @@ public class WavePickerView : IViewMenuContext
                 else AuditionSlot(capturedSlot, force: true);
             }));
             row.AddChild(previewBtn, "preview");
-            var previewIcon = MakeText(UIFont.Icon(Symbol.Play), new(Microsoft.Xna.Framework.Color.White), 24);
+            var previewIcon = MakeText(UIFont.Icon(Symbol.Play), new(Color.White), 24);
             previewIcon.ElementTrait<FontTrait>().Set(new() { Family = StaticResources.Theme.SymbolFont.Family, Size = StaticResources.Theme.UiFontSmall.Size, Border = 0 });
             previewIcon.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.Center });
             previewIcon.ElementTrait<PositionTrait>().Set(new(0, 3));
@@ -936,13 +935,13 @@ public class WavePickerView : IViewMenuContext
             TooltipElement.Attach(previewBtn, "Preview \"" + DisplayName(entry) + "\" (does not select it)");
 
             // Slot number
-            var idx = MakeText(i.ToString(CultureInfo.CurrentCulture),
+            var slotNumber = MakeText(i.ToString(CultureInfo.CurrentCulture),
                 new(() => isSelected ? Accent : RowTextDim), 26);
-            idx.ElementTrait<PositionTrait>().Set(new(36, 8));
-            row.AddChild(idx, "slot");
+            slotNumber.ElementTrait<PositionTrait>().Set(new(36, 8));
+            row.AddChild(slotNumber, "slot");
 
             // Name + source
-            var name = MakeText(DisplayName(entry), new(() => isSelected ? Microsoft.Xna.Framework.Color.White : RowText), InfoWidth - 72);
+            var name = MakeText(DisplayName(entry), new(() => isSelected ? Color.White : RowText), InfoWidth - 72);
             name.ElementTrait<PositionTrait>().Set(new(64, 8));
             row.AddChild(name, "name");
             var source = MakeText(SourceTag(entry), new(() => RowTextDim), InfoWidth - 72);
@@ -954,7 +953,7 @@ public class WavePickerView : IViewMenuContext
             var wave = new WaveformElement {
                 RenderMode = default,
                 Tint = isSelected ? Accent : new(120, 130, 150),
-                ShowCenterLine = true, CenterLineColor = Microsoft.Xna.Framework.Color.White * 0.12f,
+                ShowCenterLine = true, CenterLineColor = Color.White * 0.12f,
             };
             wave.ElementTrait<PositionTrait>().Set(new(InfoWidth, 4));
             wave.ElementTrait<SizeTrait>().Set(new(waveWidth, RowHeight - 10));
@@ -966,15 +965,15 @@ public class WavePickerView : IViewMenuContext
             bool armed = replaceArmedRow == i;
             var replace = new FilledRectangleElement((int) canvasWidth - 32, 16, 22, 22,
                 armed
-                    ? new TVFillSolidColor(new Microsoft.Xna.Framework.Color(196, 120, 40))
-                    : new TVFillSolidColor(new Microsoft.Xna.Framework.Color(42, 42, 54)), 1,
-                armed ? Microsoft.Xna.Framework.Color.White : new Microsoft.Xna.Framework.Color(70, 70, 86));
+                    ? new TVFillSolidColor(new Color(196, 120, 40))
+                    : new TVFillSolidColor(new Color(42, 42, 54)), 1,
+                armed ? Color.White : new Color(70, 70, 86));
             // The replace toggle swallows pointer events so that arming a replace does not also
             // select the row.
             replace.SwallowsPointer = true;
             replace.ElementTrait<OnMouseRelease>().Set(new((_) => { ToggleReplaceArm(capturedSlot); }));
             row.AddChild(replace, "replace-arm");
-            var replaceLabel = MakeText("R", new(Microsoft.Xna.Framework.Color.White), 22);
+            var replaceLabel = MakeText("R", new(Color.White), 22);
             replaceLabel.ElementTrait<HorizontalAlignmentTrait>().Set(new() { Alignment = HorizontalAlignment.Center });
             replaceLabel.ElementTrait<PositionTrait>().Set(new(0, 1));
             replace.AddChild(replaceLabel, "label");
@@ -986,7 +985,7 @@ public class WavePickerView : IViewMenuContext
         // An empty bank still gets one row, holding the hint. It is kept in rowElements so
         // Reposition and the next SyncRows treat it like any other row.
         if (entries.Count == 0) {
-            var empty = new FilledRectangleElement(0, 0, (int) canvasWidth, RowHeight, RowOdd, 0, default(Microsoft.Xna.Framework.Color?));
+            var empty = new FilledRectangleElement(0, 0, (int) canvasWidth, RowHeight, RowOdd, 0, default(Color?));
             var emptyLabel = MakeText("The wave bank is empty — drop an audio file here, Load file…, or open Loops » and Import selected",
                 new(() => RowTextDim), canvasWidth - 20);
             emptyLabel.ElementTrait<PositionTrait>().Set(new(10, 18));
@@ -1044,12 +1043,12 @@ public class WavePickerView : IViewMenuContext
     }
 
     private TextElement MakeText(string text, TVColor color, float width) {
-        var text2 = new TextElement { WordWrap = false };
-        text2.ElementTrait<TextTrait>().Set(new(text));
-        text2.ElementTrait<FontTrait>().Set(StaticResources.Theme.UiFontSmall);
-        text2.ElementTrait<ForegroundColorTrait>().Set(color);
-        text2.ElementTrait<SizeTrait>().Set(new(width, 20));
-        return text2;
+        var label = new TextElement { WordWrap = false };
+        label.ElementTrait<TextTrait>().Set(new(text));
+        label.ElementTrait<FontTrait>().Set(StaticResources.Theme.UiFontSmall);
+        label.ElementTrait<ForegroundColorTrait>().Set(color);
+        label.ElementTrait<SizeTrait>().Set(new(width, 20));
+        return label;
     }
 
     #endregion
