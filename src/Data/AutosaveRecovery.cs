@@ -79,11 +79,11 @@ public static class AutosaveRecovery
             // nothing new to save.
             if (Equals(marker, lastMarker)) return;
 
-            var sw = Stopwatch.GetTimestamp();
+            var captureStart = Stopwatch.GetTimestamp();
             // Runs on the calling thread. The large arrays are deferred to the worker, per the log
             // below.
             var capture = SongSerializer.Capture(song);
-            var capturedMs = Stopwatch.GetElapsedTime(sw).TotalMilliseconds;
+            var capturedMs = Stopwatch.GetElapsedTime(captureStart).TotalMilliseconds;
             var meta = new Info
             {
                 Name = string.IsNullOrWhiteSpace(song.Name) ? "Untitled" : song.Name,

@@ -203,7 +203,7 @@ public static class SongRepository
     /// carries its archive-unique <c>BetterId</c>.</summary>
     public static LegacyLoop? ResolveLoop(
         LoopClip clip,
-        string? channelFormat = null)
+        string? channelType = null)
     {
         if (clip.BetterLoopId.HasValue
             && LoopsByBetterId.TryGetValue(clip.BetterLoopId.Value, out var loop))
@@ -216,7 +216,7 @@ public static class SongRepository
             && candidates.Count > 0)
             return ResolveLoopCandidate(
                 candidates,
-                channelFormat,
+                channelType,
                 clip.PackId);
         return null;
     }
@@ -226,14 +226,14 @@ public static class SongRepository
     /// the first.</summary>
     private static LegacyLoop ResolveLoopCandidate(
         List<LegacyLoop> candidates,
-        string? channelFormat,
+        string? channelType,
         Guid? packId)
     {
-        if (!string.IsNullOrEmpty(channelFormat))
+        if (!string.IsNullOrEmpty(channelType))
         {
             // Only the part after the last underscore names the type, so "a_b_c" resolves "c". A
             // name with no underscore is used whole.
-            int wantedType = LegacyPackLibrary.ChannelTypeIdFor(channelFormat.Split('_').Last());
+            int wantedType = LegacyPackLibrary.ChannelTypeIdFor(channelType.Split('_').Last());
             if (packId is Guid pid)
             {
                 var inPack = candidates.Find(c => c.ChannelTypeId == wantedType && c.LoopPackId == pid);
@@ -263,7 +263,7 @@ public static class SongRepository
         if (!TryClaimDecode(key))
         {
             while (IsDecodeInFlight(key))
-                await System.Threading.Tasks.Task.Delay(50);
+                await Task.Delay(50);
             return Renderer.TryGetLoopPcm(key, out _, out _);
         }
         try
@@ -433,7 +433,7 @@ public static class SongRepository
         return count;
     }
 
-    private static async System.Threading.Tasks.Task LoadAsync(HttpClient http)
+    private static async Task LoadAsync(HttpClient http)
     {
         try
         {
@@ -586,18 +586,18 @@ public static class SongRepository
 
     public static int LoopDecodeGeneration { get; private set; }
 
-    internal static void StartPump(Func<System.Threading.Tasks.Task> pump) =>
-        System.Threading.Tasks.Task.Run(pump);
+    internal static void StartPump(Func<Task> pump) =>
+        Task.Run(pump);
 
     public static void EnsureSampleClipPumpRunning()
     {
         // Changes 0 to 1 atomically. The flag is never reset, so only one pump ever runs.
-        if (System.Threading.Interlocked.CompareExchange(
+        if (Interlocked.CompareExchange(
                 ref sampleClipPumpRunning, 1, 0) == 0)
             StartPump(PumpSampleClipCacheAsync);
     }
 
-    private static async System.Threading.Tasks.Task PumpSampleClipCacheAsync()
+    private static async Task PumpSampleClipCacheAsync()
     {
         while (true)
         {
@@ -616,13 +616,13 @@ public static class SongRepository
             if (worked)
                 await YieldBetweenBatches();
             else
-                await System.Threading.Tasks.Task.Delay(40);
+                await Task.Delay(40);
         }
     }
 
     public static Task<SampleTempoResult> DetectTempoAsync(Func<SampleTempoInput> start)
     {
-        return System.Threading.Tasks.Task.Run(async () =>
+        return Task.Run(async () =>
         {
             try
             {
@@ -643,15 +643,15 @@ public static class SongRepository
 
     /// <summary>Gives other work a slice between batches: a short delay in
     /// the browser, a plain yield elsewhere.</summary>
-    internal static async System.Threading.Tasks.Task YieldBetweenBatches(int browserDelayMs = 1)
+    internal static async Task YieldBetweenBatches(int browserDelayMs = 1)
     {
         if (OperatingSystem.IsBrowser())
-            await System.Threading.Tasks.Task.Delay(browserDelayMs);
+            await Task.Delay(browserDelayMs);
         else
-            await System.Threading.Tasks.Task.Yield();
+            await Task.Yield();
     }
 
-    private static async System.Threading.Tasks.Task PumpPeaksAsync()
+    private static async Task PumpPeaksAsync()
     {
         while (true)
         {
@@ -659,7 +659,7 @@ public static class SongRepository
             if (PeaksCache.ComputePending(65536) > 0)
                 await YieldBetweenBatches();
             else
-                await System.Threading.Tasks.Task.Delay(100);
+                await Task.Delay(100);
         }
     }
 
@@ -763,7 +763,7 @@ public static class SongRepository
     public static async Task<byte[]> FetchContentAsync(
         string relativePath,
         Action<long, long>? onBytes,
-        System.Threading.CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default)
     {
         if (http == null)
             throw new InvalidOperationException("Local content is not available yet.");
@@ -915,7 +915,7 @@ public static class SongRepository
 
     /// <summary>Decodes every loop the song needs, earliest use first, a few
     /// at a time. A newer song load abandons the remaining work.</summary>
-    private static async System.Threading.Tasks.Task DecodeLoopsAsync(HttpClient http, int generation)
+    private static async Task DecodeLoopsAsync(HttpClient http, int generation)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var song = Song!;
@@ -939,7 +939,7 @@ public static class SongRepository
                 }
             }
         }
-        var keyChannelFormat = new Dictionary<Guid, string?>();
+        var keyChannelType = new Dictionary<Guid, string?>();
         var keyPackId = new Dictionary<Guid, Guid?>();
         foreach (var entry in song.WaveBank.Entries)
         {
@@ -947,7 +947,7 @@ public static class SongRepository
             {
                 // The first wave bank entry naming a loop decides its channel type and pack for
                 // candidate resolution.
-                keyChannelFormat.TryAdd(loopId, entry.SourceChannelType);
+                keyChannelType.TryAdd(loopId, entry.SourceChannelType);
                 keyPackId.TryAdd(loopId, entry.PackId);
             }
         }
@@ -963,11 +963,11 @@ public static class SongRepository
         // get bar 0 and so come first.
         var order = firstBar.OrderBy(kv => kv.Value).Select(kv => kv.Key).ToList();
         // At most one decode per core runs at once, and at least one.
-        var throttle = new System.Threading.SemaphoreSlim(Math.Max(1, Environment.ProcessorCount));
-        var decodes = new List<System.Threading.Tasks.Task>(order.Count);
+        var throttle = new SemaphoreSlim(Math.Max(1, Environment.ProcessorCount));
+        var decodes = new List<Task>(order.Count);
         foreach (var key in order)
             decodes.Add(DecodeOneAsync(key));
-        await System.Threading.Tasks.Task.WhenAll(decodes);
+        await Task.WhenAll(decodes);
         // A newer song took over. Its own decode reports completion, not this one.
         if (generation != loadGeneration)
             return;
@@ -975,7 +975,7 @@ public static class SongRepository
         StatusText = $"loops ready {LoopsDecoded}/{LoopsNeeded}";
         Console.WriteLine($"[song] loop decode finished: {LoopsDecoded}/{LoopsNeeded} available in {sw.ElapsedMilliseconds} ms");
 
-        async System.Threading.Tasks.Task DecodeOneAsync(Guid key)
+        async Task DecodeOneAsync(Guid key)
         {
             await throttle.WaitAsync();
             try
@@ -997,7 +997,7 @@ public static class SongRepository
                         || !loopSources.TryGetValue(loop.BetterId, out var source))
                     {
                         var candidate = LoopsById.TryGetValue(key, out var candidates) && candidates.Count > 0
-                            ? ResolveLoopCandidate(candidates, keyChannelFormat.GetValueOrDefault(key), keyPackId.GetValueOrDefault(key))
+                            ? ResolveLoopCandidate(candidates, keyChannelType.GetValueOrDefault(key), keyPackId.GetValueOrDefault(key))
                             : null;
                         if (candidate != null && loopSources.TryGetValue(candidate.BetterId, out source))
                         {
@@ -1015,7 +1015,7 @@ public static class SongRepository
                         // if the song changes.
                         while (IsDecodeInFlight(key))
                         {
-                            await System.Threading.Tasks.Task.Delay(50);
+                            await Task.Delay(50);
                             if (generation != loadGeneration)
                                 return;
                         }
@@ -1524,7 +1524,7 @@ public static class SongRepository
         }
     }
 
-    private static void AddWaiter(Dictionary<long, List<Guid>> waitersByChecksum, long checksum, Guid patternId)
+    private static void AddWaiter(Dictionary<long, List<Guid>> waitersByChecksum, long checksum, Guid waiterId)
     {
         if (!waitersByChecksum.TryGetValue(checksum, out var waiters))
         {
@@ -1532,8 +1532,8 @@ public static class SongRepository
             waitersByChecksum[checksum] = waiters;
         }
         // A face waits at most once per checksum, so it is served once when the render lands.
-        if (!waiters.Contains(patternId))
-            waiters.Add(patternId);
+        if (!waiters.Contains(waiterId))
+            waiters.Add(waiterId);
     }
 
     private static void DropFailedBodyJob(Guid faceId, LazyRender<PatternRenderWorker> job)
@@ -1731,7 +1731,7 @@ public static class SongRepository
             ChannelId = channel.Id,
         };
         EnsurePatternPumpRunning();
-        // Must run with patternCacheGate held (Monitor.PulseAll requires it). All shown callers
+        // Must run with patternCacheGate held (Monitor.PulseAll requires it). All callers
         // queue from inside that lock.
         WakePatternPump();
     }
@@ -1928,11 +1928,11 @@ public static class SongRepository
         for (int i = 0; i < workers; i++)
         {
             int index = i;
-            new System.Threading.Thread(() => PumpPatternRendersThread(index))
+            new Thread(() => PumpPatternRendersThread(index))
             {
                 IsBackground = true,
                 Name = "pattern-face-" + i,
-                Priority = System.Threading.ThreadPriority.BelowNormal,
+                Priority = ThreadPriority.BelowNormal,
             }.Start();
         }
         Console.WriteLine($"[pattern-render] {workers} face workers");
@@ -1951,7 +1951,7 @@ public static class SongRepository
             if (index >= FaceWorkersWhilePlaying() && (Renderer?.Playing ?? false))
             {
                 lock (patternCacheGate)
-                    System.Threading.Monitor.Wait(patternCacheGate, 100);
+                    Monitor.Wait(patternCacheGate, 100);
                 continue;
             }
             bool worked;
@@ -1967,7 +1967,7 @@ public static class SongRepository
             if (!worked)
             {
                 lock (patternCacheGate)
-                    System.Threading.Monitor.Wait(patternCacheGate, 100);
+                    Monitor.Wait(patternCacheGate, 100);
             }
         }
     }
@@ -1997,9 +1997,9 @@ public static class SongRepository
         }
     }
 
-    private static void WakePatternPump() => System.Threading.Monitor.PulseAll(patternCacheGate);
+    private static void WakePatternPump() => Monitor.PulseAll(patternCacheGate);
 
-    private static async System.Threading.Tasks.Task PumpPatternRendersAsync()
+    private static async Task PumpPatternRendersAsync()
     {
         var slot = new PumpSlot();
         while (true)
@@ -2017,7 +2017,7 @@ public static class SongRepository
             if (worked)
                 await YieldBetweenBatches(1);
             else
-                await System.Threading.Tasks.Task.Delay(100);
+                await Task.Delay(100);
         }
     }
 
