@@ -41,7 +41,7 @@ public static class ImageAssetLibrary
     private static bool libraryUnreadable;
 
     /// <summary>
-    /// Decoded <b>renderer</b> caches (<c>ImageTexture</c>) keyed on the id.
+    /// Decoded <b>renderer</b> caches (<c>Texture2D</c>) keyed on the id.
     /// </summary>
     /// <remarks>
     /// Dropped for every package-owned id, and every failed decode, when the package seeds change; dropped for one id
@@ -53,10 +53,10 @@ public static class ImageAssetLibrary
         PackageSeeds.Changed += _ =>
         {
             // Collected first, because removing keys while enumerating the dictionary would throw.
-            var dieing = new List<Guid>();
+            var stale = new List<Guid>();
             foreach (var id in textures.Keys)
-                if (PackageSeeds.Images.Owns(id) || textures[id] == null) dieing.Add(id);
-            foreach (var id in dieing) textures.Remove(id);
+                if (PackageSeeds.Images.Owns(id) || textures[id] == null) stale.Add(id);
+            foreach (var id in stale) textures.Remove(id);
         };
 
     public static IReadOnlyList<ImageAsset> All()
@@ -98,8 +98,8 @@ public static class ImageAssetLibrary
         foreach (var a in All()) if (a.Id == id) return a;
 
         // Package-owned: `PackageImages` holds the id → bytes table.
-        if (PackageSeeds.Images.FindById(id) is { } core)
-            return new ImageAsset { Id = core.Id, Name = core.Name, Data = Convert.ToBase64String(core.Bytes) };
+        if (PackageSeeds.Images.FindById(id) is { } packageImage)
+            return new ImageAsset { Id = packageImage.Id, Name = packageImage.Name, Data = Convert.ToBase64String(packageImage.Bytes) };
 
         // Last, the store modules' sources, asked in turn; a source answering with a name and bytes resolves here too.
         if (StoreModuleSources.Image(id) is ({ } providedName, { } providedBytes))

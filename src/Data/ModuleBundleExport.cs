@@ -111,7 +111,7 @@ namespace RalriTor.Data
 
         /// <summary>The presets this module carries — its own only; a preset still sitting in the unsorted
         /// bucket is left behind.</summary>
-        private static System.Collections.Generic.List<Preset> OwnPresetsFor(string target) =>
+        private static List<Preset> OwnPresetsFor(string target) =>
             PresetFolders.SplitForUpload(
                 PresetPackMath.OwnPresetsOnly(PresetLibrary.PresetsFor(target), PresetLibrary.IsPackageOwned)).presets;
 

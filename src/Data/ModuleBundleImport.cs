@@ -17,9 +17,9 @@ public static class ModuleBundleImport
             // the content is still returned with the error.
             return new Result(content.Definition, null, Seed(content), content);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            System.Console.WriteLine("[module-bundle] import failed: " + ex);
+            Console.WriteLine("[module-bundle] import failed: " + ex);
             return new Result(null, new Selbevex.Core.ModuleBundle.Failure("Could not store the module: " + ex.Message), "", content);
         }
     }
@@ -30,16 +30,16 @@ public static class ModuleBundleImport
         string Summary,
         Selbevex.Core.ModuleBundleContent? Content);
 
-    private static bool ImportedByAuthor(System.Guid moduleId)
+    private static bool ImportedByAuthor(Guid moduleId)
     {
         try
         {
             // Any failure counts as "not the author", so the panel is stored as not user-edited.
             return InstalledModules.Current.IsAuthorOf(moduleId);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            System.Console.WriteLine("[module-bundle] could not check the author grant: " + ex.Message);
+            Console.WriteLine("[module-bundle] could not check the author grant: " + ex.Message);
             return false;
         }
     }
@@ -49,11 +49,11 @@ public static class ModuleBundleImport
         var images = 0;
         foreach (var image in content.Images)
         {
-            // Images that are empty or over 1000000 bytes are skipped, with a log line, and are
+            // Images that are empty or over `ImageAssetLibrary.MaxBytes` are skipped, with a log line, and are
             // left out of the summary count.
-            if (image.Bytes.Length == 0 || image.Bytes.Length > 1000000)
+            if (image.Bytes.Length == 0 || image.Bytes.Length > ImageAssetLibrary.MaxBytes)
             {
-                System.Console.WriteLine($"[module-bundle] image \"{image.Name}\" is {image.Bytes.Length} bytes; the library's limit is 1000000 — left out");
+                Console.WriteLine($"[module-bundle] image \"{image.Name}\" is {image.Bytes.Length} bytes; the library's limit is {ImageAssetLibrary.MaxBytes} — left out");
                 continue;
             }
             ImageAssetLibrary.Save(
@@ -61,7 +61,7 @@ public static class ModuleBundleImport
                 {
                     Id = image.Id,
                     Name = image.Name,
-                    Data = System.Convert.ToBase64String(image.Bytes),
+                    Data = Convert.ToBase64String(image.Bytes),
                 });
             images++;
         }

@@ -37,27 +37,27 @@ internal static class ModuleUpdateCheck
     /// The song last asked about on open, compared by reference: requesting the same song again is a
     /// no-op, switching away and back asks again, and nothing re-asks on a timer.
     /// </summary>
-    static Selbevex.Core.Song? asked;
+    static Song? asked;
     #region The ledger
 
     /// <summary>The version-update ledger; an unreadable preference degrades to an empty one, loudly.</summary>
-    internal static Selbevex.Core.ModuleUpdateLedger LoadLedger()
+    internal static ModuleUpdateLedger LoadLedger()
     {
         try
         {
             // A parse failure on a corrupt preference lands in the catch and becomes an empty
             // ledger, so an update check never stops on it.
-            return Selbevex.Core.ModuleUpdateLedger.Parse(UserPreferences.ModuleUpdateLedger);
+            return ModuleUpdateLedger.Parse(UserPreferences.ModuleUpdateLedger);
         }
         catch (Exception ex)
         {
             Console.WriteLine($"[modules] update ledger unreadable: {ex.Message}");
-            return new Selbevex.Core.ModuleUpdateLedger();
+            return new ModuleUpdateLedger();
         }
     }
 
     /// <summary>Writes the ledger back; a failed write is logged and otherwise ignored.</summary>
-    internal static void SaveLedger(Selbevex.Core.ModuleUpdateLedger ledger)
+    internal static void SaveLedger(ModuleUpdateLedger ledger)
     {
         try { UserPreferences.ModuleUpdateLedger = ledger.Format(); }
         catch (Exception ex) { Console.WriteLine($"[modules] update ledger not saved: {ex.Message}"); }
@@ -67,9 +67,9 @@ internal static class ModuleUpdateCheck
     /// The installed catalogue, adapted to update products. The product group comes from the entry's
     /// kind (preset pack, content pack) and whether its grant is an artist grant.
     /// </summary>
-    internal static List<Selbevex.Core.ModuleUpdateProduct> Products(InstalledModules installed)
+    internal static List<ModuleUpdateProduct> Products(InstalledModules installed)
     {
-        List<Selbevex.Core.ModuleUpdateProduct> products = new List<Selbevex.Core.ModuleUpdateProduct>();
+        List<ModuleUpdateProduct> products = new List<ModuleUpdateProduct>();
 
         foreach (InstalledModuleEntry entry in installed.Entries)
         {
@@ -77,11 +77,11 @@ internal static class ModuleUpdateCheck
             // individual.
             bool issuerIsGroup = entry.Grant == ModuleGrant.Artist;
 
-            products.Add(new Selbevex.Core.ModuleUpdateProduct(
+            products.Add(new ModuleUpdateProduct(
                 entry.Flc,
                 entry.Name,
                 entry.AuthorName,
-                Selbevex.Core.ModuleUpdateProduct.GroupOf(entry.IsPresetPack, entry.IsContentPack, issuerIsGroup),
+                ModuleUpdateProduct.GroupOf(entry.IsPresetPack, entry.IsContentPack, issuerIsGroup),
                 !entry.IsPresetPack && !entry.IsContentPack,
                 entry.Versions));
         }
@@ -97,7 +97,7 @@ internal static class ModuleUpdateCheck
     {
         try
         {
-            Selbevex.Core.ModuleUpdateLedger ledger = LoadLedger();
+            ModuleUpdateLedger ledger = LoadLedger();
             bool changed = false;
 
             foreach (InstalledModuleEntry entry in InstalledModules.Current.Entries)
@@ -117,10 +117,10 @@ internal static class ModuleUpdateCheck
     /// <summary>
     /// The pending updates right now, with the ledger applied and written back.
     /// </summary>
-    internal static List<Selbevex.Core.ModuleUpdate> Current()
+    internal static List<ModuleUpdate> Current()
     {
-        Selbevex.Core.ModuleUpdateLedger ledger = LoadLedger();
-        List<Selbevex.Core.ModuleUpdate> found = Selbevex.Core.ModuleUpdates.Find(Products(InstalledModules.Current), ledger);
+        ModuleUpdateLedger ledger = LoadLedger();
+        List<ModuleUpdate> found = ModuleUpdates.Find(Products(InstalledModules.Current), ledger);
         // Find may update the ledger, so it is written back even when nothing is found.
         SaveLedger(ledger);
         return found;
@@ -176,18 +176,18 @@ internal static class ModuleUpdateCheck
     /// Everything untold is recorded as told when the toast is dismissed. A later announcement retires
     /// this toast first.
     /// </summary>
-    internal static void Announce(IReadOnlyList<Selbevex.Core.ModuleUpdate> updates)
+    internal static void Announce(IReadOnlyList<ModuleUpdate> updates)
     {
         // A null message means nothing is left to tell, so no toast is shown and no log line is
         // written.
-        string? message = Selbevex.Core.ModuleUpdates.ToastMessage(updates);
+        string? message = ModuleUpdates.ToastMessage(updates);
 
         if (message is null)
             return;
 
         // Captured at announce time, so dismissing marks only what this toast showed, not updates
         // found later.
-        List<Selbevex.Core.ModuleUpdate> fresh = updates.Where(u => !u.Announced).ToList();
+        List<ModuleUpdate> fresh = updates.Where(u => !u.Announced).ToList();
         Console.WriteLine("[modules] updates: " + string.Join(", ", fresh.Select(u => $"{u.Flc} {u.VersionLine}{(u.Breaking ? " breaking" : "")}")));
 
         // A later announcement replaces rather than stacks
@@ -205,8 +205,8 @@ internal static class ModuleUpdateCheck
         {
             // The ledger is read fresh rather than captured at announce, so changes made in the
             // meantime are not overwritten
-            Selbevex.Core.ModuleUpdateLedger live = LoadLedger();
-            foreach (Selbevex.Core.ModuleUpdate u in fresh)
+            ModuleUpdateLedger live = LoadLedger();
+            foreach (ModuleUpdate u in fresh)
                 live.MarkTold(u.Flc, u.ToVersion);
             SaveLedger(live);
 
@@ -272,7 +272,7 @@ internal static class ModuleUpdateCheck
     /// that would drop anything is skipped. Returns the number of device instances moved;
     /// <paramref name="failed"/> counts those that could not be planned or applied, with the last reason.
     /// </summary>
-    internal static int ApplyCompatible(Selbevex.Core.Song? song, string? flc, out int failed, out string? reason)
+    internal static int ApplyCompatible(Song? song, string? flc, out int failed, out string? reason)
     {
         failed = 0;
         reason = null;
@@ -326,7 +326,7 @@ internal static class ModuleUpdateCheck
     }
 
     /// <summary>Every device instance of a product in the song, with the version offered for it and whether that version is breaking.</summary>
-    internal static List<(ChainDevice Device, int? Offered, bool Breaking)> DevicesUsing(Selbevex.Core.Song? song, string flc)
+    internal static List<(ChainDevice Device, int? Offered, bool Breaking)> DevicesUsing(Song? song, string flc)
     {
         List<(ChainDevice, int?, bool)> devices = new();
         if (song is null)
@@ -355,7 +355,7 @@ internal static class ModuleUpdateCheck
     /// <summary>
     /// Offers the breaking versions waiting for a song's devices when the song is opened, once per song.
     /// </summary>
-    internal static void OfferFor(WindowElement? host, Selbevex.Core.Song? song)
+    internal static void OfferFor(WindowElement? host, Song? song)
     {
         // Compared by reference, so reopening the same song object is silent, while a new load of
         // the file asks again.
@@ -392,17 +392,17 @@ internal static class ModuleUpdateCheck
     /// recorded for it - the unit the update modal acts on, one decision for all of them.
     /// </param>
     internal sealed record SongModuleUpdate(
-        Selbevex.Core.ModuleUpdate Update,
-        List<Selbevex.Core.ModuleUpdatePrompted> Devices);
+        ModuleUpdate Update,
+        List<ModuleUpdatePrompted> Devices);
 
     /// <summary>
     /// The breaking versions waiting for the song's devices, one entry per product, sorted by product
     /// name. A device without an owning channel is skipped.
     /// </summary>
-    internal static List<SongModuleUpdate> Waiting(Selbevex.Core.Song song, bool includeAsked = false)
+    internal static List<SongModuleUpdate> Waiting(Song song, bool includeAsked = false)
     {
-        Selbevex.Core.ModuleUpdateLedger ledger = LoadLedger();
-        Dictionary<string, (InstalledModuleEntry Entry, int Built, int Offered, List<Selbevex.Core.ModuleUpdatePrompted> Devices)> byProduct =
+        ModuleUpdateLedger ledger = LoadLedger();
+        Dictionary<string, (InstalledModuleEntry Entry, int Built, int Offered, List<ModuleUpdatePrompted> Devices)> byProduct =
             new(StringComparer.OrdinalIgnoreCase);
 
         foreach (ChainDevice device in SongModules.ReferencedDevices(song))
@@ -414,27 +414,27 @@ internal static class ModuleUpdateCheck
                 continue;
 
             // with includeAsked, a version already asked about in this song is offered again
-            int? asked = ModuleUpdates.PromptVersion(entry.Versions,
+            int? promptVersion = ModuleUpdates.PromptVersion(entry.Versions,
                 includeAsked ? module with { UpdatePromptedVersion = 0 } : module,
                 ledger.SkippedFor(entry.Flc));
 
-            Selbevex.Core.Channel? channel = ModuleUpgrade.OwningChannel(song, device.Id);
+            Channel? channel = ModuleUpgrade.OwningChannel(song, device.Id);
 
             // Filters out a null offer and a device with no owning channel, since the prompt
             // record needs a channel id.
-            if (asked is not { } offered || channel is null)
+            if (promptVersion is not { } offered || channel is null)
                 continue;
 
             if (!byProduct.TryGetValue(entry.Flc, out var row))
             {
-                row = (entry, module.Version, offered, new List<Selbevex.Core.ModuleUpdatePrompted>());
+                row = (entry, module.Version, offered, new List<ModuleUpdatePrompted>());
             }
 
             // Built follows the oldest device and Offered the highest offer, so devices at 2 and 4
             // with an offer of 6 list versions 3 to 6.
             row.Built = Math.Min(row.Built, module.Version);
             row.Offered = Math.Max(row.Offered, offered);
-            row.Devices.Add(new Selbevex.Core.ModuleUpdatePrompted(channel.Id, device.Id, offered));
+            row.Devices.Add(new ModuleUpdatePrompted(channel.Id, device.Id, offered));
             // The tuple is a copy, so the changed row has to be stored back into the dictionary.
             byProduct[entry.Flc] = row;
         }
@@ -444,17 +444,17 @@ internal static class ModuleUpdateCheck
         // Every version above the oldest device's and up to the highest offer is listed, newest first
         foreach (var row in byProduct.Values.OrderBy(r => r.Entry.Name, StringComparer.OrdinalIgnoreCase))
         {
-            List<Selbevex.Core.SealedVersion> candidates = row.Entry.Versions
+            List<SealedVersion> candidates = row.Entry.Versions
                 .Where(v => v.N > row.Built && v.N <= row.Offered)
                 .Where(v => !v.Yanked)
                 .OrderByDescending(v => v.N)
                 .ToList();
 
-            Selbevex.Core.ModuleUpdate update = new(
+            ModuleUpdate update = new(
                 row.Entry.Flc,
                 row.Entry.Name,
                 row.Entry.AuthorName,
-                Selbevex.Core.ModuleUpdateProduct.GroupOf(false, false, row.Entry.Grant == ModuleGrant.Artist),
+                ModuleUpdateProduct.GroupOf(false, false, row.Entry.Grant == ModuleGrant.Artist),
                 true,
                 row.Built,
                 row.Offered,
@@ -472,11 +472,11 @@ internal static class ModuleUpdateCheck
     /// Records the offered versions as asked for their devices, in the song's own history. Devices that
     /// no longer have an owning channel are left out.
     /// </summary>
-    internal static void RecordAsked(Selbevex.Core.Song? song, IEnumerable<Selbevex.Core.ModuleUpdatePrompted> devices)
+    internal static void RecordAsked(Song? song, IEnumerable<ModuleUpdatePrompted> devices)
     {
         // Devices deleted after the prompt opened are left out instead of being written against a
         // missing channel.
-        List<Selbevex.Core.ModuleUpdatePrompted> remembered = devices
+        List<ModuleUpdatePrompted> remembered = devices
             .Where(d => song is not null && ModuleUpgrade.OwningChannel(song, d.DeviceId) is not null)
             .ToList();
 
@@ -484,7 +484,7 @@ internal static class ModuleUpdateCheck
             return;
 
         EditHistory history = SongRepository.GetOrCreateHistory(song);
-        history.Do(new Selbevex.Core.RecordModuleUpdatePromptEdit(remembered));
+        history.Do(new RecordModuleUpdatePromptEdit(remembered));
         // Breaks coalescing so this record is not merged into the next edit's undo row.
         history.BreakCoalescing();
     }
@@ -496,14 +496,14 @@ internal static class ModuleUpdateCheck
     /// written when it changes. Returns null on success, otherwise the reason shown.
     /// </summary>
     internal static string? ApplyUpgradeChoice(
-        Selbevex.Core.Song song,
+        Song song,
         Guid deviceId,
         ModuleUpgradePlan plan,
         ModuleUpgradeModal.Choice choice,
         bool follow)
     {
         ChainDevice? device = SongModules.ReferencedDevices(song).FirstOrDefault(d => d.Id == deviceId);
-        Selbevex.Core.Channel? owner = ModuleUpgrade.OwningChannel(song, deviceId);
+        Channel? owner = ModuleUpgrade.OwningChannel(song, deviceId);
         ModuleRef? module = device?.Ref;
 
         // A device removed since the prompt was planned is skipped without error, so it returns
@@ -526,7 +526,7 @@ internal static class ModuleUpdateCheck
         // row.
         if (policy != module.PinPolicy)
         {
-            history.Do(new Selbevex.Core.SetModulePinPolicyEdit(owner.Id, deviceId, policy));
+            history.Do(new SetModulePinPolicyEdit(owner.Id, deviceId, policy));
             history.BreakCoalescing();
         }
 

@@ -71,7 +71,7 @@ public static class PresetPackLibrary
         if (device != null && string.Equals(PresetMath.ResolveTargetTypeId(device), type, StringComparison.Ordinal))
             return new PresetPackTarget(type, ModuleRegistry.DeviceDisplayName(device, song?.ModuleDefinitions), true, PresetPackExport.ShapeHash(type, device.MaxVoices), 0, null);
         // Only the kind is tested here; the module id Classify also returns is not used.
-        return new PresetPackTarget(type, recorded, PresetPackMath.Classify(type, out Guid flcId) == PresetPackTargetKind.Module, null, 0, null);
+        return new PresetPackTarget(type, recorded, PresetPackMath.Classify(type, out _) == PresetPackTargetKind.Module, null, 0, null);
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ public static class PresetPackLibrary
     /// </summary>
     public static List<PresetGroup> Grouped(IReadOnlyList<Preset> presets, string targetTypeId, ChainDevice device, Song song)
     {
-        System.Collections.Generic.List<PresetPackListing> listings = ListingsFor(targetTypeId, device, song);
+        List<PresetPackListing> listings = ListingsFor(targetTypeId, device, song);
         Dictionary<string, PresetPackListing> byFlc = new (StringComparer.OrdinalIgnoreCase);
         // Keys are case-insensitive; when two listings share an id the later one is kept.
         foreach (PresetPackListing listing in listings) byFlc[listing.Flc] = listing;

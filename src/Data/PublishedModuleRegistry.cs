@@ -6,7 +6,7 @@ namespace RalriTor.Data;
 
 public sealed class PublishedModule
 {
-    public System.Guid ModuleId { get; set; }
+    public Guid ModuleId { get; set; }
     public string ProductCode { get; set; } = "";
     public string Name { get; set; } = "";
     public string Description { get; set; } = "";
@@ -14,8 +14,8 @@ public sealed class PublishedModule
     public decimal Price { get; set; }
     public int CurrentVersion { get; set; }
     public int MaxVoices { get; set; }
-    public System.Guid? ArtAssetId { get; set; }
-    public System.DateTimeOffset LastPublishedAt { get; set; }
+    public Guid? ArtAssetId { get; set; }
+    public DateTimeOffset LastPublishedAt { get; set; }
 }
 
 public static class PublishedModuleRegistry
@@ -51,15 +51,15 @@ public static class PublishedModuleRegistry
                 cache = decoded ?? new List<PublishedModule>();
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            System.Console.WriteLine("[publish] registry read failed: " + ex.Message);
+            Console.WriteLine("[publish] registry read failed: " + ex.Message);
             cache = new List<PublishedModule>();
         }
         return cache;
     }
 
-    public static PublishedModule? Find(System.Guid moduleId)
+    public static PublishedModule? Find(Guid moduleId)
     {
         foreach (var entry in All())
             if (entry.ModuleId == moduleId) return entry;
@@ -69,13 +69,13 @@ public static class PublishedModuleRegistry
     /// <summary>
     /// Versions start at 1 for a module that has never been published.
     /// </summary>
-    public static int NextVersionFor(System.Guid moduleId)
+    public static int NextVersionFor(Guid moduleId)
         => (Find(moduleId)?.CurrentVersion ?? 0) + 1;
 
     public static void Save(PublishedModule entry)
     {
         // A null entry or an empty id is ignored, so the store never holds an entry without an id.
-        if (entry == null || entry.ModuleId == System.Guid.Empty) return;
+        if (entry == null || entry.ModuleId == Guid.Empty) return;
         // Writes to a copy and swaps it in, so lists already returned by All never change under
         // their callers. Each id stays unique, and a re-saved entry moves to the end.
         var list = new List<PublishedModule>(All());
@@ -85,7 +85,7 @@ public static class PublishedModuleRegistry
         Flush();
     }
 
-    public static void Remove(System.Guid moduleId)
+    public static void Remove(Guid moduleId)
     {
         var list = new List<PublishedModule>(All());
         // Nothing is written when no entry matched.
@@ -102,9 +102,9 @@ public static class PublishedModuleRegistry
             // not.
             BrowserStore.Set(StoreKey, JsonSerializer.Serialize(cache ?? new List<PublishedModule>(), Options));
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            System.Console.WriteLine("[publish] registry write failed: " + ex.Message);
+            Console.WriteLine("[publish] registry write failed: " + ex.Message);
         }
     }
 }
