@@ -271,7 +271,7 @@ namespace RalriTor.Data
             // Ordinal sorting makes the properties come out in the same order on every run,
             // independent of the catalogue order and the culture. Uppercase sorts before
             // lowercase, so "atBeats" comes after "asSample" because 's' < 't'.
-            var arg = new SortedDictionary<string, (string Type, string Description)>(StringComparer.Ordinal);
+            var properties = new SortedDictionary<string, (string Type, string Description)>(StringComparer.Ordinal);
             // This list is collected in the same pass as the summary, so the enum and the prose
             // always cover the same actions.
             var names = new List<string>(All.Count);
@@ -304,14 +304,14 @@ namespace RalriTor.Data
                     // "from" is a string in buddies and a number in clip_editor, so it ends up as
                     // ("", the buddies description). Once blanked, a later declaration also
                     // differs from "", so the entry stays typeless.
-                    if (!arg.TryGetValue(a.Name, out var seen)) arg[a.Name] = (a.Type, a.Description);
-                    else if (seen.Type != a.Type) arg[a.Name] = ("", seen.Description);
+                    if (!properties.TryGetValue(a.Name, out var seen)) properties[a.Name] = (a.Type, a.Description);
+                    else if (seen.Type != a.Type) properties[a.Name] = ("", seen.Description);
                 }
             }
             // The JSON is read from the stream only after the inner using block has disposed the
             // writer. Utf8JsonWriter buffers its output and flushes it on Dispose, so reading any
             // earlier could return a truncated document.
-            using var memory = new MemoryStream(); string json;
+            using var memory = new MemoryStream();
             // The writer is created without options, so the output is compact rather than
             // indented.
             using (var w = new Utf8JsonWriter(memory))
@@ -333,14 +333,14 @@ namespace RalriTor.Data
                 // A blank type leaves the "type" key out entirely, so a name declared with
                 // conflicting types accepts any JSON value rather than rejecting what one of the
                 // actions needs.
-                foreach (var (k, (t, d)) in arg) { w.WritePropertyName(k); w.WriteStartObject(); if (t.Length > 0) w.WriteString("type", t); w.WriteString("description", d); w.WriteEndObject(); }
+                foreach (var (k, (t, d)) in properties) { w.WritePropertyName(k); w.WriteStartObject(); if (t.Length > 0) w.WriteString("type", t); w.WriteString("description", d); w.WriteEndObject(); }
                 // Only "name" is required. Which other fields matter depends on the chosen action,
                 // and that is stated in the description text rather than enforced by the schema.
                 w.WriteEndObject(); w.WritePropertyName("required"); w.WriteStartArray(); w.WriteStringValue("name"); w.WriteEndArray(); w.WriteEndObject(); w.WriteEndObject();
             }
             // The writer produces UTF-8 bytes, and decoding them with the same encoding returns
             // the JSON as a .NET string with its non-ASCII text intact.
-            json = Encoding.UTF8.GetString(memory.ToArray()); return json;
+            return Encoding.UTF8.GetString(memory.ToArray());
         }
     }
 }

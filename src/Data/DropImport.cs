@@ -39,7 +39,7 @@ public static class DropImport
 
     /// Wired once from the game. `GameWindow.FileDrop` fires on the host window-proc thread, so the handler only
     /// buffers; `Pump` does the delivery on the loop thread.
-    public static void Attach(Microsoft.Xna.Framework.GameWindow window)
+    public static void Attach(GameWindow window)
     {
         // A null window is ignored without setting the flag, so a later call with a real window
         // can still attach.
@@ -76,7 +76,7 @@ public static class DropImport
             // task.
             return source != null
                 ? source.ResolveDragAsync(id, cancellationToken)
-                : System.Threading.Tasks.Task.FromResult<string>(null!);
+                : Task.FromResult<string>(null!);
         };
     }
 
@@ -87,7 +87,7 @@ public static class DropImport
         => ExternalFileDrag.Simulate(path, clientX, clientY);
 
     /// GustUI's `GameWindow.FileDrop` args. Paths from the OS, bytes never.
-    private static void OnFileDrop(object? sender, Microsoft.Xna.Framework.FileDropEventArgs e)
+    private static void OnFileDrop(object? sender, FileDropEventArgs e)
     {
         // The mouse here is where the drop actually happened, in the same GustUI coordinates every other drop point is
         // stamped with; off the client area, it is null and the drop lands where it lands.
@@ -106,9 +106,9 @@ public static class DropImport
             if (string.IsNullOrEmpty(path)) continue;
             // Splice handles skip GetFileName, so they are named by the full handle, matching
             // FileDrops.NameOf.
-            string? name = path.StartsWith("splice-asset:", StringComparison.Ordinal)
+            string? name = path.StartsWith(DroppedFileWaveSource.AssetPrefix, StringComparison.Ordinal)
                 ? null
-                : System.IO.Path.GetFileName(path);
+                : Path.GetFileName(path);
             Enqueue(name is { Length: > 0 } ? name : path, path, null, point);
         }
     }

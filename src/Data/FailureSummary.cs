@@ -9,9 +9,9 @@ public static class FailureSummary
     /// Gives the exception type and first message line, plus the top stack frame when one can be
     /// resolved.
     /// </summary>
-    public static string Describe(System.Exception ex)
+    public static string Describe(Exception ex)
     {
-        System.ArgumentNullException.ThrowIfNull(ex);
+        ArgumentNullException.ThrowIfNull(ex);
         var inner = Unwrap(ex);
 
         var where = TopFrame(inner);
@@ -19,9 +19,9 @@ public static class FailureSummary
         return where is null ? what : what + " (at " + where + ")";
     }
 
-    public static string UserMessage(System.Exception ex)
+    public static string UserMessage(Exception ex)
     {
-        System.ArgumentNullException.ThrowIfNull(ex);
+        ArgumentNullException.ThrowIfNull(ex);
         var inner = Unwrap(ex);
 
         // Only the first line is kept, so multi-line messages stay short; an empty message falls
@@ -33,12 +33,12 @@ public static class FailureSummary
         return text.Length > 0 ? text : inner.GetType().Name;
     }
 
-   public static string? TopFrame(System.Exception ex)
+   public static string? TopFrame(Exception ex)
     {
-        System.ArgumentNullException.ThrowIfNull(ex);
+        ArgumentNullException.ThrowIfNull(ex);
         // The file and line are present only when symbols are available; without them just the
         // type and method name are returned.
-        var frame = new System.Diagnostics.StackTrace(ex, fNeedFileInfo: true).GetFrame(0);
+        var frame = new StackTrace(ex, fNeedFileInfo: true).GetFrame(0);
         var method = frame?.GetMethod();
         if (frame is null || method == null) return null;
 
@@ -50,11 +50,11 @@ public static class FailureSummary
                 + frame.GetFileLineNumber().ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    private static System.Exception Unwrap(System.Exception ex)
+    private static Exception Unwrap(Exception ex)
     {
         // Unwraps only single-inner aggregates, repeatedly, so several failures stay reported as
         // the aggregate itself.
-        while (ex is System.AggregateException aggregate && aggregate.InnerExceptions is { Count: 1 })
+        while (ex is AggregateException aggregate && aggregate.InnerExceptions is { Count: 1 })
             ex = aggregate.InnerExceptions[0];
         return ex;
     }

@@ -79,7 +79,7 @@ public static class FileDrops
         {
             var mouse = Microsoft.Xna.Framework.Input.Mouse.GetState();
             var client = RalriTorGame.Current?.Window?.ClientBounds;
-            var bounds = client ?? new Microsoft.Xna.Framework.Rectangle();
+            var bounds = client ?? new Rectangle();
             // A missing window gives an empty rectangle, which this check turns into null like any
             // point outside the client area.
             if (bounds.Width <= 0 || bounds.Height <= 0
@@ -91,7 +91,7 @@ public static class FileDrops
         {
             // A mouse read that throws is logged and treated as "no point", so a drop still queues
             // without a position.
-            System.Console.WriteLine("[drop] could not read the mouse: " + ex.Message);
+            Console.WriteLine("[drop] could not read the mouse: " + ex.Message);
             return null;
         }
     }
@@ -115,8 +115,8 @@ public static class FileDrops
     {
         // A Splice asset handle has no file name of its own; the whole handle is what a window is
         // asked about.
-        if (path.StartsWith("splice-asset:", StringComparison.Ordinal)) return path;
-        string name = System.IO.Path.GetFileName(path);
+        if (path.StartsWith(DroppedFileWaveSource.AssetPrefix, StringComparison.Ordinal)) return path;
+        string name = Path.GetFileName(path);
         // A path ending in a separator yields an empty file name, so the path itself stands in.
         return name is { Length: > 0 } ? name : path;
     }
@@ -201,7 +201,7 @@ public static class FileDrops
         try { return drop.Bytes; }
         catch (Exception ex)
         {
-            System.Console.WriteLine("[drop] read failed: " + FailureSummary.Describe(ex));
+            Console.WriteLine("[drop] read failed: " + FailureSummary.Describe(ex));
             Toasts.Keep("Could not read \"" + drop.Name + "\": " + FailureSummary.UserMessage(ex), ToastKind.Problem);
             return null;
         }
@@ -218,7 +218,7 @@ public static class FileDrops
         foreach (var raw in fileNames)
         {
             // A null name is read as empty, so it has no extension and ends up quoted as "".
-            var ext = System.IO.Path.GetExtension(raw ?? "").ToLowerInvariant();
+            var ext = Path.GetExtension(raw ?? "").ToLowerInvariant();
             var what = ext.Length > 0 ? ext : "\"" + raw + "\"";
             // Extensions are lowercased before de-duplication, so "a.WAV" and "b.wav" give one
             // ".wav".
@@ -226,12 +226,12 @@ public static class FileDrops
         }
         // Three types read ".vst, .dll or .exe"; two read ".vst or .dll"; an empty list falls back
         // to "these files".
-        var what2 = refused.Count switch
+        var typeList = refused.Count switch
         {
             0 => "these",
             1 => refused[0],
             _ => string.Join(", ", refused.GetRange(0, refused.Count - 1)) + " or " + refused[^1],
         };
-        return windowName + " doesn't know what to do with " + what2 + " files.";
+        return windowName + " doesn't know what to do with " + typeList + " files.";
     }
 }

@@ -27,9 +27,8 @@ static class LinuxNativeDialogs
 
         if (HasZenity)
         {
-            var filters = ZenityFilter(accept);
             // zenity takes a single "--file-filter=" argument, unlike kdialog's positional filter.
-            return Run("zenity", "--file-selection", filters);
+            return Run("zenity", "--file-selection", ZenityFilter(accept));
         }
 
         // With neither tool present, every dialog acts as though it was cancelled.

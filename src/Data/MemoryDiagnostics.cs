@@ -38,9 +38,9 @@ public static class MemoryDiagnostics
         {
             var trace = new StackTrace(fNeedFileInfo: true);
             // Converts bytes to MB: 1,048,576 bytes is 1 MB, so 524,288,000 bytes reads as 500 MB.
-            var committedMb = GC.GetTotalMemory(forceFullCollection: false) / 1_048_576.0;
+            var heapMb = GC.GetTotalMemory(forceFullCollection: false) / 1_048_576.0;
             Console.WriteLine(
-                $"[memory] OUT OF MEMORY (#{outOfMemoryCount}). Managed heap was {committedMb:F0} MB of a 2 GB address space (the browser's, not the " +
+                $"[memory] OUT OF MEMORY (#{outOfMemoryCount}). Managed heap was {heapMb:F0} MB of a 2 GB address space (the browser's, not the " +
                 $"machine's RAM).{Environment.NewLine}{trace}");
         }
         catch

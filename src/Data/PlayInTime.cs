@@ -21,7 +21,7 @@ public static class PlayInTime
             if (Enabled == value) return;
             enabled = value;
             UserPreferences.PlayInTime = value;
-            if (!value && RalriTor.Audio.LoopPreview.IsLooping) Stop();
+            if (!value && LoopPreview.IsLooping) Stop();
             Changed?.Invoke();
         }
     }
@@ -42,7 +42,7 @@ public static class PlayInTime
         }
     }
 
-    public static event System.Action? Changed;
+    public static event Action? Changed;
 
     public sealed class Report
     {
@@ -76,7 +76,7 @@ public static class PlayInTime
 
     static PlayInTime()
     {
-        RalriTor.Audio.LoopPreview.LoopAudible += m => OnLoopAudible(m);
+        LoopPreview.LoopAudible += m => OnLoopAudible(m);
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public static class PlayInTime
     /// </summary>
     public static double BankEntryBars(WaveBankEntry entry)
     {
-        System.ArgumentNullException.ThrowIfNull(entry);
+        ArgumentNullException.ThrowIfNull(entry);
         if (entry.DeclaredBars is { } d && d > 0) return d;
         return entry.LoopId != null && entry.Pcm == null && entry.PcmWv == null ? 4.0 : 0.0;
     }
@@ -101,10 +101,10 @@ public static class PlayInTime
     private static string? fittingKey;
 
     public static bool IsLooping(string key)
-        => RalriTor.Audio.LoopPreview.IsLooping && currentKey == key;
+        => LoopPreview.IsLooping && currentKey == key;
 
     public static void Play(string key, short[] left, short[] right,
-        int from, int count, int sampleRate, System.Guid source, double sourceBars)
+        int from, int count, int sampleRate, Guid source, double sourceBars)
     {
        // Each Play bumps the generation so a stretch still running for an earlier request sees a
        // stale ticket and never starts playback.
@@ -113,8 +113,8 @@ public static class PlayInTime
         fittingKey = null;
 
         var song = SequencerModel.Current().Song;
-        var valid = System.Math.Max(0, from);
-        var length = System.Math.Min(System.Math.Min(left.Length, right.Length) - valid, count);
+        var start = Math.Max(0, from);
+        var length = Math.Min(Math.Min(left.Length, right.Length) - start, count);
 
         // The first failing check wins, so "off" is reported even when the song or audio is also
         // missing.
@@ -128,8 +128,8 @@ public static class PlayInTime
         if (why.Length > 0)
         {
             Last = new Report { Key = key, InTime = false, Why = why,
-                SourceBars = sourceBars, SourceFrames = System.Math.Max(0, length), SourceRate = sampleRate };
-            RalriTor.Audio.LoopPreview.Play(left, right, from, count, sampleRate, source, key);
+                SourceBars = sourceBars, SourceFrames = Math.Max(0, length), SourceRate = sampleRate };
+            LoopPreview.Play(left, right, from, count, sampleRate, source, key);
             return;
         }
 
@@ -141,7 +141,7 @@ public static class PlayInTime
 }
 
     public static void Toggle(string key, short[] left, short[] right,
-        int from, int count, int sampleRate, System.Guid source, double sourceBars)
+        int from, int count, int sampleRate, Guid source, double sourceBars)
     {
         // A key still being fitted counts as playing, so a second toggle stops it before it starts.
         if (IsLooping(key) || IsFitting(key)) { Stop(); return; }
@@ -153,12 +153,12 @@ public static class PlayInTime
         generation++;
         currentKey = null;
         fittingKey = null;
-        RalriTor.Audio.LoopPreview.Stop();
+        LoopPreview.Stop();
     }
 
-    private static async System.Threading.Tasks.Task PlayInTimeAsync(
+    private static async Task PlayInTimeAsync(
         int ticket, string key, Song song, short[] left, short[] right,
-        int from, int count, int sampleRate, System.Guid source, double sourceBars)
+        int from, int count, int sampleRate, Guid source, double sourceBars)
     {
         try
         {
@@ -173,9 +173,9 @@ public static class PlayInTime
         }
     }
     
-    private static async System.Threading.Tasks.Task PlayFittedAsync(
+    private static async Task PlayFittedAsync(
         int ticket, string key, Song song, short[] left, short[] right,
-        int from, int count, int sampleRate, System.Guid source, double sourceBars)
+        int from, int count, int sampleRate, Guid source, double sourceBars)
     {
         var rate = SongAudioBridge.EngineRate;
         var barFrames = SongTiming.BarFrames(song, rate);
@@ -191,19 +191,19 @@ public static class PlayInTime
         {
             try
             {
-                memo = await System.Threading.Tasks.Task.Run(
+                memo = await Task.Run(
                     () => PreviewStretch.Fit(left, right, from, count,
                         sampleRate, rate, target, true, PreviewAlgorithm)
                 ).ConfigureAwait(true);
                 Remember(left, from, count, target, true, PreviewAlgorithm, memo.Value.L, memo.Value.R);
             }
-            catch (System.Exception error)
+            catch (Exception error)
             {
-                System.Console.WriteLine("[preview] play in time: the stretch failed, playing as it is: " + error.Message);
+                Console.WriteLine("[preview] play in time: the stretch failed, playing as it is: " + error.Message);
                 // On failure the unstretched loop plays only if no newer Play or Stop has happened
                 // meanwhile.
                 if (ticket == generation)
-                    RalriTor.Audio.LoopPreview.Play(left, right, from, count, sampleRate, source, key);
+                    LoopPreview.Play(left, right, from, count, sampleRate, source, key);
                 return;
             }
         }
@@ -230,7 +230,7 @@ public static class PlayInTime
             SourceFrames = count,
             SourceRate = sampleRate,
             TargetFrames = target,
-            Ratio = PreviewTiming.StretchRatio((int)System.Math.Round(count * (double)rate / sampleRate), target),
+            Ratio = PreviewTiming.StretchRatio((int)Math.Round(count * (double)rate / sampleRate), target),
             SourceBpm = PreviewTiming.SourceBpm(count, sampleRate, sourceBars, SongTiming.QuarterNotesPerBar(song)),
             SongBpm = song.Bpm,
             KeepPitch = true,
@@ -246,7 +246,7 @@ public static class PlayInTime
             StretchMs = stretchMs,
         };
 
-        RalriTor.Audio.LoopPreview.PlayLooped(fitted.L, fitted.R, rate, phase, source, key);
+        LoopPreview.PlayLooped(fitted.L, fitted.R, rate, phase, source, key);
     }
 
     /// <summary>
@@ -287,7 +287,7 @@ public static class PlayInTime
         var streamFrame = SongAudioBridge.HeardStreamFrameAt(stopwatchSeconds);
         if (streamFrame is { } stream && stream >= 0)
         {
-            if (SongAudioBridge.CopyHeardSpans((long)System.Math.Floor(stream), 1, SpanBuffer) > 0)
+            if (SongAudioBridge.CopyHeardSpans((long)Math.Floor(stream), 1, SpanBuffer) > 0)
             {
                 var span = SpanBuffer[0];
                 // The end bound allows one frame past the span, so a frame on the boundary still
@@ -302,7 +302,7 @@ public static class PlayInTime
         return SongAudioBridge.PositionBars;
     }
     
-    private static readonly System.Collections.Generic.List<(object Source, int From, int Count, int Target,
+    private static readonly List<(object Source, int From, int Count, int Target,
         bool KeepPitch, string Algorithm, short[] L, short[] R)> Fitted = new();
 
     private const int FittedCapacity = 8;
@@ -313,7 +313,7 @@ public static class PlayInTime
         foreach (var memo in Fitted)
             if (memo.Source == source && memo.From == from && memo.Count == count
                 && memo.Target == target && memo.KeepPitch == keepPitch
-                && string.Equals(memo.Algorithm, algorithm, System.StringComparison.Ordinal))
+                && string.Equals(memo.Algorithm, algorithm, StringComparison.Ordinal))
                 return (memo.L, memo.R);
         return null;
     }

@@ -23,7 +23,7 @@ public readonly struct SaveOutcome
     /// <summary>
     /// A blank message is replaced so that Failed stays true and the user always sees a reason.
     /// </summary>
-    public static SaveOutcome Failed_(string error) =>
+    public static SaveOutcome Failure(string error) =>
         new (null, string.IsNullOrWhiteSpace(error) ? "The file could not be written." : error);
 }
 
@@ -68,7 +68,7 @@ public static class SaveFilePicker
         catch (Exception ex)
         {
             Console.WriteLine("[filesave] save failed: " + FailureSummary.Describe(ex));
-            return SaveOutcome.Failed_(FailureSummary.UserMessage(ex));
+            return SaveOutcome.Failure(FailureSummary.UserMessage(ex));
         }
         // Reached only when no path was chosen; any exception, including one from the dialog,
         // becomes a failure instead.
