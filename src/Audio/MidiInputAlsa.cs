@@ -315,7 +315,7 @@ internal static class MidiInputAlsa {
 
   static void Dispatch(byte[] ev, byte[] midi) {
     if (AlsaSeqEvents.IsAnnouncement(AlsaSeqEvents.Type(ev))) {
-      var client = AlsaSeqEvents.AnnouncedAddress(ev).Item1;
+      var client = AlsaSeqEvents.AnnouncedAddress(ev).Client;
       // Announcements caused by this client's own ports do not trigger a re-list.
       if (client == inputClient || client == controlClient) return;
       // Each new announcement pushes the single re-list 300 ms further out.

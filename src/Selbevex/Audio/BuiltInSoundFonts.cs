@@ -12,7 +12,7 @@ public static class BuiltInSoundFonts
 
     static readonly string[] GeneralMidiPaths = ["/usr/share/sounds/sf2/TimGM6mb.sf2", "/usr/share/sounds/sf2/default-GM.sf2"];
     static readonly object gate = new();
-    static System.Threading.Tasks.Task<SoundFont?>? loading;
+    static Task<SoundFont?>? loading;
 
     /// <summary>True when the song plays a built-in font: a SoundFont component naming none, or an entry with a built-in key.</summary>
     public static bool NamedBy(Song song)
@@ -35,10 +35,10 @@ public static class BuiltInSoundFonts
         return task.IsCompleted || wait ? task.Result : null;
     }
 
-    static System.Threading.Tasks.Task<SoundFont?> Load()
+    static Task<SoundFont?> Load()
     {
         lock (gate)
-            return loading ??= System.Threading.Tasks.Task.Run(() =>
+            return loading ??= Task.Run(() =>
             {
                 var path = Array.Find(GeneralMidiPaths, File.Exists);
                 if (path == null)

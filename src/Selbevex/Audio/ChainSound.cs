@@ -174,7 +174,7 @@ internal sealed class SynthPlan
     public int[][] AudioIn = [], GainIn = [];
     public int[] Outputs = [];
     /// <summary>Per node: its main param (osc level, filter cutoff, gain gain) and wave shape (osc, LFO).</summary>
-    public float[] Level = [], Wave = [];
+    public float[] MainValue = [], Wave = [];
     /// <summary>Per node: the main param's range, and the sources (node index, depth) routed to it.</summary>
     public ParamDesc?[] Main = [];
     public (int Source, float Depth)[][] Mods = [];
@@ -191,8 +191,8 @@ internal sealed class SynthPlan
     {
         float by = 0;
         foreach (var (source, depth) in Mods[i]) by += depth * values[source];
-        if (by == 0 || Main[i] is not { } d) return Level[i];
-        float moved = d.Scale == ParamScale.Exponential ? Level[i] * MathF.Pow(d.Max / d.Min, by) : Level[i] + by * (d.Max - d.Min);
+        if (by == 0 || Main[i] is not { } d) return MainValue[i];
+        float moved = d.Scale == ParamScale.Exponential ? MainValue[i] * MathF.Pow(d.Max / d.Min, by) : MainValue[i] + by * (d.Max - d.Min);
         return Math.Clamp(moved, d.Min, d.Max);
     }
 
@@ -247,7 +247,7 @@ internal sealed class SynthPlan
             AudioIn = order.Select(c => Inputs(c, false)).ToArray(),
             GainIn = order.Select(c => Inputs(c, true)).ToArray(),
             Main = main,
-            Level = order.Select((c, i) => main[i] is { } d ? ChainSound.Param(c, d.Id, d.Default) : 1).ToArray(),
+            MainValue = order.Select((c, i) => main[i] is { } d ? ChainSound.Param(c, d.Id, d.Default) : 1).ToArray(),
             Wave = order.Select(c => ChainSound.Param(c, "wave", 0)).ToArray(),
             Mods = order.Select(c => routes.Where(r => r.To == c.Id && IndexOf(r.From) >= 0).Select(r => (IndexOf(r.From), r.Depth)).ToArray()).ToArray(),
             Curves = order.Select(c => KindOf(c.ModuleTypeId) == Lfo ? LfoShape.Read(c).OrderBy(p => p.X).ToArray() : []).ToArray(),

@@ -46,7 +46,7 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
     readonly Dictionary<Guid, (long Checksum, PcmBuffer Body)> bodies = new();
     readonly Dictionary<Guid, (short[] L, short[] R)> tails = new();
     readonly List<(Guid ChannelId, Guid PatternId)> neededPcm = new();
-    readonly HashSet<(Guid, Guid)> askedPcm = new();
+    readonly HashSet<(Guid ChannelId, Guid PatternId)> askedPcm = new();
     readonly Dictionary<Guid, ChannelState> channels = new();
     float[] mixL = new float[2048], mixR = new float[2048];
     bool compileGraphs;
@@ -80,7 +80,7 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
         set
         {
             compileGraphs = value;
-            if (value && threaded) System.Threading.Tasks.Task.Run(() => RunExclusive(() => { foreach (var c in song.Channels) StateOf(c); }));
+            if (value && threaded) Task.Run(() => RunExclusive(() => { foreach (var c in song.Channels) StateOf(c); }));
         }
     }
 
@@ -286,7 +286,7 @@ public sealed class NaiveSongRenderer : IWaveBankSampleSource
         lock (gate)
         {
             bodies[patternId] = (checksum, body);
-            askedPcm.RemoveWhere(k => k.Item2 == patternId);
+            askedPcm.RemoveWhere(k => k.PatternId == patternId);
         }
     }
 

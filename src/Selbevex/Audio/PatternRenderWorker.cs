@@ -16,7 +16,7 @@ internal sealed class PatternEngine
     {
         this.instrument = instrument;
         Length = lengthFrames;
-        var list = new List<(long, int, int, float, float)>();
+        var list = new List<(long Frame, int Kind, int Id, float Pitch, float Velocity)>();
         for (int i = 0; i < pattern.Notes.Count; i++)
         {
             var note = pattern.Notes[i];
@@ -30,7 +30,7 @@ internal sealed class PatternEngine
                     list.Add((f, Bend, i, note.Pitch + BendAt(note, (f - start) / beatFrames), 0));
         }
         // Offs before ons on the same frame, so a repeated note retriggers.
-        events = list.OrderBy(e => e.Item1).ThenBy(e => e.Item2).ToArray();
+        events = list.OrderBy(e => e.Frame).ThenBy(e => e.Kind).ToArray();
     }
 
     /// <summary>The bend in semitones <paramref name="beat"/> beats into a note: straight lines between its vertices,

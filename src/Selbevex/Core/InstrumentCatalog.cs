@@ -172,11 +172,11 @@ public static class TfxPresetCatalog
     public const string TargetTypeId = "trigger.fx";
 
     /// <summary>Every shipped preset (same ids every run).</summary>
-    public static IEnumerable<Preset> All => new[] { ("Stutter", 1, 4f), ("Reverse", 2, 1f), ("Tape stop", 3, 0.5f) }
+    public static IEnumerable<Preset> All => new (string Name, int Effect, float Param)[] { ("Stutter", 1, 4f), ("Reverse", 2, 1f), ("Tape stop", 3, 0.5f) }
         .Select((p, i) => new Preset
         {
-            Id = InstrumentCatalog.Derive(new Guid("f0c7ff00-0001-4000-8000-000000000001"), i), Name = p.Item1, TargetTypeId = TargetTypeId,
-            Values = { ["trigger"] = new() { ["effect"] = p.Item2, ["param"] = p.Item3 } },
+            Id = InstrumentCatalog.Derive(new Guid("f0c7ff00-0001-4000-8000-000000000001"), i), Name = p.Name, TargetTypeId = TargetTypeId,
+            Values = { ["trigger"] = new() { ["effect"] = p.Effect, ["param"] = p.Param } },
         });
 }
 

@@ -229,11 +229,11 @@ public static class StockEffects
 {
     /// <summary>Each effect's name and blueprint.</summary>
     public static IEnumerable<(string effect, Func<ModuleDefinition> blueprint, object? extra)> All =>
-        new[] { ("Gain", "fx.gain"), ("Filter", "fx.filter"), ("Delay", "fx.delay") }.Select(e => (e.Item1, (Func<ModuleDefinition>)(() =>
+        new (string Name, string Type)[] { ("Gain", "fx.gain"), ("Filter", "fx.filter"), ("Delay", "fx.delay") }.Select(e => (e.Name, (Func<ModuleDefinition>)(() =>
         {
-            var c = new ModuleInstance { Name = e.Item1, ModuleTypeId = e.Item2 };
+            var c = new ModuleInstance { Name = e.Name, ModuleTypeId = e.Type };
             foreach (var p in ModuleRegistry.Find(c)!.Params) c.Params[p.Id] = p.Default;
-            return new ModuleDefinition { Name = e.Item1, Category = "Effect", Components = { c } };
+            return new ModuleDefinition { Name = e.Name, Category = "Effect", Components = { c } };
         }), (object?)null));
 }
 

@@ -25,7 +25,7 @@ public static class MidiInput
     public static IReadOnlyList<MidiDeviceInfo> Devices { get { lock (sync) return devices; } }
 
     /// <summary>The state of one device's byte stream; running status carries over between calls.</summary>
-    sealed class Stream
+    sealed class ParseState
     {
         public byte Status, First;
         public bool HasFirst;
@@ -38,7 +38,7 @@ public static class MidiInput
     /// when a device of that name re-appears.</summary>
     static readonly Dictionary<string, MidiDeviceInfo?> opened = new();
 
-    static readonly Dictionary<string, Stream> streams = new();
+    static readonly Dictionary<string, ParseState> streams = new();
     static readonly ConcurrentQueue<MidiMessage> received = new();
 
     /// <summary>The start-up auto-open: lists the backend's devices and opens every one.</summary>
@@ -100,7 +100,7 @@ public static class MidiInput
     {
         lock (sync)
         {
-            if (!streams.TryGetValue(deviceId, out var s)) streams[deviceId] = s = new Stream();
+            if (!streams.TryGetValue(deviceId, out var s)) streams[deviceId] = s = new ParseState();
             foreach (var b in bytes)
             {
                 if (b >= 0xF8) continue;

@@ -71,8 +71,8 @@ public static class ExternalAudioDecoder
     static DecodedAudio FromFloats(int channels, int rate, Func<float[], int, int, int> read)
     {
         if (channels < 1 || rate <= 0) throw new InvalidDataException("the stream declares no channels or rate");
-        var left = new System.Collections.Generic.List<short>();
-        var right = new System.Collections.Generic.List<short>();
+        var left = new List<short>();
+        var right = new List<short>();
         var buffer = new float[4096 * channels];
         int got;
         while ((got = read(buffer, 0, buffer.Length)) > 0)
