@@ -188,7 +188,7 @@ static class FlacDecoder
                 long q = 0;
                 while (bits.Read(1) == 0) q++;
                 var u = q << k | (uint)bits.Read(k);
-                s[i++] = (long)(u >> 1) ^ -(u & 1);
+                s[i++] = (u >> 1) ^ -(u & 1);
             }
         }
     }

@@ -10,7 +10,7 @@ public class MidiTests
     {
         var ev = new byte[28];
         ev[0] = type;
-        (ev[12], ev[13], ev[16], ev[17], ev[18]) = ((byte)20, (byte)1, channel, note, velocity);
+        (ev[12], ev[13], ev[16], ev[17], ev[18]) = (20, 1, channel, note, velocity);
         BitConverter.GetBytes(param).CopyTo(ev, 20);
         BitConverter.GetBytes(value).CopyTo(ev, 24);
         return ev;

@@ -21,7 +21,7 @@ public class ModuleMenuTests : DemoSongWindow
         sequencer.Update(0.05);
     }
 
-    private ModuleUiView Panel(int device) => new(root, game, synth.Id, synth.Chain[device].Id);
+    private ModuleUiView Panel(int chainIndex) => new(root, game, synth.Id, synth.Chain[chainIndex].Id);
 
     /// <summary>The row texts under the Modules menu's <paramref name="path"/>.</summary>
     private string[] Rows(params string[] path)

@@ -10,7 +10,7 @@ public class RenderTests
 {
     static PatternRenderWorker RenderBody(NaiveSongRenderer renderer, Song song, Pattern pattern, Channel channel)
     {
-        var worker = new PatternRenderWorker(pattern, channel, 44100, renderer.BarFrames, song.ModuleDefinitions, renderer.GraphServices,
+        var worker = new PatternRenderWorker(pattern, channel, renderer.SampleRate, renderer.BarFrames, song.ModuleDefinitions, renderer.GraphServices,
             null, true, 0, 64, renderer.BeatsPerBar);
         while (!worker.Done) worker.Advance(2048);
         return worker;

@@ -65,13 +65,13 @@ public class KnobElement : Element
         const float from = MathF.PI * 0.75f, sweep = MathF.PI * 1.5f;
         for (int i = 0; i < 32; i++)
         {
-            float a0 = from + sweep * i / 32f, a1 = from + sweep * (i + 1) / 32f;
+            float segmentFrom = from + sweep * i / 32f, segmentTo = from + sweep * (i + 1) / 32f;
             Color c = (i + 0.5f) / 32f <= Value ? RingColor : RingColor * 0.25f;
-            draw.DrawLine(centre + radius * 0.9f * new Vector2(MathF.Cos(a0), MathF.Sin(a0)),
-                centre + radius * 0.9f * new Vector2(MathF.Cos(a1), MathF.Sin(a1)), c * opacity, 3f);
+            draw.DrawLine(centre + radius * 0.9f * new Vector2(MathF.Cos(segmentFrom), MathF.Sin(segmentFrom)),
+                centre + radius * 0.9f * new Vector2(MathF.Cos(segmentTo), MathF.Sin(segmentTo)), c * opacity, 3f);
         }
-        float at = from + sweep * Value;
-        draw.DrawLine(centre, centre + radius * 0.65f * new Vector2(MathF.Cos(at), MathF.Sin(at)), Color.White * opacity, 2f);
+        float needleAngle = from + sweep * Value;
+        draw.DrawLine(centre, centre + radius * 0.65f * new Vector2(MathF.Cos(needleAngle), MathF.Sin(needleAngle)), Color.White * opacity, 2f);
     }
 }
 

@@ -31,8 +31,8 @@ public class WaveformData
         float mid = rect.Center.Y, half = rect.Height / 2f * gain;
         for (int x = x0; x < x1; x++)
         {
-            float a = from + (to - from) * (x - x0) / (x1 - x0), b = from + (to - from) * (x + 1 - x0) / (x1 - x0);
-            int i0 = Math.Clamp((int)(a * Pairs), 0, Pairs - 1), i1 = Math.Clamp((int)Math.Ceiling(b * Pairs), i0 + 1, Pairs);
+            float columnFrom = from + (to - from) * (x - x0) / (x1 - x0), columnTo = from + (to - from) * (x + 1 - x0) / (x1 - x0);
+            int i0 = Math.Clamp((int)(columnFrom * Pairs), 0, Pairs - 1), i1 = Math.Clamp((int)Math.Ceiling(columnTo * Pairs), i0 + 1, Pairs);
             float lo = 0f, hi = 0f;
             for (int i = i0; i < i1; i++) { lo = Math.Min(lo, minMax[2 * i]); hi = Math.Max(hi, minMax[2 * i + 1]); }
             int top = (int)(mid - Math.Clamp(hi, -1f, 1f) * half), bottom = (int)(mid - Math.Clamp(lo, -1f, 1f) * half);
